@@ -1,0 +1,12 @@
+namespace ZData
+{
+    public class RobotTimer
+    {
+        public float time;
+        public bool isActivate = false;
+        public RobotTimer()
+        {
+
+        }
+    }
+}

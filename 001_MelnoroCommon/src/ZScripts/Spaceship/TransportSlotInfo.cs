@@ -1,0 +1,6 @@
+[System.Serializable]
+public class TransportSlotInfo
+{
+    public string type;
+    public int size;
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MapResPoint
+    {
+        public Vector2w pos;
+        public int type;
+    }
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+using ZData;
+using Newtonsoft.Json;
+
+namespace ZServer.Game.Global
+{
+	public class ClanData
+	{
+		public uint curId = 0;
+		public List<Clan> clans = new List<Clan>();
+	}
+}

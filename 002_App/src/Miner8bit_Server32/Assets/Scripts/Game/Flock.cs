@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using ZData;
+
+namespace ZServer.Game
+{
+    public class Flock
+    {
+        public List<ulong> units = new List<ulong>();
+    }
+}

@@ -1,0 +1,12 @@
+using ZServer.Game.UnitMgr;
+
+
+namespace ZServer.Game.UnitMgr
+{
+    public class MeteoriteOre
+    {
+        public int itemId;
+        public float rnd;
+        public double rndPos;
+    }
+}
