@@ -5,7 +5,6 @@ using ZData;
 using System.IO;
 using Newtonsoft.Json;
 using System.IO.Compression;
-using ZData.JSON;
 
 namespace ZServer.Game.Global
 {

@@ -24,429 +24,429 @@ namespace ZServer.Game {
             User user = d.GetUser(msg.id);
             if(user != null && user.isBlock) return;
             switch(msg.type) {
-            case EMsgNetClient.SET_USER_NAME:
+            case EMsgNetClient.setUserName:
                 MsgClientSetUserName msgSetUserName = JsonConvert.DeserializeObject<MsgClientSetUserName>(msg.json);
                 SetUserName(msg.id, msgSetUserName.name);
                 break;
-            case EMsgNetClient.UNIT_MOVE: {
+            case EMsgNetClient.unitMove: {
                 MsgClientUnitMove msgUnitMove = JsonConvert.DeserializeObject<MsgClientUnitMove>(msg.json);
                 if(msgUnitMove != null && d.moveManager != null) d.moveManager.UnitMove(msg.id, msgUnitMove.pos);
                 break;
             }
-            case EMsgNetClient.R_BUTTON_CLICK: {
+            case EMsgNetClient.rButtonClick: {
                 MsgClientRButtonClick msgRButtonClick = JsonConvert.DeserializeObject<MsgClientRButtonClick>(msg.json);
                 if(d.actionManager != null) d.actionManager.RButtonClick(msg.id, msgRButtonClick.pos, msgRButtonClick.isShift);
                 break;
             }
-            case EMsgNetClient.MOVE_ITEMS: {
+            case EMsgNetClient.moveItems: {
                 MsgClientMoveItems msgUnitGetItem = JsonConvert.DeserializeObject<MsgClientMoveItems>(msg.json);
                 d.inventoryManager.MoveItems(msg.id, msgUnitGetItem.items,
                     msgUnitGetItem.inventoryTypeSource, msgUnitGetItem.inventoryTypeTarget,
                     msgUnitGetItem.isDrop, msgUnitGetItem.pos);
                 break;
             }
-            case EMsgNetClient.EQUIP_ITEM: {
+            case EMsgNetClient.equipItem: {
                 MsgClientEquipItem msgEquipItem = JsonConvert.DeserializeObject<MsgClientEquipItem>(msg.json);
                 d.inventoryManager.Equip(msg.id, msgEquipItem.itemIndex, msgEquipItem.isEquip);
                 break;
             }
-            case EMsgNetClient.SIGNAL: {
+            case EMsgNetClient.signal: {
                 MsgClientSignal msgReceivedSignal = JsonConvert.DeserializeObject<MsgClientSignal>(msg.json);
                 ProcClientSignal(msg.id, msgReceivedSignal.signal);
                 break;
             }
-            case EMsgNetClient.CRAFT: {
+            case EMsgNetClient.craft: {
                 MsgClientCraft msgGetCraft = JsonConvert.DeserializeObject<MsgClientCraft>(msg.json);
                 d.actionManager.Craft(msg.id, msgGetCraft.itemId, msgGetCraft.count, msgGetCraft.pos);
                 break;
             }
-            case EMsgNetClient.REQUEST_CONTAINER_INVENTORY: {
+            case EMsgNetClient.requestContainerInventory: {
                 MsgClientRequestContainerInventory msgGetCell = JsonConvert.DeserializeObject<MsgClientRequestContainerInventory>(msg.json);
                 RequestContainerInventory(msg.id, msgGetCell.pos);
                 break;
             }
-            case EMsgNetClient.REQUEST_MACHINE: {
+            case EMsgNetClient.requestMachine: {
                 MsgClientRequestMachine msgGetCell = JsonConvert.DeserializeObject<MsgClientRequestMachine>(msg.json);
                 RequestMachine(msg.id, msgGetCell.pos);
                 break;
             }
-            case EMsgNetClient.MACHINE_ITEM_DROP: {
+            case EMsgNetClient.machineItemDrop: {
                 MsgClientMachineItemDrop msgGetCell = JsonConvert.DeserializeObject<MsgClientMachineItemDrop>(msg.json);
                 d.inventoryManager.MachineItemDrop(msg.id, msgGetCell.itemIndex, msgGetCell.pos, msgGetCell.machineItemType);
                 break;
             }
-            case EMsgNetClient.MACHINE_ITEM_TAKE: {
+            case EMsgNetClient.machineItemTake: {
                 MsgClientMachineItemTake msgGetCell = JsonConvert.DeserializeObject<MsgClientMachineItemTake>(msg.json);
                 d.inventoryManager.MachineItemTake(msg.id, msgGetCell.pos, msgGetCell.machineItemType);
                 break;
             }
-            case EMsgNetClient.ATTACK_UNIT: {
+            case EMsgNetClient.attackUnit: {
                 MsgClientAttackUnit msgGetCell = JsonConvert.DeserializeObject<MsgClientAttackUnit>(msg.json);
                 d.battleManager.AttackUnit(msg.id, msgGetCell.targetUnitId);
                 break;
             }
-            case EMsgNetClient.USE_ITEM: {
+            case EMsgNetClient.useItem: {
                 MsgClientUseItem msgGetCell = JsonConvert.DeserializeObject<MsgClientUseItem>(msg.json);
                 Unit unit = d.GetUnit(msg.id);
                 if(unit != null) d.inventoryManager.UseItem(unit, msgGetCell.itemIndex);
                 break;
             }
-            case EMsgNetClient.REQUEST_USER_NAME: {
+            case EMsgNetClient.requestUserName: {
                 MsgClientRequestUserName msgGetCell = JsonConvert.DeserializeObject<MsgClientRequestUserName>(msg.json);
                 RequestUserName(msg.id, msgGetCell.user);
                 break;
             }
-            case EMsgNetClient.SWITCH_BLOCK: {
+            case EMsgNetClient.switchBlock: {
                 MsgClientSwitchBlock msgGetItem = JsonConvert.DeserializeObject<MsgClientSwitchBlock>(msg.json);
                 d.actionManager.SwitchBlock(msg.id, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.SPLIT_ITEM: {
+            case EMsgNetClient.splitItem: {
                 MsgClientSplitItem msgGetItem = JsonConvert.DeserializeObject<MsgClientSplitItem>(msg.json);
                 d.inventoryManager.SplitItem(msg.id, msgGetItem.indexItem, msgGetItem.count);
                 break;
             }
-            case EMsgNetClient.UNION_ITEMS: {
+            case EMsgNetClient.unionItems: {
                 MsgClientUnionItems msgGetItem = JsonConvert.DeserializeObject<MsgClientUnionItems>(msg.json);
                 d.inventoryManager.UnionItems(msg.id, msgGetItem.items);
                 break;
             }
-            case EMsgNetClient.BUY_SKILL: {
+            case EMsgNetClient.buySkill: {
                 MsgClientBuySkill msgBuySkill = JsonConvert.DeserializeObject<MsgClientBuySkill>(msg.json);
                 d.paramManager.BuySkill(msg.id, msgBuySkill.paramType);
                 break;
             }
-            case EMsgNetClient.REQUEST_UNIT_BOX: {
+            case EMsgNetClient.requestUnitBox: {
                 MsgClientRequestUnitBox msgGetCell = JsonConvert.DeserializeObject<MsgClientRequestUnitBox>(msg.json);
                 RequestUnitBox(msg.id, msgGetCell.unitId);
                 break;
             }
-            case EMsgNetClient.EQUIPMENT_ITEM_DROP: {
+            case EMsgNetClient.equipmentItemDrop: {
                 MsgClientEquipmentItemDrop msgGetItem = JsonConvert.DeserializeObject<MsgClientEquipmentItemDrop>(msg.json);
                 d.inventoryManager.EquipmentItemDrop(msg.id, msgGetItem.itemIndex);
                 break;
             }
-            case EMsgNetClient.EQUIPMENT_ITEM_TAKE: {
+            case EMsgNetClient.equipmentItemTake: {
                 MsgClientEquipmentItemTake msgGetItem = JsonConvert.DeserializeObject<MsgClientEquipmentItemTake>(msg.json);
                 d.inventoryManager.EquipmentItemTake(msg.id, msgGetItem.equipIndex);
                 break;
             }
-            case EMsgNetClient.LAUNCH: {
+            case EMsgNetClient.launch: {
                 MsgClientLaunch msgGetItem = JsonConvert.DeserializeObject<MsgClientLaunch>(msg.json);
                 if(!IsSpace()) d.actionManager.Launch(msg.id, msgGetItem.unitId);
                 break;
             }
-            case EMsgNetClient.LANDING: {
+            case EMsgNetClient.landing: {
                 MsgClientLanding msgGetItem = JsonConvert.DeserializeObject<MsgClientLanding>(msg.json);
                 if(d.IsSpace) d.spaceManager.Landing(msg.id, msgGetItem.unitId);
                 break;
             }
-            case EMsgNetClient.ROCKET_SPEED: {
+            case EMsgNetClient.rocketSpeed: {
                 MsgClientRocketSpeed msgGetItem = JsonConvert.DeserializeObject<MsgClientRocketSpeed>(msg.json);
                 if(d.IsSpace) d.spaceManager.RocketSpeed(msg.id, msgGetItem.unitId, msgGetItem.speed);
                 break;
             }
-            case EMsgNetClient.ROCKET_ROTATE: {
+            case EMsgNetClient.rocketRotate: {
                 MsgClientRocketRotate msgGetItem = JsonConvert.DeserializeObject<MsgClientRocketRotate>(msg.json);
                 if(d.IsSpace) d.spaceManager.RocketRotate(msg.id, msgGetItem.unitId, msgGetItem.rotate);
                 break;
             }
-            case EMsgNetClient.CULINARY: {
+            case EMsgNetClient.culinary: {
                 MsgClientCulinary msgGetItem = JsonConvert.DeserializeObject<MsgClientCulinary>(msg.json);
                 d.actionManager.Culinary(msg.id, msgGetItem.itemId, msgGetItem.count, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.GET_ABILITY: {
+            case EMsgNetClient.getAbility: {
                 MsgClientGetAbility msgGetItem = JsonConvert.DeserializeObject<MsgClientGetAbility>(msg.json);
                 d.paramManager.GetAbility(msg.id, msgGetItem.abilityId);
                 break;
             }
-            case EMsgNetClient.RESEARCH_TECH: {
+            case EMsgNetClient.researchTech: {
                 MsgClientResearchTech msgGetItem = JsonConvert.DeserializeObject<MsgClientResearchTech>(msg.json);
                 d.paramManager.ResearchTech(msg.id, msgGetItem.tech, msgGetItem.isBrain);
                 break;
             }
-            case EMsgNetClient.DEL_LAND: {
+            case EMsgNetClient.delLand: {
                 MsgClientDelLand msgGetItem = JsonConvert.DeserializeObject<MsgClientDelLand>(msg.json);
                 d.paramManager.DeleteLand(msg.id, msgGetItem.mapId, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.LAND_ADD_DAY: {
+            case EMsgNetClient.landAddDay: {
                 MsgClientLandAddDay msgGetItem = JsonConvert.DeserializeObject<MsgClientLandAddDay>(msg.json);
                 d.paramManager.LandAddDay(msg.id, msgGetItem.mapId, msgGetItem.pos, msgGetItem.days);
                 break;
             }
-            case EMsgNetClient.REQUEST_PLANET_NAME: {
+            case EMsgNetClient.requestMapName: {
                 MsgClientRequestPlanetName msgGetItem = JsonConvert.DeserializeObject<MsgClientRequestPlanetName>(msg.json);
                 RequestMapName(msg.id, msgGetItem.mapId);
                 break;
             }
-            case EMsgNetClient.COIN_CONVERT: {
+            case EMsgNetClient.coinConvert: {
                 MsgClientCoinConvert msgGetItem = JsonConvert.DeserializeObject<MsgClientCoinConvert>(msg.json);
                 d.inventoryManager.CoinConvert(msg.id, msgGetItem.itemIndex);
                 break;
             }
-            case EMsgNetClient.SHOP_SET_ITEM: {
+            case EMsgNetClient.shopSetItem: {
                 MsgClientShopSetItem msgGetItem = JsonConvert.DeserializeObject<MsgClientShopSetItem>(msg.json);
                 d.actionManager.ShopSetItem(msg.id, msgGetItem.pos, msgGetItem.itemIndex, msgGetItem.priceType, msgGetItem.priceCount);
                 break;
             }
-            case EMsgNetClient.SHOP_REMOVE_ITEM: {
+            case EMsgNetClient.shopRemoveItem: {
                 MsgClientShopRemoveItem msgGetItem = JsonConvert.DeserializeObject<MsgClientShopRemoveItem>(msg.json);
                 d.actionManager.ShopRemoveItem(msg.id, msgGetItem.pos, msgGetItem.itemIndex);
                 break;
             }
-            case EMsgNetClient.SHOP_BUY_ITEM: {
+            case EMsgNetClient.shopBuyItem: {
                 MsgClientShopBuyItem msgGetItem = JsonConvert.DeserializeObject<MsgClientShopBuyItem>(msg.json);
                 d.actionManager.ShopBuyItem(msg.id, msgGetItem.pos, msgGetItem.itemIndex);
                 break;
             }
-            case EMsgNetClient.REQUEST_SHOP: {
+            case EMsgNetClient.requestShop: {
                 MsgClientRequestShop msgGetItem = JsonConvert.DeserializeObject<MsgClientRequestShop>(msg.json);
                 d.actionManager.RequestShop(msg.id, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.ITEM_UP: {
+            case EMsgNetClient.itemUp: {
                 MsgClientItemUp msgGetItem = JsonConvert.DeserializeObject<MsgClientItemUp>(msg.json);
                 d.inventoryManager.ItemUp(msg.id, msgGetItem.pos, msgGetItem.inventoryType, msgGetItem.itemIndex);
                 break;
             }
-            case EMsgNetClient.USER_INFO: {
+            case EMsgNetClient.userInfo: {
                 MsgClientUserInfo msgGetItem = JsonConvert.DeserializeObject<MsgClientUserInfo>(msg.json);
                 SetUserInfo(msg.id, msgGetItem.screenSize, msgGetItem.country, msgGetItem.videoCard);
                 break;
             }
-            case EMsgNetClient.ITEM_DELETE: {
+            case EMsgNetClient.itemDelete: {
                 MsgClientItemDelete msgGetItem = JsonConvert.DeserializeObject<MsgClientItemDelete>(msg.json);
                 d.inventoryManager.ItemDelete(msg.id, msgGetItem.pos, msgGetItem.inventoryType, msgGetItem.itemIndex);
                 break;
             }
-            case EMsgNetClient.SPACE_ACTION: {
+            case EMsgNetClient.spaceAction: {
                 MsgClientSpaceAction msgGetItem = JsonConvert.DeserializeObject<MsgClientSpaceAction>(msg.json);
                 if(IsSpace()) d.spaceManager.SpaceAction(msg.id, msgGetItem.targetId, msgGetItem.action);
                 break;
             }
-            case EMsgNetClient.ITEM_DROP: {
+            case EMsgNetClient.itemDrop: {
                 MsgClientItemDrop msgGetItem = JsonConvert.DeserializeObject<MsgClientItemDrop>(msg.json);
                 if(IsSpace()) d.spaceManager.ItemsDrop(msg.id, msgGetItem.itemIndex);
                 break;
             }
-            case EMsgNetClient.MIXTURE: {
+            case EMsgNetClient.mixture: {
                 MsgClientMixture msgGetItem = JsonConvert.DeserializeObject<MsgClientMixture>(msg.json);
                 d.actionManager.Mixture(msg.id, msgGetItem.itemId, msgGetItem.count, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.GET_UNIT_INFO: {
+            case EMsgNetClient.getUnitInfo: {
                 MsgClientGetUnitInfo msgGetItem = JsonConvert.DeserializeObject<MsgClientGetUnitInfo>(msg.json);
                 d.unitManager.GetUnitInfo(msg.id, msgGetItem.targetUnitId);
                 break;
             }
-            case EMsgNetClient.REPAIR: {
+            case EMsgNetClient.repair: {
                 MsgClientRepair msgGetItem = JsonConvert.DeserializeObject<MsgClientRepair>(msg.json);
                 d.actionManager.Repair(msg.id, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.FRIEND: {
+            case EMsgNetClient.friend: {
                 MsgClientFriend msgGetItem = JsonConvert.DeserializeObject<MsgClientFriend>(msg.json);
                 d.unitManager.Friend(msg.id, msgGetItem.friendId, msgGetItem.isAdd);
                 break;
             }
-            case EMsgNetClient.FRIEND_ACCESS: {
+            case EMsgNetClient.friendAccess: {
                 MsgClientFriendAccess msgGetItem = JsonConvert.DeserializeObject<MsgClientFriendAccess>(msg.json);
                 d.unitManager.FriendAccess(msg.id, msgGetItem.friendId, msgGetItem.accessType, msgGetItem.isOn);
                 break;
             }
-            case EMsgNetClient.LOAD_TRANSPORT: {
+            case EMsgNetClient.loadTransport: {
                 MsgClientLoadTransport msgGetItem = JsonConvert.DeserializeObject<MsgClientLoadTransport>(msg.json);
                 d.inventoryManager.LoadTransport(msg.id, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.UNLOAD_TRANSPORT: {
+            case EMsgNetClient.unloadTransport: {
                 MsgClientUnloadTransport msgGetItem = JsonConvert.DeserializeObject<MsgClientUnloadTransport>(msg.json);
                 d.inventoryManager.UnloadTransport(msg.id, msgGetItem.indexes);
                 break;
             }
-            case EMsgNetClient.STATION_MOVE: {
+            case EMsgNetClient.stationMove: {
                 MsgClientStationMove msgGetItem = JsonConvert.DeserializeObject<MsgClientStationMove>(msg.json);
                 if(!IsSpace()) d.actionManager.StationMove(msg.id, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.STATION_WARP: {
+            case EMsgNetClient.stationWarp: {
                 MsgClientStationWarp msgGetItem = JsonConvert.DeserializeObject<MsgClientStationWarp>(msg.json);
                 if(!IsSpace()) d.actionManager.StationWarp(msg.id, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.STATION_RENAME: {
+            case EMsgNetClient.stationRename: {
                 MsgClientStationRename msgGetItem = JsonConvert.DeserializeObject<MsgClientStationRename>(msg.json);
                 d.actionManager.StationRename(msg.id, msgGetItem.name);
                 break;
             }
-            case EMsgNetClient.REQUEST_STAR_NAME: {
+            case EMsgNetClient.requestStarName: {
                 MsgClientRequestStarName msgGetItem = JsonConvert.DeserializeObject<MsgClientRequestStarName>(msg.json);
                 RequestStarName(msg.id, msgGetItem.starId);
                 break;
             }
-            case EMsgNetClient.DRAWING_TABLE: {
+            case EMsgNetClient.drawingTable: {
                 MsgClientDrawingTable msgGetItem = JsonConvert.DeserializeObject<MsgClientDrawingTable>(msg.json);
                 d.actionManager.DrawingTable(msg.id, msgGetItem.pos, msgGetItem.isAction, msgGetItem.isGet);
                 break;
             }
-            case EMsgNetClient.BUY_CLAN: {
+            case EMsgNetClient.buyClan: {
                 MsgClientBuyClan msgGetItem = JsonConvert.DeserializeObject<MsgClientBuyClan>(msg.json);
                 d.unitManager.BuyClan(msg.id, msgGetItem.name);
                 break;
             }
-            case EMsgNetClient.CLAN_INVITE: {
+            case EMsgNetClient.clanInvite: {
                 MsgClientClanInvite msgGetItem = JsonConvert.DeserializeObject<MsgClientClanInvite>(msg.json);
                 d.unitManager.ClanInvite(msg.id, msgGetItem.inviteId);
                 break;
             }
-            case EMsgNetClient.CLAN_INVITE_CONFIRM: {
+            case EMsgNetClient.clanInviteConfirm: {
                 MsgClientClanInviteConfirm msgGetItem = JsonConvert.DeserializeObject<MsgClientClanInviteConfirm>(msg.json);
                 d.unitManager.ClanInviteConfirm(msg.id, msgGetItem.clanId);
                 break;
             }
-            case EMsgNetClient.CLAN_DELETE_USER: {
+            case EMsgNetClient.clanDeleteUser: {
                 MsgClientClanDeleteUser msgGetItem = JsonConvert.DeserializeObject<MsgClientClanDeleteUser>(msg.json);
                 d.unitManager.ClanDeleteUser(msg.id, msgGetItem.deleteUserId);
                 break;
             }
-            case EMsgNetClient.CLAN_SET_ROLE: {
+            case EMsgNetClient.clanSetRole: {
                 MsgClientClanSetRole msgGetItem = JsonConvert.DeserializeObject<MsgClientClanSetRole>(msg.json);
                 d.unitManager.ClanSetRole(msg.id, msgGetItem.userRoleId, msgGetItem.role);
                 break;
             }
-            case EMsgNetClient.REQUEST_CLAN_NAME: {
+            case EMsgNetClient.requestClanName: {
                 MsgClientRequestClanName msgGetItem = JsonConvert.DeserializeObject<MsgClientRequestClanName>(msg.json);
                 RequestClanName(msg.id, msgGetItem.clanId);
                 break;
             }
-            case EMsgNetClient.CLAN_SET_SLOT: {
+            case EMsgNetClient.clanSetSlot: {
                 MsgClientClanSetSlot msgGetItem = JsonConvert.DeserializeObject<MsgClientClanSetSlot>(msg.json);
                 d.unitManager.ClanSetSlot(msg.id, msgGetItem.userSlotId, msgGetItem.pos);
                 break;
             }
-            case EMsgNetClient.RENAME_CLAN: {
+            case EMsgNetClient.renameClan: {
                 MsgClientRenameClan msgGetItem = JsonConvert.DeserializeObject<MsgClientRenameClan>(msg.json);
                 d.unitManager.RenameClan(msg.id, msgGetItem.name);
                 break;
             }
-            case EMsgNetClient.RESEARCH_TECH_CLAN: {
+            case EMsgNetClient.researchTechClan: {
                 MsgClientResearchTechClan msgGetItem = JsonConvert.DeserializeObject<MsgClientResearchTechClan>(msg.json);
                 d.paramManager.ResearchTechClan(msg.id, msgGetItem.tech);
                 break;
             }
-            case EMsgNetClient.TERMINAL_BUY_ITEM: {
+            case EMsgNetClient.terminalBuyItem: {
                 MsgClientTerminalBuyItem msgGetItem = JsonConvert.DeserializeObject<MsgClientTerminalBuyItem>(msg.json);
                 if(d.actionManager != null) d.actionManager.TerminalBuyItem(msg.id, msgGetItem.userTerminalId, msgGetItem.itemId);
                 break;
             }
-            case EMsgNetClient.TERMINAL_SET_ITEM: {
+            case EMsgNetClient.terminalSetItem: {
                 MsgClientTerminalSetItem msgGetItem = JsonConvert.DeserializeObject<MsgClientTerminalSetItem>(msg.json);
                 if(d.actionManager != null) d.actionManager.TerminalSetItem(msg.id, msgGetItem.itemIndex, msgGetItem.costs);
                 break;
             }
-            case EMsgNetClient.TERMINAL_REMOVE_ITEM: {
+            case EMsgNetClient.terminalRemoveItem: {
                 MsgClientTerminalRemoveItem msgGetItem = JsonConvert.DeserializeObject<MsgClientTerminalRemoveItem>(msg.json);
                 if(d.actionManager != null) d.actionManager.TerminalRemoveItem(msg.id, msgGetItem.itemIndex);
                 break;
             }
-            case EMsgNetClient.CLIENT_SET_USER_ZONE: {
+            case EMsgNetClient.setUserZone: {
                 MsgClientSetUserZone msg1 = JsonConvert.DeserializeObject<MsgClientSetUserZone>(msg.json);
                 d.mapManager.SetUserZone(msg.id, new WRect(msg1.rect));
                 break;
             }
-            case EMsgNetClient.CLIENT_REMOVE_USER_ZONE: {
+            case EMsgNetClient.removeUserZone: {
                 MsgClientRemoveUserZone msg1 = JsonConvert.DeserializeObject<MsgClientRemoveUserZone>(msg.json);
                 d.mapManager.RemoveUserZone(msg.id, msg1.zoneId);
                 break;
             }
-            case EMsgNetClient.ROBOT_ITEM_TAKE: {
+            case EMsgNetClient.robotItemTake: {
                 MsgClientRobotItemTake msg1 = JsonConvert.DeserializeObject<MsgClientRobotItemTake>(msg.json);
                 d.inventoryManager.RobotItemTake(msg.id, msg1.robotId, msg1.equipIndex);
                 break;
             }
-            case EMsgNetClient.ROBOT_ITEM_DROP: {
+            case EMsgNetClient.robotItemDrop: {
                 MsgClientRobotItemDrop msg1 = JsonConvert.DeserializeObject<MsgClientRobotItemDrop>(msg.json);
                 d.inventoryManager.RobotItemDrop(msg.id, msg1.robotId, msg1.itemIndex);
                 break;
             }
-            case EMsgNetClient.ROBOT_PROGRAM: {
+            case EMsgNetClient.robotProgram: {
                 MsgClientRobotProgram msg1 = JsonConvert.DeserializeObject<MsgClientRobotProgram>(msg.json);
                 d.inventoryManager.RobotProgram(msg.id, msg1.robotId, msg1.program);
                 break;
             }
-            case EMsgNetClient.ROBOT_ACTIVATE: {
+            case EMsgNetClient.robotActivate: {
                 MsgClientRobotActivate msg1 = JsonConvert.DeserializeObject<MsgClientRobotActivate>(msg.json);
                 d.inventoryManager.RobotActivate(msg.id, msg1.robotId, msg1.isActivate);
                 break;
             }
-            case EMsgNetClient.REQUEST_ROBOT_INVENTORY: {
+            case EMsgNetClient.requestRobotInventory: {
                 MsgClientRequestRobotInventory msg1 = JsonConvert.DeserializeObject<MsgClientRequestRobotInventory>(msg.json);
                 RequestRobotInventory(msg.id, msg1.pos);
                 break;
             }
-            case EMsgNetClient.REQUEST_ROBOT: {
+            case EMsgNetClient.requestRobot: {
                 MsgClientRequestRobot msg1 = JsonConvert.DeserializeObject<MsgClientRequestRobot>(msg.json);
                 RequestRobot(msg.id, msg1.robotId);
                 break;
             }
-            case EMsgNetClient.ROBOT_MOVE_TARGET: {
+            case EMsgNetClient.robotMoveTarget: {
                 MsgClientRobotMoveTarget msg1 = JsonConvert.DeserializeObject<MsgClientRobotMoveTarget>(msg.json);
                 d.inventoryManager.RobotMoveTarget(msg.id, msg1.robotId, msg1.pos);
                 break;
             }
-            case EMsgNetClient.LOAD_UNIT: {
+            case EMsgNetClient.loadUnit: {
                 MsgClientLoadUnit msg1 = JsonConvert.DeserializeObject<MsgClientLoadUnit>(msg.json);
                 d.inventoryManager.LoadUnit(msg.id, msg1.pos);
                 break;
             }
-            case EMsgNetClient.UNLOAD_UNIT: {
+            case EMsgNetClient.unloadUnit: {
                 MsgClientUnloadUnit msg1 = JsonConvert.DeserializeObject<MsgClientUnloadUnit>(msg.json);
                 d.inventoryManager.UnloadUnits(msg.id, msg1.indexes);
                 break;
             }
-            case EMsgNetClient.ROBOT_PARKING: {
+            case EMsgNetClient.robotParking: {
                 MsgClientRobotParking msg1 = JsonConvert.DeserializeObject<MsgClientRobotParking>(msg.json);
                 d.inventoryManager.RobotParking(msg.id, msg1.robotId, msg1.pos);
                 break;
             }
-            case EMsgNetClient.ROBOT_ADD_TIMER: {
+            case EMsgNetClient.robotAddTimer: {
                 MsgClientRobotAddTimer msg1 = JsonConvert.DeserializeObject<MsgClientRobotAddTimer>(msg.json);
                 d.inventoryManager.RobotAddTimer(msg.id, msg1.robotId, msg1.timer);
                 break;
             }
-            case EMsgNetClient.ROBOT_REMOVE_TIMER: {
+            case EMsgNetClient.robotRemoveTimer: {
                 MsgClientRobotRemoveTimer msg1 = JsonConvert.DeserializeObject<MsgClientRobotRemoveTimer>(msg.json);
                 d.inventoryManager.RobotRemoveTimer(msg.id, msg1.robotId, msg1.index);
                 break;
             }
-            case EMsgNetClient.RECYCLING_ITEM: {
+            case EMsgNetClient.recyclingItem: {
                 MsgClientRecyclingItem msg1 = JsonConvert.DeserializeObject<MsgClientRecyclingItem>(msg.json);
                 d.actionManager.RecyclingItem(msg.id, msg1.pos, msg1.itemIndex);
                 break;
             }
-            case EMsgNetClient.UNIT_DOMESTICATION: {
+            case EMsgNetClient.unitDomestication: {
                 MsgClientUnitDomestication msg1 = JsonConvert.DeserializeObject<MsgClientUnitDomestication>(msg.json);
                 d.actionManager.Domestication(msg.id, msg1.targetUnitId);
                 break;
             }
-            case EMsgNetClient.BOT_MOVE_TARGET: {
+            case EMsgNetClient.botMoveTarget: {
                 MsgClientBotMoveTarget msg1 = JsonConvert.DeserializeObject<MsgClientBotMoveTarget>(msg.json);
                 d.inventoryManager.BotMoveTarget(msg.id, msg1.unitId, msg1.pos);
                 break;
             }
-            case EMsgNetClient.CLIENT_CLAN_FLAG: {
+            case EMsgNetClient.clanFlag: {
                 MsgClientClanFlag msg1 = (MsgClientClanFlag)msg;
                 d.unitManager.SetClanFlag(msg.id, msg1.flag);
                 break;
             }
-            case EMsgNetClient.REQUEST_CLAN_FLAG: {
+            case EMsgNetClient.requestClanFlag: {
                 MsgClientRequestClanFlag msg1 = JsonConvert.DeserializeObject<MsgClientRequestClanFlag>(msg.json);
                 RequestClanFlag(msg.id, msg1.clanId);
                 break;
             }
-            case EMsgNetClient.CRAFT_QUANTUM: {
+            case EMsgNetClient.craftQuantum: {
                 MsgClientCraftQuantum msg1 = JsonConvert.DeserializeObject<MsgClientCraftQuantum>(msg.json);
                 d.actionManager.CraftQuantum(msg.id, msg1.pos, msg1.itemType, msg1.itemCount);
                 break;
@@ -513,7 +513,7 @@ namespace ZServer.Game {
         void RequestMachine(uint userId, Vector2w pos) {
             if(d.IsSpace) return;
             if(!d.map.IsMap(pos)) return;
-            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.REQUEST_MACHINE) == false) {
+            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.container) == false) {
                 d.SendMsg(userId,
                     new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
@@ -531,20 +531,20 @@ namespace ZServer.Game {
         void RequestContainerInventory(uint userId, Vector2w pos) {
             if(d.IsSpace) return;
             if(!d.map.IsMap(pos)) return;
-            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.REQUEST_MACHINE) == false) {
+            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.container) == false) {
                 d.SendMsg(userId,
                     new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
             }
             d.SendMsg(userId,
                 new MsgServerInventory(userId, d.map.Cells[pos.x, pos.y].containerInventory,
-                    InventoryType.CONTAINER, pos));
+                    InventoryType.container, pos));
         }
 
         void RequestRobotInventory(uint userId, Vector2w pos) {
             if(d.IsSpace) return;
             if(!d.map.IsMap(pos)) return;
-            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.REQUEST_MACHINE) == false) {
+            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.container) == false) {
                 d.SendMsg(userId,
                     new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
@@ -553,7 +553,7 @@ namespace ZServer.Game {
             if(unit == null || unit.robot == null || unit.robot.userId != userId) return;
             d.SendMsg(userId,
                 new MsgServerInventory(userId, unit.Inventory,
-                    InventoryType.ROBOT, pos));
+                    InventoryType.robotInventory, pos));
         }
 
         void RequestRobot(uint userId, ulong robotId) {
@@ -563,7 +563,7 @@ namespace ZServer.Game {
             if(unit.robot == null) return;
             if(unit.robot.userId != userId) {
                 d.SendMsg(userId,
-                    new MsgServerSignal(userId, ServerSignalType.UPDATE_MACHINE));
+                    new MsgServerSignal(userId, ServerSignalType.closeRobot));
                 return;
             }
             d.SendMsg(userId, new MsgServerRobot(userId, robotId, unit.robot));
@@ -574,86 +574,86 @@ namespace ZServer.Game {
             User user = d.GetUser(userId);
             if(user == null) return;
             switch(signal) {
-            case ClientSignal.REQUEST_GROUND_INVENTORY: {
+            case ClientSignal.requestGroundInvent: {
                 Unit unit = d.GetUnit(user);
                 if(!d.IsSpace && unit != null && d.map.IsMap(unit.pos) &&
                     d.map.Cells[unit.pos.x, unit.pos.y].groundInventory != null) {
                     user.SendMsg(new MsgServerInventory(userId,
                         d.map.Cells[unit.pos.x, unit.pos.y].groundInventory,
-                        InventoryType.GROUND, unit.pos));
+                        InventoryType.ground, unit.pos));
                 }
             }
             break;
-            case ClientSignal.SELECT_TERRITORY:
+            case ClientSignal.selectTerritory:
                 d.paramManager.SelectTerritory(user);
                 break;
-            case ClientSignal.RESET_DEAD_UNIT:
+            case ClientSignal.deadUnit:
                 d.paramManager.ActivateDeadUnit(user);
                 break;
-            case ClientSignal.RESET_USER:
+            case ClientSignal.resetUser:
                 d.paramManager.ResetUser(user);
                 break;
-            case ClientSignal.STOP_ACTION:
+            case ClientSignal.stopAction:
                 d.actionManager.StopAction(user);
                 break;
-            case ClientSignal.SEND_RADAR: {
+            case ClientSignal.requestSpaceMap: {
                 if(!d.IsSpace) {
-                    if(d.spaceObject.landType == LandType.STATION && d.spaceObject.userId == userId) {
+                    if(d.spaceObject.landType == LandType.station && d.spaceObject.userId == userId) {
                         d.netUtil.SendRadarSpaceObjects(user, d.spaceObject.starId, d.spaceObject.position);
                         d.netUtil.SendRadarStars(user, d.spaceObject.starId);
                     }
                 }
             }
             break;
-            case ClientSignal.REQUEST_STATION_INFO: {
+            case ClientSignal.requestSpaceObject: {
                 if(!d.IsSpace) {
-                    if(d.spaceObject.landType == LandType.STATION && d.spaceObject.userId == userId) {
+                    if(d.spaceObject.landType == LandType.station && d.spaceObject.userId == userId) {
                         user.SendMsg(new MsgServerSpaceObject(userId, d.spaceObject));
                     }
                 }
             }
             break;
-            case ClientSignal.STOP_STATION:
+            case ClientSignal.stopStation:
                 d.actionManager.StopStation(user);
                 break;
-            case ClientSignal.STATION_BLOCK_LANDING:
+            case ClientSignal.stationBlockLanging:
                 d.actionManager.StationBlockLanding(user);
                 break;
-            case ClientSignal.CLAN_UPGRADE:
+            case ClientSignal.clanUpgrade:
                 d.unitManager.UpgradeClan(userId);
                 break;
-            case ClientSignal.REQUEST_CLAN_INFO:
+            case ClientSignal.requestClan:
                 if(user.clanId != 0) {
                     Clan clan = ClanBase.GetClan(user.clanId);
                     if(clan != null) user.SendMsg(new MsgServerClan(userId, clan));
                 }
                 break;
-            case ClientSignal.CLAN_EXIT:
+            case ClientSignal.clanExit:
                 d.unitManager.ClanExit(userId);
                 break;
-            case ClientSignal.BUY_TRADING:
+            case ClientSignal.clanBuyTrading:
                 d.unitManager.ClanBuyTrading(userId);
                 break;
-            case ClientSignal.BUY_TERMINAL_PLACE:
+            case ClientSignal.buyTerminalPlace:
                 d.unitManager.BuyTerminalPlace(userId);
                 break;
-            case ClientSignal.REQUEST_TERMINAL_PLACE:
+            case ClientSignal.requestTerminalPlace:
                 d.unitManager.RequestTerminalPlace(userId);
                 break;
-            case ClientSignal.REQUEST_TERMINAL_STORAGE:
+            case ClientSignal.requestTerminalStorage:
                 TerminalManager.RequestTerminalStorage(user);
                 break;
-            case ClientSignal.LAND_ADD_10_DAY_ALL:
+            case ClientSignal.buy10land:
                 d.paramManager.LandAdd10DayAll(userId);
                 break;
-            case ClientSignal.REQUEST_NORMALIZE_ITEMS: {
+            case ClientSignal.normalizeInventory: {
                 d.inventoryManager.NormalizeItems(userId);
             }
             break;
-            case ClientSignal.STATION_SET_CLAN:
+            case ClientSignal.setStationClan:
                 d.actionManager.StationSetClan(userId);
                 break;
-            case ClientSignal.JOKER_BOOSTER:
+            case ClientSignal.useTechBoosterUser:
                 d.inventoryManager.UseTechBoosterUser(user);
                 break;
             default:
@@ -664,39 +664,39 @@ namespace ZServer.Game {
 
         public void ApplyMsgGame(MsgGame msg) {
             switch(msg.T) {
-            case EMsgGame.USER_STATUS_CONNECT: {
+            case EMsgGame.userStatusConnect: {
                 MsgGameUserStatusConnect msg1 = (MsgGameUserStatusConnect)msg;
                 UserStatusConnect(msg.Id, msg1.statusConnect, msg1.netUser);
                 break;
             }
-            case EMsgGame.LOAD_USER: {
+            case EMsgGame.loadUser: {
                 MsgGameLoadUser msg1 = (MsgGameLoadUser)msg;
                 LoadUser(msg1.user, msg1.unit);
                 break;
             }
-            case EMsgGame.TRANSITION_USER: {
+            case EMsgGame.transitionUser: {
                 MsgGameTransitionUser msg1 = (MsgGameTransitionUser)msg;
                 TransitionUser(msg1.user, msg1.unit, msg1.mapPos, msg1.pos, msg1.sourceMapId, msg1.isTeleport);
                 break;
             }
-            case EMsgGame.LOAD_UNIT: {
+            case EMsgGame.loadUnit: {
                 if(d.map == null) return;
                 MsgGameLoadUnit msg1 = (MsgGameLoadUnit)msg;
                 d.map.SetUnitPos(msg1.unit.pos);
                 d.AddUnit(msg1.unit);
                 if(msg1.unit.userId != 0) {
                     User user = d.GetUser(msg1.unit.userId);
-                    if(user != null) user.unitLevel = msg1.unit.GetParam(UnitParamTypeLong.EXP).val;
+                    if(user != null) user.unitLevel = msg1.unit.GetParam(UnitParamTypeLong.exp).val;
                 }
                 if(!IsSpace()) d.netUtil.SendAllVisibleUnit(msg1.unit, true);
             }
             break;
-            case EMsgGame.REQUEST_USER_NAME: {
+            case EMsgGame.requestUserName: {
                 MsgGameRequestUserName msg1 = (MsgGameRequestUserName)msg;
                 d.SendMsg(msg1.Id, new MsgServerUserName(msg1.Id, msg1.user, msg1.name));
                 break;
             }
-            case EMsgGame.LOAD_UNITS: {
+            case EMsgGame.loadUnits: {
                 MsgGameLoadUnits msg1 = (MsgGameLoadUnits)msg;
                 for(int i = 0; i < msg1.units.Count; i++) {
                     d.map.SetUnitPos(msg1.units[i].pos);
@@ -716,11 +716,11 @@ namespace ZServer.Game {
                 user.SendMsg(new MsgServerUser(user.id,
                     new UserData(user)));
                 user.SendMsg(new MsgServerInventory(user.id, user.Inventory,
-                    InventoryType.SPACE, new Vector2w()));
+                    InventoryType.storage, new Vector2w()));
 
                 d.AddUser(user);
-                user.SendMsg(new MsgServerMapInfo(user.id, 0, string.Empty, SpaceObjectType.NONE,
-                    new Vector2w(), LandType.NONE, 0));
+                user.SendMsg(new MsgServerMapInfo(user.id, 0, string.Empty, SpaceObjectType.not,
+                    new Vector2w(), LandType.not, 0));
                 uint starId = d.world.FindStarSystemId(mapId);
                 SpaceUnit unitNew = d.CreateSpaceUnit(unit, pos, starId);
                 d.AddUnitSpace(unitNew, false);
@@ -737,12 +737,12 @@ namespace ZServer.Game {
             else {
                 bool no_move = false;
                 if(isTeleport) {
-                    if(d.map.IsMove(mapPos, GameData.blockInfo)) {
+                    if(d.map.IsMove(mapPos, GameData.blockInfo, unit.IsMoveLand(), unit.IsMoveWater(), unit.box != null)) {
                         no_move = true;
                     }
                 }
                 if(!no_move) {
-                    if(!(d.spaceObject.landType == LandType.STATION)) {
+                    if(!(d.spaceObject.landType == LandType.station)) {
                         List<UserTerritory> territories = user.userTerritories.FindAll(f => f.mapId == d.GetMapId());
                         if(territories.Count > 0) {
                             mapPos = d.moveManager.GetRandomLandingPos(territories);
@@ -762,7 +762,7 @@ namespace ZServer.Game {
                 d.netUtil.SendAllVisibleUnit(unit, true, !isTeleport);
                 d.netUtil.UpdateVisibleUnitAround(user);
                 user.SendMsg(new MsgServerUnit(user.id, d.GetUnit(user)));
-                if(!isTeleport) d.netUtil.SendAllUnitFly(unit);
+                if(!isTeleport) d.netUtil.SendAllUnitFly(unit, false);
                 d.paramManager.CheckAndSendSelectTerritory(user);
                 d.map.AddPollution(GameConst.pollutionRocket);
                 user.SendMsg(new MsgServerUserZones(user.id, d.map.GetUserZone(user.id)));
@@ -773,8 +773,8 @@ namespace ZServer.Game {
             user.SetConnection(true);
             Console.WriteLine("Game load user=" + user.id.ToString() + " game=" + GetMapId());
             d.AddUnit(unit);
-            user.unitLevel = unit.GetParam(UnitParamTypeLong.EXP).val;
-            ZRating.SetLevel(user.id, unit.GetParam(UnitParamTypeLong.EXP).val);
+            user.unitLevel = unit.GetParam(UnitParamTypeLong.exp).val;
+            ZRating.SetLevel(user.id, unit.GetParam(UnitParamTypeLong.exp).val);
             user.SendMsg(new MsgServerTime(user.id, Data.serverTime));
             d.UserUpdateFriend(user);
             FriendList f = FriendBase.GetFriend(user.id);
@@ -813,11 +813,11 @@ namespace ZServer.Game {
                 user.SendMsg(new MsgServerUser(user.id,
                     new UserData(user)));
                 user.SendMsg(new MsgServerInventory(user.id, user.Inventory,
-                    InventoryType.SPACE, new Vector2w()));
+                    InventoryType.storage, new Vector2w()));
 
                 d.AddUser(user);
-                user.SendMsg(new MsgServerMapInfo(user.id, 0, string.Empty, SpaceObjectType.NONE,
-                    new Vector2w(), LandType.NONE, 0));
+                user.SendMsg(new MsgServerMapInfo(user.id, 0, string.Empty, SpaceObjectType.not,
+                    new Vector2w(), LandType.not, 0));
                 user.SendMsg(new MsgServerUnit(user.id, d.GetUnit(user)));
                 unitNew.lastPosSpace = new Vector2d(unitNew.pos);
                 d.netUtil.SendPlayerSpaceUnit(user, unitNew);
@@ -888,7 +888,7 @@ namespace ZServer.Game {
             user.SendMsg(new MsgServerUser(user.id,
                 new UserData(user)));
             user.SendMsg(new MsgServerInventory(user.id, user.Inventory,
-                InventoryType.SPACE, new Vector2w()));
+                InventoryType.storage, new Vector2w()));
 
             d.AddUser(user);
             Tools.SaveAnalytics("enter " + user.id);
@@ -1110,7 +1110,7 @@ namespace ZServer.Game {
         }
 
         public bool IsStation() {
-            return d.spaceObject.type == SpaceObjectType.UFO;
+            return d.spaceObject.type == SpaceObjectType.station;
         }
 
         public void UpdateStations() {

@@ -145,13 +145,13 @@ namespace ZServer.Game.UnitMgr
 				equip.durability--;
 				if (equip.durability <= 0)
 					cUnit.Inventory.Remove (equip);
-				d.SendMsg (userId, new MsgServerInventory (userId, cUnit.Inventory, InventoryType.none, cUnit.pos));
+				d.SendMsg (userId, new MsgServerInventory (userId, cUnit.Inventory, InventoryType.unit, cUnit.pos));
 			}
 
 			Unit unit = d.units [targetUnitId];
 			double life = unit.life;
-			float a1 = unit.GetParam (UnitParamType.A1).val;
-			float a2 = unit.GetParam (UnitParamType.A2).val;
+			float a1 = unit.GetParam (UnitParamType.genA).val;
+			float a2 = unit.GetParam (UnitParamType.genB).val;
 			Species species = ZSpeciesManager.GetSpecies (unit.speciesId);
 			d.SendMsg (userId, new MsgServerSpecies (userId, species, life, a1, a2));
 		}
@@ -199,7 +199,7 @@ namespace ZServer.Game.UnitMgr
 			if (clan == null)
 				return;
 			unit.DeleteMoney (1000000);
-			d.SendMsg (user.id, new MsgServerInventory (user.id, unit.Inventory, InventoryType.none, unit.pos));
+			d.SendMsg (user.id, new MsgServerInventory (user.id, unit.Inventory, InventoryType.unit, unit.pos));
 			user.clanId = clan.id;
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
 		}
@@ -218,7 +218,7 @@ namespace ZServer.Game.UnitMgr
 			var u = clan.users.Find (f => f.userId == userId);
 			if (u == null)
 				return;
-			if (u.role == ClanRole.unit)
+			if (u.role == ClanRole.user)
 				return;
 			Unit unit = d.GetUnit (userId);
 			if (unit.GetMoney () < 1000000) {
@@ -226,7 +226,7 @@ namespace ZServer.Game.UnitMgr
 				return;
 			}
 			unit.DeleteMoney (1000000);
-			d.SendMsg (user.id, new MsgServerInventory (user.id, unit.Inventory, InventoryType.none, unit.pos));
+			d.SendMsg (user.id, new MsgServerInventory (user.id, unit.Inventory, InventoryType.unit, unit.pos));
 			clan = ClanBase.UpgradeClan (user.clanId);
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
 		}
@@ -246,7 +246,7 @@ namespace ZServer.Game.UnitMgr
 			var subUser = clan.users.Find (f => f.userId == userId);
 			if (subUser == null)
 				return;
-			if (subUser.role == ClanRole.unit || subUser.role == ClanRole.officer)
+			if (subUser.role == ClanRole.user || subUser.role == ClanRole.officer)
 				return;
 			var user2 = d.GetUser (inviteId);
 			if (user2 == null)
@@ -287,12 +287,12 @@ namespace ZServer.Game.UnitMgr
 			var u = clan.users.Find (f => f.userId == userId);
 			if (u == null)
 				return;
-			if (u.role == ClanRole.unit || u.role == ClanRole.officer)
+			if (u.role == ClanRole.user || u.role == ClanRole.officer)
 				return;
 			var du = clan.users.Find (f => f.userId == deleteUserId);
 			if (du == null)
 				return;
-			if (du.role == ClanRole.commandor || du.role == ClanRole.general || du.role == ClanRole.officer)
+			if (du.role == ClanRole.leader || du.role == ClanRole.general || du.role == ClanRole.officer)
 				return;
 			ClanBase.DeleteUser (clan.id, deleteUserId);
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
@@ -305,7 +305,7 @@ namespace ZServer.Game.UnitMgr
 				return;
 			if (user.clanId == 0)
 				return;
-			if (role == ClanRole.commandor)
+			if (role == ClanRole.leader)
 				return;
 			var clan = ClanBase.GetClan (user.clanId);
 			if (clan == null)
@@ -313,12 +313,12 @@ namespace ZServer.Game.UnitMgr
 			var u = clan.users.Find (f => f.userId == userId);
 			if (u == null)
 				return;
-			if (u.role != ClanRole.commandor && u.role != ClanRole.general)
+			if (u.role != ClanRole.leader && u.role != ClanRole.general)
 				return;
 			var du = clan.users.Find (f => f.userId == userRoleId);
 			if (du == null)
 				return;
-			if (du.role == ClanRole.commandor)
+			if (du.role == ClanRole.leader)
 				return;
 			ClanBase.SetRoleUser (user.clanId, userRoleId, role);
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
@@ -337,7 +337,7 @@ namespace ZServer.Game.UnitMgr
 			var u = clan.users.Find (f => f.userId == userId);
 			if (u == null)
 				return;
-			if (u.role == ClanRole.commandor && clan.users.Count > 1)
+			if (u.role == ClanRole.leader && clan.users.Count > 1)
 				return;
 			ClanBase.DeleteUser (clan.id, userId);
 			user.clanId = 0;
@@ -357,14 +357,14 @@ namespace ZServer.Game.UnitMgr
 			var u = clan.users.Find (f => f.userId == userId);
 			if (u == null)
 				return;
-			if (u.role == ClanRole.unit)
+			if (u.role == ClanRole.user)
 				return;
 			var du = clan.users.Find (f => f.userId == userSlotId);
 			if (du == null)
 				return;
 			if (u.role == ClanRole.officer && u.userId != du.userId)
 				return;
-			if (u.role == ClanRole.general && du.role == ClanRole.commandor)
+			if (u.role == ClanRole.general && du.role == ClanRole.leader)
 				return;
 			ClanBase.SetSlotUser (user.clanId, userSlotId, pos);
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
@@ -390,11 +390,11 @@ namespace ZServer.Game.UnitMgr
 			var u = clan.users.Find (f => f.userId == userId);
 			if (u == null)
 				return;
-			if (u.role != ClanRole.commandor)
+			if (u.role != ClanRole.leader)
 				return;
 			ClanBase.RenameClan (user.clanId, name);
 			unit.DeleteMoney (500000);
-			d.SendMsg (user.id, new MsgServerInventory (user.id, unit.Inventory, InventoryType.none, unit.pos));
+			d.SendMsg (user.id, new MsgServerInventory (user.id, unit.Inventory, InventoryType.unit, unit.pos));
 			user.clanId = clan.id;
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
 		}
@@ -412,7 +412,7 @@ namespace ZServer.Game.UnitMgr
 			var u = clan.users.Find (f => f.userId == userId);
 			if (u == null)
 				return;
-			if (u.role == ClanRole.officer || u.role == ClanRole.unit)
+			if (u.role == ClanRole.officer || u.role == ClanRole.user)
 				return;
 			if (clan.clanPoint < 500)
 				return;
@@ -445,7 +445,7 @@ namespace ZServer.Game.UnitMgr
 			if (c < GameConst.costTerminalPlace)
 				return;
 			unit.Inventory.DeleteItem (346, GameConst.costTerminalPlace);
-			d.SendMsg (unit.userId, new MsgServerInventory (unit.userId, unit.Inventory, InventoryType.none, unit.pos));
+			d.SendMsg (unit.userId, new MsgServerInventory (unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 			TerminalManager.SetTradingPlace (userId);
 			TerminalManager.RequestTerminal (user, userId);
 		}
@@ -489,7 +489,7 @@ namespace ZServer.Game.UnitMgr
 			var u = clan.users.Find (f => f.userId == userId);
 			if (u == null)
 				return;
-			if (u.role != ClanRole.commandor)
+			if (u.role != ClanRole.leader)
 				return;
 			ClanBase.SetFlag (clan.id, flag);
 
@@ -500,7 +500,7 @@ namespace ZServer.Game.UnitMgr
 			writer.Close ();
 
 			unit.DeleteMoney (500000);
-			d.SendMsg (user.id, new MsgServerInventory (user.id, unit.Inventory, InventoryType.none, unit.pos));
+			d.SendMsg (user.id, new MsgServerInventory (user.id, unit.Inventory, InventoryType.unit, unit.pos));
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
 		}
 	}

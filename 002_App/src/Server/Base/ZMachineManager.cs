@@ -27,7 +27,7 @@ namespace ZServer.Game
                 Tools.Log("logs/game_error" + d.spaceObject.id.ToString() + ".txt", "update machines not complete: all=" + machines.Count.ToString() + "; balance=" + (machines.Count - indexMachine).ToString());
                 //do nothing - not complite
             } else {
-                machines = d.map.GetMachineList(ref mixers, ref collectors, ref annihilators);
+                machines = d.map.GetMachineList(out mixers, out collectors, out annihilators);
                 isUpdate = true;
                 indexMachine = 0;
                 indexMixer = 0;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZData;
-using ZData.Net;
 
 namespace ZServer.Game
 {
@@ -350,7 +349,7 @@ namespace ZServer.Game
 
         public void UpdatePollution()
         {
-            if(d.spaceObject.landType == LandType.InfectedPlanet || d.spaceObject.landType == LandType.InfectedPlanet2) UpdateInfectedPlanet();
+            if(d.spaceObject.landType == LandType.acid || d.spaceObject.landType == LandType.fire) UpdateInfectedPlanet();
             float pollution = d.map.UpdatePollution(d.unitList.Count);
             float infectionPercent = d.map.GetInfectionPercent();
             if (infectionPercent > 0.9f) return;
@@ -410,7 +409,7 @@ namespace ZServer.Game
             if (curCountGas >= maxCountGas) return;
             int testGas = maxCountGas - curCountGas;
             if (testGas > 128) testGas = 128;
-            int typeGas = d.spaceObject.landType == LandType.InfectedPlanet2 ? 1 : 2;
+            int typeGas = d.spaceObject.landType == LandType.fire ? 1 : 2;
             for (int i = 0; i < testGas; i++) {
                 Vector2w p = new Vector2w(d.Range(0, (int)d.map.Size.x), d.Range(0, (int)d.map.Size.y));
                 if (d.map.IsMap(p) && d.map.Cells[(int)p.x, (int)p.y].gas == null) {

@@ -105,40 +105,40 @@ namespace ZServer.Game
 
 
             //BotTarget actions
-            if (unit.botSettings.botTarget == BotTarget.none)
+            if (unit.botSettings.botTarget == BotTarget.not)
             {
                 Tools.CallFuncUnit(BotSelectNewTarget, unit, d.GetMapId());
             }
-            else if (unit.botSettings.botTarget == BotTarget.golden_picks_RunAway)
+            else if (unit.botSettings.botTarget == BotTarget.moveTarget)
             {
                 if (!unit.IsMove())
                 {
                     BotMoveTargetInCell(unit, unit.botSettings.actionPos);
-                    unit.botSettings.botTarget = BotTarget.none;
+                    unit.botSettings.botTarget = BotTarget.not;
                 }
             }
 
-            else if (unit.botSettings.botTarget == BotTarget.Wait)
+            else if (unit.botSettings.botTarget == BotTarget.wait)
             {
                 if (unit.botSettings.timeAction <= serverTime)
                 {
                     Tools.CallFuncUnit(BotSelectNewTarget, unit, d.GetMapId());
                 }
             }
-            else if (unit.botSettings.botTarget == BotTarget.RandomMove)
+            else if (unit.botSettings.botTarget == BotTarget.randomMove)
             {
                 if (!unit.IsMove())
                 {
                     Tools.CallFuncUnit(BotSelectNewTarget, unit, d.GetMapId());
                 }
             }
-            else if (unit.botSettings.botTarget == BotTarget.FindEat)
+            else if (unit.botSettings.botTarget == BotTarget.findEat)
             {
                 if (unit.botSettings.timeAction <= serverTime)
                 {
                     if (Tools.CallFuncUnitBool(BotFindEat, unit, d.GetMapId()))
                     {
-                        unit.botSettings.botTarget = BotTarget.MoveEat;
+                        unit.botSettings.botTarget = BotTarget.moveEat;
                         Tools.CallFuncUnit(BotMoveTarget, unit, d.GetMapId());
                     }
                     else
@@ -152,27 +152,27 @@ namespace ZServer.Game
                     }
                 }
             }
-            else if (unit.botSettings.botTarget == BotTarget.MoveEat)
+            else if (unit.botSettings.botTarget == BotTarget.moveEat)
             {
                 if (!unit.IsMove())
                 {
                     Tools.CallFuncUnit(BotEat, unit, d.GetMapId());
                 }
             }
-            else if (unit.botSettings.botTarget == BotTarget.Eat)
+            else if (unit.botSettings.botTarget == BotTarget.eat)
             {
                 if (unit.botSettings.timeAction <= serverTime)
                 {
                     Tools.CallFuncUnit(BotCompleteEat, unit, d.GetMapId());
                 }
             }
-            else if (unit.botSettings.botTarget == BotTarget.FindFemaly)
+            else if (unit.botSettings.botTarget == BotTarget.findFemale)
             {
                 if (unit.botSettings.timeAction <= serverTime)
                 {
                     if (Tools.CallFuncUnitBool(BotFindFemaly, unit, d.GetMapId()))
                     {
-                        unit.botSettings.botTarget = BotTarget.MoveFemaly;
+                        unit.botSettings.botTarget = BotTarget.moveFemale;
                         Tools.CallFuncUnit(BotMoveTarget, unit, d.GetMapId());
                     }
                     else
@@ -181,14 +181,14 @@ namespace ZServer.Game
                     }
                 }
             }
-            else if (unit.botSettings.botTarget == BotTarget.MoveFemaly)
+            else if (unit.botSettings.botTarget == BotTarget.moveFemale)
             {
                 if (!unit.IsMove())
                 {
                     StartCreateChilds(unit);
                 }
             }
-            else if (unit.botSettings.botTarget == BotTarget.CreateChild)
+            else if (unit.botSettings.botTarget == BotTarget.createChilds)
             {
                 if (unit.botSettings.timeAction <= serverTime)
                 {
@@ -337,7 +337,7 @@ namespace ZServer.Game
         }
         private void BotCompleteCreateChild(Unit unit)
         {
-            unit.botSettings.botTarget = BotTarget.none;
+            unit.botSettings.botTarget = BotTarget.not;
 
             for (int i = 0; i < unit.botSettings.aroundUnits.Count; i++)
             {
@@ -420,7 +420,7 @@ namespace ZServer.Game
         private void StartCreateChilds(Unit unit)
         {
             unit.botSettings.timeAction = Data.config.timeBotCreateChilds + serverTime;
-            unit.botSettings.botTarget = BotTarget.CreateChild;
+            unit.botSettings.botTarget = BotTarget.createChilds;
         }
         private bool BotFindFemaly(Unit unit)
         {
@@ -471,13 +471,13 @@ namespace ZServer.Game
 
             if (val > 0)
             {
-                UnitParam param = unit.GetParam(UnitParamType.food);
+                UnitParam param = unit.GetParam(UnitParamType.satiety);
                 param.val += val;
                 if (param.val > param.valMax) param.val = param.valMax;
 
                 d.statistics.AddInfo("Bot eat", val);
             }
-            unit.botSettings.botTarget = BotTarget.none;
+            unit.botSettings.botTarget = BotTarget.not;
         }
         private float EatCell(Unit unit, Vector2w pos, bool isHerbivores, bool isCarnivores, float speciesNutrition)
         {
@@ -583,7 +583,7 @@ namespace ZServer.Game
         private void BotEat(Unit unit)
         {
             unit.botSettings.timeAction = Data.config.timeBotEat + serverTime;
-            unit.botSettings.botTarget = BotTarget.Eat;
+            unit.botSettings.botTarget = BotTarget.eat;
         }
         private void BotMoveTarget(Unit unit)
         {
@@ -864,7 +864,7 @@ namespace ZServer.Game
         }
         private void BotStartFindFamaly(Unit unit)
         {
-            unit.botSettings.botTarget = BotTarget.FindFemaly;
+            unit.botSettings.botTarget = BotTarget.findFemale;
             unit.botSettings.timeAction = d.Range(config.timeFindFemaly.value1, config.timeFindFemaly.value2) + serverTime;
         }
         private void BotStartRandomMove(Unit unit)
@@ -873,12 +873,12 @@ namespace ZServer.Game
         }
         private void BotStartFindEat(Unit unit)
         {
-            unit.botSettings.botTarget = BotTarget.FindEat;
+            unit.botSettings.botTarget = BotTarget.findEat;
             unit.botSettings.timeAction = d.Range(config.timeFindEat.value1, config.timeFindEat.value2) + serverTime;
         }
         private void BotWait(Unit unit)
         {
-            unit.botSettings.botTarget = BotTarget.Wait;
+            unit.botSettings.botTarget = BotTarget.wait;
             unit.botSettings.timeAction = d.Range(1f, 10f) + serverTime;
 
             BotCheckFlock(unit);
@@ -939,7 +939,7 @@ namespace ZServer.Game
                 Vector2w moveTarget = GameUtil.GetTarget(unit.pos, (byte)moveType);
                 if (d.map.IsMap(moveTarget) && d.map.IsMove(moveTarget, GameData.blockInfo, unit.IsMoveLand(), unit.IsMoveWater(), false))
                 {
-                    unit.botSettings.botTarget = BotTarget.RandomMove;
+                    unit.botSettings.botTarget = BotTarget.randomMove;
                     d.moveManager.SetUnitMove(unit, new List<Vector2w>() { moveTarget });
                     return true;
                 }

@@ -208,12 +208,12 @@ namespace ZServer.Game
 
             Dictionary<LandType, int> land = new Dictionary<LandType, int>();
 
-            land.Add(LandType.Mineral, 0);
-            land.Add(LandType.Organic, 0);
-            land.Add(LandType.Land, 0);
-            land.Add(LandType.Anomaly, 0);
-            land.Add(LandType.Prehistoric, 0);
-            land.Add(LandType.Artifact, 0);
+            land.Add(LandType.asteroid, 0);
+            land.Add(LandType.jungle, 0);
+            land.Add(LandType.moderate, 0);
+            land.Add(LandType.acid, 0);
+            land.Add(LandType.fire, 0);
+            land.Add(LandType.desert, 0);
 
             foreach (StarCluster starCluster in world.clusters)
             {
@@ -223,12 +223,12 @@ namespace ZServer.Game
                     StarSystem star = new StarSystem(starSystemId, new Random(DateTime.Now.Millisecond), starCluster.data.clusterId);
                     starCluster.AddStar(starSystemId, star);
 
-                    land[LandType.Mineral] += star.GetCountLandType(LandType.Mineral);
-                    land[LandType.Organic] += star.GetCountLandType(LandType.Organic);
-                    land[LandType.Land] += star.GetCountLandType(LandType.Land);
-                    land[LandType.Anomaly] += star.GetCountLandType(LandType.Anomaly);
-                    land[LandType.Prehistoric] += star.GetCountLandType(LandType.Prehistoric);
-                    land[LandType.Artifact] += star.GetCountLandType(LandType.Artifact);
+                    land[LandType.asteroid] += star.GetCountLandType(LandType.asteroid);
+                    land[LandType.jungle] += star.GetCountLandType(LandType.jungle);
+                    land[LandType.moderate] += star.GetCountLandType(LandType.moderate);
+                    land[LandType.acid] += star.GetCountLandType(LandType.acid);
+                    land[LandType.fire] += star.GetCountLandType(LandType.fire);
+                    land[LandType.desert] += star.GetCountLandType(LandType.desert);
                 }
             }
 
@@ -404,47 +404,47 @@ namespace ZServer.Game
         {
             switch (msg.type)
             {
-                case EMsgNetClient.LoginCode:
+                case EMsgNetClient.loginCode:
                     MsgClientLoginCode msg0 = JsonConvert.DeserializeObject<MsgClientLoginCode>(((MsgNet)msg).json);
                     LoginCode(((MsgNet)msg).id, msg0.name, msg0.code, ((MsgNet)msg).address, msg.netUser);
                     break;
-                case EMsgNetClient.LoginPass:
+                case EMsgNetClient.pass:
                     MsgClientPass msgp = JsonConvert.DeserializeObject<MsgClientPass>(((MsgNet)msg).json);
                     LoginPass(((MsgNet)msg).id, msgp.pass, ((MsgNet)msg).address, msg.netUser);
                     break;
-                case EMsgNetClient.ChatMsg:
+                case EMsgNetClient.chat:
                     MsgClientChat msg17 = JsonConvert.DeserializeObject<MsgClientChat>(((MsgNet)msg).json);
                     ChatMsg(((MsgNet)msg).id, msg17.isChannel, msg17.chatId, msg17.text);
                     break;
-                case EMsgNetClient.ChatBan:
+                case EMsgNetClient.chatBan:
                     MsgClientChatBan msg18 = JsonConvert.DeserializeObject<MsgClientChatBan>(((MsgNet)msg).json);
                     ChatBan(((MsgNet) msg).id, msg18.indexBan, msg18.userId);
                     break;
-                case EMsgNetClient.ChatUnBan:
+                case EMsgNetClient.chatUnBan:
                     MsgClientChatUnBan msg19 = JsonConvert.DeserializeObject<MsgClientChatUnBan>(((MsgNet)msg).json);
                     ChatUnBan(((MsgNet)msg).id, msg19.userId);
                     break;
-                case EMsgNetClient.SetRole:
+                case EMsgNetClient.setRole:
                     MsgClientSetRole msg20 = JsonConvert.DeserializeObject<MsgClientSetRole>(((MsgNet)msg).json);
                     SetRole(((MsgNet)msg).id, msg20.userId, msg20.role);
                     break;
-                case EMsgNetClient.BlockUser:
+                case EMsgNetClient.blockUser:
                     MsgClientBlockUser msg21 = JsonConvert.DeserializeObject<MsgClientBlockUser>(((MsgNet)msg).json);
                     BlockUser(((MsgNet)msg).id, msg21.userId);
                     break;
-                case EMsgNetClient.RequestPlanetName:
+                case EMsgNetClient.requestMapName:
                     MsgClientRequestPlanetName msg22 = JsonConvert.DeserializeObject<MsgClientRequestPlanetName>(((MsgNet)msg).json);
                     RequestMapName(((MsgNet)msg).id, msg22.mapId);
                     break;
-                case EMsgNetClient.RequestStarName:
+                case EMsgNetClient.requestStarName:
                     MsgClientRequestStarName msg29 = JsonConvert.DeserializeObject<MsgClientRequestStarName>(((MsgNet)msg).json);
                     RequestStarName(((MsgNet) msg).id, msg29.starId);
                     break;
-                case EMsgNetClient.ClanInvite:
+                case EMsgNetClient.clanInvite:
                     MsgClientClanInvite msg32 = JsonConvert.DeserializeObject<MsgClientClanInvite>(((MsgNet)msg).json);
                     ClanInvite(((MsgNet)msg).id, msg32.inviteId);
                     break;
-                case EMsgNetClient.RequestTerminalList:
+                case EMsgNetClient.requestTerminalList:
                     MsgClientRequestTerminalList msg39 = JsonConvert.DeserializeObject<MsgClientRequestTerminalList>(((MsgNet)msg).json);
                     if (users.ContainsKey(((MsgNet) msg).id))
                     {
@@ -452,7 +452,7 @@ namespace ZServer.Game
                         TerminalManager.RequestTerminalList(user);
                     }
                     break;
-                case EMsgNetClient.RequestTerminal:
+                case EMsgNetClient.requestTerminal:
                     MsgClientRequestTerminal msg40 = JsonConvert.DeserializeObject<MsgClientRequestTerminal>(((MsgNet)msg).json);
                     if (users.ContainsKey(((MsgNet)msg).id))
                     {
@@ -479,7 +479,7 @@ namespace ZServer.Game
 
             ClanUser clanUser = clan.users.Find(f => f.userId == userId);
             if (clanUser == null) return;
-            if (clanUser.role == ClanRole.Start) return;
+            if (clanUser.role == ClanRole.user) return;
 
             if (!users.ContainsKey(inviteId)) return;
 
@@ -521,7 +521,7 @@ namespace ZServer.Game
             if (!users.ContainsKey(userId)) return;
             if (!users.ContainsKey(blockUserId)) return;
             User admin = users[userId];
-            if (admin.role != UserRole.Admin) return;
+            if (admin.role != UserRole.admin) return;
 
             users[blockUserId].isBlock = true;
             Util.Log("logs/ban_log.txt", "block user " + blockUserId + "[" + users[blockUserId].name + "] admin=" + userId + "[" + admin.name + "]");
@@ -532,11 +532,11 @@ namespace ZServer.Game
 
             if (!users.ContainsKey(userId)) return;
             if (!users.ContainsKey(roleUserId)) return;
-            if (role == UserRole.Admin) return;
+            if (role == UserRole.admin) return;
 
             User admin = users[userId];
-            if (admin.role == UserRole.Start || admin.role == UserRole.User) return;
-            if (admin.role == UserRole.GM && role == UserRole.GM) return;
+            if (admin.role == UserRole.user || admin.role == UserRole.moderator) return;
+            if (admin.role == UserRole.master && role == UserRole.master) return;
 
             User ruser = users[roleUserId];
             if (ruser.role >= role) return;
@@ -554,10 +554,10 @@ namespace ZServer.Game
             if (!users.ContainsKey(userId)) return;
             if (!users.ContainsKey(banUserId)) return;
             User admin = users[userId];
-            if (admin.role == UserRole.Start) return;
+            if (admin.role == UserRole.user) return;
 
             User ruser = users[banUserId];
-            if (ruser.role != UserRole.Start) return;
+            if (ruser.role != UserRole.user) return;
             if(ruser.timeBan <= Data.serverTime)return;
 
             ruser.timeBan = Data.serverTime;
@@ -570,12 +570,12 @@ namespace ZServer.Game
             if (!users.ContainsKey(userId)) return;
             if (!users.ContainsKey(banUserId)) return;
             User admin = users[userId];
-            if (admin.role == UserRole.Start) return;
+            if (admin.role == UserRole.user) return;
 
             User ruser = users[banUserId];
-            if (ruser.role != UserRole.Start) return;
-            if (admin.role == UserRole.User && indexBan > 4) return;
-            if (indexBan > 5 && admin.role != UserRole.Admin) return;
+            if (ruser.role != UserRole.user) return;
+            if (admin.role == UserRole.moderator && indexBan > 4) return;
+            if (indexBan > 5 && admin.role != UserRole.admin) return;
 
             if(indexBan < 6)ruser.timeBan = Data.serverTime + ZData.GameConst.timeBan[indexBan] * 60;
             else ruser.timeGame = Data.serverTime + 315360000d;
@@ -586,7 +586,7 @@ namespace ZServer.Game
 
         void ControlChatMsg(User user)
         {
-            if (user.role != UserRole.Start) return;
+            if (user.role != UserRole.user) return;
             user.timeMgs.Add(Data.serverTime);
             if (user.timeMgs.Count > 20)
             {
@@ -680,7 +680,7 @@ namespace ZServer.Game
                 {
                     SpaceObject so = world.FindSpaceObject(id);
                     if (so == null) return;
-                    if(so.type == SpaceObjectType.Galaxy || so.type == SpaceObjectType.Planet)
+                    if(so.type == SpaceObjectType.galaxy || so.type == SpaceObjectType.planet)
                     {
                         StarSystem ss = world.FindStarSystem(id);
                         if (ss != null) CreateGame(so, ss);
@@ -761,16 +761,16 @@ namespace ZServer.Game
         {
             switch (msg.T)
             {
-                case EMsgGame.LoadUserGame:
+                case EMsgGame.loadUser:
                     MsgGameLoadUser msg4 = (MsgGameLoadUser)msg;
                     msg4.user.SetNet(msg4.netUser);
                     LoadUser(msg4.user, msg4.address);
                     break;
-                case EMsgGame.UnLoadUserGame:
+                case EMsgGame.unloadUser:
                     MsgGameUnloadUser msgUnload = (MsgGameUnloadUser) msg;
                     UnloadUser(msgUnload.userId);
                     break;
-                case EMsgGame.TransitionUser:
+                case EMsgGame.transitionUser:
                     MsgGameTransitionUser msg8 = (MsgGameTransitionUser)msg;
                     msg.MapId = msg8.targetMapId;
                     TransitionUser(msg8.user, msg8.targetMapId);
@@ -820,10 +820,10 @@ namespace ZServer.Game
             user.SendMsg(new MsgServerUserList(user.id, list));
             SendAddChangeUserList(user.id, true, user.clanId, user.isPremium);
 
-            user.SendMsg(new MsgServerRating(user.id, RatingType.General, ratingGeneral));
-            user.SendMsg(new MsgServerRating(user.id, RatingType.Level, ratingLevel));
-            user.SendMsg(new MsgServerRating(user.id, RatingType.Order, ratingOrder));
-            user.SendMsg(new MsgServerRating(user.id, RatingType.Clans, ratingClans));
+            user.SendMsg(new MsgServerRating(user.id, RatingType.general, ratingGeneral));
+            user.SendMsg(new MsgServerRating(user.id, RatingType.level, ratingLevel));
+            user.SendMsg(new MsgServerRating(user.id, RatingType.order, ratingOrder));
+            user.SendMsg(new MsgServerRating(user.id, RatingType.clan, ratingClans));
 
             if (isStopServer) user.SendMsg(new MsgServerStop(user.id, timeStopServer));
         }
@@ -928,10 +928,10 @@ namespace ZServer.Game
         {
             foreach (KeyValuePair<uint, User> keyValuePair in users)
             {
-                keyValuePair.Value.SendMsg(new MsgServerRating(keyValuePair.Key, RatingType.General,ratingGeneral));
-                keyValuePair.Value.SendMsg(new MsgServerRating(keyValuePair.Key, RatingType.Level,ratingLevel));
-                keyValuePair.Value.SendMsg(new MsgServerRating(keyValuePair.Key, RatingType.Order, ratingOrder));
-                keyValuePair.Value.SendMsg(new MsgServerRating(keyValuePair.Key, RatingType.Clans, ratingClans));
+                keyValuePair.Value.SendMsg(new MsgServerRating(keyValuePair.Key, RatingType.general,ratingGeneral));
+                keyValuePair.Value.SendMsg(new MsgServerRating(keyValuePair.Key, RatingType.level,ratingLevel));
+                keyValuePair.Value.SendMsg(new MsgServerRating(keyValuePair.Key, RatingType.order, ratingOrder));
+                keyValuePair.Value.SendMsg(new MsgServerRating(keyValuePair.Key, RatingType.clan, ratingClans));
             }
         }
 

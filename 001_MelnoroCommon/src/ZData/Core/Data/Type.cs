@@ -36,14 +36,19 @@ public enum BuffType
 	strengthRangeAttack,
 	shield,
 	speedMelee,
-	speedRangeAttack
+	speedRangeAttack,
+	frostBite,
+	poison,
+	snotty
 }
 public enum ClanRole
 {
 	leader,
 	officer,
 	user,
-	corporal
+	corporal,
+	general,
+	foreigner
 }
 public enum ClanSlotType
 {
@@ -281,7 +286,8 @@ public enum FriendAccessType
 	craft,
 	container,
 	trade,
-	doors
+	doors,
+	user
 }
 public enum InventoryType
 {
@@ -303,7 +309,16 @@ public enum LandType
 	asteroid,
 	station,
 	fire,
-	acid
+	acid,
+	not,
+	meteorite,
+	experimental,
+	tundra,
+	river,
+	ocean,
+	mountains,
+	sky,
+	solarSystem
 }
 public enum MachineItemType
 {
@@ -375,7 +390,11 @@ public enum SpaceObjectType
 	satellite,
 	asteroid,
 	meteorite,
-	station
+	station,
+	not,
+	galaxy,
+	enemy,
+	energy
 }
 public enum Tool
 {

@@ -16,15 +16,15 @@ namespace ZServer.Game.UnitMgr
             if (unit == null) return;
             if (!this.d.units.ContainsKey(targetUnitId)) return;
             if (this.d.units[targetUnitId].userId != 0u) return;
-            if (unit.IsEquipWeapon() <= 0 && unit.AutoEquipWeapon()) this.d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.Unit, unit.pos));
-            if (unit.targetUnitId == 0uL) this.d.SendMsg(userId, new MsgServerSignal(userId, ServerSignalType.SBattleStart)); //СИГНАЛ
+            if (unit.IsEquipWeapon() <= 0 && unit.AutoEquipWeapon()) this.d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
+            if (unit.targetUnitId == 0uL) this.d.SendMsg(userId, new MsgServerSignal(userId, ServerSignalType.startBattle)); //СИГНАЛ
             this.AttackUnit(unit, this.d.units[targetUnitId]);
         }
 
         public void AttackUnit(Unit unit, Unit targetUnit)
         {
             unit.targetUnitId = targetUnit.id;
-            if (targetUnit.userId != 0u && targetUnit.targetUnitId == 0uL) this.d.SendMsg(targetUnit.userId, new MsgServerSignal(targetUnit.userId, ServerSignalType.SBattleStart)); //СИГНАЛ
+            if (targetUnit.userId != 0u && targetUnit.targetUnitId == 0uL) this.d.SendMsg(targetUnit.userId, new MsgServerSignal(targetUnit.userId, ServerSignalType.startBattle)); //СИГНАЛ
             if (targetUnit.targetUnitId == 0uL) targetUnit.targetUnitId = unit.id;
             if (targetUnit.userId == 0u && targetUnit.flockId != 0u)
             {
@@ -108,7 +108,7 @@ namespace ZServer.Game.UnitMgr
             var isDurability = false;
             if (!unit.IsChargeWeapon())
             {
-                if (unit.AutoEquipWeapon()) this.d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.Unit, unit.pos));
+                if (unit.AutoEquipWeapon()) this.d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                 return;
             }
             var cntBullet = 1;
@@ -179,7 +179,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            if (isDurability) this.d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.Unit, unit.pos));
+            if (isDurability) this.d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         private bool IsVisibleAttack(Vector2w pos1, Vector2w pos2)
@@ -200,7 +200,7 @@ namespace ZServer.Game.UnitMgr
             else
             {
                 if (unit.timePrepareAttack > 0f) return;
-                var rateFire = unit.GetParam(UnitParamType.RateOfFire).val;
+                var rateFire = unit.GetParam(UnitParamType.speedAttack).val;
                 unit.timePrepareAttack = GameData.itemInfo[itemGun.type].speedAttack / rateFire;
                 var speedAttack = unit.GetSpeedAttack();
                 if (speedAttack > 0 && this.d.Range(0, 100) < speedAttack) // урон в 2 раза чаще
@@ -256,8 +256,8 @@ namespace ZServer.Game.UnitMgr
         private float CalcBulletDmg(Unit unit, int cntBullet, float damage)
         {
             float dmg = 0f;
-            var positivePers = this.d.GetClanFactorPositive(unit.userId, ClanSlotType.Security);
-            var negativePers = this.d.GetClanFactorNegative(unit.userId, ClanSlotType.Security);
+            var positivePers = this.d.GetClanFactorPositive(unit.userId, ClanSlotType.battle);
+            var negativePers = this.d.GetClanFactorNegative(unit.userId, ClanSlotType.battle);
             for (var i = 0; i < cntBullet; i++)
             {
                 float subDmg = 0f;
@@ -304,7 +304,7 @@ namespace ZServer.Game.UnitMgr
                     if (unitTarget.userId == 0u)
                     {
                         this.d.statistics.AddInfo("Unit kills bots", 1);
-                        this.d.CheckDayMissing(unit.userId, MissionType.KillBot, 0);
+                        this.d.CheckDayMissing(unit.userId, MissionType.killBot, 0);
                     }
                     else this.d.statistics.AddInfo("Unit kills units", 1);
                     if (this.d.Range(0, 1000) < 10)
@@ -325,7 +325,7 @@ namespace ZServer.Game.UnitMgr
                 this.EndBattle(unit);
                 if (!unitTarget.isBlockReward)
                 {
-                    expr += (long) ((unitTarget.GetParam(UnitParamType.HealthMax).valMax * 10 * k));
+                    expr += (long) ((unitTarget.GetParam(UnitParamType.health).valMax * 10 * k));
                     if (unitTarget.isDomestication) expr /= 20L;
                 }
             }
@@ -469,7 +469,7 @@ namespace ZServer.Game.UnitMgr
                 damage *= 1 - GameData.itemInfo[itemShield.type].shield;
                 itemShield.durability--;
                 if (itemShield.durability <= 0) unit.Inventory.Remove(itemShield);
-                if (unit.userId != 0u) this.d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.Unit, unit.pos));
+                if (unit.userId != 0u) this.d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                 this.d.inventoryManager.UpdateClothes(unit);
             }
 
@@ -480,9 +480,9 @@ namespace ZServer.Game.UnitMgr
                 damage /= 5f;
             }
 
-            if (this.d.GetClanFactorPositive(unit.userId, ClanSlotType.Security)) damage /= 2f;
-            if (this.d.GetClanFactorNegative(unit.userId, ClanSlotType.Security)) damage *= 2f;
-            var param = unit.GetParam(UnitParamType.HealthMax);
+            if (this.d.GetClanFactorPositive(unit.userId, ClanSlotType.battle)) damage /= 2f;
+            if (this.d.GetClanFactorNegative(unit.userId, ClanSlotType.battle)) damage *= 2f;
+            var param = unit.GetParam(UnitParamType.health);
             if (damage > param.val) resultDamage = param.val;
             else resultDamage = damage;
 
@@ -580,7 +580,7 @@ namespace ZServer.Game.UnitMgr
 
         public void DamageUnit(Unit unit, float dmg, string causeDeath)
         {
-            UnitParam param = unit.GetParam(UnitParamType.HealthMax);
+            UnitParam param = unit.GetParam(UnitParamType.health);
             param.val -= dmg;
             if (param.val <= 0.0) // die
             {

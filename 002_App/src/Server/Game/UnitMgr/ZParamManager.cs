@@ -16,7 +16,7 @@ namespace ZServer.Game.UnitMgr
             for (int i = 0; i < ZData.GameData.blockInfo.items.Count; i++)
             {
                 ZData.BlockInfoItem item = ZData.GameData.blockInfo.items[i];
-                if (item.IsLandType(ZData.LandType.Metorite))
+                if (item.IsLandType(ZData.LandType.meteorite))
                 {
                     int oreId = item.levels[0].res[0].id;
                     float rnd = item.oreRnd;
@@ -51,7 +51,7 @@ namespace ZServer.Game.UnitMgr
 
         public float ChangeUnitEnergy(Unit unit, float change, bool isSendUpdate)
         {
-            ZData.UnitParam ue = unit.GetParam(ZData.UnitParamType.Energy);
+            ZData.UnitParam ue = unit.GetParam(ZData.UnitParamType.energy);
             ue.val += change;
             if (ue.val < 0)
                 ue.val = 0;
@@ -66,7 +66,7 @@ namespace ZServer.Game.UnitMgr
 
         public bool IsUnitEnergy(Unit unit, float energy)
         {
-            ZData.UnitParam ue = unit.GetParam(ZData.UnitParamType.Energy);
+            ZData.UnitParam ue = unit.GetParam(ZData.UnitParamType.energy);
             return ue.val >= energy;
         }
 
@@ -84,7 +84,7 @@ namespace ZServer.Game.UnitMgr
                     user.addRating += exp;
 
                     double diffTime = Data.serverTime - user.timeAddRating;
-                    d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.Exp)));
+                    d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.exp)));
 
                     if (diffTime > 30 || isNextLevel)
                     {
@@ -97,14 +97,14 @@ namespace ZServer.Game.UnitMgr
 
                         if (isNextLevel)
                         {
-                            ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.Level);
+                            ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.level);
                             d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, level));
 
                             d.statistics.AddUserStats(unit.userId, "done level=" + level.val + "; time=" + Tools.GetTimeString(d.users[unit.userId].timeGame));
 
                             CheckAndSendSelectTerritory(d.users[unit.userId]);
 
-                            ZData.UnitParamLong distributionPoints = unit.GetParam(ZData.UnitParamTypeLong.DistributionPoints);
+                            ZData.UnitParamLong distributionPoints = unit.GetParam(ZData.UnitParamTypeLong.distributionPoints);
                             distributionPoints.val += ZData.GameConst.distributionPoints;
                             d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, distributionPoints));
 
@@ -128,12 +128,12 @@ namespace ZServer.Game.UnitMgr
                     d.SendMsg(unit.userId, new MsgServerUnitSkillLevel(unit.userId, unit.id, unit.GetSkill(upParams[i])));
                 }
 
-                d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.DistributionPoints)));
-                d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.Exp)));
-                d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.Level)));
+                d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.distributionPoints)));
+                d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.exp)));
+                d.SendMsg(unit.userId, new MsgServerUnitParamLong(unit.userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.level)));
                 if (d.users.ContainsKey(unit.userId))
-                    d.users[unit.userId].unitLevel = unit.GetParam(ZData.UnitParamTypeLong.Level).val;
-                Game.Global.ZRating.SetLevel(unit.userId, unit.GetParam(ZData.UnitParamTypeLong.Level).val);
+                    d.users[unit.userId].unitLevel = unit.GetParam(ZData.UnitParamTypeLong.level).val;
+                Game.Global.ZRating.SetLevel(unit.userId, unit.GetParam(ZData.UnitParamTypeLong.level).val);
             }
         }
 
@@ -143,13 +143,13 @@ namespace ZServer.Game.UnitMgr
             if (unit == null)
                 return;
 
-            ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.Level);
+            ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.level);
             int count = GetCountTerritory(level.val);
             uint mapId = d.GetMapId();
 
             if (count > 0)
             {
-                user.SendMsg(new MsgServerSignal(user.id, ServerSignalType.SelectTerritory));
+                user.SendMsg(new MsgServerSignal(user.id, ServerSignalType.selectTerritory));
             }
         }
 
@@ -172,10 +172,10 @@ namespace ZServer.Game.UnitMgr
             if (unit == null)
                 return;
 
-            if (d.spaceObject.landType == ZData.LandType.Space || d.spaceObject.landType == ZData.LandType.Asteroid || d.spaceObject.landType == ZData.LandType.Vacuum)
+            if (d.spaceObject.landType == ZData.LandType.station || d.spaceObject.landType == ZData.LandType.asteroid || d.spaceObject.landType == ZData.LandType.asteroid)
                 return;
 
-            ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.Level);
+            ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.level);
             int count = GetCountTerritory(level.val);
             uint mapId = d.GetMapId();
 
@@ -205,7 +205,7 @@ namespace ZServer.Game.UnitMgr
                 uint userCell = d.map.GetUser(unit.pos);
                 if (userCell != 0)
                 {
-                    user.SendMsg(new MsgServerSignal(user.id, ServerSignalType.SelectTerritory));
+                    user.SendMsg(new MsgServerSignal(user.id, ServerSignalType.selectTerritory));
                     return;
                 }
 
@@ -219,11 +219,11 @@ namespace ZServer.Game.UnitMgr
                 d.netUtil.SendAllUpdateUserTerritory(user.rect, new MapUserInfo { pos = cell, user = user.id });
                 CheckAndSendSelectTerritory(user);
 
-                d.SendMsg(user.id, new MsgServerInventory(user.id, unit.Inventory, InventoryType.Player, unit.pos));
+                d.SendMsg(user.id, new MsgServerInventory(user.id, unit.Inventory, InventoryType.unit, unit.pos));
 
                 Game.Global.ZGlobalUser.UpdateInfo(user.id, Data.serverTime, d.GetUserLevel(unit), user.userTerritories);
                 user.SendMsg(new MsgServerUser(user.id, new UserData(user)));
-                d.CheckMission(user, MissionType.RecordTerritory);
+                d.CheckMission(user, MissionType.setPrivate);
             }
         }
 
@@ -232,7 +232,7 @@ namespace ZServer.Game.UnitMgr
             foreach (var user in d.users)
             {
                 Unit unit = d.GetUnit(user.Value);
-                d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, unit.GetParam(ZData.UnitParamType.Energy)));
+                d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, unit.GetParam(ZData.UnitParamType.energy)));
 
                 // server time
                 user.Value.SendMsg(new MsgServerTime(user.Key, Data.serverTime));
@@ -296,7 +296,7 @@ namespace ZServer.Game.UnitMgr
             {
                 if (unit.respawnPoint == null || (unit.respawnPoint.mapId != d.GetMapId() || unit.respawnPoint.pos != unit.pos))
                 {
-                    bool isActionMap = d.actionManager.IsActionMap(unit.pos, unit.userId, FriendAccessType.User);
+                    bool isActionMap = d.actionManager.IsActionMap(unit.pos, unit.userId, FriendAccessType.user);
                     if (d.IsOxygenMap() && isActionMap)
                     {
                         unit.respawnPoint = new UnitRespawnPoint() { mapId = d.GetMapId(), pos = new Vector2w(unit.pos) };
@@ -309,7 +309,7 @@ namespace ZServer.Game.UnitMgr
                             // test mission
                             ZData.User user = d.GetUser(unit.userId);
                             if (user != null)
-                                d.CheckMission(user, MissionType.RecordRespawn);
+                                d.CheckMission(user, MissionType.setResp);
                         }
                     }
                 }
@@ -339,11 +339,11 @@ namespace ZServer.Game.UnitMgr
                     }
                 }
 
-                ZData.UnitParam us = kvUnit.Value.GetParam(ZData.UnitParamType.Satiety);
+                ZData.UnitParam us = kvUnit.Value.GetParam(ZData.UnitParamType.satiety);
 
                 if (kvUnit.Value.userId != 0)
                 {
-                    ZData.UnitParamLong level = kvUnit.Value.GetParam(ZData.UnitParamTypeLong.Level);
+                    ZData.UnitParamLong level = kvUnit.Value.GetParam(ZData.UnitParamTypeLong.level);
 
                     if (level.val < 5 && us.val < 10)
                     {
@@ -384,7 +384,7 @@ namespace ZServer.Game.UnitMgr
 
                 if (us.val <= 0.1f)
                 {
-                    ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.Health);
+                    ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.health);
 
                     float speedDamage = hp.valMax / 30;
 
@@ -422,7 +422,7 @@ namespace ZServer.Game.UnitMgr
                 // восстановление
                 if (us.val > 5)
                 {
-                    ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.Health);
+                    ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.health);
                     int level = kvUnit.Value.GetLevelRegeneration();
 
                     float reg = 0;
@@ -450,9 +450,9 @@ namespace ZServer.Game.UnitMgr
                 // pervasive dead
                 if (!d.IsSpace)
                 {
-                    if (d.spaceObject.landType == ZData.LandType.Vacuum || d.spaceObject.landType == ZData.LandType.Asteroid)
+                    if (d.spaceObject.landType == ZData.LandType.asteroid || d.spaceObject.landType == ZData.LandType.asteroid)
                     {
-                        ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.Health);
+                        ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.health);
 
                         float countOxygen = 50;
 
@@ -546,7 +546,7 @@ namespace ZServer.Game.UnitMgr
                 Unit unit = d.units[unitId];
                 d.netUtil.SendAllVisibleUnit(unit, false, false);
 
-                if (unit.GetParam(ZData.UnitParamTypeLong.Level).val > 1)
+                if (unit.GetParam(ZData.UnitParamTypeLong.level).val > 1)
                     DropItems(unit);
 
                 d.map.RemoveUnitPos(unit.pos);
@@ -560,7 +560,7 @@ namespace ZServer.Game.UnitMgr
                 unit.StopAction();
 
                 d.moveManager.DettachBox(unit);
-                ZData.UnitParam hpp = unit.GetParam(ZData.UnitParamType.Health);
+                ZData.UnitParam hpp = unit.GetParam(ZData.UnitParamType.health);
                 hpp.val = hpp.valMax;
 
                 ZData.User user = d.GetUser(unit.userId);
@@ -638,7 +638,7 @@ namespace ZServer.Game.UnitMgr
             Tools.LogSafe("dead_user.txt", "user id = " + unit.userId + "; space " + causeDeath);
 
             UnitDelExp(unit);
-            ZData.UnitParam hpp = unit.GetParam(ZData.UnitParamType.Health);
+            ZData.UnitParam hpp = unit.GetParam(ZData.UnitParamType.health);
             hpp.val = hpp.valMax;
 
             if (!d.spaceUnits.ContainsKey(spaceUnitId))
@@ -647,7 +647,7 @@ namespace ZServer.Game.UnitMgr
             SpaceUnit sUnit = d.spaceUnits[spaceUnitId];
             sUnit.units.Remove(unitId);
             sUnit.userId = 0;
-            sUnit.action = SpaceAction.NoAction; // bot def action
+            sUnit.action = SpaceAction.not; // bot def action
             sUnit.box = unit.box;
             sUnit.deadTime = Data.serverTime + 12 * 3600; // 12 часов оживает юнит
 
@@ -667,7 +667,7 @@ namespace ZServer.Game.UnitMgr
 
         private void UnitDelExp(Unit unit)
         {
-            ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.Level);
+            ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.level);
             if (level.val < 2)
                 return;
 
@@ -785,7 +785,7 @@ namespace ZServer.Game.UnitMgr
             {
                 d.SendMsg(userId, new MsgServerUnitParam(userId, unit.id, unit.GetParam(paramType)));
                 d.SendMsg(userId, new MsgServerUnitSkillLevel(userId, unit.id, unit.GetSkill(paramType)));
-                d.SendMsg(userId, new MsgServerUnitParamLong(userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.DistributionPoints)));
+                d.SendMsg(userId, new MsgServerUnitParamLong(userId, unit.id, unit.GetParam(ZData.UnitParamTypeLong.distributionPoints)));
             }
         }
 
@@ -829,7 +829,7 @@ namespace ZServer.Game.UnitMgr
                         unit.Inventory.Remove(spc);
 
                     if (unit.userId != 0)
-                        d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.Player, unit.pos));
+                        d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
                     d.inventoryManager.UpdateClothes(unit);
                 }
@@ -865,7 +865,7 @@ namespace ZServer.Game.UnitMgr
                     cellOxygen = GetOxygen(kvUnit.Value);
 
                 // ugrade/downgrade oxygen param
-                ZData.UnitParam oxygen = kvUnit.Value.GetParam(ZData.UnitParamType.Oxygen);
+                ZData.UnitParam oxygen = kvUnit.Value.GetParam(ZData.UnitParamType.oxygen);
                 if (Math.Abs(oxygen.val - cellOxygen) > 0.05f)
                 {
                     oxygen.val = cellOxygen;
@@ -878,7 +878,7 @@ namespace ZServer.Game.UnitMgr
 
                 if (cellOxygen < 0.2f)
                 {
-                    ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.Health);
+                    ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.health);
 
                     float speedDamage = hp.valMax / 5;
 
@@ -915,7 +915,7 @@ namespace ZServer.Game.UnitMgr
             if (unit == null)
                 return;
 
-            ZData.UnitParam cost = unit.GetParam(ZData.UnitParamType.GroupKnowledgePoints);
+            ZData.UnitParam cost = unit.GetParam(ZData.UnitParamType.genetic);
             ZData.AbilityInfoItem item = ZData.GameData.abilityInfo[abilityId];
             if (cost.val < item.cost)
                 return;
@@ -1009,13 +1009,13 @@ namespace ZServer.Game.UnitMgr
                 {
                     unit.Inventory.DeleteItem(239, countBrains);
                     percSpeedTech *= 0.5f; // hack speed
-                    d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.Player, unit.pos));
+                    d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                 }
                 else
                     return;
             }
 
-            d.CheckMission(user, MissionType.Laboratory);
+            d.CheckMission(user, MissionType.setTech);
 
             user.researchTech = tech;
             double time = (ConvertTechCost(t.cost) * 60) * percSpeedTech;
@@ -1097,7 +1097,7 @@ namespace ZServer.Game.UnitMgr
                     return;
 
                 unit.DeleteMoney(ZData.GameConst.costLandDelete);
-                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.Player, unit.pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
 
             if (mapId == d.GetMapId())
@@ -1137,7 +1137,7 @@ namespace ZServer.Game.UnitMgr
 
             unit.DeleteMoney(ZData.GameConst.costLandAddDay * days);
 
-            d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.Player, unit.pos));
+            d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             user.userTerritories[index].time += ZData.GameConst.month * days;
 
@@ -1165,7 +1165,7 @@ namespace ZServer.Game.UnitMgr
 
             unit.DeleteMoney(cost);
 
-            d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.Player, unit.pos));
+            d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             for (int i = 1; i < user.userTerritories.Count; i++)
             {
@@ -1193,7 +1193,7 @@ namespace ZServer.Game.UnitMgr
 
             user.SendMsg(new MsgServerUnit(user.id, d.GetUnit(user)));
             user.SendMsg(new MsgServerUser(user.id, new UserData(user)));
-            user.SendMsg(new MsgServerInventory(user.id, user.Inventory, InventoryType.MainMenu, new Vector2w()));
+            user.SendMsg(new MsgServerInventory(user.id, user.Inventory, InventoryType.storage, new Vector2w()));
         }
 
         public void UpdateUsersReward()
@@ -1203,9 +1203,9 @@ namespace ZServer.Game.UnitMgr
                 int reward = Game.Global.ZRating.GetReward(user.Key);
                 if (reward > 0)
                 {
-                    ZData.ItemInfoItem iii = ZData.GameData.itemInfo[224];
+                    ItemInfoItem iii = ZData.GameData.itemInfo[224];
                     user.Value.Inventory.AddItem(new ZData.Item(224, reward, iii.Life() + Data.serverTime));
-                    user.Value.SendMsg(new MsgServerInventory(user.Key, user.Value.Inventory, InventoryType.MainMenu, new Vector2w()));
+                    user.Value.SendMsg(new MsgServerInventory(user.Key, user.Value.Inventory, InventoryType.storage, new Vector2w()));
                 }
 
                 string fn = "data/work/" + user.Key + ".txt";
@@ -1223,7 +1223,7 @@ namespace ZServer.Game.UnitMgr
                             int itemId = int.Parse(rr[0]);
                             int itemCount = int.Parse(rr[1]);
 
-                            ZData.ItemInfoItem iii = ZData.GameData.itemInfo[itemId];
+                            ItemInfoItem iii = ZData.GameData.itemInfo[itemId];
                             ZData.Item rewardItem = new ZData.Item(itemId, itemCount, iii.Life() + Data.serverTime);
                             user.Value.Inventory.AddItem(rewardItem);
                         }
@@ -1232,7 +1232,7 @@ namespace ZServer.Game.UnitMgr
                     sr.Close();
                     System.IO.File.Delete(fn);
 
-                    user.Value.SendMsg(new MsgServerInventory(user.Key, user.Value.Inventory, InventoryType.MainMenu, new Vector2w()));
+                    user.Value.SendMsg(new MsgServerInventory(user.Key, user.Value.Inventory, InventoryType.storage, new Vector2w()));
                 }
             }
         }
@@ -1261,7 +1261,7 @@ namespace ZServer.Game.UnitMgr
 
                 if (unit.IsAutoCure())
                 {
-                    ZData.UnitParam hp = unit.GetParam(ZData.UnitParamType.Health);
+                    ZData.UnitParam hp = unit.GetParam(ZData.UnitParamType.health);
 
                     if (hp.val < hp.valMax / 2)
                     {
@@ -1271,7 +1271,7 @@ namespace ZServer.Game.UnitMgr
 
                 if (unit.IsAutoEnergy())
                 {
-                    ZData.UnitParam en = unit.GetParam(ZData.UnitParamType.Energy);
+                    ZData.UnitParam en = unit.GetParam(ZData.UnitParamType.energy);
 
                     if (en.val < 10)
                     {
@@ -1281,7 +1281,7 @@ namespace ZServer.Game.UnitMgr
 
                 if (unit.IsAutoOxygen())
                 {
-                    ZData.UnitParam ox = unit.GetParam(ZData.UnitParamType.Oxygen);
+                    ZData.UnitParam ox = unit.GetParam(ZData.UnitParamType.oxygen);
 
                     if (ox.val < 0.2)
                     {
@@ -1313,7 +1313,7 @@ namespace ZServer.Game.UnitMgr
                     for (int b = 0; b < item.ext.mixture.Buffs.Count; b++)
                     {
                         BuffInfo bi = item.ext.mixture.Buffs[b];
-                        if (bi.state == ZData.BuffType.Health && bi.val > 0)
+                        if (bi.state == ZData.BuffType.health && bi.val > 0)
                         {
                             d.inventoryManager.UseItem(unit, j);
                             return;
@@ -1340,7 +1340,7 @@ namespace ZServer.Game.UnitMgr
                     for (int b = 0; b < item.ext.mixture.Buffs.Count; b++)
                     {
                         BuffInfo bi = item.ext.mixture.Buffs[b];
-                        if (bi.state == ZData.BuffType.Energy && bi.val > 0)
+                        if (bi.state == ZData.BuffType.energy && bi.val > 0)
                         {
                             d.inventoryManager.UseItem(unit, j);
                             return;
@@ -1397,7 +1397,7 @@ namespace ZServer.Game.UnitMgr
             if (clanUser == null)
                 return;
 
-            if (clanUser.role == ZData.ClanRole.Foreigner || clanUser.role == ZData.ClanRole.Newcomer) // read only
+            if (clanUser.role == ZData.ClanRole.foreigner || clanUser.role == ZData.ClanRole.user) // read only
                 return;
 
             if (clan.clanPoint < t.cost)

@@ -29,7 +29,7 @@ namespace ZServer.Game.UnitMgr
             for (int i = 0; i < GameData.blockInfo.items.Count; i++)
             {
                 BlockInfoItem item = GameData.blockInfo.items[i];
-                if (item.IsLandType(LandType.METEORITE))
+                if (item.IsLandType(LandType.meteorite))
                 {
                     var itemId = item.levels[0].res[0].id;
                     var rnd = item.oreRnd;
@@ -82,9 +82,9 @@ namespace ZServer.Game.UnitMgr
                 UpdateMove(dt, d.spaceUnitsList[i]);
 
                 // auto reload 
-                if (d.spaceUnitsList[i].userId != 0 && d.spaceUnitsList[i].action == ZData.SpaceAction.SHOT && d.spaceUnitsList[i].timeReload <= 0f)
+                if (d.spaceUnitsList[i].userId != 0 && d.spaceUnitsList[i].action == ZData.SpaceAction.shot && d.spaceUnitsList[i].timeReload <= 0f)
                 {
-                    SpaceAction(d.spaceUnitsList[i].userId, d.spaceUnitsList[i].targetId, ZData.SpaceAction.SHOT);
+                    SpaceAction(d.spaceUnitsList[i].userId, d.spaceUnitsList[i].targetId, ZData.SpaceAction.shot);
                 }
 
 
@@ -323,12 +323,12 @@ namespace ZServer.Game.UnitMgr
                 double deltaSpeed = System.Math.Abs(spaceUnit.speed - speed);
                 float energy = Util.GetEnergySpeed(unit.box, (float)deltaSpeed);
 
-                if (d.GetClanFactorPositive(unit.userId, ClanSlotType.FUEL))
+                if (d.GetClanFactorPositive(unit.userId, ClanSlotType.pilot))
                 {
                     energy /= 2;
                 }
 
-                if (d.GetClanFactorNegative(unit.userId, ClanSlotType.FUEL))
+                if (d.GetClanFactorNegative(unit.userId, ClanSlotType.pilot))
                 {
                     energy *= 2;
                 }
@@ -386,12 +386,12 @@ namespace ZServer.Game.UnitMgr
             {
                 RocketEngineInfo rocketEngineInfo = Util.GetRocketEngineInfo(unit.box);
                 float energy = rocketEngineInfo.kEnergyRotation;
-                if (d.GetClanFactorPositive(unit.userId, ClanSlotType.FUEL))
+                if (d.GetClanFactorPositive(unit.userId, ClanSlotType.pilot))
                 {
                     energy /= 2;
                 }
 
-                if (d.GetClanFactorNegative(unit.userId, ClanSlotType.FUEL))
+                if (d.GetClanFactorNegative(unit.userId, ClanSlotType.pilot))
                 {
                     energy *= 2;
                 }
@@ -683,7 +683,7 @@ namespace ZServer.Game.UnitMgr
 
             // ищем цель
             SpaceUnit targetUnit = null;
-            if (action != ZData.SpaceAction.USE_BOOSTER)
+            if (action != ZData.SpaceAction.booster)
             {
                 if (!d.spaceUnits.ContainsKey(targetId))
                 {
@@ -696,9 +696,9 @@ namespace ZServer.Game.UnitMgr
 
             switch (action)
             {
-                case(ZData.SpaceAction.NONE):
+                case(ZData.SpaceAction.not):
                     break;
-                case(ZData.SpaceAction.SHOT):
+                case(ZData.SpaceAction.shot):
                     // рандом
                     float accuracy =  unit.GetAccuracy();
 
@@ -706,12 +706,12 @@ namespace ZServer.Game.UnitMgr
                     // personal update 
                     d.SendMsg(unit.userId, new MsgServerTransportEquipment(unit.userId, unit.id, unit.box.transport));
                     break;
-                case(ZData.SpaceAction.LOOT):
+                case(ZData.SpaceAction.loot):
                     // собрать/получить
                     Loot(unit, spaceUnit, targetUnit);
                     d.SendMsg(unit.userId, new MsgServerUnitBox(unit.userId, unit.id, unit.box));
                     break;
-                case (ZData.SpaceAction.USE_BOOSTER):
+                case (ZData.SpaceAction.booster):
                     // ускоритель 
                     UseBooster(unit, spaceUnit);
                     d.SendMsg(unit.userId, new MsgServerTransportEquipment(unit.userId, unit.id, unit.box.transport));
@@ -726,7 +726,7 @@ namespace ZServer.Game.UnitMgr
         /// </summary>
         private void Loot(Unit unit, SpaceUnit spaceUnit, SpaceUnit targetUnit)
         {
-            spaceUnit.action = ZData.SpaceAction.NONE;
+            spaceUnit.action = ZData.SpaceAction.not;
 
             if (targetUnit.box.type != 107) return;
 
@@ -793,7 +793,7 @@ namespace ZServer.Game.UnitMgr
         /// <param name="targetUnit"></param>
         private void SpaceShot(Unit unit, SpaceUnit spaceUnit, float accuracy, SpaceUnit targetUnit)
         {
-            spaceUnit.action = ZData.SpaceAction.NONE;
+            spaceUnit.action = ZData.SpaceAction.not;
 
             // user 
             if (targetUnit.userId != 0)
@@ -829,12 +829,12 @@ namespace ZServer.Game.UnitMgr
             // попал 
             if (d.Range(0f, 100f) < accuracy)
                 res = d.Range(damage*0.5f, damage*1.5f);
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.FUEL))
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.pilot))
             {
                 res *= 2;
             }
 
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.FUEL))
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.pilot))
             {
                 res /= 2;
             }
@@ -892,7 +892,7 @@ namespace ZServer.Game.UnitMgr
 
             // параметры 
             spaceUnit.targetId = targetUnit.id;
-            spaceUnit.action = ZData.SpaceAction.SHOT;
+            spaceUnit.action = ZData.SpaceAction.shot;
         }
 
         /// <summary>
@@ -1130,7 +1130,7 @@ namespace ZServer.Game.UnitMgr
         /// <param name="spaceUnit"></param>
         public void UseBooster(Unit unit, SpaceUnit spaceUnit)
         {
-            spaceUnit.action = ZData.SpaceAction.NONE;
+            spaceUnit.action = ZData.SpaceAction.not;
             if (spaceUnit.isBoost)
             {
                 return;
@@ -1298,7 +1298,7 @@ namespace ZServer.Game.UnitMgr
             station.count--;
             if (station.count <= 0) unit.Inventory.Remove(station);
 
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.NONE, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
 
 
@@ -1313,13 +1313,13 @@ namespace ZServer.Game.UnitMgr
             {
                 id = SpaceGameInfo.GetCurObjectId(),
                 name = starSystem.GetName(),
-                type = SpaceObjectType.PLANET,
-                landType = LandType.PLANET,
+                type = SpaceObjectType.station,
+                landType = LandType.station,
                 size = new Vector2w(8, 8),
                 constantlyActive = false,
                 position = new Vector2d(spaceUnit.pos),
                 waterPercent = 0f,
-                typeView = starSystem.GetTypeView(LandType.PLANET),
+                typeView = starSystem.GetTypeView(LandType.station),
                 color = d.Range(0, 100),
                 starId = starId,
                 userId = userId

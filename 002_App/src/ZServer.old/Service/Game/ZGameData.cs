@@ -147,7 +147,7 @@ namespace ZServer.Game
 			{
 				for (int i = 0; i < 20; i++) seedManager.UpdateSeeds();
 				resourceManager.PreInitOil();
-                if (spaceObject.landType != LandType.Asteroid)
+                if (spaceObject.landType != LandType.asteroid)
                 {
                     resourceManager.PreInitMountains();
                     resourceManager.PreInitResources();
@@ -538,7 +538,7 @@ namespace ZServer.Game
 
 		public long GetUserLevel(Unit unit)
 		{
-			var param1 = unit.GetParam(UnitParamTypeLong.sumLevel);
+			var param1 = unit.GetParam(UnitParamTypeLong.level);
 			return param1.val;
 		}
 
@@ -588,9 +588,9 @@ namespace ZServer.Game
 		}
 		public bool IsOxygenMap()
 		{
-			if (spaceObject.landType == LandType.earth) return true;
-			if (spaceObject.landType == LandType.forest) return true;
-			if (spaceObject.landType == LandType.Asteroid) return true;
+			if (spaceObject.landType == LandType.moderate) return true;
+			if (spaceObject.landType == LandType.jungle) return true;
+			if (spaceObject.landType == LandType.asteroid) return true;
 			return false;
 		}
 
@@ -623,7 +623,7 @@ namespace ZServer.Game
 
 		public float GetActionExp(Unit unit)
 		{
-			return GameConst.GetActionExp(unit.GetParam(UnitParamTypeLong.sumLevel).val);
+			return GameConst.GetActionExp(unit.GetParam(UnitParamTypeLong.level).val);
 		}
 
 		public void UserUpdateFriend(User user)
@@ -680,8 +680,8 @@ namespace ZServer.Game
 
 		public bool IsNoRobotMap()
 		{
-			if (spaceObject.landType == LandType.Experimental) return true;
-			if (spaceObject.landType == LandType.AsteroidExp) return true;
+			if (spaceObject.landType == LandType.experimental) return true;
+			if (spaceObject.landType == LandType.experimental) return true;
 			return false;
 		}
 
@@ -702,7 +702,7 @@ namespace ZServer.Game
 			if (user == null) return;
 			if (user.missions.Count == 0) return;
 			if (user.missions[0].type != missionType) return;
-			if (missionType != MissionType.resourceFinder)
+			if (missionType != MissionType.killBot)
 				if (user.missions[0].itemType != itemType) return;
 
 			user.missions[0].countDone++;
@@ -716,7 +716,7 @@ namespace ZServer.Game
 			if (user.missions.Count > 0)
 				SendMsg(user.id, new MsgServerMission(user.id, user.missions[0]));
 			else
-				SendMsg(user.id, new MsgServerSignal(userId, ServerSignalType.missionFinish));
+				SendMsg(user.id, new MsgServerSignal(userId, ServerSignalType.missionComplete));
 		}
 	}
 	public class SpecialMsg

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ZData;
 using ZServer.Game.Global;
-using ZServer.Game.Logic;
 
 namespace ZServer.Game.UnitMgr
 {
@@ -103,7 +102,7 @@ namespace ZServer.Game.UnitMgr
             bool isDirt = item.type == 207;
             if (!isTallow && !isDirt) return;
 
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;
@@ -118,7 +117,7 @@ namespace ZServer.Game.UnitMgr
 
             item.count--;
             if (item.count <= 0) unit.Inventory.Remove(item);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             long exp = (long)(unit.lastTimeAction * 2 * d.GetActionExp(unit));
             d.paramManager.UnitAddExp(unit, exp);
@@ -132,7 +131,7 @@ namespace ZServer.Game.UnitMgr
         bool IsTerraforming(Unit unit, Vector2w pos)
         {
             if (!d.IsOxygenMap()) return false;
-            if (d.spaceObject.landType==LandType.spaceRock) return false;
+            if (d.spaceObject.landType==LandType.station) return false;
             Item item = unit.Inventory.GetEquipItem();
             if (item == null) return false;
 
@@ -142,7 +141,7 @@ namespace ZServer.Game.UnitMgr
             bool isDirt = item.type == 207;
             if (!isTallow && !isDirt) return false;
 
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return false;
@@ -200,7 +199,7 @@ namespace ZServer.Game.UnitMgr
 
             
 
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.arable))
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.farm))
             {
                 for(int x = 0; x < 3; x++)
                 {
@@ -214,7 +213,7 @@ namespace ZServer.Game.UnitMgr
                             if (item.count <= 0)
                             {
                                 unit.Inventory.Remove(item);
-                                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                                 return;
                             }
                         }
@@ -226,15 +225,15 @@ namespace ZServer.Game.UnitMgr
                 item.count--;
                 if (item.count <= 0) unit.Inventory.Remove(item);
 
-                if (d.GetClanFactorNegative(unit.userId, ClanSlotType.arable) && d.Range(0, 100) < 50)
+                if (d.GetClanFactorNegative(unit.userId, ClanSlotType.farm) && d.Range(0, 100) < 50)
                 {
-                    d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                    d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                     return;
                 }
 
                 SetPlant(unit, item, pos);
             }
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         private void SetPlant(Unit unit, Item item, Vector2w pos)
@@ -262,7 +261,7 @@ namespace ZServer.Game.UnitMgr
             if (string.IsNullOrEmpty(GameData.itemInfo[item.type].plant)) return false;
 
             //есть ли доступ
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.arable))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.farm))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return false;
@@ -296,15 +295,15 @@ namespace ZServer.Game.UnitMgr
             if (item == null) return;
             if (GameData.itemInfo[item.type].ToolType != Tool.hoe) return;
 
-            int prDecDurab = d.GetClanFactorNegative(unit.userId, ClanSlotType.arable)? 100:50;
+            int prDecDurab = d.GetClanFactorNegative(unit.userId, ClanSlotType.farm)? 100:50;
             if (d.Range(0, 100) < prDecDurab && unit.DecDurabilityTool())
             {
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
             
             Vector2w pos = unit.actionPos;
 
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.arable))
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.farm))
             {
                 for (int x = 0; x < 3; x++)
                 {
@@ -345,7 +344,7 @@ namespace ZServer.Game.UnitMgr
         {
             if (!d.map.IsMap(pos)) return false;
             if (!d.IsOxygenMap()) return false;
-            if (d.spaceObject.landType == LandType.spaceRock) return false;
+            if (d.spaceObject.landType == LandType.station) return false;
 
             if (d.map.IsBlock(pos)) return false;
             if (d.map.IsGrass(pos)) return false;
@@ -355,7 +354,7 @@ namespace ZServer.Game.UnitMgr
             if (GameData.itemInfo[item.type].ToolType != Tool.hoe) return false;
 
             //есть ли доступ
-            if (!d.actionManager.IsActionMap(pos, unit.userId, FriendAccessType.arable))
+            if (!d.actionManager.IsActionMap(pos, unit.userId, FriendAccessType.farm))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return false;
@@ -367,12 +366,12 @@ namespace ZServer.Game.UnitMgr
         {
             if (d.Range(0, 100) < 50 && unit.DecDurabilityTool())
             {
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
             
             if (!d.map.IsMap(pos)) return;
                         
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, d.map.Cells[pos.x, pos.y].underground, InventoryType.undergroundInventory, pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, d.map.Cells[pos.x, pos.y].underground, InventoryType.underground, pos));
         }
 
         bool IsShovel(Unit unit, Vector2w pos)
@@ -405,8 +404,8 @@ namespace ZServer.Game.UnitMgr
 
         public void BreakAction(Unit unit)
         {
-            unit.actionType = UnitActionType.none;
-            d.SendMsg(unit.userId, new MsgServerSignal(unit.userId, ServerSignalType.stopAction));
+            unit.actionType = UnitActionType.not;
+            d.SendMsg(unit.userId, new MsgServerSignal(unit.userId, ServerSignalType.breakAction));
         }
 
         bool IsExitBox(Unit unit, Vector2w pos)
@@ -460,8 +459,8 @@ namespace ZServer.Game.UnitMgr
             float speed = unit.GetSpeedAction();
             exp /= speed;
 
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.time)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.time)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
 
             float solarPanel = GetMapEnergy(unit);
             float energy = exp*Data.config.energyBreak * solarPanel;
@@ -471,7 +470,7 @@ namespace ZServer.Game.UnitMgr
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "not_enough_energy"));
                 return;
             }
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;            
@@ -480,7 +479,7 @@ namespace ZServer.Game.UnitMgr
 
             unit.Break(pos, Data.serverTime, exp);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.breaking, exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.breakBlock, exp, pos));
         }
 
         bool IsBreak(Unit unit, Vector2w pos)
@@ -515,7 +514,7 @@ namespace ZServer.Game.UnitMgr
                 if (!d.moveManager.IsAttachBox(unit, pos)) return false;
             }
 
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return false;
@@ -541,7 +540,7 @@ namespace ZServer.Game.UnitMgr
 
 
             Tool tool = unit.GetTool();
-            if (tool != Tool.none && unit.Inventory.equipItem != -1)
+            if (tool != Tool.hand && unit.Inventory.equipItem != -1)
             {
                 ItemInfoItem item = GameData.itemInfo[unit.Inventory.GetEquipItem().type];
                 exp /= item.accelerationMining;
@@ -559,7 +558,7 @@ namespace ZServer.Game.UnitMgr
                                 eItem.count--;
                                 if (eItem.count <= 0) unit.Inventory.Remove(eItem);
                                 tItem.extData += (ulong)GameData.itemInfo[eItem.type].energy;
-                                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                                 break;
                             }
                         }
@@ -576,8 +575,8 @@ namespace ZServer.Game.UnitMgr
 
             float speed = unit.GetSpeedAction();
             exp /= speed;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.time)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.time)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
 
             float solarPanel = GetMapEnergy(unit);
             float energy = exp * Data.config.energyMining * solarPanel;
@@ -621,7 +620,7 @@ namespace ZServer.Game.UnitMgr
             if (block == null) return false;
             if (block.res.Count == 0) return false;
 
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.research))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.mining))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_mining_enemy_land"));
                 return false;
@@ -646,7 +645,7 @@ namespace ZServer.Game.UnitMgr
 
             if (!unit.AutoEquipTool(tool)) return false;
 
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             return true;
         }
@@ -671,7 +670,7 @@ namespace ZServer.Game.UnitMgr
 
             //строим  
             BlockInfoItem block = GameData.blockInfo[GameData.itemInfo[item.type].build];
-            if (block.id == 179 && d.spaceObject.landType == LandType.spaceRock)
+            if (block.id == 179 && d.spaceObject.landType == LandType.station)
                 return false;
 
             if (block.mapLevel == 1 && d.map.IsBlock(pos)) return false;
@@ -682,7 +681,7 @@ namespace ZServer.Game.UnitMgr
             }
             if (block.mapLevel == 2 && d.map.IsBox(pos)) return false;
             if (d.map.Cells[pos.x, pos.y].Ground != GameData.itemInfo[item.type].buildPlace) return false;
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_build_enemy_land"));
                 return false;
@@ -699,7 +698,7 @@ namespace ZServer.Game.UnitMgr
 
                     if (user.friends.ContainsKey(uId))
                     {
-                        FriendAccess fa = user.friends[uId].accesses.Find(f => f.type == FriendAccessType.block);
+                        FriendAccess fa = user.friends[uId].accesses.Find(f => f.type == FriendAccessType.build);
                         if (fa != null && fa.isAccess) flag = true;
                     }
                     if (!flag)
@@ -744,7 +743,7 @@ namespace ZServer.Game.UnitMgr
                     return;
                 }
                 Unit unit = d.unitList[curUnitUpdate];
-                if (unit.actionType != UnitActionType.none)
+                if (unit.actionType != UnitActionType.not)
                 {
                     if (unit.timeEndAction <= Data.serverTime)
                     {
@@ -766,7 +765,7 @@ namespace ZServer.Game.UnitMgr
         {
             switch (unit.actionType)
             {
-                case UnitActionType.none:
+                case UnitActionType.not:
                     break;
                 case UnitActionType.build:
                     Tools.CallFuncUnit(CompleteBuild, unit, d.GetMapId());
@@ -774,10 +773,10 @@ namespace ZServer.Game.UnitMgr
                 case UnitActionType.mining:
                     CompleteMining(unit, unit.isShiftMining);
                     break;
-                case UnitActionType.kraft:
+                case UnitActionType.craft:
                     Tools.CallFuncUnit(CompleteCraft, unit, d.GetMapId());
                     break;
-                case UnitActionType.breaking:
+                case UnitActionType.breakBlock:
                     Tools.CallFuncUnit(CompleteBreak, unit, d.GetMapId());
                     break;
                 case UnitActionType.arable:
@@ -804,7 +803,7 @@ namespace ZServer.Game.UnitMgr
                 case UnitActionType.breakRobot:
                     Tools.CallFuncUnit(CompleteBreakRobot, unit, d.GetMapId());
                     break;
-                case UnitActionType.telexport:
+                case UnitActionType.teleport:
                     Tools.CallFuncUnit(CompleteTeleport, unit, d.GetMapId());
                     break;
                 default:
@@ -829,9 +828,9 @@ namespace ZServer.Game.UnitMgr
             if (!GameData.itemInfo[item.type].isBreak) return;
             if (d.Range(0, 100) < 50 && unit.DecDurabilityTool())
             {
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
-            if (!IsActionMap(unit.actionPos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(unit.actionPos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;
@@ -887,7 +886,7 @@ namespace ZServer.Game.UnitMgr
                 int craftId = unit.AddItem(224, 1, Data.serverTime + GameData.itemInfo[224].Life(), out item);
                 if (craftId != -1)
                 {
-                    d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.itemInventory, unit.pos));
+                    d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.unit, unit.pos));
                 }
                 if (unit.craftItemCount > 0)
                 {
@@ -919,8 +918,8 @@ namespace ZServer.Game.UnitMgr
                 else
                 {
                     float timeKLife = 1;
-                    if (d.GetClanFactorPositive(unit.userId, ClanSlotType.time)) timeKLife = 2;
-                    if (d.GetClanFactorNegative(unit.userId, ClanSlotType.time)) timeKLife = 0.5f;
+                    if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) timeKLife = 2;
+                    if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) timeKLife = 0.5f;
 
                     if (unit.Inventory.DeleteItemsCraft(GameData.craftInfo[unit.craftItemId]))
                     {
@@ -939,9 +938,9 @@ namespace ZServer.Game.UnitMgr
                                 }
                             }
 
-                            d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.itemInventory, unit.pos));
+                            d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.unit, unit.pos));
                         }
-                        d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                        d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                     }
                     else
                     {
@@ -990,7 +989,7 @@ namespace ZServer.Game.UnitMgr
                 int craftId = unit.AddItem(224, 1, Data.serverTime + GameData.itemInfo[224].Life(), out item);
                 if(craftId != -1)
                 {
-                    d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.itemInventory, unit.pos));
+                    d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.unit, unit.pos));
                 }
                 if (!block.IsEmpty())
                 {
@@ -1012,7 +1011,7 @@ namespace ZServer.Game.UnitMgr
                 int mapLevel = GameData.blockInfo[block.type].mapLevel;
 
                 int iCount = 1;
-                if (tool != Tool.none)
+                if (tool != Tool.hand)
                 {
                     Item item = unit.Inventory.GetEquipItem();
                     if (item == null) return;
@@ -1031,11 +1030,11 @@ namespace ZServer.Game.UnitMgr
                     int craftId = unit.AddItem(resItemId, outRes, Data.serverTime + GameData.itemInfo[resItemId].Life(), out item);
                     if (craftId != -1)
                     {
-                        d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.itemInventory, unit.pos));
-                        int prDecDurab = d.GetClanFactorNegative(unit.userId, ClanSlotType.arable) ? 100 : 50;
+                        d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.unit, unit.pos));
+                        int prDecDurab = d.GetClanFactorNegative(unit.userId, ClanSlotType.farm) ? 100 : 50;
                         if (d.Range(0, 100) < prDecDurab && unit.DecDurabilityTool())
                         {
-                            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                         }
                     }
                     else
@@ -1086,7 +1085,7 @@ namespace ZServer.Game.UnitMgr
                 if (resItemId == 4)
                 {
                     User user = d.GetUser(unit.userId);
-                    if (user != null) d.CheckMission(user, MissionType.irondig);
+                    if (user != null) d.CheckMission(user, MissionType.getTree);
                 }
 
                 d.CheckDayMissing(unit.userId, MissionType.mining, resItemId);
@@ -1097,18 +1096,18 @@ namespace ZServer.Game.UnitMgr
 
         public void DamageUnitMoss(Unit unit, float maxDmg)
         {
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.arable)) return;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.arable)) maxDmg *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.farm)) return;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.farm)) maxDmg *= 2;
             d.battleManager.DamageUnit(unit, d.Range(1f, maxDmg), "moss");
             if (d.Range(0, 100) < 20)
             {
                 double v = d.Range(60, 300);
-                unit.AddForceBuff(new Buff() { state = BuffType.stateImobilize, val = d.Range(0.3f, 0.6f), time = Data.serverTime + v }, v);
+                unit.AddForceBuff(new Buff() { state = BuffType.speedMove, val = d.Range(0.3f, 0.6f), time = Data.serverTime + v }, v);
             }
             if (d.Range(0, 100) < 20)
             {
                 double v = d.Range(60, 300);
-                unit.AddForceBuff(new Buff() { state = BuffType.stateSnotty, val = d.Range(0.3f, 0.6f), time = Data.serverTime + v }, v);
+                unit.AddForceBuff(new Buff() { state = BuffType.snotty, val = d.Range(0.3f, 0.6f), time = Data.serverTime + v }, v);
             }
             d.SendMsg(unit.userId, new MsgServerBuffs(unit.userId, unit.buffs));
         }
@@ -1126,7 +1125,7 @@ namespace ZServer.Game.UnitMgr
 
             item.count--;
             if (item.count <= 0) unit.Inventory.Remove(item);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             Vector2w pos = unit.actionPos;
 
@@ -1160,22 +1159,22 @@ namespace ZServer.Game.UnitMgr
                 if (GameData.blockInfo[bi.id].isBed)
                 {
                     User user = d.GetUser(unit.userId);
-                    if (user != null) d.CheckMission(user, MissionType.bed);
+                    if (user != null) d.CheckMission(user, MissionType.setBed);
                 }
                 else if (GameData.blockInfo[bi.id].machine == "furnace")
                 {
                     User user = d.GetUser(unit.userId);
-                    if (user != null) d.CheckMission(user, MissionType.furnace);
+                    if (user != null) d.CheckMission(user, MissionType.setFurnace);
                 }
                 else if (GameData.blockInfo[bi.id].isCar)
                 {
                     User user = d.GetUser(unit.userId);
-                    if (user != null) d.CheckMission(user, MissionType.manuBuild);
+                    if (user != null) d.CheckMission(user, MissionType.createCar);
                 }
                 else if (bi.id == 14)
                 {
                     User user = d.GetUser(unit.userId);
-                    if (user != null) d.CheckMission(user, MissionType.drill);
+                    if (user != null) d.CheckMission(user, MissionType.buildBoat);
                 }
 
                 d.CheckDayMissing(unit.userId, MissionType.build, bi.id);
@@ -1260,7 +1259,7 @@ namespace ZServer.Game.UnitMgr
                 Block block = d.map.GetBlock(pos);
                 if (block == null) return;
                 if (GameData.blockInfo[block.type].workbench != GameData.craftInfo[itemId].workbench) return;
-                if (!IsActionMap(pos, userId, FriendAccessType.workbench))
+                if (!IsActionMap(pos, userId, FriendAccessType.craft))
                 {
                     d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_craft_enemy_workbench"));
                     return;
@@ -1285,8 +1284,8 @@ namespace ZServer.Game.UnitMgr
 
             float speed = unit.GetSpeedAction();
             exp /= speed;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.time)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.time)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
 
             float energy = GameData.craftInfo[itemId].time * Data.config.energyCraft;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
@@ -1312,7 +1311,7 @@ namespace ZServer.Game.UnitMgr
 
             unit.Craft(pos, Data.serverTime, exp, itemId, count);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.kraft, (float)exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)exp, pos));
         }
 
         public void SwitchBlock(uint userId, Vector2w pos)
@@ -1330,7 +1329,7 @@ namespace ZServer.Game.UnitMgr
             if (block == null) return;
             if (!GameData.blockInfo[block.type].isSwitch) return;
 
-            if (!IsActionMap(pos, userId, FriendAccessType.technology))
+            if (!IsActionMap(pos, userId, FriendAccessType.doors))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;
@@ -1425,7 +1424,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            if (!IsActionMap(pos, userId, FriendAccessType.workbench))
+            if (!IsActionMap(pos, userId, FriendAccessType.craft))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_craft_enemy_workbench"));
                 return;
@@ -1458,13 +1457,13 @@ namespace ZServer.Game.UnitMgr
 
             float speed = unit.GetSpeedAction();
             exp /= speed;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.time)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.time)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
             unit.Culinary(pos, Data.serverTime, exp, itemId, count);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.kraft, (float)exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)exp, pos));
         }
 
         void CompleteCulinary(Unit unit)
@@ -1484,15 +1483,15 @@ namespace ZServer.Game.UnitMgr
 
             int count = 1;
             int dbl = unit.GetDoubleItem();
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.cooking)) dbl *= 20;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.farm)) dbl *= 20;
             if (dbl > 0 && d.Range(0, 100) < dbl)
             {
                 count = 2;
             }
 
             float timeKLife = 1;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.cooking)) timeKLife = 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.cooking)) timeKLife = 0.5f;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.farm)) timeKLife = 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.farm)) timeKLife = 0.5f;
             Item item = CreateCulinaryItem(unit.culinaryItemId, timeKLife, count);
 
             if (item == null)
@@ -1502,7 +1501,7 @@ namespace ZServer.Game.UnitMgr
                     unit.Inventory.DeleteItem(unit.culinaryItemId[i], 1);
                 }
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "error_recipe"));
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                 d.SendMsg(unit.userId, new MsgServerCulinaryResult(unit.userId, 0, new GroupGenes(), unit.culinaryItemId));
                 return;
             }
@@ -1521,9 +1520,9 @@ namespace ZServer.Game.UnitMgr
                 }
 
                 Item itemAdd=new Item();
-                int craftId = unit.Inventory.AddItem(item, ref itemAdd);
-                d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, itemAdd, InventoryType.itemInventory, unit.pos));
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                int craftId = unit.Inventory.AddItem(item, out itemAdd);
+                d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, itemAdd, InventoryType.unit, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
                 long exp = (long)(unit.lastTimeAction * 2 * d.GetActionExp(unit));
                 d.paramManager.UnitAddExp(unit, exp);
@@ -1535,7 +1534,7 @@ namespace ZServer.Game.UnitMgr
 
                 d.map.AddPollution(GameConst.pollutionCraft);
                 User user = d.GetUser(unit.userId);
-                if (user != null) d.CheckMission(user, MissionType.culinary);
+                if (user != null) d.CheckMission(user, MissionType.createCulinary);
             }
         }
 
@@ -1599,7 +1598,7 @@ namespace ZServer.Game.UnitMgr
             shop.price.Add(new ShopCost() { itemId = priceType, count = priceCount });
 
             d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         public void ShopRemoveItem(uint userId, Vector2w pos, int itemIndex)
@@ -1628,7 +1627,7 @@ namespace ZServer.Game.UnitMgr
             shop.price.RemoveAt(itemIndex);
 
             d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         public void ShopBuyItem(uint userId, Vector2w pos, int itemIndex)
@@ -1660,7 +1659,7 @@ namespace ZServer.Game.UnitMgr
             shop.price.RemoveAt(itemIndex);
 
             d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         public void RequestShop(uint userId, Vector2w pos)
@@ -1686,7 +1685,7 @@ namespace ZServer.Game.UnitMgr
             {
                 item.durability -= 0.5f;
                 if (item.durability <= 0) unit.Inventory.Remove(item);
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
         }
         public void StopAction(User user)
@@ -1721,7 +1720,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            if (!IsActionMap(pos, userId, FriendAccessType.workbench))
+            if (!IsActionMap(pos, userId, FriendAccessType.craft))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_craft_enemy_workbench"));
                 return;
@@ -1753,13 +1752,13 @@ namespace ZServer.Game.UnitMgr
 
             float speed = unit.GetSpeedAction();
             exp /= speed;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.time)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.time)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
             unit.Mixture(pos, Data.serverTime, exp, itemId, count);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.kraft, (float)exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)exp, pos));
         }
 
         void CompleteMixture(Unit unit)
@@ -1779,15 +1778,15 @@ namespace ZServer.Game.UnitMgr
 
             int count = 1;
             int dbl = unit.GetDoubleItem();
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.chemistry)) dbl *= 20;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.science)) dbl *= 20;
             if (dbl > 0 && d.Range(0, 100) < dbl)
             {
                 count = 2;
             }
 
             float timeKLife = 1;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.chemistry)) timeKLife = 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.chemistry)) timeKLife = 0.5f;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.science)) timeKLife = 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.science)) timeKLife = 0.5f;
             Item item = CreateMixtureItem(unit.culinaryItemId, timeKLife, count);
 
             if (item == null)
@@ -1797,7 +1796,7 @@ namespace ZServer.Game.UnitMgr
                     unit.Inventory.DeleteItem(unit.culinaryItemId[i], 1);
                 }
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "error_recipe"));
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                 return;
             }
 
@@ -1814,9 +1813,9 @@ namespace ZServer.Game.UnitMgr
                 }
 
                 Item iAdd = new Item();
-                int craftId = unit.Inventory.AddItem(item, ref iAdd);
-                d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, iAdd, InventoryType.itemInventory, unit.pos));
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                int craftId = unit.Inventory.AddItem(item, out iAdd);
+                d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, iAdd, InventoryType.unit, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
                 long exp = (long)(unit.lastTimeAction * 2 * d.GetActionExp(unit));
                 d.paramManager.UnitAddExp(unit, exp);
@@ -1828,7 +1827,7 @@ namespace ZServer.Game.UnitMgr
 
                 d.map.AddPollution(GameConst.pollutionCraft);
                 User user = d.GetUser(unit.userId);
-                if (user != null) d.CheckMission(user, MissionType.mixture);
+                if (user != null) d.CheckMission(user, MissionType.createMixture);
             }
         }
 
@@ -1871,7 +1870,7 @@ namespace ZServer.Game.UnitMgr
             Item item = unit.Inventory.GetEquipItem();
             if (item == null || item.type != 283) return;
 
-            if (!IsActionMap(pos, userId, FriendAccessType.block))
+            if (!IsActionMap(pos, userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_craft_enemy_workbench"));
                 return;
@@ -1916,7 +1915,7 @@ namespace ZServer.Game.UnitMgr
             block.health = GameData.blockInfo[block.type].levels[0].health;
             d.netUtil.SendAllUpdateBlock(pos, 2, block);
 
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
         }
 
@@ -1926,7 +1925,7 @@ namespace ZServer.Game.UnitMgr
             if (user == null) return;
             Unit unit = d.GetUnit(userId);
             if (unit == null) return;
-            if (d.spaceObject.landType != LandType.spaceRock) return;
+            if (d.spaceObject.landType != LandType.station) return;
             Item item = unit.Inventory.FindFirstItem(344);
             if (item == null) return;
             if (d.spaceObject.userId != userId) return;
@@ -1939,7 +1938,7 @@ namespace ZServer.Game.UnitMgr
             if (unit.Inventory.GetItemCount(344) < cntDel) return;
 
             unit.Inventory.DeleteItem(344, cntDel);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             d.world.ResizeMap(d.GetMapId(), new Vector2w(newSize.x * 8, newSize.y * 8));
             d.map.ResizeMap(new Vector2w(newSize.x * 8, newSize.y * 8));
@@ -2004,7 +2003,7 @@ namespace ZServer.Game.UnitMgr
                 if (!ClanBase.IsUserInClan(userId, user.clanId)) return;
             }
 
-            if (d.spaceObject.landType != LandType.spaceRock) return;
+            if (d.spaceObject.landType != LandType.station) return;
             if (d.spaceObject.velocity.Lenght() > 0) return;
 
 
@@ -2138,7 +2137,7 @@ namespace ZServer.Game.UnitMgr
                 if (!ClanBase.IsUserInClan(userId, user.clanId)) return;
             }
 
-            if (d.spaceObject.landType != LandType.spaceRock) return;
+            if (d.spaceObject.landType != LandType.station) return;
             if (d.spaceObject.velocity.Lenght() > 0) return;
 
             double lenght = (pos - d.spaceObject.position).Lenght();
@@ -2232,7 +2231,7 @@ namespace ZServer.Game.UnitMgr
             if (d.IsSpace) return;
             if (d.spaceObject.userId != userId) return;
 
-            if (d.spaceObject.landType != LandType.spaceRock) return;
+            if (d.spaceObject.landType != LandType.station) return;
             User user = d.GetUser(userId);
             if (user == null) return;
             Unit unit = d.GetUnit(userId);
@@ -2242,7 +2241,7 @@ namespace ZServer.Game.UnitMgr
                 return;
             }
             unit.DeleteMoney(500000);
-            d.SendMsg(user.id, new MsgServerInventory(user.id, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(user.id, new MsgServerInventory(user.id, unit.Inventory, InventoryType.unit, unit.pos));
 
             d.spaceObject.name = name;
             d.world.SetStationName(d.spaceObject.id, name);
@@ -2268,7 +2267,7 @@ namespace ZServer.Game.UnitMgr
                 drawingTables.Add(pos, -1);
             }
 
-            if (!IsActionMap(pos, userId, FriendAccessType.workbench))
+            if (!IsActionMap(pos, userId, FriendAccessType.craft))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_craft_enemy_workbench"));
                 return;
@@ -2326,7 +2325,7 @@ namespace ZServer.Game.UnitMgr
                 {
                     Item iAdd;
                     int craftId = unit.AddItem(itemId, 1, Data.serverTime + GameData.itemInfo[itemId].Life(), out iAdd);
-                    d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                    d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                     drawingTables[pos] = -1;
                     d.SendMsg(userId, new MsgServerDrawingTableState(userId, drawingTables[pos], pos));
                 }
@@ -2346,8 +2345,8 @@ namespace ZServer.Game.UnitMgr
             unit.StopAction();
             int state = drawingTables[unit.actionPos];
             int offsetPercent = 0;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.technology)) offsetPercent = 5;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.technology)) offsetPercent = -5;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.science)) offsetPercent = 5;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.science)) offsetPercent = -5;
 
             if (state == -1)
             {
@@ -2358,7 +2357,7 @@ namespace ZServer.Game.UnitMgr
                     return;
                 }
                 unit.Inventory.DeleteItem(359, 1);
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                 drawingTables[unit.actionPos] = CalcNewDrawing(state + 1, offsetPercent);
                 d.SendMsg(unit.userId, new MsgServerDrawingTableState(unit.userId, drawingTables[unit.actionPos], unit.actionPos));
             }
@@ -2426,7 +2425,7 @@ namespace ZServer.Game.UnitMgr
                 unit.Inventory.Remove(items[i]);
             }
             TerminalManager.AddItem(userId, items, costs);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             
             TerminalManager.RequestTerminal(user, userId);
 
@@ -2491,7 +2490,7 @@ namespace ZServer.Game.UnitMgr
             }
 
             TerminalManager.RemoveItem(userId, itemIndex);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             TerminalManager.RequestTerminal(user, userId);
         }
@@ -2538,7 +2537,7 @@ namespace ZServer.Game.UnitMgr
             TerminalManager.MoveItem(userTerminalId, unit, terminalItem.cost);
             TerminalManager.RemoveItem(userTerminalId, itemIndex);
 
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             TerminalManager.RequestTerminal(user, userTerminalId);
         }
@@ -2553,8 +2552,8 @@ namespace ZServer.Game.UnitMgr
             float speed = unit.GetSpeedAction();
             exp /= speed;
 
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.time)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.time)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
 
             float solarPanel = GetMapEnergy(unit);
             float energy = exp * Data.config.energyBreak * solarPanel;
@@ -2564,7 +2563,7 @@ namespace ZServer.Game.UnitMgr
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "not_enough_energy"));
                 return;
             }
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.workbench))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.craft))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;
@@ -2588,7 +2587,7 @@ namespace ZServer.Game.UnitMgr
             int itemIndex = unit.craftItemId;
             if (itemIndex < 0) return;
 
-            if (!d.actionManager.IsActionMap(pos, unit.userId, FriendAccessType.workbench))
+            if (!d.actionManager.IsActionMap(pos, unit.userId, FriendAccessType.craft))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;
@@ -2666,7 +2665,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             if (!flag)
                 d.actionManager.RecyclingItem(unit.userId, pos, itemIndex);
         }
@@ -2699,10 +2698,10 @@ namespace ZServer.Game.UnitMgr
             {
                 unit.Inventory.Remove(taItem);
             }
-            UnitParam param1 = targetUnit.GetParam(UnitParamType.eat);
+            UnitParam param1 = targetUnit.GetParam(UnitParamType.satiety);
             param1.val += GameData.itemInfo[taItem.type].BotEat();
 
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
             if (d.Range(0, 1f) < targetUnit.species.domestication)
             {
@@ -2719,7 +2718,7 @@ namespace ZServer.Game.UnitMgr
 
             if (IsBed(unit.pos)) return false;
 
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return false;
@@ -2743,8 +2742,8 @@ namespace ZServer.Game.UnitMgr
             float speed = unit.GetSpeedAction();
             exp /= speed;
 
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.time)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.time)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
 
             float solarPanel = GetMapEnergy(unit);
             float energy = exp * Data.config.energyBreak * solarPanel;
@@ -2754,7 +2753,7 @@ namespace ZServer.Game.UnitMgr
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "not_enough_energy"));
                 return;
             }
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;
@@ -2763,7 +2762,7 @@ namespace ZServer.Game.UnitMgr
 
             unit.BreakRobot(pos, Data.serverTime, exp);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.breaking, exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.breakBlock, exp, pos));
         }
 
         void CompleteBreakRobot(Unit unit)
@@ -2775,9 +2774,9 @@ namespace ZServer.Game.UnitMgr
             if (!GameData.itemInfo[item.type].isBreak) return;
             if (d.Range(0, 100) < 50 && unit.DecDurabilityTool())
             {
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
-            if (!IsActionMap(unit.actionPos, unit.userId, FriendAccessType.block))
+            if (!IsActionMap(unit.actionPos, unit.userId, FriendAccessType.build))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;
@@ -2838,7 +2837,7 @@ namespace ZServer.Game.UnitMgr
             Unit unit = d.GetUnit(userId);
             if (unit == null) return;
 
-            if (!IsActionMap(pos, unit.userId, FriendAccessType.workbench))
+            if (!IsActionMap(pos, unit.userId, FriendAccessType.craft))
             {
                 d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "no_accept_enemy_land"));
                 return;
@@ -2881,7 +2880,7 @@ namespace ZServer.Game.UnitMgr
             Item item = new Item(itemType, out_cnt, Data.serverTime + GameData.itemInfo[itemType].Life());
             unit.Inventory.AddItem(item);
 
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         public void UsePortal(Unit unit)
@@ -2892,7 +2891,7 @@ namespace ZServer.Game.UnitMgr
 
             float t = 10f;
             unit.Teleport(unit.pos, Data.serverTime, t);
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.telexport, t, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.teleport, t, unit.pos));
         }
 
         void CompleteTeleport(Unit unit)
@@ -2913,7 +2912,7 @@ namespace ZServer.Game.UnitMgr
             if (d.spaceObject.userId != userId) return;
             if (d.spaceObject.clanId != 0) return;
             
-            if (d.spaceObject.landType != LandType.spaceRock) return;
+            if (d.spaceObject.landType != LandType.station) return;
             User user = d.GetUser(userId);
             if (user == null) return;
             if (user.clanId == 0) return;
@@ -2929,7 +2928,7 @@ namespace ZServer.Game.UnitMgr
                 return;
             }
             unit.DeleteMoney(1000000);
-            d.SendMsg(user.id, new MsgServerInventory(user.id, unit.Inventory, InventoryType.itemInventory, unit.pos));
+            d.SendMsg(user.id, new MsgServerInventory(user.id, unit.Inventory, InventoryType.unit, unit.pos));
 
             d.world.SetStationClan(d.spaceObject.id, user.clanId);
             user.SendMsg(new MsgServerSpaceObject(user.id, d.spaceObject));

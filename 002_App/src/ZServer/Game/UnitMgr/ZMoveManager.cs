@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZData;
-using ZServer.Game.BattleMgr;
-using ZServer.Game.ParamMgr;
-using ZServer.Game.ActionMgr;
-using ZData.Utils;
 
 namespace ZServer.Game.UnitMgr
 {
@@ -73,7 +69,7 @@ namespace ZServer.Game.UnitMgr
                 return false;
             if (!isLongRoad && !rect.Contains(pos))
                 return false;
-            UnitParam paramMove = unit.GetParam(UnitParamType.Move);
+            UnitParam paramMove = unit.GetParam(UnitParamType.speedMove);
             if (paramMove.val < 0.1f)
                 return false;
             bool isLand = unit.IsMoveLand();
@@ -190,7 +186,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
             if (unit.box == null)
-                return unit.species.speedMove * unit.GetParam(UnitParamType.SpeedMove).val * unit.GetSpeedMoveBuff();
+                return unit.species.speedMove * unit.GetParam(UnitParamType.speedMove).val * unit.GetSpeedMoveBuff();
             else
             {
                 if (unit.box.transport != null)
@@ -499,11 +495,11 @@ namespace ZServer.Game.UnitMgr
 
         public void DamageUnitGas(Unit unit, float maxDmg)
         {
-            if (d.spaceObject.landType != LandType.m_400 && d.spaceObject.landType != LandType.m_401)
+            if (d.spaceObject.landType != LandType.acid && d.spaceObject.landType != LandType.fire)
             {
-                if (d.GetClanFactorPositive(unit.userId, ClanSlotType.HomeBase))
+                if (d.GetClanFactorPositive(unit.userId, ClanSlotType.battle))
                     return;
-                if (d.GetClanFactorNegative(unit.userId, ClanSlotType.HomeBase))
+                if (d.GetClanFactorNegative(unit.userId, ClanSlotType.battle))
                     maxDmg *= 2;
             }
             d.battleManager.DamageUnit(unit, d.Range(1f, maxDmg), "gas");
@@ -511,12 +507,12 @@ namespace ZServer.Game.UnitMgr
             if (d.Range(0, 100) < 20)
             {
                 timeN = d.Range(60, 300);
-                unit.AddForceBuff(new Buff() { state = BuffType.Poison, val = d.Range(0.3f, 0.6f), time = Data.serverTime + timeN }, timeN);
+                unit.AddForceBuff(new Buff() { state = BuffType.poison, val = d.Range(0.3f, 0.6f), time = Data.serverTime + timeN }, timeN);
             }
             if (d.Range(0, 100) < 20)
             {
                 timeN = d.Range(60, 300);
-                unit.AddForceBuff(new Buff() { state = BuffType.FrostBite, val = d.Range(0.3f, 0.6f), time = Data.serverTime + timeN }, timeN);
+                unit.AddForceBuff(new Buff() { state = BuffType.frostBite, val = d.Range(0.3f, 0.6f), time = Data.serverTime + timeN }, timeN);
             }
             d.SendMsg(unit.userId, new MsgServerBuffs(unit.userId, unit.buffs));
         }

@@ -24,14 +24,14 @@ namespace ZServer.Game.UnitMgr
             //расчет расстояния
             var r = pos.GetR(unit.pos);
 
-            if (!(inventoryTypeSource != InventoryType.personalContainer 
-                && inventoryTypeTarget != InventoryType.personalContainer
-                && inventoryTypeSource != InventoryType.undergroundStorage
-                && inventoryTypeTarget != InventoryType.undergroundStorage)
+            if (!(inventoryTypeSource != InventoryType.container 
+                && inventoryTypeTarget != InventoryType.container
+                && inventoryTypeSource != InventoryType.underground
+                && inventoryTypeTarget != InventoryType.underground)
                 || inventoryTypeSource == InventoryType.shop)
             {
                
-                if (!d.actionManager.IsActionMap(pos, userId, FriendAccessType.delete))
+                if (!d.actionManager.IsActionMap(pos, userId, FriendAccessType.container))
                 {
                     d.SendMsg(unit.userId, new MsgServerNotification(userId, "no_accept_enemy_land"));
                     return;
@@ -47,7 +47,7 @@ namespace ZServer.Game.UnitMgr
                     if (r != 0) return;
                 }
 
-                if (inventoryTypeSource == InventoryType.personalContainer)
+                if (inventoryTypeSource == InventoryType.container)
                 {
                     if (r != 1) return;
                 }
@@ -59,15 +59,15 @@ namespace ZServer.Game.UnitMgr
 
 
                 Inventory source = null;
-                if (inventoryTypeSource == InventoryType.personalContainer) source = map.Cells[pos.x, pos.y].containerInventory;
+                if (inventoryTypeSource == InventoryType.container) source = map.Cells[pos.x, pos.y].containerInventory;
                 else if (inventoryTypeSource == InventoryType.ground) source = map.Cells[pos.x, pos.y].groundInventory;
-                else if (inventoryTypeSource == InventoryType.undergroundStorage) source = map.Cells[pos.x, pos.y].underground;
-                else if(inventoryTypeSource == InventoryType.box)
+                else if (inventoryTypeSource == InventoryType.underground) source = map.Cells[pos.x, pos.y].underground;
+                else if(inventoryTypeSource == InventoryType.cargo)
                 {
                     if (unit.box != null && unit.box.transport != null) source = unit.box.transport.Inventory;
                 }
-                else if (inventoryTypeSource == InventoryType.user) source = user.Inventory;
-                else if (inventoryTypeSource == InventoryType.terminalStorage)
+                else if (inventoryTypeSource == InventoryType.storage) source = user.Inventory;
+                else if (inventoryTypeSource == InventoryType.terminal)
                 {
                     var terminal = TerminalManager.GetTerminal(userId);
                     if (terminal != null) source = terminal.storage;
@@ -78,7 +78,7 @@ namespace ZServer.Game.UnitMgr
                         && map.Cells[pos.x, pos.y].Block.shop != null)
                         source = map.Cells[pos.x, pos.y].Block.shop.storage;
                 }
-                else if (inventoryTypeSource == InventoryType.robot)
+                else if (inventoryTypeSource == InventoryType.robotInventory)
                 {
                     var robot = d.unitManager.GetUnitPos(pos);
 
@@ -113,8 +113,8 @@ namespace ZServer.Game.UnitMgr
             {
                 //проверка расстояния
                 {
-                    if (inventoryTypeTarget == InventoryType.user) return;
-                    if (inventoryTypeTarget == InventoryType.terminalStorage) return;
+                    if (inventoryTypeTarget == InventoryType.storage) return;
+                    if (inventoryTypeTarget == InventoryType.terminal) return;
                     if (inventoryTypeTarget == InventoryType.shop) return;
 
                     //только вплотную
@@ -123,12 +123,12 @@ namespace ZServer.Game.UnitMgr
                         if (r != 0) return;
                     }
 
-                    if (inventoryTypeTarget == InventoryType.personalContainer)
+                    if (inventoryTypeTarget == InventoryType.container)
                     {
                         if (r != 1) return;
                     }
 
-                    if (inventoryTypeTarget == InventoryType.undergroundStorage)
+                    if (inventoryTypeTarget == InventoryType.underground)
                     {
                         if (r != 1) return;
                     }
@@ -151,14 +151,14 @@ namespace ZServer.Game.UnitMgr
                                 UpdateClothes(unit);
 
                             }
-                            else if (inventoryTypeTarget == InventoryType.undergroundStorage)
+                            else if (inventoryTypeTarget == InventoryType.underground)
                             {
                                 map.AddUndergroundItem(pos, item);
                                 unit.Inventory.Remove(item);
                                 UpdateClothes(unit);
 
                             }
-                            else if (inventoryTypeTarget == InventoryType.personalContainer)
+                            else if (inventoryTypeTarget == InventoryType.container)
                             {
                                 var result = map.AddContainerItem(pos, item);
 
@@ -173,7 +173,7 @@ namespace ZServer.Game.UnitMgr
                                     break;
                                 }
                             }
-                            else if (inventoryTypeTarget == InventoryType.box)
+                            else if (inventoryTypeTarget == InventoryType.cargo)
                             {
                                 if (unit.box != null && unit.box.transport != null)
                                 {
@@ -189,7 +189,7 @@ namespace ZServer.Game.UnitMgr
                                     }
                                 }
                             }
-                            else if (inventoryTypeTarget == InventoryType.robot)
+                            else if (inventoryTypeTarget == InventoryType.robotInventory)
                             {
                                 var robot = d.unitManager.GetUnitPos(pos);
 
@@ -221,24 +221,24 @@ namespace ZServer.Game.UnitMgr
 
             if (!d.IsSpace) d.netUtil.SendAllUpdateCell(pos, map.Cells[pos.x, pos.y]);
 
-            d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+            d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
 
 
-            if (inventoryTypeSource == InventoryType.personalContainer || inventoryTypeTarget == InventoryType.personalContainer)
+            if (inventoryTypeSource == InventoryType.container || inventoryTypeTarget == InventoryType.container)
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, map.Cells[pos.x, pos.y].containerInventory, InventoryType.personalContainer, pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, map.Cells[pos.x, pos.y].containerInventory, InventoryType.container, pos));
             }
-            if (inventoryTypeSource == InventoryType.undergroundStorage || inventoryTypeTarget == InventoryType.undergroundStorage)
+            if (inventoryTypeSource == InventoryType.underground || inventoryTypeTarget == InventoryType.underground)
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, map.Cells[pos.x, pos.y].underground, InventoryType.undergroundStorage, pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, map.Cells[pos.x, pos.y].underground, InventoryType.underground, pos));
             }
-            if (inventoryTypeSource == InventoryType.box || inventoryTypeTarget == InventoryType.box)
+            if (inventoryTypeSource == InventoryType.cargo || inventoryTypeTarget == InventoryType.cargo)
             {
                 d.SendMsg(userId, new MsgServerUnitBox(userId, unit.id, unit.box));
             }
-            if (inventoryTypeSource == InventoryType.user || inventoryTypeTarget == InventoryType.user)
+            if (inventoryTypeSource == InventoryType.storage || inventoryTypeTarget == InventoryType.storage)
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, user.Inventory, InventoryType.user, pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, user.Inventory, InventoryType.storage, pos));
             }
 
             if (inventoryTypeSource == InventoryType.shop || inventoryTypeTarget == InventoryType.shop)
@@ -246,15 +246,15 @@ namespace ZServer.Game.UnitMgr
                 d.SendMsg(userId, new MsgServerInventory(userId, user.Inventory, InventoryType.shop, pos));
             }
 
-            if (inventoryTypeSource == InventoryType.terminalStorage || inventoryTypeTarget == InventoryType.terminalStorage)
+            if (inventoryTypeSource == InventoryType.terminal || inventoryTypeTarget == InventoryType.terminal)
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, user.Inventory, InventoryType.terminalStorage, pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, user.Inventory, InventoryType.terminal, pos));
             }
 
-            if (inventoryTypeSource == InventoryType.robot || inventoryTypeTarget == InventoryType.robot)
+            if (inventoryTypeSource == InventoryType.robotInventory || inventoryTypeTarget == InventoryType.robotInventory)
             {
                 var robot = d.unitManager.GetUnitPos(pos);
-                if (robot != null) d.SendMsg(userId, new MsgServerInventory(userId, robot.Inventory, InventoryType.robot, pos));
+                if (robot != null) d.SendMsg(userId, new MsgServerInventory(userId, robot.Inventory, InventoryType.robotInventory, pos));
             }
         }
 
@@ -282,7 +282,7 @@ namespace ZServer.Game.UnitMgr
             }
 
             UpdateClothes(unit);
-            d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+            d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
 
         }
 
@@ -306,7 +306,7 @@ namespace ZServer.Game.UnitMgr
             var r = pos.GetR(unit.pos);
             if (r != 1) return;
 
-            if (!d.actionManager.IsActionMap(pos, userId, FriendAccessType.delete))
+            if (!d.actionManager.IsActionMap(pos, userId, FriendAccessType.container))
             {
                 d.SendMsg(userId, new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
@@ -356,7 +356,7 @@ namespace ZServer.Game.UnitMgr
 
                 unit.Inventory.Remove(item);
                 UpdateClothes(unit);
-                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
                 d.SendMsg(userId, new MsgServerMachine(userId, machine, pos));
             }
         }
@@ -370,7 +370,7 @@ namespace ZServer.Game.UnitMgr
             var r = pos.GetR(unit.pos);
             if (r != 1) return;
 
-            if (!d.actionManager.IsActionMap(pos, userId, FriendAccessType.delete))
+            if (!d.actionManager.IsActionMap(pos, userId, FriendAccessType.container))
             {
                 d.SendMsg(userId, new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
@@ -411,7 +411,7 @@ namespace ZServer.Game.UnitMgr
                         machine.itemProduct = null;
                         break;
                 }
-                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
                 d.SendMsg(userId, new MsgServerMachine(userId, machine, pos));
             }
 
@@ -478,7 +478,7 @@ namespace ZServer.Game.UnitMgr
 
             if (GameData.itemInfo[item.type].eat > 0f)
             {
-                var param = unit.GetParam(UnitParamType.food);
+                var param = unit.GetParam(UnitParamType.satiety);
                 if (param.val + GameData.itemInfo[item.type].eat > param.valMax) return;
 
                 param.val += GameData.itemInfo[item.type].eat;
@@ -490,25 +490,25 @@ namespace ZServer.Game.UnitMgr
                 var gen = d.Range(0, 4);//выбираем случайный ген
                 if (gen == 0)
                 {
-                    var tempParam = unit.GetParam(UnitParamType.genPow);
+                    var tempParam = unit.GetParam(UnitParamType.genA);
                     tempParam.val += addEffect;
                     d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, tempParam));
                 }
                 else if (gen == 1)
                 {
-                    var tempParam = unit.GetParam(UnitParamType.genPlant);
+                    var tempParam = unit.GetParam(UnitParamType.genB);
                     tempParam.val += addEffect;
                     d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, tempParam));
                 }
                 else if (gen == 2)
                 {
-                    var tempParam = unit.GetParam(UnitParamType.genVital);
+                    var tempParam = unit.GetParam(UnitParamType.genC);
                     tempParam.val += addEffect;
                     d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, tempParam));
                 }
                 else if (gen == 3)
                 {
-                    var tempParam = unit.GetParam(UnitParamType.genSpeed);
+                    var tempParam = unit.GetParam(UnitParamType.genD);
                     tempParam.val += addEffect;
                     d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, tempParam));
                 }
@@ -522,7 +522,7 @@ namespace ZServer.Game.UnitMgr
 
                 if (eat > 0f)
                 {
-                    var param = unit.GetParam(UnitParamType.food);
+                    var param = unit.GetParam(UnitParamType.satiety);
                     if (param.val + eat > param.valMax) return;
 
                     param.val += eat;
@@ -532,28 +532,28 @@ namespace ZServer.Game.UnitMgr
 
                     if (item.ext.dish.genes.genes[0])
                     {
-                        var tempParam = unit.GetParam(UnitParamType.genPow);
+                        var tempParam = unit.GetParam(UnitParamType.genA);
                         tempParam.val += tempEat;
                         d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, tempParam));
                     }
 
                     if (item.ext.dish.genes.genes[1])
                     {
-                        var tempParam = unit.GetParam(UnitParamType.genPlant);
+                        var tempParam = unit.GetParam(UnitParamType.genB);
                         tempParam.val += tempEat;
                         d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, tempParam));
                     }
 
                     if (item.ext.dish.genes.genes[2])
                     {
-                        var tempParam = unit.GetParam(UnitParamType.genVital);
+                        var tempParam = unit.GetParam(UnitParamType.genC);
                         tempParam.val += tempEat;
                         d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, tempParam));
                     }
 
                     if (item.ext.dish.genes.genes[3])
                     {
-                        var tempParam = unit.GetParam(UnitParamType.genSpeed);
+                        var tempParam = unit.GetParam(UnitParamType.genD);
                         tempParam.val += tempEat;
                         d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, tempParam));
                     }
@@ -578,15 +578,15 @@ namespace ZServer.Game.UnitMgr
                 for (int i = 0; i < item.ext.mixture.Buffs.Count; i++)
                 {
                     var buff = item.ext.mixture.Buffs[i];
-                    if (buff.state == BuffType.time)
+                    if (buff.state == BuffType.health)
                     {
-                        AddParam(unit, UnitParamType.hp, buff.val);
-                        if (unit.GetParam(UnitParamType.hp).val < 0.01f)
+                        AddParam(unit, UnitParamType.health, buff.val);
+                        if (unit.GetParam(UnitParamType.health).val < 0.01f)
                         {
                             d.unitManager.AddDead(unit.id, "use_mixture");
                         }
                     }
-                    else if (buff.state == BuffType.now)
+                    else if (buff.state == BuffType.energy)
                     {
                         AddParam(unit, UnitParamType.energy, buff.val);
 
@@ -606,7 +606,7 @@ namespace ZServer.Game.UnitMgr
             if (GameData.itemInfo[item.type].health > 0f)
             {
                 var val = GameData.itemInfo[item.type].health;
-                AddParam(unit, UnitParamType.hp, val);
+                AddParam(unit, UnitParamType.health, val);
 
             }
 
@@ -621,7 +621,7 @@ namespace ZServer.Game.UnitMgr
 
             item.count--;
             if (item.count <= 0) unit.Inventory.Remove(item);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         /// <summary>
@@ -647,7 +647,7 @@ namespace ZServer.Game.UnitMgr
             {
                 item.durability--;
                 if (item.durability <= 0) unit.Inventory.Remove(item);
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
 
             
@@ -663,7 +663,7 @@ namespace ZServer.Game.UnitMgr
 
             item.count--;
             if (item.count <= 0) unit.Inventory.Remove(item);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
         }
 
@@ -692,7 +692,7 @@ namespace ZServer.Game.UnitMgr
             {
                 item.durability--;
                 if (item.durability <= 0) unit.Inventory.Remove(item);
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
         }
 
@@ -743,7 +743,7 @@ namespace ZServer.Game.UnitMgr
             item.count -= needCount;
             if (item.count <= 0) unit.Inventory.Remove(item);
 
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         private void AddParam(Unit unit, UnitParamType paramType, float val)
@@ -768,7 +768,7 @@ namespace ZServer.Game.UnitMgr
 
             item.count--;
             if (item.count <= 0) unit.Inventory.Remove(item);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         public void UseTechBoosterUser(User user)
@@ -796,23 +796,23 @@ namespace ZServer.Game.UnitMgr
             {
                 item.durability--;
                 if (item.durability <= 0) unit.Inventory.Remove(item);
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
         }
 
         private void UpdateUnitGenetic(Unit unit)
         {
-            if (!CheckGen(unit, UnitParamType.genPow)) return;
-            if (!CheckGen(unit, UnitParamType.genPlant)) return;
-            if (!CheckGen(unit, UnitParamType.genVital)) return;
-            if (!CheckGen(unit, UnitParamType.genSpeed)) return;
+            if (!CheckGen(unit, UnitParamType.genA)) return;
+            if (!CheckGen(unit, UnitParamType.genB)) return;
+            if (!CheckGen(unit, UnitParamType.genC)) return;
+            if (!CheckGen(unit, UnitParamType.genD)) return;
 
-            UseGen(unit, UnitParamType.genPow);
-            UseGen(unit, UnitParamType.genPlant);
-            UseGen(unit, UnitParamType.genVital);
-            UseGen(unit, UnitParamType.genSpeed);
+            UseGen(unit, UnitParamType.genA);
+            UseGen(unit, UnitParamType.genB);
+            UseGen(unit, UnitParamType.genC);
+            UseGen(unit, UnitParamType.genD);
 
-            var param = unit.GetParam(UnitParamType.genLevel);
+            var param = unit.GetParam(UnitParamType.genetic);
             param.val += 1f;
             d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, param));
 
@@ -844,7 +844,7 @@ namespace ZServer.Game.UnitMgr
 
             if (unit.Inventory.SplitItem(indexItem,count))
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
         }
 
@@ -856,7 +856,7 @@ namespace ZServer.Game.UnitMgr
 
             if (unit.Inventory.UnionItems(items))
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
         }
 
@@ -869,7 +869,7 @@ namespace ZServer.Game.UnitMgr
 
             if (unit.Inventory.NormalizeItems())
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
         }
 
@@ -917,7 +917,7 @@ namespace ZServer.Game.UnitMgr
                         unit.Inventory.Remove(item);
 
                         UpdateClothes(unit);
-                        d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                        d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
                         d.SendMsg(userId, new MsgServerUnitBox(userId, unit.id, unit.box));
                     }
 
@@ -940,7 +940,7 @@ namespace ZServer.Game.UnitMgr
                 if (unit.Inventory.AddItem(item))
                 {
                     unit.box.transport.Equipment[equipIndex].Remove(item);
-                    d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                    d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
                     d.SendMsg(userId, new MsgServerTransportEquipment(userId, unit.id, unit.box.transport));
                 }
             }
@@ -966,7 +966,7 @@ namespace ZServer.Game.UnitMgr
             if (result != -1)
             {
                 unit.Inventory.Remove(item);
-                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
             else
             {
@@ -989,7 +989,7 @@ namespace ZServer.Game.UnitMgr
 
             switch (inventoryType)
             {
-                case InventoryType.unitInventory:
+                case InventoryType.unit:
                     inventory = unit.Inventory;
                     break;
 
@@ -998,12 +998,12 @@ namespace ZServer.Game.UnitMgr
                     inventory = d.map.Cells[pos.x, pos.y].groundInventory;
                     break;
 
-                case InventoryType.personalContainer:
+                case InventoryType.container:
                     if (!d.map.IsMap(pos)) return;
                     inventory = d.map.Cells[pos.x, pos.y].containerInventory;
                     break;
 
-                case InventoryType.box:
+                case InventoryType.cargo:
                     //проверка на то что юнит находится в объекте ящик
                     if (unit.box != null && unit.box.transport != null)
                     {
@@ -1011,17 +1011,17 @@ namespace ZServer.Game.UnitMgr
                     }else return;
                     break;
 
-                case InventoryType.undergroundStorage:
+                case InventoryType.underground:
                     return;
 
-                case InventoryType.user:
+                case InventoryType.storage:
                     inventory = user.Inventory;
                     break;
 
                 case InventoryType.shop:
                     return;
 
-                case InventoryType.terminalStorage:
+                case InventoryType.terminal:
                     var t = TerminalManager.GetTerminal(userId);
                     if (t != null) inventory = t.storage;
                     break;
@@ -1040,13 +1040,13 @@ namespace ZServer.Game.UnitMgr
 
             Swap(inventory.items, o, itemIndex);
 
-            if (inventoryType == InventoryType.unitInventory) d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
-            if (inventoryType == InventoryType.personalContainer) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.personalContainer, pos));
-            if (inventoryType == InventoryType.box) d.SendMsg(userId, new MsgServerUnitBox(userId, unit.id, unit.box));
-            if (inventoryType == InventoryType.user) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.user, pos));
+            if (inventoryType == InventoryType.unit) d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
+            if (inventoryType == InventoryType.container) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.container, pos));
+            if (inventoryType == InventoryType.cargo) d.SendMsg(userId, new MsgServerUnitBox(userId, unit.id, unit.box));
+            if (inventoryType == InventoryType.storage) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.storage, pos));
 
             if (inventoryType == InventoryType.ground) d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
-            if (inventoryType == InventoryType.terminalStorage) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.terminalStorage, pos));
+            if (inventoryType == InventoryType.terminal) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.terminal, pos));
         }
 
         public static void Swap<T>(IList<T> list, int indexA, int indexB)
@@ -1058,7 +1058,7 @@ namespace ZServer.Game.UnitMgr
 
         public void ItemDelete(uint userId, Vector2w pos, InventoryType inventoryType, List<int> itemIndex)
         {
-            if (!d.IsSpace && !d.actionManager.IsActionMap(pos, userId, FriendAccessType.delete))
+            if (!d.IsSpace && !d.actionManager.IsActionMap(pos, userId, FriendAccessType.container))
             {
                 d.SendMsg(userId, new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
@@ -1076,32 +1076,32 @@ namespace ZServer.Game.UnitMgr
 
             switch (inventoryType)
             {
-                case InventoryType.unitInventory:
+                case InventoryType.unit:
                     inventory = unit.Inventory;
                     break;
 
                 case InventoryType.ground:
                     return;
 
-                case InventoryType.personalContainer:
+                case InventoryType.container:
                     if (!d.map.IsMap(pos)) return;
                     inventory = d.map.Cells[pos.x, pos.y].containerInventory;
                     break;
 
-                case InventoryType.box:
+                case InventoryType.cargo:
                     return;
 
-                case InventoryType.undergroundStorage:
+                case InventoryType.underground:
                     return;
 
-                case InventoryType.user:
+                case InventoryType.storage:
                     inventory = user.Inventory;
                     break;
 
                 case InventoryType.shop:
                     return;
 
-                case InventoryType.terminalStorage:
+                case InventoryType.terminal:
                     var t = TerminalManager.GetTerminal(userId);
                     if (t!=null)inventory = t.storage;
                     break;
@@ -1126,13 +1126,13 @@ namespace ZServer.Game.UnitMgr
 
 
 
-            if (inventoryType == InventoryType.unitInventory) d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
-            if (inventoryType == InventoryType.personalContainer) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.personalContainer, pos));
-            if (inventoryType == InventoryType.box) d.SendMsg(userId, new MsgServerUnitBox(userId, unit.id, unit.box));
-            if (inventoryType == InventoryType.user) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.user, pos));
+            if (inventoryType == InventoryType.unit) d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
+            if (inventoryType == InventoryType.container) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.container, pos));
+            if (inventoryType == InventoryType.cargo) d.SendMsg(userId, new MsgServerUnitBox(userId, unit.id, unit.box));
+            if (inventoryType == InventoryType.storage) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.storage, pos));
 
             if (inventoryType == InventoryType.ground) d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
-            if (inventoryType == InventoryType.terminalStorage) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.terminalStorage, pos));
+            if (inventoryType == InventoryType.terminal) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.terminal, pos));
 
         }
 
@@ -1247,7 +1247,7 @@ namespace ZServer.Game.UnitMgr
                 if (unit.Inventory.AddItem(item))
                 {
                     robot.robot.Equipment[equipIndex].Remove(item);
-                    d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                    d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
                     d.SendMsg(userId, new MsgServerRobot(userId, robot.id, robot.robot));
                 }
             }
@@ -1304,7 +1304,7 @@ namespace ZServer.Game.UnitMgr
                         unit.Inventory.Remove(item);
 
                         UpdateClothes(unit);
-                        d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                        d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
                         d.SendMsg(userId, new MsgServerRobot(userId, robot.id, robot.robot));
                     }
 
@@ -1370,7 +1370,7 @@ namespace ZServer.Game.UnitMgr
                 robot.robot.state = new RobotState();
             }
             robot.robot.state.targetPos = pos;
-            robot.robot.state.target = RobotTarget.Manually;
+            robot.robot.state.target = RobotTarget.movePosition;
         }
 
         public void LoadUnit(uint userId, Vector2w pos)
@@ -1407,7 +1407,7 @@ namespace ZServer.Game.UnitMgr
             if (unitT.robot != null)
             {
                 unitT.robot.isActivate = false;
-                if(unitT.robot.state != null) unitT.robot.state.target = RobotTarget.No;//отключить цель робота чтобы он не мешался при перемещении
+                if(unitT.robot.state != null) unitT.robot.state.target = RobotTarget.wait;//отключить цель робота чтобы он не мешался при перемещении
             }
 
             d.battleManager.EndBattle(unitT);
@@ -1556,12 +1556,12 @@ namespace ZServer.Game.UnitMgr
             {
                 item.durability--;
                 if (item.durability <= 0) unit.Inventory.Remove(item);
-                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unitInventory, unit.pos));
+                d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
             }
 
             if(findUnit.botSettings == null) findUnit.botSettings = new BotSettings();
 
-            findUnit.botSettings.botTarget = BotTarget.UnitMove;
+            findUnit.botSettings.botTarget = BotTarget.moveTarget;
             findUnit.botSettings.actionPos = pos;
 
 

@@ -246,11 +246,11 @@ namespace ZServer.Game
             for (int i = 0; i < starSystem.data.spaceObjects.Count; i++)
             {
                 var t = starSystem.data.spaceObjects[i].type;
-                if (t==SpaceObjectType.Rock && starSystem.data.spaceObjects[i].position.IsDistance(pos, GameConst.spaceDistanceDeepRadar))
+                if (t==SpaceObjectType.asteroid && starSystem.data.spaceObjects[i].position.IsDistance(pos, GameConst.spaceDistanceDeepRadar))
                 {
                     deeps.Add(starSystem.data.spaceObjects[i].position);
                 }
-                if ((t== SpaceObjectType.Rock || t == SpaceObjectType.Enemy || t == SpaceObjectType.Energy) 
+                if ((t== SpaceObjectType.asteroid || t == SpaceObjectType.enemy || t == SpaceObjectType.energy) 
                     && starSystem.data.spaceObjects[i].position.IsDistance(pos, GameConst.spaceDistanceMiddleRadar))
                 {
                     objs.Add(starSystem.data.spaceObjects[i].position);

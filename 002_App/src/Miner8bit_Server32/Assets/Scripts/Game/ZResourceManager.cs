@@ -72,7 +72,7 @@ namespace ZServer.Game
             var map = d.map;
 
             int count = 100;
-            if (d.spaceObject.landType == LandType.Forest)
+            if (d.spaceObject.landType == LandType.jungle)
                 count = 200;
             for (int i1 = 0; i1 < count; i1++)
             {
@@ -286,7 +286,7 @@ namespace ZServer.Game
         private void SetMountainBlockRes(Block block)
         {
             int mul = 1;
-            if (d.spaceObject.landType == LandType.Desert || d.spaceObject.landType == LandType.Tundra)
+            if (d.spaceObject.landType == LandType.desert || d.spaceObject.landType == LandType.tundra)
                 mul = 5;
             for (int r = 0; r < GameData.blockInfo[block.type].levels[0].res.Count; r++)
             {
@@ -379,9 +379,9 @@ namespace ZServer.Game
 
         private int GetBaseBlock()
         {
-            if (d.spaceObject.landType == LandType.Desert)
+            if (d.spaceObject.landType == LandType.desert)
                 return 12;
-            else if (d.spaceObject.landType == LandType.Tundra)
+            else if (d.spaceObject.landType == LandType.tundra)
                 return 68;
             return 10;
         }
@@ -404,11 +404,11 @@ namespace ZServer.Game
 
         public void PreInitOil()
         {
-            if (d.spaceObject.landType == LandType.River 
-                || d.spaceObject.landType == LandType.Ocean 
-                || d.spaceObject.landType == LandType.Mountains 
-                || d.spaceObject.landType == LandType.Desert
-                || d.spaceObject.landType == LandType.Tundra)
+            if (d.spaceObject.landType == LandType.river 
+                || d.spaceObject.landType == LandType.ocean 
+                || d.spaceObject.landType == LandType.mountains 
+                || d.spaceObject.landType == LandType.desert
+                || d.spaceObject.landType == LandType.tundra)
                 return;
 
             var map = d.map;
@@ -439,11 +439,11 @@ namespace ZServer.Game
 
         public void UpdateOil()
         {
-            if (d.spaceObject.landType == LandType.River
-                || d.spaceObject.landType == LandType.Ocean
-                || d.spaceObject.landType == LandType.Mountains
-                || d.spaceObject.landType == LandType.Desert
-                || d.spaceObject.landType == LandType.Tundra)
+            if (d.spaceObject.landType == LandType.river
+                || d.spaceObject.landType == LandType.ocean
+                || d.spaceObject.landType == LandType.mountains
+                || d.spaceObject.landType == LandType.desert
+                || d.spaceObject.landType == LandType.tundra)
                 return;
 
             var map = d.map;

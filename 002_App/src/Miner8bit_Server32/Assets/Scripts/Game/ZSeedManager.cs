@@ -36,7 +36,7 @@ namespace ZServer.Game
                         Inventory inventory = map.Cells[x, y].underground;
                         Vector2w pos = new Vector2w(x, y);
 
-                        if (d.spaceObject.landType == LandType.Mountains
+                        if (d.spaceObject.landType == LandType.mountains
                             && !map.IsHydroponics(pos) )
                         {
                             continue;

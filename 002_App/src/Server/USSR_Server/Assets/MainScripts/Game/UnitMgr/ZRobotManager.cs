@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using ZData;
-using ZServer.Game.MapMgr;
 using ZServer.Game.UnitMgr;
 
 namespace ZServer.Game.UnitMgr
@@ -46,10 +45,10 @@ namespace ZServer.Game.UnitMgr
             {
                 unit.robot.state.processorTime = GameData.itemInfo[itemProc.type].processorTime + Data.serverTime;
 
-                if (unit.robot.state.target == RobotTarget.ParkingTarget)
+                if (unit.robot.state.target == RobotTarget.movePosition)
                 {
                     if (unit.pos.GetR(unit.robot.state.targetPos) == 0)
-                        unit.robot.state.target = RobotTarget.None;
+                        unit.robot.state.target = RobotTarget.wait;
                     else
                     {
                         d.botManager.BotMoveTargetInCell(unit, unit.robot.state.targetPos);
@@ -60,35 +59,35 @@ namespace ZServer.Game.UnitMgr
                 {
                     if (GameData.itemInfo[itemModule.type].progModule == "mining")
                     {
-                        if (unit.robot.state.target == RobotTarget.None)
+                        if (unit.robot.state.target == RobotTarget.wait)
                         {
-                            unit.robot.state.target = RobotTarget.FindTarget;
+                            unit.robot.state.target = RobotTarget.findTarget;
                         }
-                        else if (unit.robot.state.target == RobotTarget.Parking)
+                        else if (unit.robot.state.target == RobotTarget.moveParking)
                         {
                             if (unit.robot.parking.x == -1 || unit.pos.GetR(unit.robot.parking) == 0)
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                             else if (d.map.IsMap(unit.robot.parking))
                                 d.botManager.BotMoveTargetInCell(unit, unit.robot.parking);
                             else
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTarget)
+                        else if (unit.robot.state.target == RobotTarget.findTarget)
                         {
                             RobotFindTargetMining(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Action)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetSource)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                                 RobotMining(unit, unit.robot.state.targetPos);
                             else
                                 d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos);
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTargetUnloading)
+                        else if (unit.robot.state.target == RobotTarget.findUnloading)
                         {
                             RobotFindTargetUnloading(unit, false);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Unloading)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetUnloading)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                             {
@@ -97,41 +96,41 @@ namespace ZServer.Game.UnitMgr
                             else
                             {
                                 if (!d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos))
-                                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                                    unit.robot.state.target = RobotTarget.findUnloading;
                             }
                         }
                     }
                     else if (GameData.itemInfo[itemModule.type].progModule == "refueling")
                     {
-                        if (unit.robot.state.target == RobotTarget.None)
+                        if (unit.robot.state.target == RobotTarget.wait)
                         {
-                            unit.robot.state.target = RobotTarget.FindTarget;
+                            unit.robot.state.target = RobotTarget.findTarget;
                         }
-                        else if (unit.robot.state.target == RobotTarget.Parking)
+                        else if (unit.robot.state.target == RobotTarget.moveParking)
                         {
                             if (unit.robot.parking.x == -1 || unit.pos.GetR(unit.robot.parking) == 0)
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                             else if (d.map.IsMap(unit.robot.parking))
                                 d.botManager.BotMoveTargetInCell(unit, unit.robot.parking);
                             else
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTarget)
+                        else if (unit.robot.state.target == RobotTarget.findTarget)
                         {
                             RobotFindTargetFuel(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Action)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetSource)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                                 RobotGetFuel(unit, unit.robot.state.targetPos);
                             else
                                 d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos);
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTargetUnloading)
+                        else if (unit.robot.state.target == RobotTarget.findUnloading)
                         {
                             RobotFindTargetUnloadingFuel(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Unloading)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetUnloading)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                             {
@@ -140,33 +139,33 @@ namespace ZServer.Game.UnitMgr
                             else
                             {
                                 if (!d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos))
-                                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                                    unit.robot.state.target = RobotTarget.findUnloading;
                             }
                         }
                     }
                     else if (GameData.itemInfo[itemModule.type].progModule == "farm")
                     {
-                        if (unit.robot.state.target == RobotTarget.None)
+                        if (unit.robot.state.target == RobotTarget.wait)
                         {
-                            unit.robot.state.target = RobotTarget.FindTarget;
+                            unit.robot.state.target = RobotTarget.findTarget;
                         }
-                        else if (unit.robot.state.target == RobotTarget.Parking)
+                        else if (unit.robot.state.target == RobotTarget.moveParking)
                         {
                             if (unit.robot.parking.x == -1 || unit.pos.GetR(unit.robot.parking) == 0)
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                             else if (d.map.IsMap(unit.robot.parking))
                                 d.botManager.BotMoveTargetInCell(unit, unit.robot.parking);
                             else
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTarget)
+                        else if (unit.robot.state.target == RobotTarget.findTarget)
                         {
                             if(IsSeedInInventory(unit.Inventory))
                                 RobotFindTargetFarm(unit);
                             else
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                         }
-                        else if (unit.robot.state.target == RobotTarget.Action)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetSource)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                                 RobotFarm(unit, unit.robot.state.targetPos);
@@ -175,35 +174,35 @@ namespace ZServer.Game.UnitMgr
                         }
                     } else if (GameData.itemInfo[itemModule.type].progModule == "transfer")
                     {
-                        if (unit.robot.state.target == RobotTarget.None)
+                        if (unit.robot.state.target == RobotTarget.wait)
                         {
-                            unit.robot.state.target = RobotTarget.FindTarget;
+                            unit.robot.state.target = RobotTarget.findTarget;
                         }
-                        else if (unit.robot.state.target == RobotTarget.Parking)
+                        else if (unit.robot.state.target == RobotTarget.moveParking)
                         {
                             if (unit.robot.parking.x == -1 || unit.pos.GetR(unit.robot.parking) == 0)
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                             else if (d.map.IsMap(unit.robot.parking))
                                 d.botManager.BotMoveTargetInCell(unit, unit.robot.parking);
                             else
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTarget)
+                        else if (unit.robot.state.target == RobotTarget.findTarget)
                         {
                             RobotFindTargetItems(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Action)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetSource)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                                 RobotGetItem(unit, unit.robot.state.targetPos, unit.robot.program.itemType);
                             else
                                 d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos);
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTargetUnloading)
+                        else if (unit.robot.state.target == RobotTarget.findUnloading)
                         {
                             RobotFindTargetUnloading(unit, false);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Unloading)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetUnloading)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                             {
@@ -212,33 +211,33 @@ namespace ZServer.Game.UnitMgr
                             else
                             {
                                 if (!d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos))
-                                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                                    unit.robot.state.target = RobotTarget.findUnloading;
                             }
                         }
                     }
                     else if (GameData.itemInfo[itemModule.type].progModule == "recycling")
                     {
-                        if (unit.robot.state.target == RobotTarget.None)
+                        if (unit.robot.state.target == RobotTarget.wait)
                         {
-                            unit.robot.state.target = RobotTarget.FindTarget;
+                            unit.robot.state.target = RobotTarget.findTarget;
                         }
-                        else if (unit.robot.state.target == RobotTarget.Parking)
+                        else if (unit.robot.state.target == RobotTarget.moveParking)
                         {
                             if (unit.robot.parking.x == -1 || unit.pos.GetR(unit.robot.parking) == 0)
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                             else if (d.map.IsMap(unit.robot.parking))
                                 d.botManager.BotMoveTargetInCell(unit, unit.robot.parking);
                             else
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTarget)
+                        else if (unit.robot.state.target == RobotTarget.findTarget)
                         {
                             if(IsItemInInventoryOthers(unit.Inventory, unit.robot.program.itemType))
                                 RobotFindTargetUnloading(unit, true);
                             else
                                 RobotFindTargetItems(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Action)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetSource)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                             {
@@ -250,11 +249,11 @@ namespace ZServer.Game.UnitMgr
                             else
                                 d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos);
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTargetUnloading)
+                        else if (unit.robot.state.target == RobotTarget.findUnloading)
                         {
                             RobotFindTargetUnloadingMaterial(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Unloading)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetUnloading)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                             {
@@ -263,41 +262,41 @@ namespace ZServer.Game.UnitMgr
                             else
                             {
                                 if (!d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos))
-                                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                                    unit.robot.state.target = RobotTarget.findUnloading;
                             }
                         }
                     }
                     else if (GameData.itemInfo[itemModule.type].progModule == "collector")
                     {
-                        if (unit.robot.state.target == RobotTarget.None)
+                        if (unit.robot.state.target == RobotTarget.wait)
                         {
-                            unit.robot.state.target = RobotTarget.FindTarget;
+                            unit.robot.state.target = RobotTarget.findTarget;
                         }
-                        else if (unit.robot.state.target == RobotTarget.Parking)
+                        else if (unit.robot.state.target == RobotTarget.moveParking)
                         {
                             if (unit.robot.parking.x == -1 || unit.pos.GetR(unit.robot.parking) == 0)
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                             else if (d.map.IsMap(unit.robot.parking))
                                 d.botManager.BotMoveTargetInCell(unit, unit.robot.parking);
                             else
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTarget)
+                        else if (unit.robot.state.target == RobotTarget.findTarget)
                         {
                             RobotFindTargetItemsGround(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Action)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetSource)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 0)
                                 RobotGetItemGround(unit, unit.robot.state.targetPos);
                             else
                                 d.botManager.BotMoveTargetInCell(unit, unit.robot.state.targetPos);
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTargetUnloading)
+                        else if (unit.robot.state.target == RobotTarget.findUnloading)
                         {
                             RobotFindTargetUnloading(unit, false);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Unloading)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetUnloading)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                             {
@@ -306,41 +305,41 @@ namespace ZServer.Game.UnitMgr
                             else
                             {
                                 if (!d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos))
-                                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                                    unit.robot.state.target = RobotTarget.findUnloading;
                             }
                         }
                     }
                     else if (GameData.itemInfo[itemModule.type].progModule == "robot_refuel")
                     {
-                        if (unit.robot.state.target == RobotTarget.None)
+                        if (unit.robot.state.target == RobotTarget.wait)
                         {
-                            unit.robot.state.target = RobotTarget.FindTarget;
+                            unit.robot.state.target = RobotTarget.findTarget;
                         }
-                        else if (unit.robot.state.target == RobotTarget.Parking)
+                        else if (unit.robot.state.target == RobotTarget.moveParking)
                         {
                             if (unit.robot.parking.x == -1 || unit.pos.GetR(unit.robot.parking) == 0)
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                             else if (d.map.IsMap(unit.robot.parking))
                                 d.botManager.BotMoveTargetInCell(unit, unit.robot.parking);
                             else
-                                unit.robot.state.target = RobotTarget.None;
+                                unit.robot.state.target = RobotTarget.wait;
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTarget)
+                        else if (unit.robot.state.target == RobotTarget.findTarget)
                         {
                             RobotFindUnfilledRobots(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Action)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetSource)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                                 RobotGetItem(unit, unit.robot.state.targetPos, unit.robot.program.itemType);
                             else
                                 d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos);
                         }
-                        else if (unit.robot.state.target == RobotTarget.FindTargetUnloading)
+                        else if (unit.robot.state.target == RobotTarget.findUnloading)
                         {
                             RobotFindUnloadingRobots(unit);
                         }
-                        else if (unit.robot.state.target == RobotTarget.Unloading)
+                        else if (unit.robot.state.target == RobotTarget.moveTargetUnloading)
                         {
                             if (unit.pos.GetR(unit.robot.state.targetPos) == 1)
                             {
@@ -349,11 +348,11 @@ namespace ZServer.Game.UnitMgr
                             else
                             {
                                 if (!d.botManager.BotMoveTarget(unit, unit.robot.state.targetPos))
-                                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                                    unit.robot.state.target = RobotTarget.findUnloading;
                             }
                         }
                     }
-                    if(unit.robot.state.target != RobotTarget.None)
+                    if(unit.robot.state.target != RobotTarget.wait)
                         UpdateRobotEquipment(unit, itemProc, itemModule);
                 }
             }
@@ -392,14 +391,14 @@ namespace ZServer.Game.UnitMgr
         {
             if (unit.Inventory.items.Count == 0)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
             Block block = d.map.GetBlock(pos);
             if (block == null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
@@ -419,13 +418,13 @@ namespace ZServer.Game.UnitMgr
             MapCell cell = d.map.Cells[pos.x, pos.y];
             if (cell.machine == null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
             if (cell.machine.itemMaterial != null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
@@ -437,9 +436,9 @@ namespace ZServer.Game.UnitMgr
                     cell.machine.itemMaterial = item;
                     unit.Inventory.Remove(i);
                     if (IsItemInInventory(unit.Inventory, itemType))
-                        unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                        unit.robot.state.target = RobotTarget.findUnloading;
                     else
-                        unit.robot.state.target = RobotTarget.None;
+                        unit.robot.state.target = RobotTarget.wait;
                     unit.robot.energy -= 0.2f;
 
                     if (cell.machine.itemProduct != null)
@@ -451,14 +450,14 @@ namespace ZServer.Game.UnitMgr
                         }
                         else
                         {
-                            unit.robot.state.target = RobotTarget.None;
+                            unit.robot.state.target = RobotTarget.wait;
                         }
                     }
                     return;
                 }
             }
 
-            unit.robot.state.target = RobotTarget.None;
+            unit.robot.state.target = RobotTarget.wait;
         }
 
         private void RobotFindTargetUnloadingMaterial(Unit unit)
@@ -466,7 +465,7 @@ namespace ZServer.Game.UnitMgr
             MapUserZone zone = GetZone(unit, false);
             if (zone == null)
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
                 return;
             }
 
@@ -496,11 +495,11 @@ namespace ZServer.Game.UnitMgr
             if (rMin < int.MaxValue)
             {
                 unit.robot.state.targetPos = targetPos;
-                unit.robot.state.target = RobotTarget.Unloading;
+                unit.robot.state.target = RobotTarget.moveTargetUnloading;
             }
             else
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
             }
         }
 
@@ -520,13 +519,13 @@ namespace ZServer.Game.UnitMgr
             Inventory inventory = GetInventory(pos, unit.robot.userId);
             if(inventory == null)
             {
-                unit.robot.state.target = RobotTarget.FindTarget;
+                unit.robot.state.target = RobotTarget.findTarget;
                 return;
             }
 
             if(unit.Inventory.size == unit.Inventory.items.Count)
             {
-                unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                unit.robot.state.target = RobotTarget.findUnloading;
                 return;
             }
 
@@ -543,27 +542,27 @@ namespace ZServer.Game.UnitMgr
                     }
                     else
                     {
-                        unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                        unit.robot.state.target = RobotTarget.findUnloading;
                         return;
                     }
                 }
             }
 
-            unit.robot.state.target = RobotTarget.FindTarget;
+            unit.robot.state.target = RobotTarget.findTarget;
         }
 
         private void RobotFindTargetItems(Unit unit)
         {
             if(IsItemInInventory(unit.Inventory, unit.robot.program.itemType) && unit.Inventory.size == unit.Inventory.items.Count)
             {
-                unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                unit.robot.state.target = RobotTarget.findUnloading;
                 return;
             }
 
             MapUserZone zone = GetZone(unit, true);
             if(zone == null)
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
                 return;
             }
 
@@ -592,14 +591,14 @@ namespace ZServer.Game.UnitMgr
             if (rMin < int.MaxValue)
             {
                 unit.robot.state.targetPos = targetPos;
-                unit.robot.state.target = RobotTarget.Action;
+                unit.robot.state.target = RobotTarget.moveTargetSource;
             }
             else
             {
                 if (IsItemInInventory(unit.Inventory, unit.robot.program.itemType))
-                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                    unit.robot.state.target = RobotTarget.findUnloading;
                 else
-                    unit.robot.state.target = RobotTarget.Parking;
+                    unit.robot.state.target = RobotTarget.moveParking;
             }
         }
 
@@ -634,13 +633,13 @@ namespace ZServer.Game.UnitMgr
             MapCell cell = d.map.Cells[pos.x, pos.y];
             if (cell.Block != null)
             {
-                unit.robot.state.target = RobotTarget.FindTarget;
+                unit.robot.state.target = RobotTarget.findTarget;
                 return;
             }
 
             if (cell.Grass != null && !d.map.IsArable(pos))
             {
-                unit.robot.state.target = RobotTarget.FindTarget;
+                unit.robot.state.target = RobotTarget.findTarget;
                 return;
             }
 
@@ -683,14 +682,14 @@ namespace ZServer.Game.UnitMgr
         {
             if (!d.IsOxygenMap())
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
             MapUserZone zone = GetZone(unit, true);
             if (zone == null)
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
                 return;
             }
 
@@ -719,11 +718,11 @@ namespace ZServer.Game.UnitMgr
             if (rMin < int.MaxValue)
             {
                 unit.robot.state.targetPos = targetPos;
-                unit.robot.state.target = RobotTarget.Action;
+                unit.robot.state.target = RobotTarget.moveTargetSource;
             }
             else
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
             }
         }
 
@@ -745,13 +744,13 @@ namespace ZServer.Game.UnitMgr
             MapCell cell = d.map.Cells[pos.x, pos.y];
             if (cell.machine == null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
             if(cell.machine.itemFuel != null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
@@ -762,7 +761,7 @@ namespace ZServer.Game.UnitMgr
                 {
                     cell.machine.itemFuel = item;
                     unit.Inventory.Remove(i);
-                    unit.robot.state.target = RobotTarget.None;
+                    unit.robot.state.target = RobotTarget.wait;
                     unit.robot.energy -= 0.2f;
                     break;
                 }
@@ -774,7 +773,7 @@ namespace ZServer.Game.UnitMgr
             MapUserZone zone = GetZone(unit, false);
             if (zone == null)
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
                 return;
             }
 
@@ -804,11 +803,11 @@ namespace ZServer.Game.UnitMgr
             if (rMin < int.MaxValue)
             {
                 unit.robot.state.targetPos = targetPos;
-                unit.robot.state.target = RobotTarget.Unloading;
+                unit.robot.state.target = RobotTarget.moveTargetUnloading;
             }
             else
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
             }
         }
 
@@ -819,7 +818,7 @@ namespace ZServer.Game.UnitMgr
             Inventory inventory = GetInventory(pos, unit.robot.userId);
             if(inventory == null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
@@ -831,18 +830,18 @@ namespace ZServer.Game.UnitMgr
                     if (unit.Inventory.AddItem(item))
                     {
                         inventory.Remove(i);
-                        unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                        unit.robot.state.target = RobotTarget.findUnloading;
                         unit.robot.energy -= 0.2f;
                     }
                     else
                     {
-                        unit.robot.state.target = RobotTarget.None;
+                        unit.robot.state.target = RobotTarget.wait;
                     }
                     return;
                 }
             }
 
-            unit.robot.state.target = RobotTarget.None;
+            unit.robot.state.target = RobotTarget.wait;
         }
 
         private bool IsFuelInInventory(Inventory inventory)
@@ -862,14 +861,14 @@ namespace ZServer.Game.UnitMgr
         {
             if(IsFuelInInventory(unit.Inventory))
             {
-                unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                unit.robot.state.target = RobotTarget.findUnloading;
                 return;
             }
 
             MapUserZone zone = GetZone(unit, true);
             if (zone == null)
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
                 return;
             }
 
@@ -899,11 +898,11 @@ namespace ZServer.Game.UnitMgr
             if (rMin < int.MaxValue)
             {
                 unit.robot.state.targetPos = targetPos;
-                unit.robot.state.target = RobotTarget.Action;
+                unit.robot.state.target = RobotTarget.moveTargetSource;
             }
             else
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
             }
         }
 
@@ -911,13 +910,13 @@ namespace ZServer.Game.UnitMgr
         {
             if (unit.Inventory.items.Count == 0)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
             if (!d.map.IsBox(pos) && !d.map.IsBlock(pos))
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
@@ -934,13 +933,13 @@ namespace ZServer.Game.UnitMgr
                 {
                     if (!inventory.AddItem(item))
                     {
-                        unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                        unit.robot.state.target = RobotTarget.findUnloading;
                         return;
                     }
                 }
                 else
                 {
-                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                    unit.robot.state.target = RobotTarget.findUnloading;
                     return;
                 }
             }
@@ -953,7 +952,7 @@ namespace ZServer.Game.UnitMgr
             MapUserZone zone = GetZone(unit, isSource);
             if (zone == null)
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
                 return;
             }
 
@@ -982,13 +981,13 @@ namespace ZServer.Game.UnitMgr
             {
                 unit.robot.state.targetPos = targetPos;
                 if(!isSource)
-                    unit.robot.state.target = RobotTarget.Unloading;
+                    unit.robot.state.target = RobotTarget.moveTargetUnloading;
                 else
-                    unit.robot.state.target = RobotTarget.Action;
+                    unit.robot.state.target = RobotTarget.moveTargetSource;
             }
             else
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
             }
         }
 
@@ -1030,7 +1029,7 @@ namespace ZServer.Game.UnitMgr
             Block block = d.map.GetBlock(pos);
             if (block == null || block.IsEmpty())
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
@@ -1042,7 +1041,7 @@ namespace ZServer.Game.UnitMgr
             if(e == -1)
             {
                 block.AddRes(itemType, count);
-                unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                unit.robot.state.target = RobotTarget.findUnloading;
             }
             else
             {
@@ -1064,13 +1063,13 @@ namespace ZServer.Game.UnitMgr
             MapUserZone zone = GetZone(unit, true);
             if (zone == null)
             {
-                unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                unit.robot.state.target = RobotTarget.findUnloading;
                 return;
             }
 
             if(unit.Inventory.size == unit.Inventory.items.Count)
             {
-                unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                unit.robot.state.target = RobotTarget.findUnloading;
                 return;
             }
 
@@ -1099,14 +1098,14 @@ namespace ZServer.Game.UnitMgr
             if(rMin < int.MaxValue)
             {
                 unit.robot.state.targetPos = targetPos;
-                unit.robot.state.target = RobotTarget.Action;
+                unit.robot.state.target = RobotTarget.moveTargetSource;
             } 
             else
             {
                 if(unit.Inventory.items.Count == 0)
-                    unit.robot.state.target = RobotTarget.Parking;
+                    unit.robot.state.target = RobotTarget.moveParking;
                 else
-                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                    unit.robot.state.target = RobotTarget.findUnloading;
             }
 
         }        
@@ -1116,7 +1115,7 @@ namespace ZServer.Game.UnitMgr
             MapUserZoneInfo mapInfo = d.map.GetUserZone(unit.robot.userId);
             if (mapInfo == null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return null;
             }
 
@@ -1126,7 +1125,7 @@ namespace ZServer.Game.UnitMgr
 
             if (zone == null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return null;
             }
 
@@ -1170,14 +1169,14 @@ namespace ZServer.Game.UnitMgr
         {
             if (unit.Inventory.size == unit.Inventory.items.Count)
             {
-                unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                unit.robot.state.target = RobotTarget.findUnloading;
                 return;
             }
 
             MapUserZone zone = GetZone(unit, true);
             if (zone == null)
             {
-                unit.robot.state.target = RobotTarget.Parking;
+                unit.robot.state.target = RobotTarget.moveParking;
                 return;
             }
 
@@ -1206,14 +1205,14 @@ namespace ZServer.Game.UnitMgr
             if (rMin < int.MaxValue)
             {
                 unit.robot.state.targetPos = targetPos;
-                unit.robot.state.target = RobotTarget.Action;
+                unit.robot.state.target = RobotTarget.moveTargetSource;
             }
             else
             {
                 if (unit.Inventory.items.Count > 0)
-                    unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                    unit.robot.state.target = RobotTarget.findUnloading;
                 else
-                    unit.robot.state.target = RobotTarget.Parking;
+                    unit.robot.state.target = RobotTarget.moveParking;
             }
 
         }
@@ -1225,13 +1224,13 @@ namespace ZServer.Game.UnitMgr
             Inventory inventory = cell.groundInventory;
             if (inventory == null)
             {
-                unit.robot.state.target = RobotTarget.FindTarget;
+                unit.robot.state.target = RobotTarget.findTarget;
                 return;
             }
 
             if (unit.Inventory.size == unit.Inventory.items.Count)
             {
-                unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                unit.robot.state.target = RobotTarget.findUnloading;
                 return;
             }
 
@@ -1246,13 +1245,13 @@ namespace ZServer.Game.UnitMgr
                     }
                     else
                     {
-                        unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                        unit.robot.state.target = RobotTarget.findUnloading;
                         return;
                     }
             }
             d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
 
-            unit.robot.state.target = RobotTarget.FindTarget;
+            unit.robot.state.target = RobotTarget.findTarget;
         }
 
         private void RobotFindUnfilledRobots(Unit unit)
@@ -1273,7 +1272,7 @@ namespace ZServer.Game.UnitMgr
                 {
                     if(IsItemInInventory(unit.Inventory, GameData.itemInfo[engine.type].engineFuel.itemsId[0]))
                     {
-                        unit.robot.state.target = RobotTarget.FindTargetUnloading;
+                        unit.robot.state.target = RobotTarget.findUnloading;
                         return;
                     }
                     else
@@ -1285,7 +1284,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            unit.robot.state.target = RobotTarget.Parking;
+            unit.robot.state.target = RobotTarget.moveParking;
         }
 
         private void RobotFindUnloadingRobots(Unit unit)
@@ -1294,7 +1293,7 @@ namespace ZServer.Game.UnitMgr
             Item item = unit.Inventory.GetItem(0);
             if( item == null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
              
@@ -1311,12 +1310,12 @@ namespace ZServer.Game.UnitMgr
                 if (autoFuel == null && GameData.itemInfo[engine.type].engineFuel.itemsId[0] == item.type)
                 {
                     unit.robot.state.targetPos = unitsRobot[i].pos;
-                    unit.robot.state.target = RobotTarget.Unloading;
+                    unit.robot.state.target = RobotTarget.moveTargetUnloading;
                     return;
                 }
             }
 
-            unit.robot.state.target = RobotTarget.None;
+            unit.robot.state.target = RobotTarget.wait;
         }
 
         private void RobotRefuelRobot(Unit unit, Vector2w pos)
@@ -1324,14 +1323,14 @@ namespace ZServer.Game.UnitMgr
             Item item = unit.Inventory.GetItem(0);
             if (item == null)
             {
-                unit.robot.state.target = RobotTarget.None;
+                unit.robot.state.target = RobotTarget.wait;
                 return;
             }
 
             Unit robotNext = d.unitManager.GetUnitPos(pos);
             if(robotNext == null)
             {
-                unit.robot.state.target = RobotTarget.FindTarget;
+                unit.robot.state.target = RobotTarget.findTarget;
                 return;
             }
             
@@ -1340,7 +1339,7 @@ namespace ZServer.Game.UnitMgr
                 Item engine = Util.GetItemEquipmentRobot(robotNext.robot.robotType, robotNext.robot, "car_engine");
                 if (engine == null)
                 {
-                    unit.robot.state.target = RobotTarget.FindTarget;
+                    unit.robot.state.target = RobotTarget.findTarget;
                     return;
                 }
 
@@ -1351,18 +1350,18 @@ namespace ZServer.Game.UnitMgr
                     int index = robotInfo.robot.equipment.FindIndex(f => f.type == "auto_fuel");
                     if (index == -1)
                     {
-                        unit.robot.state.target = RobotTarget.None;
+                        unit.robot.state.target = RobotTarget.wait;
                         return;
                     }
 
                     robotNext.robot.Equipment[index].AddItem(item);
                     unit.Inventory.Remove(item);
-                    unit.robot.state.target = RobotTarget.FindTarget;
+                    unit.robot.state.target = RobotTarget.findTarget;
                     return;
                 }
             }
 
-            unit.robot.state.target = RobotTarget.None;
+            unit.robot.state.target = RobotTarget.wait;
         }
     }
 }

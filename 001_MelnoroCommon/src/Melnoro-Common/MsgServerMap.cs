@@ -1,0 +1,109 @@
+using System.Collections.Generic;
+using Lidgren.Network;
+
+namespace ZData
+{
+    // The user's map view moved from oldRect to rect: carries the cells of rect that lie outside oldRect
+    // (all of rect when oldRect is empty) and the land owners in rect. Binary, cells written as in MsgServerMapCell.
+    public class MsgServerMap : MsgNetServer
+    {
+        public WRect rect;
+        public WRect oldRect;
+        public MapCell[,] cells; // [x - rect.x, y - rect.y]; null for cells inside oldRect
+        public List<MapUserInfo> users;
+
+        public MsgServerMap() { }
+
+        public MsgServerMap(uint userId, Map map, WRect oldRect, WRect rect, List<MapUserInfo> users) : base(EMsgNetServer.map)
+        {
+            id = userId;
+            this.rect = rect;
+            this.oldRect = oldRect;
+            this.users = users;
+            cells = new MapCell[rect.w, rect.h];
+            for (int x = 0; x < rect.w; x++)
+            {
+                for (int y = 0; y < rect.h; y++)
+                {
+                    if (!InOld(rect.x + x, rect.y + y)) cells[x, y] = map.Cells[rect.x + x, rect.y + y];
+                }
+            }
+        }
+
+        private bool InOld(int x, int y)
+        {
+            return x >= oldRect.x && x < oldRect.x + oldRect.w && y >= oldRect.y && y < oldRect.y + oldRect.h;
+        }
+
+        public override void Write(NetOutgoingMessage outMsg)
+        {
+            base.Write(outMsg);
+            foreach (WRect r in new[] { rect, oldRect })
+            {
+                outMsg.Write((int)r.x);
+                outMsg.Write((int)r.y);
+                outMsg.Write((int)r.w);
+                outMsg.Write((int)r.h);
+            }
+            for (int x = 0; x < rect.w; x++)
+            {
+                for (int y = 0; y < rect.h; y++)
+                {
+                    MapCell cell = cells[x, y];
+                    if (cell == null) continue;
+                    outMsg.Write((byte)cell.Ground);
+                    outMsg.Write(cell.Block != null);
+                    if (cell.Block != null) { cell.Block.Write(outMsg, true); }
+                    outMsg.Write(cell.Grass != null);
+                    if (cell.Grass != null) { cell.Grass.Write(outMsg, true); }
+                    outMsg.Write(cell.Box != null);
+                    if (cell.Box != null) { cell.Box.Write(outMsg, false); }
+                    outMsg.Write(cell.groundInventory != null);
+                    if (cell.groundInventory != null) { cell.groundInventory.Write(outMsg); }
+                    outMsg.Write(cell.energy);
+                    outMsg.Write(cell.gas != null);
+                    if (cell.gas != null) { outMsg.Write(cell.gas.type); }
+                }
+            }
+            outMsg.Write(users.Count);
+            foreach (MapUserInfo u in users)
+            {
+                outMsg.Write(u.pos.x);
+                outMsg.Write(u.pos.y);
+                outMsg.Write(u.user);
+            }
+        }
+
+        public override void Read(NetIncomingMessage inMsg)
+        {
+            rect = new WRect(inMsg.ReadInt32(), inMsg.ReadInt32(), inMsg.ReadInt32(), inMsg.ReadInt32());
+            oldRect = new WRect(inMsg.ReadInt32(), inMsg.ReadInt32(), inMsg.ReadInt32(), inMsg.ReadInt32());
+            cells = new MapCell[rect.w, rect.h];
+            for (int x = 0; x < rect.w; x++)
+            {
+                for (int y = 0; y < rect.h; y++)
+                {
+                    if (InOld(rect.x + x, rect.y + y)) continue;
+                    MapCell cell = new MapCell();
+                    cell.Ground = inMsg.ReadByte();
+                    if (inMsg.ReadBoolean()) { cell.Block = new Block(); cell.Block.Read(inMsg); }
+                    if (inMsg.ReadBoolean()) { cell.Grass = new Block(); cell.Grass.Read(inMsg); }
+                    if (inMsg.ReadBoolean()) { cell.Box = new Block(); cell.Box.Read(inMsg); }
+                    if (inMsg.ReadBoolean()) { cell.groundInventory = new Inventory(); cell.groundInventory.Read(inMsg); }
+                    cell.energy = inMsg.ReadSingle();
+                    if (inMsg.ReadBoolean()) { cell.gas = new Gas(); cell.gas.type = inMsg.ReadInt32(); }
+                    cells[x, y] = cell;
+                }
+            }
+            users = new List<MapUserInfo>();
+            int count = inMsg.ReadInt32();
+            for (int i = 0; i < count; i++)
+            {
+                MapUserInfo u = new MapUserInfo();
+                u.pos = new Vector2w(inMsg.ReadInt16(), inMsg.ReadInt16());
+                u.user = inMsg.ReadUInt32();
+                users.Add(u);
+            }
+        }
+    }
+}

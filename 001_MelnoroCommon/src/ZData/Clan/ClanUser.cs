@@ -1,0 +1,10 @@
+namespace ZData
+{
+    public class ClanUser
+    {
+        public uint userId;
+        public ClanRole role;
+        public long rating;
+        public int clanPoint;
+    }
+}

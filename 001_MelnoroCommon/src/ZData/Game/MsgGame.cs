@@ -1,0 +1,33 @@
+using System;
+using System.IO;
+
+namespace ZData
+{
+    // Message between the server threads (game manager, games, database).
+    public class MsgGame
+    {
+        public EMsgGame T;
+        public uint Id;
+        public uint MapId;
+
+        public MsgGame(EMsgGame t, uint id, uint mapId)
+        {
+            T = t;
+            Id = id;
+            MapId = mapId;
+        }
+
+        // Serialises on the sender's thread: [int GameConst.mapVersion][data]
+        protected static byte[] ToBytes(Action<BinaryWriter> write)
+        {
+            using (MemoryStream ms = new MemoryStream())
+            using (BinaryWriter writer = new BinaryWriter(ms))
+            {
+                writer.Write(GameConst.mapVersion);
+                write(writer);
+                writer.Flush();
+                return ms.ToArray();
+            }
+        }
+    }
+}

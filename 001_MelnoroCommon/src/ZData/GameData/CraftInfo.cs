@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace ZData
+{
+    public class CraftInfo
+    {
+        public List<CraftInfoItem> items = new List<CraftInfoItem>();
+
+        [JsonIgnore]
+        public Dictionary<int, CraftInfoItem> dicItems = new Dictionary<int, CraftInfoItem>();
+
+        [JsonIgnore]
+        public Dictionary<string, CraftInfoItem> dicItemsStr = new Dictionary<string, CraftInfoItem>();
+
+        public CraftInfoItem this[int id] => dicItems[id];
+        public CraftInfoItem this[string id] => dicItemsStr[id];
+
+        public void Init(ItemInfo itemInfo)
+        {
+            foreach (CraftInfoItem item in items)
+            {
+                item.uid = itemInfo[item.id].id;
+                dicItems.Add(item.uid, item);
+                dicItemsStr.Add(item.id, item);
+                foreach (CraftInfoItemRes res in item.res)
+                {
+                    if (!itemInfo.dicItemsStr.ContainsKey(res.id))
+                        throw new KeyNotFoundException("craft " + item.id + ": unknown item " + res.id);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class CraftInfoItemRes
+    {
+        public string id; // item name
+        public int count;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientAttackUnit
+    {
+        public ulong targetUnitId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientBlockUser
+    {
+        public uint userId;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientBotMoveTarget
+    {
+        public ulong unitId;
+        public Vector2w pos;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientBuyClan
+    {
+        public string name;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientBuySkill
+    {
+        public UnitParamType paramType;
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZData
+{
+    public class MsgClientChat
+    {
+        public bool isChannel;
+        public uint chatId;
+        public string text;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientChatBan
+    {
+        public int indexBan;
+        public uint userId;
+    }
+}

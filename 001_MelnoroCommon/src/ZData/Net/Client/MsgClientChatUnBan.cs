@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientChatUnBan
+    {
+        public uint userId;
+    }
+}

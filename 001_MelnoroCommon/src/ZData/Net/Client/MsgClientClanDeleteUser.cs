@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientClanDeleteUser
+    {
+        public uint deleteUserId;
+    }
+}

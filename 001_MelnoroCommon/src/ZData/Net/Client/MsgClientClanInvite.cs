@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientClanInvite
+    {
+        public uint inviteId;
+    }
+}

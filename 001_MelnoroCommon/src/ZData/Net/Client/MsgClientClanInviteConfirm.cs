@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientClanInviteConfirm
+    {
+        public uint clanId;
+    }
+}

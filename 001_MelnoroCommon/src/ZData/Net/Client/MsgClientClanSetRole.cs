@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientClanSetRole
+    {
+        public uint userRoleId;
+        public ClanRole role;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientClanSetSlot
+    {
+        public uint userSlotId;
+        public Vector2w pos;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientCoinConvert
+    {
+        public int itemIndex;
+    }
+}

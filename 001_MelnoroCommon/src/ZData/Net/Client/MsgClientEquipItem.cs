@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientEquipItem
+    {
+        public int itemIndex;
+        public bool isEquip;
+    }
+}

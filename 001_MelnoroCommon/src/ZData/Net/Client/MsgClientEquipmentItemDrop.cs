@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientEquipmentItemDrop
+    {
+        public int itemIndex;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientEquipmentItemTake
+    {
+        public int equipIndex;
+    }
+}

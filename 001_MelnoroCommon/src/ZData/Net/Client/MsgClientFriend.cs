@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientFriend
+    {
+        public uint friendId;
+        public bool isAdd;
+    }
+}

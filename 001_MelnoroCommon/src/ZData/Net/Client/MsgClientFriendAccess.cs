@@ -1,0 +1,9 @@
+namespace ZData
+{
+    public class MsgClientFriendAccess
+    {
+        public uint friendId;
+        public FriendAccessType accessType;
+        public bool isOn;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientGetAbility
+    {
+        public int abilityId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientGetUnitInfo
+    {
+        public ulong targetUnitId;
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ZData
+{
+    public class MsgClientItemDrop
+    {
+        public List<int> itemIndex;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientLanding
+    {
+        public ulong unitId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientLaunch
+    {
+        public ulong unitId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientLoadTransport
+    {
+        public Vector2w pos;
+    }
+}

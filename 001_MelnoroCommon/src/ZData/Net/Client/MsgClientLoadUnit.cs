@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientLoadUnit
+    {
+        public Vector2w pos;
+    }
+}

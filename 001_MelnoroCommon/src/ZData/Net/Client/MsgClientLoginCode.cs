@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientLoginCode
+    {
+        public string name;
+        public string code;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientPass
+    {
+        public string pass;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRButtonClick
+    {
+        public Vector2w pos;
+        public bool isShift;
+    }
+}

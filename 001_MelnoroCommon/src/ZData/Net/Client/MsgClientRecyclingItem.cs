@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRecyclingItem
+    {
+        public Vector2w pos;
+        public int itemIndex;
+    }
+}

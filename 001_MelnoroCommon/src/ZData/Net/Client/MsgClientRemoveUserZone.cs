@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRemoveUserZone
+    {
+        public int zoneId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRenameClan
+    {
+        public string name;
+    }
+}

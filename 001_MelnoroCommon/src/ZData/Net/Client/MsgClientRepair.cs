@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRepair
+    {
+        public Vector2w pos;
+    }
+}

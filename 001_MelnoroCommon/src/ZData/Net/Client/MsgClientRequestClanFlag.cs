@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestClanFlag
+    {
+        public uint clanId;
+    }
+}

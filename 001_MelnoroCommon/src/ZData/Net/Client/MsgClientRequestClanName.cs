@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestClanName
+    {
+        public uint clanId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestContainerInventory
+    {
+        public Vector2w pos;
+    }
+}

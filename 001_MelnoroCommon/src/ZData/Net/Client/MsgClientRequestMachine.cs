@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestMachine
+    {
+        public Vector2w pos;
+    }
+}

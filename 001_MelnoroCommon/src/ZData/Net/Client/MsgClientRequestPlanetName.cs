@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestPlanetName
+    {
+        public uint mapId;
+    }
+}

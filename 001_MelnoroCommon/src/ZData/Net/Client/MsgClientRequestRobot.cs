@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestRobot
+    {
+        public ulong robotId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestRobotInventory
+    {
+        public Vector2w pos;
+    }
+}

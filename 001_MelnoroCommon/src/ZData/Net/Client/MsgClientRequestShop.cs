@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestShop
+    {
+        public Vector2w pos;
+    }
+}

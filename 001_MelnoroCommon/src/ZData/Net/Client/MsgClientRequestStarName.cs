@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestStarName
+    {
+        public uint starId;
+    }
+}

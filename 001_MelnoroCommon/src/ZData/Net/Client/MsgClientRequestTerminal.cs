@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestTerminal
+    {
+        public uint userId;
+    }
+}

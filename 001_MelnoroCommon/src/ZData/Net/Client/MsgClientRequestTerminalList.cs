@@ -1,0 +1,6 @@
+namespace ZData
+{
+    public class MsgClientRequestTerminalList
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestUnitBox
+    {
+        public ulong unitId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientRequestUserName
+    {
+        public uint user;
+    }
+}

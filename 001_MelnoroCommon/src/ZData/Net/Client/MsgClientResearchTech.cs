@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientResearchTech
+    {
+        public string tech;
+        public bool isBrain;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientResearchTechClan
+    {
+        public string tech;
+    }
+}

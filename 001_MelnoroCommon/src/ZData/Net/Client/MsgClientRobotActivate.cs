@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRobotActivate
+    {
+        public ulong robotId;
+        public bool isActivate;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRobotAddTimer
+    {
+        public ulong robotId;
+        public RobotTimer timer;
+    }
+}

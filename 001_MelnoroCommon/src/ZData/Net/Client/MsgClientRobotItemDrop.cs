@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRobotItemDrop
+    {
+        public ulong robotId;
+        public int itemIndex;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRobotItemTake
+    {
+        public ulong robotId;
+        public int equipIndex;
+    }
+}

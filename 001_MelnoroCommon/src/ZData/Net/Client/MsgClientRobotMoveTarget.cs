@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRobotMoveTarget
+    {
+        public ulong robotId;
+        public Vector2w pos;
+    }
+}

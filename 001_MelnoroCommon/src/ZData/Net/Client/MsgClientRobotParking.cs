@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRobotParking
+    {
+        public ulong robotId;
+        public Vector2w pos;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRobotProgram
+    {
+        public ulong robotId;
+        public RobotProgram program;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRobotRemoveTimer
+    {
+        public ulong robotId;
+        public int index;
+    }
+}

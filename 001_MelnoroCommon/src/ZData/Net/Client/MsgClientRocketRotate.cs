@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRocketRotate
+    {
+        public ulong unitId;
+        public int rotate;
+    }
+}

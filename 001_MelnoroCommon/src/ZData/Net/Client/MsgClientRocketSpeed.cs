@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientRocketSpeed
+    {
+        public ulong unitId;
+        public float speed;
+    }
+}

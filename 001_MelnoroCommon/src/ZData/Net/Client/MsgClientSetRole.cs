@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientSetRole
+    {
+        public uint userId;
+        public UserRole role;
+    }
+}

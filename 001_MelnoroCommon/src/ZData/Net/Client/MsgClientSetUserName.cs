@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientSetUserName
+    {
+        public string name;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientSetUserZone
+    {
+        public WRect rect;
+    }
+}

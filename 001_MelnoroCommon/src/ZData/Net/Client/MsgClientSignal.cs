@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientSignal
+    {
+        public ClientSignal signal;
+    }
+}

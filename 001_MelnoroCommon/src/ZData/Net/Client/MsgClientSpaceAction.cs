@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientSpaceAction
+    {
+        public uint targetId;
+        public SpaceAction action;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientSplitItem
+    {
+        public int indexItem;
+        public int count;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientStationMove
+    {
+        public Vector2d pos;
+    }
+}

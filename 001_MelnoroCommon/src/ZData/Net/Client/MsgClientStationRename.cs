@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientStationRename
+    {
+        public string name;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientStationWarp
+    {
+        public Vector2d pos;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientSwitchBlock
+    {
+        public Vector2w pos;
+    }
+}

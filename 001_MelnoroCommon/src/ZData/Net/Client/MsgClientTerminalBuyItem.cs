@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgClientTerminalBuyItem
+    {
+        public uint userTerminalId;
+        public int itemId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientTerminalRemoveItem
+    {
+        public int itemIndex;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientUnitDomestication
+    {
+        public ulong targetUnitId;
+    }
+}

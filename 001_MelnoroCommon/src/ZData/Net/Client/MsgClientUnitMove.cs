@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientUnitMove
+    {
+        public Vector2w pos;
+    }
+}

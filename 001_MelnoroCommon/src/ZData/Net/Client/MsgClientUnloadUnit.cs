@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ZData
+{
+    public class MsgClientUnloadUnit
+    {
+        public List<int> indexes;
+    }
+}

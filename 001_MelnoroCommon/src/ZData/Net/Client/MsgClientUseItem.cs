@@ -1,0 +1,7 @@
+namespace ZData
+{
+    public class MsgClientUseItem
+    {
+        public int itemIndex;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class MsgNetClient : MsgNet
+    {
+        public EMsgNetClient type;
+        public INetUser netUser;
+    }
+}

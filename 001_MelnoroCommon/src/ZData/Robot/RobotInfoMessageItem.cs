@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class RobotInfoMessageItem
+    {
+        public int speciesId; // the robot's item type
+        public Vector2w pos;
+    }
+}

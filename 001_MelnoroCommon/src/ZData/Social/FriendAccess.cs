@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class FriendAccess
+    {
+        public FriendAccessType type;
+        public bool isAccess;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZData
+{
+    public class ClusterInfo
+    {
+        public uint id;
+        public Vector2d pos;
+    }
+}

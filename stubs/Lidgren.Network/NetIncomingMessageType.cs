@@ -1,0 +1,9 @@
+// Stand-in for Lidgren.Network: kind of a received message.
+namespace Lidgren.Network
+{
+    public enum NetIncomingMessageType
+    {
+        Data,
+        StatusChanged
+    }
+}
