@@ -68,10 +68,11 @@ namespace ZData
             return isConnection;
         }
 
-        // The message already carries this user's id: the network thread finds the connection by it.
+        // The message carries this user's id: the network thread sends it to the connection bound to it
+        // (bound at login before the game manager's first messages, before SetConnection(true)), or drops it.
         public void SendMsg(MsgNetServer msg)
         {
-            if (netUser != null && isConnection) netUser.SendMsg(msg);
+            if (netUser != null) netUser.SendMsg(msg);
         }
 
         public void UnloadUser()

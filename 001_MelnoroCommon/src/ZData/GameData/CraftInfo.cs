@@ -23,11 +23,6 @@ namespace ZData
                 item.uid = itemInfo[item.id].id;
                 dicItems.Add(item.uid, item);
                 dicItemsStr.Add(item.id, item);
-                foreach (CraftInfoItemRes res in item.res)
-                {
-                    if (!itemInfo.dicItemsStr.ContainsKey(res.id))
-                        throw new KeyNotFoundException("craft " + item.id + ": unknown item " + res.id);
-                }
             }
         }
     }

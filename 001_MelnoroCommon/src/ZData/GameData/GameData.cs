@@ -6,7 +6,7 @@ namespace ZData
     // Static game-design tables, read from data/game/*.json by Load().
     public static class GameData
     {
-        public const string path = "data/game/";
+        const string path = "data/game/";
 
         public static ItemInfo itemInfo = new ItemInfo();
         public static BlockInfo blockInfo = new BlockInfo();

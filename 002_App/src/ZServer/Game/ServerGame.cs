@@ -32,7 +32,7 @@ namespace ZServer.Game
             get
             {
                 if (game == null) return !isLoadError;
-                return spaceObject != null && (spaceObject.constantlyActive || spaceObject.blockTime > Data.serverTime);
+                return spaceObject != null && spaceObject.constantlyActive;
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Lidgren.Network;
@@ -22,6 +23,7 @@ namespace ZServer
         {
             server = new NetServer(Data.gameConfig.port);
             server.Start();
+            Console.WriteLine("Listening on port " + server.Port);
             port = server.Port;
         }
 

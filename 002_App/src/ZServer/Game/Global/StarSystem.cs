@@ -9,8 +9,9 @@ namespace ZServer.Game.Global
     {
         public const int maxObjects = 16;
         public const int starsPerCluster = 8;
-        const float starStep = 10f;
-        const float clusterStep = 100f;
+        // star map units (Util.StarPosToSpace scales them to space)
+        public const double starStep = 1;
+        public const double clusterStep = 10;
 
         static readonly string[] syllables = { "ka", "ri", "to", "mel", "no", "ra", "zu", "vel", "an", "tis", "or", "be", "qua", "sen", "do", "lyr" };
         static readonly string[] planetLetters = { "b", "c", "d", "e", "f", "g", "h", "i", "j", "k", "l", "m", "n", "o", "p", "q" };
@@ -28,8 +29,8 @@ namespace ZServer.Game.Global
             data = new StarSystemData { id = id, clusterId = clusterId, name = CreateName(r) };
 
             int index = (int)((id - 1) % starsPerCluster);
-            data.pos = new Vector2d((clusterId - 1) * clusterStep + (index % 4) * starStep + r.NextDouble() * 4,
-                (index / 4) * starStep + r.NextDouble() * 4);
+            data.pos = new Vector2d((clusterId - 1) * clusterStep + (index % 4 + r.NextDouble() * 0.4) * starStep,
+                (index / 4 + r.NextDouble() * 0.4) * starStep);
 
             int count = r.Next(3, 7);
             for (int i = 0; i < count; i++)

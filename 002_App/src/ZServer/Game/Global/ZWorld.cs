@@ -47,7 +47,7 @@ namespace ZServer.Game.Global
 
         static StarClusterData CreateClusterData(uint clusterId)
         {
-            return new StarClusterData { clusterId = clusterId, starPos = new Vector2d((clusterId - 1) * 100 + 15, 5) };
+            return new StarClusterData { clusterId = clusterId, starPos = new Vector2d((clusterId - 1) * StarSystem.clusterStep + 1.5 * StarSystem.starStep, 0.5 * StarSystem.starStep) };
         }
 
         // after the stars are added: saved planet states, and a check of the start map

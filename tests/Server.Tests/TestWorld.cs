@@ -1,0 +1,157 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Lidgren.Network;
+using Newtonsoft.Json;
+using Xunit;
+using ZData;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Server.Tests
+{
+    // A working directory holding the data that ships with the server (002_App/data).
+    public static class TestWorld
+    {
+        static readonly string[] shipped =
+        {
+            "game/items.json", "game/blocks.json", "game/crafts.json", "game/techs.json", "game/abilities.json",
+            "game/species.json", "game/missions.json", "game/portal.json", "world/space_game.json"
+        };
+
+        public static string RepoRoot
+        {
+            get
+            {
+                string dir = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "ZServer.sln"))) dir = Path.GetDirectoryName(dir);
+                return dir;
+            }
+        }
+
+        public static string NewDir(int port = 0)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "zserver-test-" + Guid.NewGuid().ToString("N"));
+            foreach (string file in shipped)
+            {
+                string target = Path.Combine(dir, "data", file);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(Path.Combine(RepoRoot, "002_App", "data", file), target);
+            }
+            File.WriteAllText(Path.Combine(dir, "data", "settings.json"), "{\"gameConfig\":{\"port\":" + port + "}}");
+            return dir;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+
+    // The server program started as the README says, in its own working directory.
+    public class ServerProcess : IDisposable
+    {
+        public readonly string dir;
+        public readonly int port;
+        Process process;
+        readonly StringBuilder output = new StringBuilder();
+
+        public ServerProcess()
+        {
+            port = TestWorld.FreePort();
+            dir = TestWorld.NewDir(port);
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public void Start()
+        {
+            lock (output) output.Clear();
+            string dll = typeof(ZServer.Program).Assembly.Location;
+            ProcessStartInfo info = new ProcessStartInfo("dotnet", "\"" + dll + "\"")
+            {
+                WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            WaitOutput("Listening on port", 60000);
+        }
+
+        public void WaitOutput(string text, int timeoutMs)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!Output.Contains(text))
+            {
+                Assert.False(process.HasExited, "server exited:\n" + Output);
+                Assert.True(sw.ElapsedMilliseconds < timeoutMs, "no '" + text + "':\n" + Output);
+                Thread.Sleep(50);
+            }
+        }
+
+        // Stops the server the way an operator does: exit.txt in its working directory.
+        public void Stop()
+        {
+            File.WriteAllText(Path.Combine(dir, "exit.txt"), "");
+            Assert.True(process.WaitForExit(60000), "server did not stop:\n" + Output);
+        }
+
+        public void Dispose()
+        {
+            if (process != null && !process.HasExited) process.Kill(true);
+        }
+    }
+
+    // Plays the game client: sends MsgClient* messages, reads MsgServer* messages.
+    public class GameClient : IDisposable
+    {
+        readonly NetClient net = new NetClient();
+
+        public GameClient(int port)
+        {
+            net.Connect("127.0.0.1", port);
+        }
+
+        public void Send(EMsgNetClient type, object body)
+        {
+            NetOutgoingMessage msg = net.CreateMessage();
+            msg.Write((int)type);
+            msg.Write(JsonConvert.SerializeObject(body));
+            net.SendMessage(msg);
+        }
+
+        // Waits for the next server message of this type, skipping the others.
+        public T Wait<T>(EMsgNetServer type, int timeoutMs = 30000) where T : MsgNetServer, new()
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (sw.ElapsedMilliseconds < timeoutMs)
+            {
+                NetIncomingMessage msg = net.WaitMessage(1000);
+                if (msg == null || msg.MessageType != NetIncomingMessageType.Data) continue;
+                EMsgNetServer t = (EMsgNetServer)msg.ReadInt32();
+                string json = msg.ReadString();
+                if (t != type) continue;
+                T result = new T();
+                if (json != "") JsonConvert.PopulateObject(json, result);
+                else result.Read(msg);
+                return result;
+            }
+            throw new TimeoutException("no server message " + type);
+        }
+
+        public void Dispose()
+        {
+            net.Disconnect("");
+        }
+    }
+}
