@@ -3,12 +3,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Lidgren.Network;
 using Newtonsoft.Json;
 using Xunit;
 using ZData;
+using ZServer.Game.DataBase;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -23,15 +25,9 @@ namespace Server.Tests
             "game/species.json", "game/missions.json", "game/portal.json", "world/space_game.json"
         };
 
-        public static string RepoRoot
-        {
-            get
-            {
-                string dir = AppContext.BaseDirectory;
-                while (!File.Exists(Path.Combine(dir, "ZServer.sln"))) dir = Path.GetDirectoryName(dir);
-                return dir;
-            }
-        }
+        public static string RepoRoot => Path.GetFullPath(Path.Combine(SourceDir(), "..", ".."));
+
+        static string SourceDir([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
 
         public static string NewDir(int port = 0)
         {
@@ -68,6 +64,42 @@ namespace Server.Tests
         {
             port = TestWorld.FreePort();
             dir = TestWorld.NewDir(port);
+        }
+
+        // Before the start: a player (name, code) whose unit the test prepares, saved as the database does.
+        public void SeedPlayer(string name, string code, Action<Unit> prepare)
+        {
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(dir);
+            try
+            {
+                ZServer.Data.Load();
+                GameData.Load();
+                ZServer.Game.Global.SpaceGameInfo.Init();
+                ZServer.Game.Global.ZSpeciesManager.Init();
+                GameDataBase db = new GameDataBase();
+                db.Load();
+                User user = db.CreateUser(out Unit unit);
+                user.name = name;
+                user.code = code;
+                prepare(unit);
+                db.SaveUser(user.id, name, code, Bytes(w => user.Write(w)));
+                db.SaveUnit(unit.id, Bytes(w => unit.Write(w)));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
+        }
+
+        static byte[] Bytes(Action<BinaryWriter> write)
+        {
+            using MemoryStream ms = new MemoryStream();
+            using BinaryWriter w = new BinaryWriter(ms);
+            w.Write(GameConst.mapVersion);
+            write(w);
+            w.Flush();
+            return ms.ToArray();
         }
 
         public string Output { get { lock (output) return output.ToString(); } }
@@ -120,6 +152,14 @@ namespace Server.Tests
         public GameClient(int port)
         {
             net.Connect("127.0.0.1", port);
+        }
+
+        // Logs in (empty name and code: a new user) and waits for the user and its unit.
+        public Unit Login(string name, string code, out UserData user)
+        {
+            Send(EMsgNetClient.loginCode, new MsgClientLoginCode { name = name, code = code });
+            user = Wait<MsgServerUser>(EMsgNetServer.user).user;
+            return Wait<MsgServerUnit>(EMsgNetServer.unit).unit;
         }
 
         public void Send(EMsgNetClient type, object body)
