@@ -83,7 +83,7 @@ namespace ZData
 
         public bool IsTech(string tech)
         {
-            return techList.Contains(tech);
+            return string.IsNullOrEmpty(tech) || techList.Contains(tech);
         }
 
         public int CalcTerritoryes(uint? territoryMapId = null)

@@ -60,8 +60,8 @@ namespace ZServer.Game.Global
 			lock (lockData) {
 				if (!data.balance.ContainsKey (itemId)) {
 					BuffMaterial cell = new BuffMaterial ();
-					cell.id = GameData.itemInfo.items [itemId].name;
-					cell.uid = GameData.itemInfo.items [itemId].id;
+					cell.id = GameData.itemInfo[itemId].name;
+					cell.uid = GameData.itemInfo[itemId].id;
 					cell.CreateAllState (rnd);
 					data.items.Add (cell);
 					data.balance.Add (cell.uid, cell);
@@ -80,8 +80,8 @@ namespace ZServer.Game.Global
 					
 					if (!data.balance.ContainsKey (itemId [i])) {
 						BuffMaterial cell = new BuffMaterial ();
-						cell.id = GameData.itemInfo.items [itemId [i]].name;
-						cell.uid = GameData.itemInfo.items [itemId [i]].id;
+						cell.id = GameData.itemInfo[itemId [i]].name;
+						cell.uid = GameData.itemInfo[itemId [i]].id;
 						cell.CreateAllState (rnd);
 						data.items.Add (cell);
 						data.balance.Add (cell.uid, cell);
