@@ -41,6 +41,7 @@ namespace Lidgren.Network
             }
             catch (SocketException) { }
             catch (System.ObjectDisposedException) { }
+            catch (System.InvalidOperationException) { } // stopped by Shutdown
         }
 
         internal override void OnClosed(NetConnection conn)

@@ -15,10 +15,7 @@ namespace Server.Tests
     {
         public ContentTests()
         {
-            Directory.SetCurrentDirectory(TestWorld.NewDir());
-            foreach (string folder in new[] { "data/flags", "data/game", "data/map_info", "data/maps", "data/product", "data/space", "data/work", "data/world", "logs/userStats" })
-                Directory.CreateDirectory(folder);
-            GameData.Load();
+            TestWorld.Enter();
         }
 
         // As the code names them: "<table> <id or name>". slot: a vehicle's equipment slot and an item that fits it;
@@ -65,20 +62,6 @@ namespace Server.Tests
         [Fact]
         public void TablesLoadAsAtTheStartAndTheirReferencesAreFound()
         {
-            Data.Load();
-            SpaceGameInfo.Init();
-            PortalInfo.Init();
-            ClanBase.Init();
-            FriendBase.Init();
-            ProductGenes.Init();
-            ProductLib.Init();
-            BuffBalance.Init();
-            BuffProduct.Init();
-            ZSpeciesManager.Init();
-            MissionManager.Init();
-            ZRating.Init();
-            ZGlobalUser.Init();
-            TerminalManager.Init();
             Assert.NotNull(ZSpeciesManager.GetSpecies(new Unit().speciesId)); // a new player's
 
             foreach (ItemInfoItem item in GameData.itemInfo.items)

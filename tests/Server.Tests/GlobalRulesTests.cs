@@ -14,9 +14,7 @@ namespace Server.Tests
     {
         public GlobalRulesTests()
         {
-            Directory.SetCurrentDirectory(TestWorld.NewDir());
-            foreach (string folder in new[] { "data/game", "data/product", "data/map_info" }) Directory.CreateDirectory(folder);
-            GameData.Load();
+            TestWorld.Enter();
         }
 
         static Map OpenMap() => new Map(new Vector2w(10, 10), 0, 0, LandType.station, new OreResources(), 0);

@@ -65,10 +65,7 @@ namespace Server.Tests
         [Fact]
         public void MapCellReadsBackFromMapSave()
         {
-            Directory.SetCurrentDirectory(TestWorld.NewDir());
-            Directory.CreateDirectory("data/maps");
-            Directory.CreateDirectory("data/map_info");
-            GameData.Load();
+            TestWorld.Enter();
             Map map = new Map(new Vector2w(8, 8), 0, 0, LandType.station, new OreResources(), 0);
             Block car = NewBlock(30, true);
             car.shop = new Shop { countUse = 2, inventory = { NewItem(4, 1) }, price = { new ShopCost { itemId = 5, count = 6 } }, storage = NewInventory() };

@@ -42,6 +42,26 @@ namespace Server.Tests
             return dir;
         }
 
+        static bool storesLoaded;
+
+        // A fresh working directory, loaded as Program.Main does; the content and the static stores load once a
+        // process (their Init is not repeatable), the settings and the world settings for each directory.
+        public static string Enter()
+        {
+            string dir = NewDir();
+            Directory.SetCurrentDirectory(dir);
+            if (!storesLoaded)
+            {
+                storesLoaded = true;
+                ZServer.Program.Load();
+                return dir;
+            }
+            foreach (string folder in ZServer.Program.folders) Directory.CreateDirectory(folder);
+            ZServer.Data.Load();
+            ZServer.Game.Global.SpaceGameInfo.Init();
+            return dir;
+        }
+
         public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);

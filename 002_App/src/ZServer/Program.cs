@@ -10,7 +10,7 @@ namespace ZServer
 {
     public static class Program
     {
-        static readonly string[] folders =
+        public static readonly string[] folders =
         {
             "data/flags", "data/game", "data/map_info", "data/maps", "data/product", "data/space", "data/work",
             "data/world", "logs/userStats"
@@ -18,26 +18,10 @@ namespace ZServer
 
         public static void Main(string[] args)
         {
-            foreach (string folder in folders) Directory.CreateDirectory(folder);
             // Ctrl+C and SIGTERM stop the server like exit.txt does (saving everything)
             using PosixSignalRegistration sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
             using PosixSignalRegistration sigTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
-
-            Data.Load();
-            GameData.Load();
-            SpaceGameInfo.Init();
-            PortalInfo.Init();
-            ClanBase.Init();
-            FriendBase.Init();
-            ProductGenes.Init();
-            ProductLib.Init();
-            BuffBalance.Init();
-            BuffProduct.Init();
-            ZSpeciesManager.Init();
-            MissionManager.Init();
-            ZRating.Init();
-            ZGlobalUser.Init();
-            TerminalManager.Init();
+            Load();
 
             ServerNet net = new ServerNet(1, "Net");
             ServerDataBase dataBase = new ServerDataBase(5, "DataBase");
@@ -58,6 +42,27 @@ namespace ZServer
             netThread.Join();
             Data.SaveSettings();
             Console.WriteLine("Server stopped");
+        }
+
+        // The folders the server writes to, its settings, the content and the static stores.
+        public static void Load()
+        {
+            foreach (string folder in folders) Directory.CreateDirectory(folder);
+            Data.Load();
+            GameData.Load();
+            SpaceGameInfo.Init();
+            PortalInfo.Init();
+            ClanBase.Init();
+            FriendBase.Init();
+            ProductGenes.Init();
+            ProductLib.Init();
+            BuffBalance.Init();
+            BuffProduct.Init();
+            ZSpeciesManager.Init();
+            MissionManager.Init();
+            ZRating.Init();
+            ZGlobalUser.Init();
+            TerminalManager.Init();
         }
 
         static void Stop(PosixSignalContext context)

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Lidgren.Network;
+using Newtonsoft.Json;
+using Xunit;
+using ZData;
+using ZServer;
+using ZServer.Game;
+
+namespace Server.Tests
+{
+    // The server frame in-process: the network thread (ServerNet) on a free port, and GameThread's schedule.
+    public class FrameTests : IDisposable
+    {
+        ServerNet net;
+        Thread netThread;
+
+        public FrameTests()
+        {
+            TestWorld.Enter();
+            Drain();
+        }
+
+        public void Dispose()
+        {
+            if (net == null) return;
+            net.Terminate();
+            Assert.True(netThread.Join(10000));
+        }
+
+        internal static void Until(Func<bool> condition, string what, int timeoutMs = 10000)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timeout: " + what);
+                Thread.Sleep(5);
+            }
+        }
+
+        internal static void Drain()
+        {
+            Data.t.netToGame.GetWork();
+            Data.t.gameToDataBase.GetWork();
+            Data.t.dataBaseToGame.GetWork();
+            Data.t.gameToGameManager.GetWork();
+        }
+
+        // the next item of type T that a channel receives
+        internal static T Next<T>(WorkQueue channel) where T : class
+        {
+            List<object> got = new List<object>();
+            T found = null;
+            Until(() =>
+            {
+                got.AddRange(channel.GetWork());
+                found = got.Find(o => o is T) as T;
+                return found != null;
+            }, typeof(T).Name);
+            return found;
+        }
+
+        GameClient Connect()
+        {
+            Data.gameConfig.port = TestWorld.FreePort();
+            net = new ServerNet(1, "Net");
+            netThread = new Thread(net.Run);
+            netThread.Start();
+            Until(() => net.GetPort() != 0, "listening");
+            return new GameClient(Data.gameConfig.port);
+        }
+
+        // binds the client's connection to user 5, as the game manager does after login
+        MsgNetClient Bind(GameClient client)
+        {
+            client.Send(EMsgNetClient.loginCode, new MsgClientLoginCode { name = "Pilot", code = "1" });
+            MsgNetClient login = Next<MsgNetClient>(Data.t.netToGame);
+            net.GameMsg(new MsgGameUserData(5, 1, new User { id = 5 }, login.address));
+            return login;
+        }
+
+        [Fact]
+        public void ClientMessageArrivesDecodedWithItsSender()
+        {
+            using GameClient client = Connect();
+            MsgNetClient login = Bind(client);
+            Assert.Equal(EMsgNetClient.loginCode, login.type);
+            Assert.Equal("Pilot", JsonConvert.DeserializeObject<MsgClientLoginCode>(login.json).name);
+            Assert.Equal(0u, login.id);
+            Assert.Same(net, login.netUser);
+
+            client.Send(EMsgNetClient.setUserName, new MsgClientSetUserName { name = "Ace" });
+            MsgNetClient named = Next<MsgNetClient>(Data.t.netToGame);
+            Assert.Equal(EMsgNetClient.setUserName, named.type);
+            Assert.Equal(5u, named.id);
+        }
+
+        [Fact]
+        public void ClanFlagCarriesItsBytes()
+        {
+            Connect();
+            NetClient client = new NetClient();
+            client.Connect("127.0.0.1", Data.gameConfig.port);
+            byte[] flag = { 1, 2, 3, 250 };
+            NetOutgoingMessage msg = client.CreateMessage();
+            msg.Write((int)EMsgNetClient.clanFlag);
+            msg.Write("{}");
+            msg.Write(flag.Length);
+            msg.Write(flag);
+            client.SendMessage(msg);
+            MsgClientClanFlag got = Next<MsgClientClanFlag>(Data.t.netToGame);
+            client.Disconnect("");
+            Assert.Equal(EMsgNetClient.clanFlag, got.type);
+            Assert.Equal(flag, got.flag);
+        }
+
+        [Fact]
+        public void ServerMessageReachesTheBoundUser()
+        {
+            using GameClient client = Connect();
+            Bind(client);
+            net.SendMsg(new MsgServerTime(5, 123.5));
+            Assert.Equal(123.5, client.Wait<MsgServerTime>(EMsgNetServer.time, 10000).time);
+        }
+
+        [Fact]
+        public void LostConnectionOfBoundUserIsReported()
+        {
+            GameClient client = Connect();
+            Bind(client);
+            client.Dispose();
+            MsgGameUserStatusConnect status = Next<MsgGameUserStatusConnect>(Data.t.gameToGameManager);
+            Assert.Equal(5u, status.Id);
+            Assert.False(status.statusConnect);
+            Assert.Same(net, status.netUser);
+        }
+
+        class TestThread : GameThread
+        {
+            public readonly List<double> calls = new List<double>();
+            public volatile bool terminated;
+            public volatile int afterError;
+            readonly Stopwatch clock = Stopwatch.StartNew();
+
+            public TestThread() : base(1, "Test", 77) { }
+
+            protected override void Init()
+            {
+                AddSheduleCall(0.1f, () => { lock (calls) calls.Add(clock.Elapsed.TotalSeconds); }, 0f);
+                AddSheduleCall(0.02f, () => { if (afterError++ == 0) throw new InvalidOperationException("boom"); }, 0f);
+            }
+
+            protected override void OnTerminate()
+            {
+                terminated = true;
+            }
+
+            public int Count { get { lock (calls) return calls.Count; } }
+        }
+
+        [Fact]
+        public void ScheduledCallRunsAtItsPeriodUntilTerminate()
+        {
+            TestThread t = new TestThread();
+            Thread thread = new Thread(t.Run);
+            thread.Start();
+            Until(() => t.Count >= 6, "6 calls");
+            t.Terminate();
+            Assert.True(thread.Join(5000));
+            Assert.True(t.terminated);
+            lock (t.calls)
+            {
+                double span = t.calls[5] - t.calls[0];
+                Assert.InRange(span, 0.4, 2.0);
+            }
+        }
+
+        [Fact]
+        public void ExceptionInScheduledCallIsLoggedAndThreadGoesOn()
+        {
+            TestThread t = new TestThread();
+            Thread thread = new Thread(t.Run);
+            thread.Start();
+            Until(() => t.afterError >= 3, "calls after the exception");
+            t.Terminate();
+            Assert.True(thread.Join(5000));
+            Assert.Contains("boom", File.ReadAllText("logs/exception_77.txt"));
+        }
+    }
+}

@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Threading;
+using Newtonsoft.Json;
+using Xunit;
+using ZData;
+using ZServer;
+using ZServer.Game;
+using ZServer.Game.Global;
+
+namespace Server.Tests
+{
+    // The world and its game threads, loaded in a fresh working directory as Program.Main and ZGameManager do.
+    public class WorldTests
+    {
+        public WorldTests()
+        {
+            TestWorld.Enter();
+            FrameTests.Drain();
+        }
+
+        // as ZGameManager.LoadWorld
+        static ZWorld LoadWorld()
+        {
+            ZWorld world = new ZWorld();
+            foreach (StarCluster cluster in world.clusters)
+            {
+                foreach (uint starId in cluster.GetStarsSystemList())
+                    cluster.AddStar(starId, new StarSystem(starId, new Random(), cluster.data.clusterId));
+            }
+            world.CheckComplete();
+            return world;
+        }
+
+        [Fact]
+        public void StartMapIsAPlanetOfAStarOfTheFirstCluster()
+        {
+            ZWorld world = LoadWorld();
+            uint start = SpaceGameInfo.data.startMapId;
+            SpaceObject planet = world.FindSpaceObject(start);
+            StarSystem star = world.FindStarSystem(start);
+            Assert.Equal(SpaceObjectType.planet, planet.type);
+            Assert.Contains(planet, star.data.spaceObjects);
+            Assert.Same(star, world.clusters[0].GetStar(planet.starId));
+            // planets are not saved: the next start must generate the same star
+            Assert.Equal(JsonConvert.SerializeObject(star.data), JsonConvert.SerializeObject(LoadWorld().FindStarSystem(start).data));
+        }
+
+        // runs the game until its schedule has updated its state, then terminates it: it must write savedFile
+        static void RunAndTerminate(ServerGame game, string state, uint mapId, string savedFile)
+        {
+            Thread thread = new Thread(game.Run);
+            thread.Start();
+            FrameTests.Until(() => game.GetGameState().Contains(state), "game state " + state, 60000);
+            File.Delete(savedFile);
+            game.Terminate();
+            Assert.True(thread.Join(60000));
+            Assert.True(File.Exists(savedFile));
+            Assert.False(File.Exists("logs/exception_" + mapId + ".txt"), "exception in game " + mapId);
+        }
+
+        [Fact]
+        public void StartMapGameCreatesItsMapAndSavesOnTerminate()
+        {
+            ZWorld world = LoadWorld();
+            uint start = SpaceGameInfo.data.startMapId;
+            ServerGame game = new ServerGame(10, "Game" + start, world.FindSpaceObject(start), world.FindStarSystem(start), world);
+            RunAndTerminate(game, "map=" + start + " land=", start, "data/maps/map" + start + ".dt");
+        }
+
+        [Fact]
+        public void SpaceGameLoadsAndSavesOnTerminate()
+        {
+            RunAndTerminate(new ServerGame(10, "Game0", LoadWorld()), "map=0 space", 0, "data/space/units.dt");
+        }
+
+        [Fact]
+        public void StationSurvivesReload()
+        {
+            ZWorld world = LoadWorld();
+            uint id = SpaceGameInfo.GetCurObjectId();
+            world.AddStation(new SpaceObject
+            {
+                id = id, name = world.GetStar(1).GetName(), type = SpaceObjectType.station, landType = LandType.station,
+                size = new Vector2w(8, 8), position = new Vector2d(500, 300), starId = 1
+            });
+            // each change on a reloaded world: each must have been saved
+            LoadWorld().SetStationName(id, "Haven");
+            LoadWorld().ResizeMap(id, new Vector2w(16, 16));
+
+            ZWorld again = LoadWorld();
+            SpaceObject station = again.FindStation(1, new Vector2d(500.2, 300));
+            Assert.Equal("Haven", station.name);
+            Assert.Equal(16, station.size.x);
+            Assert.Same(station, again.FindSpaceObject(id));
+            Assert.Null(again.FindStation(1, new Vector2d(501, 300)));
+            Assert.Null(again.FindStation(2, new Vector2d(500, 300)));
+        }
+
+        [Fact]
+        public void PlanetBlockTimeSurvivesReload()
+        {
+            ZWorld world = LoadWorld();
+            uint start = SpaceGameInfo.data.startMapId;
+            world.FindSpaceObject(start).blockTime = Data.serverTime + 1000;
+            world.Save();
+            Assert.Equal(Data.serverTime + 1000, LoadWorld().FindSpaceObject(start).blockTime);
+        }
+    }
+}
