@@ -161,6 +161,8 @@ namespace Server.Tests
         public void Dispose()
         {
             if (process != null && !process.HasExited) process.Kill(true);
+            process?.WaitForExit();
+            Directory.Delete(dir, true);
         }
     }
 
