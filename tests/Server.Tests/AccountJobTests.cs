@@ -12,31 +12,6 @@ namespace Server.Tests
 {
     public class AccountJobTests
     {
-        // Edits a seeded user as the database saved it (before the start); returns it.
-        static User EditUser(ServerProcess server, string name, string code, Action<User> edit)
-        {
-            string cwd = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(server.dir);
-            try
-            {
-                GameDataBase db = new GameDataBase();
-                db.Load();
-                User user = db.LoadUser(db.FindUser(name, code));
-                edit(user);
-                using MemoryStream ms = new MemoryStream();
-                using BinaryWriter w = new BinaryWriter(ms);
-                w.Write(GameConst.mapVersion);
-                user.Write(w);
-                w.Flush();
-                db.SaveUser(user.id, name, code, ms.ToArray());
-                return user;
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(cwd);
-            }
-        }
-
         // The game manager answers in the order it gets a client's messages: after this, the earlier ones are done.
         static void Barrier(GameClient client)
         {
@@ -129,8 +104,8 @@ namespace Server.Tests
         public void ModerationNeedsTheRole()
         {
             using ServerProcess server = new ServerProcess();
-            foreach (string name in new[] { "Admin", "Bob", "Carol", "Dave" }) server.SeedPlayer(name, "11111", u => { });
-            EditUser(server, "Admin", "11111", u => u.role = UserRole.admin);
+            server.SeedUser("Admin", "11111", (u, unit) => u.role = UserRole.admin);
+            foreach (string name in new[] { "Bob", "Carol", "Dave" }) server.SeedPlayer(name, "11111", u => { });
             server.Start();
             using GameClient admin = new GameClient(server.port);
             using GameClient bob = new GameClient(server.port);
@@ -184,8 +159,7 @@ namespace Server.Tests
                 u.Inventory.Equip(u.Inventory.items[^1]);
             });
             server.SeedPlayer("Bob", "22222", u => { });
-            server.SeedPlayer("Carol", "33333", u => { });
-            uint carolId = EditUser(server, "Carol", "33333", u => { }).id;
+            uint carolId = server.SeedUser("Carol", "33333", (u, unit) => { }).id;
             server.Start();
             using GameClient a = new GameClient(server.port);
             using GameClient b = new GameClient(server.port);

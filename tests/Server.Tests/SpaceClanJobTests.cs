@@ -54,42 +54,6 @@ namespace Server.Tests
             }
         }
 
-        // like ServerProcess.SeedPlayer, with the user too (its map, clan...)
-        static void Seed(ServerProcess server, string name, string code, Action<User, Unit> prepare)
-        {
-            string cwd = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(server.dir);
-            try
-            {
-                ZServer.Data.Load();
-                GameData.Load();
-                SpaceGameInfo.Init();
-                ZSpeciesManager.Init();
-                GameDataBase db = new GameDataBase();
-                db.Load();
-                User user = db.CreateUser(out Unit unit);
-                user.name = name;
-                user.code = code;
-                prepare(user, unit);
-                db.SaveUser(user.id, name, code, Bytes(w => user.Write(w)));
-                db.SaveUnit(unit.id, Bytes(w => unit.Write(w)));
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(cwd);
-            }
-        }
-
-        static byte[] Bytes(Action<BinaryWriter> write)
-        {
-            using MemoryStream ms = new MemoryStream();
-            using BinaryWriter w = new BinaryWriter(ms);
-            w.Write(GameConst.mapVersion);
-            write(w);
-            w.Flush();
-            return ms.ToArray();
-        }
-
         // Launch without enough fuel is refused. Launch from the start planet with an engine and fuel: the user is in space (map 0) in its rocket;
         // it turns and speeds up (not beyond the engine's max), drops cargo, shoots it, loots it back and boosts.
         [Fact]
@@ -163,7 +127,7 @@ namespace Server.Tests
         // a user in its rocket (100000 energy) in space (map 0), in the start star at pos
         static void SeedInSpace(ServerProcess server, string name, Func<Vector2d> pos, Action<User, Unit> prepare)
         {
-            Seed(server, name, "11111", (user, unit) =>
+            server.SeedUser(name, "11111", (user, unit) =>
             {
                 unit.box = Rocket(100000);
                 user.mapId = 0;
@@ -245,8 +209,8 @@ namespace Server.Tests
         public void ClanIsBoughtJoinedRunAndLeft()
         {
             using ServerProcess server = new ServerProcess();
-            Seed(server, "Alice", "11111", (user, unit) => AddMoney(unit, 30));
-            Seed(server, "Bob", "22222", (user, unit) => { });
+            server.SeedUser("Alice", "11111", (user, unit) => AddMoney(unit, 30));
+            server.SeedUser("Bob", "22222", (user, unit) => { });
             server.Start();
             using GameClient a = new GameClient(server.port), b = new GameClient(server.port);
             a.Login("Alice", "11111", out UserData alice);
@@ -303,13 +267,13 @@ namespace Server.Tests
         {
             using ServerProcess server = new ServerProcess();
             uint aliceId = 0;
-            Seed(server, "Alice", "11111", (user, unit) =>
+            server.SeedUser("Alice", "11111", (user, unit) =>
             {
                 aliceId = user.id;
                 user.clanId = 1;
                 unit.Inventory.items.InsertRange(0, new[] { new Item(17, 5, 0), new Item(346, 10, 0), new Item(191, 7, 0) });
             });
-            Seed(server, "Bob", "22222", (user, unit) => unit.Inventory.items.Insert(0, new Item(191, 100, 0)));
+            server.SeedUser("Bob", "22222", (user, unit) => unit.Inventory.items.Insert(0, new Item(191, 100, 0)));
             Clan seeded = new Clan { id = 1, name = "Traders", clanPoint = 700, maxUserCount = 2 };
             seeded.users.Add(new ClanUser { userId = aliceId, role = ClanRole.leader });
             File.WriteAllText(Path.Combine(server.dir, "data/game/clans.json"),
@@ -372,13 +336,13 @@ namespace Server.Tests
         public void ShopSellsToAnotherPlayer()
         {
             using ServerProcess server = new ServerProcess();
-            Seed(server, "Alice", "11111", (user, unit) =>
+            server.SeedUser("Alice", "11111", (user, unit) =>
             {
                 unit.pos = new Vector2w(36, 20);
                 unit.AddItem(17, 5, 1e12);
                 unit.AddItem(2, 3, 1e12);
             });
-            Seed(server, "Bob", "22222", (user, unit) =>
+            server.SeedUser("Bob", "22222", (user, unit) =>
             {
                 unit.pos = new Vector2w(38, 20);
                 unit.AddItem(191, 100, 1e12);
@@ -427,7 +391,7 @@ namespace Server.Tests
         {
             using ServerProcess server = new ServerProcess();
             uint aliceId = 0;
-            Seed(server, "Alice", "11111", (user, unit) =>
+            server.SeedUser("Alice", "11111", (user, unit) =>
             {
                 aliceId = user.id;
                 user.clanId = 1;
@@ -468,7 +432,7 @@ namespace Server.Tests
             using ServerProcess server = new ServerProcess();
             SpaceObject station = new SpaceObject { id = 100500, name = "Home", type = SpaceObjectType.station, landType = LandType.station,
                 size = new Vector2w(8, 8), position = new Vector2d(0, 30000), starId = 1 };
-            Seed(server, "Alice", "11111", (user, unit) =>
+            server.SeedUser("Alice", "11111", (user, unit) =>
             {
                 station.userId = user.id;
                 user.mapId = station.id;

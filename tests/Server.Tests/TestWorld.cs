@@ -87,7 +87,10 @@ namespace Server.Tests
         }
 
         // Before the start: a player (name, code) whose unit the test prepares, saved as the database does.
-        public void SeedPlayer(string name, string code, Action<Unit> prepare)
+        public void SeedPlayer(string name, string code, Action<Unit> prepare) => SeedUser(name, code, (user, unit) => prepare(unit));
+
+        // The same, with the user too (its role, map, clan...).
+        public User SeedUser(string name, string code, Action<User, Unit> prepare)
         {
             string cwd = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(dir);
@@ -102,9 +105,10 @@ namespace Server.Tests
                 User user = db.CreateUser(out Unit unit);
                 user.name = name;
                 user.code = code;
-                prepare(unit);
+                prepare(user, unit);
                 db.SaveUser(user.id, name, code, Bytes(w => user.Write(w)));
                 db.SaveUnit(unit.id, Bytes(w => unit.Write(w)));
+                return user;
             }
             finally
             {
