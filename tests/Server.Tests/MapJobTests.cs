@@ -19,7 +19,7 @@ namespace Server.Tests
 
         public MapJobWorld()
         {
-            SeedMap(map =>
+            server.SeedMap(map =>
             {
                 Land(map, 0, Y, map.Size.x, 1);    // the players' row
                 Land(map, 8, 60, 7, 27);           // the walker's field
@@ -69,39 +69,6 @@ namespace Server.Tests
                 for (int i = 0; i < items.Length; i += 2) unit.AddItem(items[i], items[i + 1], 1e12);
                 if (items.Length > 0) unit.Inventory.Equip(unit.Inventory.GetItem(0));
             });
-        }
-
-        void SeedMap(Action<Map> edit)
-        {
-            string cwd = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(server.dir);
-            try
-            {
-                ZServer.Data.Load();
-                GameData.Load();
-                SpaceObject so = new StarSystem(1, new Random(), 1).data.spaceObjects[0];
-                OreResources ore = new OreResources();
-                ore.Init(so.resources, so.landType);
-                Map map = new Map(so.size, 0, 0f, so.landType, ore, 0);
-                // water with a little land (under 512 cells: no wild bots), no seeds, no stone spots: nothing moves or grows on its own
-                for (int x = 0; x < map.Size.x; x++)
-                {
-                    for (int y = 0; y < map.Size.y; y++)
-                    {
-                        map.ChangeGround(new Vector2w(x, y), false);
-                        map.Cells[x, y].underground = null;
-                    }
-                }
-                map.stonePos.Clear();
-                edit(map);
-                Directory.CreateDirectory("data/maps");
-                Directory.CreateDirectory("data/map_info");
-                map.Save(so.id, "data/maps/map" + so.id + ".dt", 0);
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(cwd);
-            }
         }
 
         public void Dispose() => server.Dispose();

@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using Xunit;
 using ZData;
 using ZServer.Game.DataBase;
+using ZServer.Game.Global;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -109,6 +110,41 @@ namespace Server.Tests
                 db.SaveUser(user.id, name, code, Bytes(w => user.Write(w)));
                 db.SaveUnit(unit.id, Bytes(w => unit.Write(w)));
                 return user;
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
+        }
+
+        // Before the start: the start planet's map as the server makes it (size, land type, ores), all water
+        // with a little land (under 512 cells: no wild bots), no seeds, no stone spots (nothing moves or grows on
+        // its own), then edited by the test.
+        public void SeedMap(Action<Map> edit)
+        {
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(dir);
+            try
+            {
+                ZServer.Data.Load();
+                GameData.Load();
+                SpaceObject so = new StarSystem(1, new Random(), 1).data.spaceObjects[0];
+                OreResources ore = new OreResources();
+                ore.Init(so.resources, so.landType);
+                Map map = new Map(so.size, 0, 0f, so.landType, ore, 0);
+                for (int x = 0; x < map.Size.x; x++)
+                {
+                    for (int y = 0; y < map.Size.y; y++)
+                    {
+                        map.ChangeGround(new Vector2w(x, y), false);
+                        map.Cells[x, y].underground = null;
+                    }
+                }
+                map.stonePos.Clear();
+                edit(map);
+                Directory.CreateDirectory("data/maps");
+                Directory.CreateDirectory("data/map_info");
+                map.Save(so.id, "data/maps/map" + so.id + ".dt", 0);
             }
             finally
             {

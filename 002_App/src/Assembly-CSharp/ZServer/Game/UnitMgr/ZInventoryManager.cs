@@ -1472,6 +1472,7 @@ namespace ZServer.Game.UnitMgr
                         d.AddUnit(unloadUnit);
                         d.netUtil.SendAllVisibleUnit(unloadUnit, true, false);
                         unit.box.transport.units.Remove(unloadUnit);
+                        unit.box.transport.unitSpecies.Remove(unloadUnit.speciesId);
                         return;
                     }
                 }
