@@ -34,28 +34,23 @@ namespace Server.Tests
 
         public CraftWorld()
         {
-            server.Start();
-            server.Stop();
-            string cwd = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(server.dir);
-            try
+            server.SeedMap(map =>
             {
-                GameData.Load();
-                Map map = new Map(1, "data/maps/map1.dt", LandType.moderate, null, GameConst.mapVersion, 0);
                 foreach (string player in seeds.Keys)
                 {
                     Vector2w c = new Vector2w(10 + 6 * spots.Count, map.Size.y / 2);
                     spots[player] = c;
                     for (int x = -1; x <= 1; x++)
                         for (int y = -1; y <= 1; y++)
-                            map.Cells[c.x + x, c.y + y] = new MapCell { Ground = 1 };
+                            map.ChangeGround(new Vector2w(c.x + x, c.y + y), true);
                     foreach (KeyValuePair<string, Vector2w> o in offsets)
                         map.AddBlock(At(c, o.Key), GameData.blockInfo[o.Key].id, null, true);
-                    // walls close the rest: no animal walks into the spot before its player comes
-                    map.AddBlock(new Vector2w(c.x - 1, c.y - 1), GameData.blockInfo["wood_wall"].id, null, true);
-                    map.AddBlock(new Vector2w(c.x - 1, c.y + 1), GameData.blockInfo["wood_wall"].id, null, true);
                 }
-                map.Save(1, "data/maps/map1.dt", map.mapServerTime);
+            });
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(server.dir);
+            try
+            {
                 // every pair of products goes well together: a cooked dish is always eatable
                 Directory.CreateDirectory("data/product");
                 Dictionary<string, float> balance = new Dictionary<string, float>();
