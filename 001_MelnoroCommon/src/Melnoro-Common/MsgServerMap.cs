@@ -51,18 +51,7 @@ namespace ZData
                 {
                     MapCell cell = cells[x, y];
                     if (cell == null) continue;
-                    outMsg.Write((byte)cell.Ground);
-                    outMsg.Write(cell.Block != null);
-                    if (cell.Block != null) { cell.Block.Write(outMsg, true); }
-                    outMsg.Write(cell.Grass != null);
-                    if (cell.Grass != null) { cell.Grass.Write(outMsg, true); }
-                    outMsg.Write(cell.Box != null);
-                    if (cell.Box != null) { cell.Box.Write(outMsg, false); }
-                    outMsg.Write(cell.groundInventory != null);
-                    if (cell.groundInventory != null) { cell.groundInventory.Write(outMsg); }
-                    outMsg.Write(cell.energy);
-                    outMsg.Write(cell.gas != null);
-                    if (cell.gas != null) { outMsg.Write(cell.gas.type); }
+                    MsgServerMapCell.WriteCell(outMsg, cell);
                 }
             }
             outMsg.Write(users.Count);
@@ -84,15 +73,7 @@ namespace ZData
                 for (int y = 0; y < rect.h; y++)
                 {
                     if (InOld(rect.x + x, rect.y + y)) continue;
-                    MapCell cell = new MapCell();
-                    cell.Ground = inMsg.ReadByte();
-                    if (inMsg.ReadBoolean()) { cell.Block = new Block(); cell.Block.Read(inMsg); }
-                    if (inMsg.ReadBoolean()) { cell.Grass = new Block(); cell.Grass.Read(inMsg); }
-                    if (inMsg.ReadBoolean()) { cell.Box = new Block(); cell.Box.Read(inMsg); }
-                    if (inMsg.ReadBoolean()) { cell.groundInventory = new Inventory(); cell.groundInventory.Read(inMsg); }
-                    cell.energy = inMsg.ReadSingle();
-                    if (inMsg.ReadBoolean()) { cell.gas = new Gas(); cell.gas.type = inMsg.ReadInt32(); }
-                    cells[x, y] = cell;
+                    cells[x, y] = MsgServerMapCell.ReadCell(inMsg);
                 }
             }
             users = new List<MapUserInfo>();

@@ -24,6 +24,12 @@ namespace ZData
             base.Write(outMsg);
             outMsg.Write(pos.x);
             outMsg.Write(pos.y);
+            WriteCell(outMsg, cell);
+        }
+
+        // a cell as the client gets it (MsgServerMap writes its cells the same way)
+        public static void WriteCell(NetOutgoingMessage outMsg, MapCell cell)
+        {
             outMsg.Write(cell.Ground);
             outMsg.Write(cell.Block != null);
             if (cell.Block != null) { cell.Block.Write(outMsg, true); }
@@ -41,7 +47,12 @@ namespace ZData
         public override void Read(NetIncomingMessage inMsg)
         {
             pos = new Vector2w(inMsg.ReadInt16(), inMsg.ReadInt16());
-            cell = new MapCell();
+            cell = ReadCell(inMsg);
+        }
+
+        public static MapCell ReadCell(NetIncomingMessage inMsg)
+        {
+            MapCell cell = new MapCell();
             cell.Ground = inMsg.ReadByte();
             bool nextBlock = inMsg.ReadBoolean();
             if (nextBlock)
@@ -74,6 +85,7 @@ namespace ZData
                 cell.gas = new Gas();
                 cell.gas.type = inMsg.ReadInt32();
             }
+            return cell;
         }
     }
 }
