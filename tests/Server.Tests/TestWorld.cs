@@ -196,6 +196,7 @@ namespace Server.Tests
         {
             File.WriteAllText(Path.Combine(dir, "exit.txt"), "");
             Assert.True(process.WaitForExit(60000), "server did not stop:\n" + Output);
+            process.WaitForExit(); // the timed wait does not wait for the redirected output to drain
         }
 
         public void Dispose()
