@@ -217,18 +217,14 @@ namespace Server.Tests
         // server saves them on stop. The player is then seeded on the cell of a bot of that species.
         static Unit SeedNearBot(ServerProcess server, uint species, string name, Action<Unit> prepare)
         {
-            server.SeedPlayer("Scout", "1", u => { });
-            server.Start();
-            using (GameClient scout = new GameClient(server.port)) Enter(scout, "Scout", out _, out _);
-            Thread.Sleep(3000);
-            server.Stop();
+            server.SeedMap(map => OpenLand(map, 44, 44, 3, 3)); // a pen: each of its cells is next to its centre
             Unit bot = null;
             server.SeedPlayer(name, "1", u =>
             {
-                List<Unit> bots = new ZServer.Game.DataBase.GameDataBase().LoadBots(1);
-                Assert.Contains(bots, b => b.speciesId == species);
-                bot = bots.First(b => b.speciesId == species);
-                u.pos = bot.pos;
+                bot = new Unit { id = 900000003, speciesId = species, species = ZServer.Game.Global.ZSpeciesManager.GetSpecies(species), isGrown = true, life = 259200, pos = new Vector2w(44, 44) };
+                bot.PostInit();
+                new ZServer.Game.DataBase.GameDataBase().SaveBots(1, new List<ulong> { bot.id }, new List<byte[]> { ServerProcess.Bytes(bot.Write) });
+                u.pos = new Vector2w(45, 45);
                 prepare(u);
             });
             server.Start();
@@ -252,7 +248,7 @@ namespace Server.Tests
 
         // Taming: the species' domesticationItem equipped, fed to a wild bot next to the player until it
         // becomes a pet; with the pet whistle the owner sends the pet to a cell.
-        [Fact(Skip = "flaky: the bot and its surroundings come from a randomly generated map")]
+        [Fact]
         public void PlayerTamesABotAndSendsThePet()
         {
             using ServerProcess server = new ServerProcess();
@@ -305,7 +301,7 @@ namespace Server.Tests
         }
 
         // A hungry bot looks for food around it (after the operator's timeFindEat) and eats it off the ground.
-        [Fact(Skip = "flaky: the bot and its surroundings come from a randomly generated map")]
+        [Fact]
         public void HungryBotEatsFoodOnTheGround()
         {
             using ServerProcess server = new ServerProcess();

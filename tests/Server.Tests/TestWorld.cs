@@ -152,7 +152,7 @@ namespace Server.Tests
             }
         }
 
-        static byte[] Bytes(Action<BinaryWriter> write)
+        internal static byte[] Bytes(Action<BinaryWriter> write)
         {
             using MemoryStream ms = new MemoryStream();
             using BinaryWriter w = new BinaryWriter(ms);
