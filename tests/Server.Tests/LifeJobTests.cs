@@ -305,8 +305,10 @@ namespace Server.Tests
         public void HungryBotEatsFoodOnTheGround()
         {
             using ServerProcess server = new ServerProcess();
+            server.SeedMap(map => OpenLand(map, 44, 44, 3, 3)); // a pen: the goat stays near the food
             server.SeedPlayer("Herder", "1", u =>
             {
+                u.pos = new Vector2w(45, 45);
                 u.box = Vehicle(37);
                 u.box.transport.units.Add(Goat(30)); // hungry, not starving (a starving bot hunts)
                 u.box.transport.unitSpecies.Add(2);
@@ -317,7 +319,6 @@ namespace Server.Tests
             server.Start();
             using GameClient client = new GameClient(server.port);
             Unit unit = Enter(client, "Herder", out _, out MsgServerMap map);
-            unit.pos = MoveToOpenCell(client, unit, map);
             client.Send(EMsgNetClient.moveItems, new MsgClientMoveItems
             {
                 items = new List<int> { 0 }, inventoryTypeSource = InventoryType.unit, inventoryTypeTarget = InventoryType.ground, isDrop = true, pos = unit.pos
@@ -326,7 +327,6 @@ namespace Server.Tests
             // one cell on: the goat is unloaded onto the first free cell from the top left, the food's cell
             MoveTo(client, unit.id, FreeCells(map, unit.pos, p => p.GetR(unit.pos) == 1).OrderBy(p => p != new Vector2w(unit.pos.x + 1, unit.pos.y + 1)).ToList());
             client.Send(EMsgNetClient.unloadUnit, new MsgClientUnloadUnit { indexes = new List<int> { 0 } });
-            // (were the cell taken meanwhile, the goat comes out beside it and looks around: random 4x4 squares, 1-10 s apart)
             WaitFor<MsgServerMapCell>(client, EMsgNetServer.mapCell,
                 c => c.pos == unit.pos && c.cell.groundInventory != null && c.cell.groundInventory.GetItemCount(8) == 4, 120000);
         }
