@@ -143,7 +143,8 @@ namespace Server.Tests
         public void FriendBuildsOnLandOnlyWithAccess()
         {
             using ServerProcess server = new ServerProcess();
-            server.SeedPlayer("Owner", "1", u => u.AddItem(191, 100, 0));
+            server.SeedMap(map => OpenLand(map, 40, 40, 8, 8)); // one land cell
+            server.SeedPlayer("Owner", "1", u => { u.pos = new Vector2w(44, 44); u.AddItem(191, 100, 0); });
             server.Start();
             Vector2w stand, target;
             using (GameClient a = new GameClient(server.port))
@@ -374,9 +375,11 @@ namespace Server.Tests
         public void CarDrivesOnItsEngineEnergy()
         {
             using ServerProcess server = new ServerProcess();
+            server.SeedMap(map => OpenLand(map, 40, 40, 10, 10));
             foreach ((string name, float energy) in new[] { ("Driver", 5f), ("Stalled", 0f) })
                 server.SeedPlayer(name, "1", u =>
                 {
+                    u.pos = new Vector2w(42 + (int)energy, 44);
                     u.box = Vehicle(36);
                     u.box.transport.Equipment[0].AddItem(new Item(44, 1, 0));
                     u.box.transport.energy = energy;
@@ -404,7 +407,8 @@ namespace Server.Tests
         public void PlayerPlacesAndSetsUpARobot()
         {
             using ServerProcess server = new ServerProcess();
-            server.SeedPlayer("Engineer", "1", u => { u.AddItem(52, 1, 0); u.Inventory.equipItem = 0; u.AddItem(53, 1, 0); });
+            server.SeedMap(map => OpenLand(map, 40, 40, 10, 10));
+            server.SeedPlayer("Engineer", "1", u => { u.pos = new Vector2w(44, 44); u.AddItem(52, 1, 0); u.Inventory.equipItem = 0; u.AddItem(53, 1, 0); });
             server.SeedPlayer("Stranger", "1", u => { });
             server.Start();
             using GameClient client = new GameClient(server.port), stranger = new GameClient(server.port);
