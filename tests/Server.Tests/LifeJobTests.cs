@@ -441,5 +441,55 @@ namespace Server.Tests
             stranger.Send(EMsgNetClient.requestRobot, new MsgClientRequestRobot { robotId = robotId });
             Assert.Equal(ServerSignalType.closeRobot, stranger.Wait<MsgServerSignal>(EMsgNetServer.signal).signalType);
         }
+
+        // A switched-on robot with processor, mining module, engine and fuel mines the rock of its source zone
+        // and carries the stone to the chest of its target zone, both on its owner's land.
+        [Fact]
+        public void RobotMinesItsZoneIntoTheChest()
+        {
+            using ServerProcess server = new ServerProcess();
+            Vector2w rock = new Vector2w(46, 46), chest = new Vector2w(41, 44), place = new Vector2w(44, 45);
+            server.SeedMap(map =>
+            {
+                OpenLand(map, 40, 40, 8, 8);
+                map.AddBlock(rock, 12, null, true).AddRes(2, 3);
+                map.AddBlock(chest, 22, null);
+            });
+            server.SeedPlayer("Foreman", "1", u =>
+            {
+                u.pos = new Vector2w(44, 44);
+                foreach ((int type, int count) in new[] { (52, 1), (53, 1), (54, 1), (44, 1), (17, 20), (191, 100) }) u.AddItem(type, count, 1e12);
+                u.Inventory.equipItem = 0;
+            });
+            server.Start();
+            using GameClient client = new GameClient(server.port);
+            Enter(client, "Foreman", out _, out _);
+            Signal(client, ClientSignal.selectTerritory);
+            client.Wait<MsgServerUser>(EMsgNetServer.user);
+            client.Send(EMsgNetClient.rButtonClick, new MsgClientRButtonClick { pos = place });
+            ulong robotId = WaitFor<MsgServerVisibleUnit>(client, EMsgNetServer.visibleUnit, v => v.pos == place && v.isVisible).unitId;
+            for (int i = 0; i < 4; i++) // processor, module, engine, fuel: each goes to its slot
+            {
+                client.Send(EMsgNetClient.robotItemDrop, new MsgClientRobotItemDrop { robotId = robotId, itemIndex = 0 });
+                client.Wait<MsgServerRobot>(EMsgNetServer.robot);
+            }
+            List<int> zones = new List<int>();
+            foreach (WRect rect in new[] { new WRect(45, 45, 3, 3), new WRect(40, 43, 3, 3) })
+            {
+                client.Send(EMsgNetClient.setUserZone, new MsgClientSetUserZone { rect = rect });
+                zones.Add(WaitFor<MsgServerUserZones>(client, EMsgNetServer.userZones, m => m.info != null && m.info.zones.Count == zones.Count + 1).info.zones.Last().id);
+            }
+            client.Send(EMsgNetClient.robotProgram, new MsgClientRobotProgram { robotId = robotId, program = new RobotProgram { zoneSource = zones[0], zoneTarget = zones[1] } });
+            client.Send(EMsgNetClient.robotActivate, new MsgClientRobotActivate { robotId = robotId, isActivate = true });
+
+            WaitFor<MsgServerDeleteBlock>(client, EMsgNetServer.deleteBlock, m => m.pos == rock);
+            Inventory stored = null;
+            for (Stopwatch sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 30000 && stored?.GetItemCount(2) != 3; Thread.Sleep(500))
+            {
+                client.Send(EMsgNetClient.requestContainerInventory, new MsgClientRequestContainerInventory { pos = chest });
+                stored = WaitFor<MsgServerInventory>(client, EMsgNetServer.inventory, m => m.pos == chest).inventory;
+            }
+            Assert.Equal(3, stored?.GetItemCount(2));
+        }
     }
 }
