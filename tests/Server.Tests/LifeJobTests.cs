@@ -443,7 +443,7 @@ namespace Server.Tests
         }
 
         // A switched-on robot with processor, mining module, engine and fuel mines the rock of its source zone
-        // and carries the stone to the chest of its target zone, both on its owner's land.
+        // and carries the stone to the chest of its target zone, both on its owner's land; the control panel finds it.
         [Fact]
         public void RobotMinesItsZoneIntoTheChest()
         {
@@ -458,7 +458,7 @@ namespace Server.Tests
             server.SeedPlayer("Foreman", "1", u =>
             {
                 u.pos = new Vector2w(44, 44);
-                foreach ((int type, int count) in new[] { (52, 1), (53, 1), (54, 1), (44, 1), (17, 20), (191, 100) }) u.AddItem(type, count, 1e12);
+                foreach ((int type, int count) in new[] { (52, 1), (53, 1), (54, 1), (44, 1), (17, 20), (55, 1), (191, 100) }) u.AddItem(type, count, 1e12);
                 u.Inventory.equipItem = 0;
             });
             server.Start();
@@ -490,6 +490,12 @@ namespace Server.Tests
                 stored = WaitFor<MsgServerInventory>(client, EMsgNetServer.inventory, m => m.pos == chest).inventory;
             }
             Assert.Equal(3, stored?.GetItemCount(2));
+
+            for (int i = 0; i < 5; i++) // the control panel lists the owner's robots; it wears slowly
+            {
+                client.Send(EMsgNetClient.useItem, new MsgClientUseItem { itemIndex = 0 });
+                Assert.Equal(52, Assert.Single(client.Wait<MsgServerRobotInfoData>(EMsgNetServer.robotInfoData).info.robots).speciesId);
+            }
         }
     }
 }
