@@ -214,11 +214,11 @@ namespace Server.Tests
             Assert.Equal(health.valMax, health.val);
         }
 
-        // Bots appear on the map after the start (out of a new player's sight, so no message tells it); the
-        // server saves them on stop. The player is then seeded on the cell of a bot of that species.
+        // A grown wild bot of that species, saved with the map's bots, in a pen of land; the player stands in the
+        // pen's centre, next to it wherever it walks.
         static Unit SeedNearBot(ServerProcess server, uint species, string name, Action<Unit> prepare)
         {
-            server.SeedMap(map => OpenLand(map, 44, 44, 3, 3)); // a pen: each of its cells is next to its centre
+            server.SeedMap(map => OpenLand(map, 44, 44, 3, 3));
             Unit bot = null;
             server.SeedPlayer(name, "1", u =>
             {
