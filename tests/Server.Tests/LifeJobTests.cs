@@ -88,16 +88,18 @@ namespace Server.Tests
 
         static int Money(Inventory inventory) => inventory.GetItemCount(191);
 
-        // Land: the first land is free, a second costs coins; days are bought for the second land alone
-        // (one land or all: buy10land); deleting the main land costs coins, another land is free.
+        // Land: the first land is free (a player three cells away sees it), a second costs coins; days are bought
+        // for the second land alone (one land or all: buy10land); deleting the main land costs coins, another is free.
         [Fact]
         public void LandIsBoughtExtendedAndDeleted()
         {
             using ServerProcess server = new ServerProcess();
             server.SeedMap(map => OpenLand(map, 40, 40, 16, 8)); // two 8x8 land cells
             server.SeedPlayer("Lander", "1", u => { u.pos = new Vector2w(44, 44); u.AddItem(191, 500, 0); });
+            server.SeedPlayer("Neighbour", "1", u => u.pos = new Vector2w(47, 44));
             server.Start();
-            using GameClient client = new GameClient(server.port);
+            using GameClient client = new GameClient(server.port), neighbour = new GameClient(server.port);
+            Enter(neighbour, "Neighbour", out _, out _);
             Unit unit = Enter(client, "Lander", out UserData user, out MsgServerMap map);
             uint mapId = user.mapId;
 
@@ -106,6 +108,7 @@ namespace Server.Tests
             user = client.Wait<MsgServerUser>(EMsgNetServer.user).user;
             UserTerritory main = Assert.Single(user.userTerritories);
             Assert.Equal(new Vector2w(unit.pos.x / 8, unit.pos.y / 8), main.pos);
+            Assert.Equal(user.id, neighbour.Wait<MsgServerUserTerritory>(EMsgNetServer.userTerritory).mapUserInfo.user);
 
             Signal(client, ClientSignal.selectTerritory); // the same cell again: refused, asked to select another
             Assert.Equal(ServerSignalType.selectTerritory, client.Wait<MsgServerSignal>(EMsgNetServer.signal).signalType);

@@ -320,6 +320,21 @@ namespace Server.Tests
 
             a.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestTerminalStorage });
             Assert.Equal(50, WaitFor<MsgServerInventory>(a, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.terminal).inventory.GetItemCount(191));
+
+            // A takes the price out; after a clean stop and a restart the clan keeps its tech and trading, the storage stays empty
+            a.Send(EMsgNetClient.moveItems, new MsgClientMoveItems { items = new List<int> { 0 },
+                inventoryTypeSource = InventoryType.terminal, inventoryTypeTarget = InventoryType.unit, pos = new Vector2w() });
+            Assert.Equal(57, Money(a));
+            server.Stop();
+            server.Start();
+            using GameClient a2 = new GameClient(server.port);
+            a2.Login("Alice", "11111", out _);
+            a2.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestClan });
+            clan = a2.Wait<MsgServerClan>(EMsgNetServer.clan).clan;
+            Assert.Contains("clan_trading", clan.tech);
+            Assert.True(clan.isTrading);
+            a2.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestTerminalStorage });
+            Assert.Equal(0, WaitFor<MsgServerInventory>(a2, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.terminal).inventory.GetItemCount(191));
         }
 
         // a map file as the server saves it (the working directory is the server's, as in Seed)
@@ -425,7 +440,8 @@ namespace Server.Tests
         }
 
         // Alice's station 100500 (world.json) with its 8x8 map: an engine block with energy, a hyperdrive with a terminal chip.
-        // Moving it sets it flying (no warp meanwhile) until stopped; a warp takes a chip and puts it far away.
+        // Its game runs without errors and pays Alice's rating reward. Moving it sets it flying (no warp meanwhile) until
+        // stopped; a warp takes a chip and puts it far away. A clean stop saves the reward taken and the global users.
         [Fact]
         public void StationMovesStopsAndWarps()
         {
@@ -447,9 +463,13 @@ namespace Server.Tests
                 SaveMap(map, station.id);
             });
             File.WriteAllText(Path.Combine(server.dir, "data/world/world.json"), JsonConvert.SerializeObject(new { stations = new[] { station } }));
+            File.WriteAllText(Path.Combine(server.dir, "data/game/rating.json"), "{\"" + station.userId + "\":{\"reward\":100}}");
             server.Start();
             using GameClient a = new GameClient(server.port);
             a.Login("Alice", "11111", out _);
+            // the station's game gives the rating reward (0.7 s in) after its oxygen update (0.4 s), which finds no oxygen map to read
+            WaitFor<MsgServerInventory>(a, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.storage && m.inventory.GetItemCount(224) == 100);
+            Assert.DoesNotContain("Error in game", server.Output);
 
             a.Send(EMsgNetClient.stationMove, new MsgClientStationMove { pos = new Vector2d(0, 30100) });
             a.Send(EMsgNetClient.stationWarp, new MsgClientStationWarp { pos = new Vector2d(50000, 30000) });
@@ -464,6 +484,12 @@ namespace Server.Tests
             Assert.NotEmpty(a.Wait<MsgServerStars>(EMsgNetServer.stars).list);
             SpaceObject warped = a.Wait<MsgServerSpaceObject>(EMsgNetServer.spaceObject).spaceObject;
             Assert.True(warped.starId != 1 || warped.position.x == 50000);
+
+            // a clean stop keeps the reward taken and the global users
+            server.Stop();
+            Assert.Equal(0, JsonConvert.DeserializeObject<Dictionary<uint, ZRating.UserRating>>(
+                File.ReadAllText(Path.Combine(server.dir, "data/game/rating.json")))[station.userId].reward);
+            Assert.Contains("\"" + station.userId + "\"", File.ReadAllText(Path.Combine(server.dir, "data/game/global_users.json")));
         }
     }
 }

@@ -27,9 +27,10 @@ namespace ZData
             return p.x >= x && p.y >= y && p.x < x + w && p.y < y + h;
         }
 
+        // true when r meets this rectangle
         public bool Contains(WRect r)
         {
-            return r.x >= x && r.y >= y && r.x + r.w <= x + w && r.y + r.h <= y + h;
+            return r.x < x + w && r.y < y + h && r.x + r.w > x && r.y + r.h > y;
         }
 
         // cuts this rectangle down to its overlap with r

@@ -116,6 +116,7 @@ namespace ZServer.Game
             Data.SaveSettings();
             ZGlobalUser.Save();
             ClanBase.SaveLock();
+            TerminalManager.Save();
 
             MemoryLog();
         }
@@ -352,7 +353,8 @@ namespace ZServer.Game
 
             sw.Close();
 
-            Data.SaveSettings();
+            Save();
+            SaveRating();
         }
 
         ServerGame CreateGame(SpaceObject spaceObject, StarSystem star)

@@ -22,9 +22,12 @@ namespace ZServer.Game
                 terminals = JsonConvert.DeserializeObject<Dictionary<uint, TradingTerminal>>(File.ReadAllText(dataPath));
         }
 
-        static void Save()
+        public static void Save()
         {
-            File.WriteAllText(dataPath, JsonConvert.SerializeObject(terminals));
+            lock (lockData)
+            {
+                File.WriteAllText(dataPath, JsonConvert.SerializeObject(terminals));
+            }
         }
 
         public static TradingTerminal GetTerminal(uint userId)

@@ -591,6 +591,7 @@ namespace ZServer.Game
 			if (spaceObject.landType == LandType.moderate) return true;
 			if (spaceObject.landType == LandType.jungle) return true;
 			if (spaceObject.landType == LandType.asteroid) return true;
+			if (spaceObject.landType == LandType.station) return true;
 			return false;
 		}
 
