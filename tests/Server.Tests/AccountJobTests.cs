@@ -34,8 +34,9 @@ namespace Server.Tests
             }
         }
 
-        // A wrong code loads nobody; a player sets a pass (unique), and after a restart a new client gets the
-        // account's name and code by the pass and logs in with them; the same account a second time is refused.
+        // A wrong code loads nobody; a player sets a pass (unique), and after a restart a new client gets nothing
+        // for an unknown pass, and the account's name and code by the pass and logs in with them; the same account
+        // a second time is refused.
         [Fact]
         public void PassLeadsBackToTheAccountAndALoginIsOnce()
         {
@@ -60,6 +61,8 @@ namespace Server.Tests
 
             server.Start();
             using GameClient c = new GameClient(server.port);
+            c.Send(EMsgNetClient.pass, new MsgClientPass { pass = "unknown" });
+            Assert.Equal("", c.Wait<MsgServerPass>(EMsgNetServer.pass).pass);
             c.Send(EMsgNetClient.pass, new MsgClientPass { pass = "swordfish" });
             string[] account = c.Wait<MsgServerPass>(EMsgNetServer.pass).pass.Split('\n');
             Assert.Equal(new[] { "Alice", "11111" }, account);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using Lidgren.Network;
 using Xunit;
 using ZData;
 using ZServer;
@@ -17,17 +16,6 @@ namespace Server.Tests
     {
         ServerDataBase dataBase;
         Thread thread;
-
-        // Records what the database sends to a client (MsgGamePass).
-        class NetUser : INetUser
-        {
-            public readonly List<MsgNetServer> sent = new List<MsgNetServer>();
-            public void SendMsg(MsgNetServer msg) => SendMsg(msg, null);
-            public void SendMsg(MsgNetServer msg, NetConnection address) { lock (sent) sent.Add(msg); }
-            public void UnloadUser(uint userId) { }
-            public int GetPort() => 0;
-            public void GameMsg(MsgGame msg) { }
-        }
 
         public DataBaseTests()
         {
@@ -89,58 +77,6 @@ namespace Server.Tests
         static MsgGameLoadUser Login(string name, string code) =>
             Ask<MsgGameLoadUser>(new MsgGameLoginUserCode(0, 0, name, code, null, null));
 
-        // A new user, named by its client as ZGame.SetUserName does.
-        static User NamedUser(string name, string code)
-        {
-            User user = Login("", "").user;
-            user.name = name;
-            user.code = code;
-            Data.t.gameToDataBase.Add(new MsgGameSaveUser(user.id, user.mapId, user));
-            return user;
-        }
-
-        [Fact]
-        public void NewUserIsSavedAndLogsInAgainByNameAndCodeAfterRestart()
-        {
-            MsgGameLoadUser created = Login("", "");
-            User user = created.user;
-            Assert.NotEqual(0u, user.id);
-            Assert.Equal(SpaceGameInfo.data.startMapId, user.mapId);
-            Assert.Equal(user.unitId, created.unit.id);
-            Assert.Equal(user.id, created.unit.userId);
-            Assert.Equal(user.mapId, created.unit.mapId);
-
-            Restart();
-            Assert.Equal(user.id, Ask<MsgGameLoadUnit>(new MsgGameGetUnit(user.id, user.unitId)).unit.userId);
-
-            user.name = "Ace";
-            user.code = "12345";
-            Data.t.gameToDataBase.Add(new MsgGameSaveUser(user.id, user.mapId, user));
-            created.unit.pos = new Vector2w(12, 34);
-            Data.t.gameToDataBase.Add(new MsgGameSaveUnit(user.id, user.mapId, created.unit));
-            Restart();
-
-            MsgGameLoadUser again = Login("Ace", "12345");
-            Assert.Equal(user.id, again.Id);
-            Assert.Equal(user.id, again.user.id);
-            Assert.Equal("Ace", again.user.name);
-            Assert.Equal(user.mapId, again.user.mapId);
-            Assert.Equal(user.unitId, again.unit.id);
-            Assert.Equal(12, again.unit.pos.x);
-            Assert.Equal(34, again.unit.pos.y);
-        }
-
-        [Fact]
-        public void WrongCodeLoadsNobody()
-        {
-            User user = NamedUser("Ace", "12345");
-            // the name request is answered after the logins: everything they answered has arrived by then
-            Data.t.gameToDataBase.Add(new MsgGameLoginUserCode(0, 0, "Ace", "99999", null, null));
-            Data.t.gameToDataBase.Add(new MsgGameLoginUserCode(0, 0, "Ace", "", null, null));
-            List<object> got = AnswersUntil<MsgGameRequestUserName>(new MsgGameRequestUserName(0, 0, user.id));
-            Assert.DoesNotContain(got, o => o is MsgGameLoadUser);
-        }
-
         [Fact]
         public void MapBotsSavedWithTheListComeBackAfterRestart()
         {
@@ -190,43 +126,5 @@ namespace Server.Tests
             }
         }
 
-        // Logged in: sets the pass (unique among users); not logged in: the pass gives "name\ncode".
-        [Fact]
-        public void PassIsSetOnceAndLeadsBackToTheAccount()
-        {
-            User ace = NamedUser("Ace", "12345");
-            User bob = NamedUser("Bob", "54321");
-            NetUser net = new NetUser();
-            string Pass(uint userId, string pass)
-            {
-                int count;
-                lock (net.sent) count = net.sent.Count;
-                Data.t.gameToDataBase.Add(new MsgGamePass(userId, pass, null, net));
-                MsgServerPass answer = null;
-                Until(() =>
-                {
-                    lock (net.sent) answer = net.sent.Count > count ? (MsgServerPass)net.sent[count] : null;
-                    return answer != null;
-                }, "MsgServerPass");
-                Assert.Equal(userId, answer.id);
-                return answer.pass;
-            }
-
-            Assert.Equal("swordfish", Pass(ace.id, "swordfish"));
-            Assert.Equal("", Pass(bob.id, "swordfish"));
-            Restart();
-            Assert.Equal("Ace\n12345", Pass(0, "swordfish"));
-            Assert.Equal("", Pass(0, "unknown"));
-        }
-
-        [Fact]
-        public void RequestUserNameAnswersTheName()
-        {
-            User user = NamedUser("Ace", "12345");
-            MsgGameRequestUserName answer = Ask<MsgGameRequestUserName>(new MsgGameRequestUserName(3, 9, user.id));
-            Assert.Equal("Ace", answer.name);
-            Assert.Equal(user.id, answer.user);
-            Assert.Equal(9u, answer.MapId);
-        }
     }
 }
