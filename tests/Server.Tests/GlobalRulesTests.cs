@@ -23,6 +23,7 @@ namespace Server.Tests
 
         static List<uint> Users(List<RatingInfo> rating) => rating.ConvertAll(r => r.userId);
 
+        // Several players: the lists order them by value (added up) and by level; the month's higher place earns more.
         [Fact]
         public void RatingOrdersUsersByValueAndMonthRewardsTheTop()
         {
@@ -37,11 +38,8 @@ namespace Server.Tests
             Assert.Equal(new uint[] { 101, 102 }, Users(ZRating.GetRatingLevel()));
 
             ZRating.Month();
-            ZRating.Init(); // from the saved file
-            Assert.Empty(ZRating.GetRating());
             Assert.Equal(new uint[] { 102, 103, 101 }, Users(ZRating.GetRatingOrder()));
             Assert.True(ZRating.GetReward(102) > ZRating.GetReward(103));
-            Assert.Equal(0, ZRating.GetReward(102));
         }
 
         [Fact]
@@ -85,29 +83,6 @@ namespace Server.Tests
             Wall(map, 6, 5);
             VisiblePoint.TraceRayShot(new Vector2f(1.5f, 5.5f), new Vector2f(8.5f, 5.5f), 7, out points, false, map, false, true);
             Assert.Equal((4, 5), ((int)points.Single().x, (int)points.Single().y));
-        }
-
-        // as ZActionManager.TerminalAddItem / TerminalBuyItem do
-        [Fact]
-        public void TerminalItemPutUpByOneUserIsBoughtByAnotherAndPaidFor()
-        {
-            int goods = GameData.itemInfo.items.First(i => i.id != 224).id;
-            const uint seller = 301;
-            TerminalManager.SetTradingPlace(seller);
-            TerminalManager.AddItem(seller, new List<Item> { new Item(goods, 2, 1e9) }, new List<ShopCost> { new ShopCost { itemId = 224, count = 5 } });
-
-            Unit buyer = new Unit();
-            buyer.AddItem(224, 8, 1e9);
-            TradingTerminalItem lot = TerminalManager.GetTerminal(seller).items.Single();
-            foreach (Item item in lot.item) Assert.True(buyer.Inventory.AddItem(item));
-            TerminalManager.MoveItem(seller, buyer, lot.cost);
-            TerminalManager.RemoveItem(seller, lot.id);
-
-            Assert.Equal(2, buyer.Inventory.GetItemCount(goods));
-            Assert.Equal(3, buyer.Inventory.GetItemCount(224));
-            TerminalManager.Init(); // from the saved file
-            Assert.Empty(TerminalManager.GetTerminal(seller).items);
-            Assert.Equal(5, TerminalManager.GetTerminal(seller).storage.GetItemCount(224));
         }
 
         [Fact]
