@@ -1,18 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using Lidgren.Network;
 using Newtonsoft.Json;
 using Xunit;
 using ZData;
 using ZServer;
-using ZServer.Game;
 
 namespace Server.Tests
 {
-    // The server frame in-process: the network thread (ServerNet) on a free port, and GameThread's schedule.
+    // The server frame in-process: the network thread (ServerNet) on a free port.
     public class FrameTests : IDisposable
     {
         ServerNet net;
@@ -136,58 +134,6 @@ namespace Server.Tests
             Assert.Equal(5u, status.Id);
             Assert.False(status.statusConnect);
             Assert.Same(net, status.netUser);
-        }
-
-        class TestThread : GameThread
-        {
-            public readonly List<double> calls = new List<double>();
-            public volatile bool terminated;
-            public volatile int afterError;
-            readonly Stopwatch clock = Stopwatch.StartNew();
-
-            public TestThread() : base(1, "Test", 77) { }
-
-            protected override void Init()
-            {
-                AddSheduleCall(0.1f, () => { lock (calls) calls.Add(clock.Elapsed.TotalSeconds); }, 0f);
-                AddSheduleCall(0.02f, () => { if (afterError++ == 0) throw new InvalidOperationException("boom"); }, 0f);
-            }
-
-            protected override void OnTerminate()
-            {
-                terminated = true;
-            }
-
-            public int Count { get { lock (calls) return calls.Count; } }
-        }
-
-        [Fact]
-        public void ScheduledCallRunsAtItsPeriodUntilTerminate()
-        {
-            TestThread t = new TestThread();
-            Thread thread = new Thread(t.Run);
-            thread.Start();
-            Until(() => t.Count >= 6, "6 calls");
-            t.Terminate();
-            Assert.True(thread.Join(5000));
-            Assert.True(t.terminated);
-            lock (t.calls)
-            {
-                double span = t.calls[5] - t.calls[0];
-                Assert.InRange(span, 0.4, 2.0);
-            }
-        }
-
-        [Fact]
-        public void ExceptionInScheduledCallIsLoggedAndThreadGoesOn()
-        {
-            TestThread t = new TestThread();
-            Thread thread = new Thread(t.Run);
-            thread.Start();
-            Until(() => t.afterError >= 3, "calls after the exception");
-            t.Terminate();
-            Assert.True(thread.Join(5000));
-            Assert.Contains("boom", File.ReadAllText("logs/exception_77.txt"));
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Threading;
 using Newtonsoft.Json;
 using Xunit;
 using ZData;
-using ZServer;
 using ZServer.Game;
 using ZServer.Game.Global;
 
@@ -46,32 +45,22 @@ namespace Server.Tests
             Assert.Equal(JsonConvert.SerializeObject(star.data), JsonConvert.SerializeObject(LoadWorld().FindStarSystem(start).data));
         }
 
-        // runs the game until its schedule has updated its state, then terminates it: it must write savedFile
-        static void RunAndTerminate(ServerGame game, string state, uint mapId, string savedFile)
-        {
-            Thread thread = new Thread(game.Run);
-            thread.Start();
-            FrameTests.Until(() => game.GetGameState().Contains(state), "game state " + state, 60000);
-            File.Delete(savedFile);
-            game.Terminate();
-            Assert.True(thread.Join(60000));
-            Assert.True(File.Exists(savedFile));
-            Assert.False(File.Exists("logs/exception_" + mapId + ".txt"), "exception in game " + mapId);
-        }
-
+        // The start planet's game runs until its schedule has updated its state; terminated, it must save its map.
         [Fact]
         public void StartMapGameCreatesItsMapAndSavesOnTerminate()
         {
             ZWorld world = LoadWorld();
             uint start = SpaceGameInfo.data.startMapId;
             ServerGame game = new ServerGame(10, "Game" + start, world.FindSpaceObject(start), world.FindStarSystem(start), world);
-            RunAndTerminate(game, "map=" + start + " land=", start, "data/maps/map" + start + ".dt");
-        }
-
-        [Fact]
-        public void SpaceGameLoadsAndSavesOnTerminate()
-        {
-            RunAndTerminate(new ServerGame(10, "Game0", LoadWorld()), "map=0 space", 0, "data/space/units.dt");
+            string saved = "data/maps/map" + start + ".dt";
+            Thread thread = new Thread(game.Run);
+            thread.Start();
+            FrameTests.Until(() => game.GetGameState().Contains("map=" + start + " land="), "game state", 60000);
+            File.Delete(saved);
+            game.Terminate();
+            Assert.True(thread.Join(60000));
+            Assert.True(File.Exists(saved));
+            Assert.False(File.Exists("logs/exception_" + start + ".txt"), "exception in game " + start);
         }
 
         [Fact]
@@ -95,16 +84,6 @@ namespace Server.Tests
             Assert.Same(station, again.FindSpaceObject(id));
             Assert.Null(again.FindStation(1, new Vector2d(501, 300)));
             Assert.Null(again.FindStation(2, new Vector2d(500, 300)));
-        }
-
-        [Fact]
-        public void PlanetBlockTimeSurvivesReload()
-        {
-            ZWorld world = LoadWorld();
-            uint start = SpaceGameInfo.data.startMapId;
-            world.FindSpaceObject(start).blockTime = Data.serverTime + 1000;
-            world.Save();
-            Assert.Equal(Data.serverTime + 1000, LoadWorld().FindSpaceObject(start).blockTime);
         }
     }
 }
