@@ -1,12 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Lidgren.Network;
 using Newtonsoft.Json;
 using Xunit;
 using ZData;
-using ZServer.Game.DataBase;
 
 namespace Server.Tests
 {
@@ -22,16 +19,6 @@ namespace Server.Tests
         static void Say(GameClient client, string text, bool isChannel = true, uint chatId = 0)
         {
             client.Send(EMsgNetClient.chat, new MsgClientChat { isChannel = isChannel, chatId = chatId, text = text });
-        }
-
-        static void WaitFile(string path)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!File.Exists(path))
-            {
-                Assert.True(sw.ElapsedMilliseconds < 30000, "no file " + path);
-                Thread.Sleep(50);
-            }
         }
 
         // A wrong code loads nobody; a player sets a pass (unique), and after a restart a new client gets nothing
@@ -226,7 +213,8 @@ namespace Server.Tests
             server.SeedPlayer("Bob", "22222", u => { });
             File.WriteAllText(Path.Combine(server.dir, "data/save_map.txt"), "");
             server.Start();
-            WaitFile(Path.Combine(server.dir, "data/maps/map1_0.png"));
+            string image = Path.Combine(server.dir, "data/maps/map1_0.png");
+            TestWorld.Until(() => File.Exists(image), image, 30000);
             Assert.False(File.Exists(Path.Combine(server.dir, "data/save_map.txt")));
 
             using GameClient a = new GameClient(server.port);

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using Xunit;
 using ZData;
@@ -49,30 +47,18 @@ namespace Server.Tests
             Start();
         }
 
-        static void Until(Func<bool> condition, string what)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(sw.ElapsedMilliseconds < 10000, "timeout: " + what);
-                Thread.Sleep(5);
-            }
-        }
-
-        // Sends a request; returns everything the database answered up to its first answer of type T.
-        static List<object> AnswersUntil<T>(MsgGame request)
+        // Sends a request; returns the database's first answer of type T.
+        static T Ask<T>(MsgGame request) where T : class
         {
             Data.t.gameToDataBase.Add(request);
             List<object> got = new List<object>();
-            Until(() =>
+            TestWorld.Until(() =>
             {
                 if (Data.t.dataBaseToGame.ToWorkFast()) got.AddRange(Data.t.dataBaseToGame.GetWork());
                 return got.Exists(o => o is T);
             }, typeof(T).Name);
-            return got;
+            return got.Find(o => o is T) as T;
         }
-
-        static T Ask<T>(MsgGame request) where T : class => AnswersUntil<T>(request).Find(o => o is T) as T;
 
         static MsgGameLoadUser Login(string name, string code) =>
             Ask<MsgGameLoadUser>(new MsgGameLoginUserCode(0, 0, name, code, null, null));

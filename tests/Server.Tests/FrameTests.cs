@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using Lidgren.Network;
 using Newtonsoft.Json;
@@ -29,16 +28,6 @@ namespace Server.Tests
             Assert.True(netThread.Join(10000));
         }
 
-        internal static void Until(Func<bool> condition, string what, int timeoutMs = 10000)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timeout: " + what);
-                Thread.Sleep(5);
-            }
-        }
-
         internal static void Drain()
         {
             Data.t.netToGame.GetWork();
@@ -52,7 +41,7 @@ namespace Server.Tests
         {
             List<object> got = new List<object>();
             T found = null;
-            Until(() =>
+            TestWorld.Until(() =>
             {
                 got.AddRange(channel.GetWork());
                 found = got.Find(o => o is T) as T;
@@ -67,7 +56,7 @@ namespace Server.Tests
             net = new ServerNet(1, "Net");
             netThread = new Thread(net.Run);
             netThread.Start();
-            Until(() => net.GetPort() != 0, "listening");
+            TestWorld.Until(() => net.GetPort() != 0, "listening");
             return new GameClient(Data.gameConfig.port);
         }
 

@@ -56,17 +56,6 @@ namespace Server.Tests
             throw new InvalidOperationException("no road");
         }
 
-        // The next message of that type for which match holds (others of the type are skipped).
-        static T WaitFor<T>(GameClient client, EMsgNetServer type, Func<T, bool> match, int timeoutMs = 30000) where T : MsgNetServer, new()
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (true)
-            {
-                T m = client.Wait<T>(type, Math.Max(1, timeoutMs - (int)sw.ElapsedMilliseconds));
-                if (match(m)) return m;
-            }
-        }
-
         static void Signal(GameClient client, ClientSignal signal) =>
             client.Send(EMsgNetClient.signal, new MsgClientSignal { signal = signal });
 
@@ -245,9 +234,9 @@ namespace Server.Tests
             Unit unit = Enter(client, "Hunter", out _, out _);
             client.Send(EMsgNetClient.attackUnit, new MsgClientAttackUnit { targetUnitId = bot.id });
             Assert.Equal(ServerSignalType.startBattle, client.Wait<MsgServerSignal>(EMsgNetServer.signal).signalType);
-            MsgServerUnitAttack hit = WaitFor<MsgServerUnitAttack>(client, EMsgNetServer.unitAttack, a => a.unitId == unit.id && a.damage > 0);
+            MsgServerUnitAttack hit = client.WaitFor<MsgServerUnitAttack>(EMsgNetServer.unitAttack, a => a.unitId == unit.id && a.damage > 0);
             Assert.Equal(bot.id, hit.unitTargetId);
-            WaitFor<MsgServerVisibleUnit>(client, EMsgNetServer.visibleUnit, v => v.unitId == bot.id && !v.isVisible);
+            client.WaitFor<MsgServerVisibleUnit>(EMsgNetServer.visibleUnit, v => v.unitId == bot.id && !v.isVisible);
         }
 
         // Taming: the species' domesticationItem equipped, fed to a wild bot next to the player until it
@@ -269,7 +258,7 @@ namespace Server.Tests
             {
                 client.Send(EMsgNetClient.unitDomestication, new MsgClientUnitDomestication { targetUnitId = bot.id });
                 Assert.Equal(19 - i, client.Wait<MsgServerInventory>(EMsgNetServer.inventory).inventory.GetItemCount(8));
-                try { pet = WaitFor<MsgServerVisibleUnit>(client, EMsgNetServer.visibleUnit, v => v.unitId == bot.id && v.isPet, 300); }
+                try { pet = client.WaitFor<MsgServerVisibleUnit>(EMsgNetServer.visibleUnit, v => v.unitId == bot.id && v.isPet, 300); }
                 catch (TimeoutException) { pet = null; }
             }
             Assert.NotNull(pet);
@@ -280,7 +269,7 @@ namespace Server.Tests
             foreach (Vector2w target in FreeCells(map, pet.pos, p => p.GetR(pet.pos) >= 2 && p.GetR(pet.pos) <= 3).Take(12)) // the first the pet finds a road to
             {
                 client.Send(EMsgNetClient.botMoveTarget, new MsgClientBotMoveTarget { unitId = bot.id, pos = target });
-                try { sent = WaitFor<MsgServerMoveUnit>(client, EMsgNetServer.moveUnit, m => m.unitId == bot.id && m.road.Count > 0 && m.road[^1] == target, 3000); break; }
+                try { sent = client.WaitFor<MsgServerMoveUnit>(EMsgNetServer.moveUnit, m => m.unitId == bot.id && m.road.Count > 0 && m.road[^1] == target, 3000); break; }
                 catch (TimeoutException) { }
             }
             Assert.NotNull(sent);
@@ -327,11 +316,11 @@ namespace Server.Tests
             {
                 items = new List<int> { 0 }, inventoryTypeSource = InventoryType.unit, inventoryTypeTarget = InventoryType.ground, isDrop = true, pos = unit.pos
             });
-            WaitFor<MsgServerMapCell>(client, EMsgNetServer.mapCell, c => c.pos == unit.pos && c.cell.groundInventory != null);
+            client.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, c => c.pos == unit.pos && c.cell.groundInventory != null);
             // one cell on: the goat is unloaded onto the first free cell from the top left, the food's cell
             MoveTo(client, unit.id, FreeCells(map, unit.pos, p => p.GetR(unit.pos) == 1).OrderBy(p => p != new Vector2w(unit.pos.x + 1, unit.pos.y + 1)).ToList());
             client.Send(EMsgNetClient.unloadUnit, new MsgClientUnloadUnit { indexes = new List<int> { 0 } });
-            WaitFor<MsgServerMapCell>(client, EMsgNetServer.mapCell,
+            client.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell,
                 c => c.pos == unit.pos && c.cell.groundInventory != null && c.cell.groundInventory.GetItemCount(8) == 4, 120000);
         }
 
@@ -359,14 +348,14 @@ namespace Server.Tests
             unit.pos = MoveToOpenCell(client, unit, map);
 
             client.Send(EMsgNetClient.unloadTransport, new MsgClientUnloadTransport { indexes = new List<int> { 0 } });
-            Vector2w car = WaitFor<MsgServerMapCell>(client, EMsgNetServer.mapCell, c => c.cell.Box != null).pos;
+            Vector2w car = client.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, c => c.cell.Box != null).pos;
             Assert.Empty(client.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.transport.transport);
             Assert.Equal(1, unit.pos.GetR(car));
             client.Send(EMsgNetClient.loadTransport, new MsgClientLoadTransport { pos = car });
             Assert.Equal(36, Assert.Single(client.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.transport.transport).type);
 
             client.Send(EMsgNetClient.unloadUnit, new MsgClientUnloadUnit { indexes = new List<int> { 0 } });
-            MsgServerVisibleUnit robotOut = WaitFor<MsgServerVisibleUnit>(client, EMsgNetServer.visibleUnit, v => v.unitId == 900000002 && v.isVisible);
+            MsgServerVisibleUnit robotOut = client.WaitFor<MsgServerVisibleUnit>(EMsgNetServer.visibleUnit, v => v.unitId == 900000002 && v.isVisible);
             Assert.Empty(client.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.transport.unitSpecies);
 
             client.Send(EMsgNetClient.loadUnit, new MsgClientLoadUnit { pos = robotOut.pos });
@@ -419,7 +408,7 @@ namespace Server.Tests
             Vector2w place = FreeCells(map, unit.pos, p => p.GetR(unit.pos) == 1)[0];
             client.Send(EMsgNetClient.rButtonClick, new MsgClientRButtonClick { pos = place });
             Assert.Equal(UnitActionType.build, client.Wait<MsgServerUnitAction>(EMsgNetServer.unitAction).actionType);
-            ulong robotId = WaitFor<MsgServerVisibleUnit>(client, EMsgNetServer.visibleUnit, v => v.pos == place && v.isVisible).unitId;
+            ulong robotId = client.WaitFor<MsgServerVisibleUnit>(EMsgNetServer.visibleUnit, v => v.pos == place && v.isVisible).unitId;
 
             Robot Answer(EMsgNetClient type, object body)
             {
@@ -470,7 +459,7 @@ namespace Server.Tests
             Signal(client, ClientSignal.selectTerritory);
             client.Wait<MsgServerUser>(EMsgNetServer.user);
             client.Send(EMsgNetClient.rButtonClick, new MsgClientRButtonClick { pos = place });
-            ulong robotId = WaitFor<MsgServerVisibleUnit>(client, EMsgNetServer.visibleUnit, v => v.pos == place && v.isVisible).unitId;
+            ulong robotId = client.WaitFor<MsgServerVisibleUnit>(EMsgNetServer.visibleUnit, v => v.pos == place && v.isVisible).unitId;
             for (int i = 0; i < 4; i++) // processor, module, engine, fuel: each goes to its slot
             {
                 client.Send(EMsgNetClient.robotItemDrop, new MsgClientRobotItemDrop { robotId = robotId, itemIndex = 0 });
@@ -480,19 +469,17 @@ namespace Server.Tests
             foreach (WRect rect in new[] { new WRect(45, 45, 3, 3), new WRect(40, 43, 3, 3) })
             {
                 client.Send(EMsgNetClient.setUserZone, new MsgClientSetUserZone { rect = rect });
-                zones.Add(WaitFor<MsgServerUserZones>(client, EMsgNetServer.userZones, m => m.info != null && m.info.zones.Count == zones.Count + 1).info.zones.Last().id);
+                zones.Add(client.WaitFor<MsgServerUserZones>(EMsgNetServer.userZones, m => m.info != null && m.info.zones.Count == zones.Count + 1).info.zones.Last().id);
             }
             client.Send(EMsgNetClient.robotProgram, new MsgClientRobotProgram { robotId = robotId, program = new RobotProgram { zoneSource = zones[0], zoneTarget = zones[1] } });
             client.Send(EMsgNetClient.robotActivate, new MsgClientRobotActivate { robotId = robotId, isActivate = true });
 
-            WaitFor<MsgServerDeleteBlock>(client, EMsgNetServer.deleteBlock, m => m.pos == rock);
-            Inventory stored = null;
-            for (Stopwatch sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 30000 && stored?.GetItemCount(2) != 3; Thread.Sleep(500))
+            client.WaitFor<MsgServerDeleteBlock>(EMsgNetServer.deleteBlock, m => m.pos == rock);
+            TestWorld.Until(() =>
             {
                 client.Send(EMsgNetClient.requestContainerInventory, new MsgClientRequestContainerInventory { pos = chest });
-                stored = WaitFor<MsgServerInventory>(client, EMsgNetServer.inventory, m => m.pos == chest).inventory;
-            }
-            Assert.Equal(3, stored?.GetItemCount(2));
+                return client.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.pos == chest).inventory.GetItemCount(2) == 3;
+            }, "3 stone in the chest", 30000);
 
             for (int i = 0; i < 5; i++) // the control panel lists the owner's robots; it wears slowly
             {

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Xunit;
 using ZData;
-using ZServer.Game.Global;
 
 namespace Server.Tests
 {
@@ -91,26 +88,15 @@ namespace Server.Tests
             return client;
         }
 
-        // the next message of that type that matches (other players act nearby)
-        static T WaitFor<T>(GameClient c, EMsgNetServer type, Func<T, bool> match, int timeoutMs = 20000) where T : MsgNetServer, new()
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (true)
-            {
-                T msg = c.Wait<T>(type, Math.Max(1, timeoutMs - (int)sw.ElapsedMilliseconds));
-                if (match(msg)) return msg;
-            }
-        }
-
         static MapCell Cell(GameClient c, int x, int y)
         {
-            return WaitFor<MsgServerMapCell>(c, EMsgNetServer.mapCell, m => m.pos.x == x && m.pos.y == y).cell;
+            return c.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, m => m.pos.x == x && m.pos.y == y).cell;
         }
 
         static void Click(GameClient c, int x, UnitActionType action)
         {
             c.Send(EMsgNetClient.rButtonClick, new MsgClientRButtonClick { pos = new Vector2w(x, Y) });
-            WaitFor<MsgServerUnitAction>(c, EMsgNetServer.unitAction, m => m.actionType == action && m.pos.x == x);
+            c.WaitFor<MsgServerUnitAction>(EMsgNetServer.unitAction, m => m.actionType == action && m.pos.x == x);
         }
 
         static string Notice(GameClient c) => c.Wait<MsgServerNotification>(EMsgNetServer.notification).notification;
@@ -125,7 +111,7 @@ namespace Server.Tests
             walker.Send(EMsgNetClient.unitMove, new MsgClientUnitMove { pos = new Vector2w(12, 76) });
             foreach (GameClient c in new[] { walker, watcher })
             {
-                MsgServerMoveUnit move = WaitFor<MsgServerMoveUnit>(c, EMsgNetServer.moveUnit, m => m.unitId == unit.id);
+                MsgServerMoveUnit move = c.WaitFor<MsgServerMoveUnit>(EMsgNetServer.moveUnit, m => m.unitId == unit.id);
                 Assert.Equal(1, move.pos.GetR(unit.pos));
                 Assert.Equal(new Vector2w(12, 76), move.road.Last());
             }
@@ -136,7 +122,7 @@ namespace Server.Tests
             Assert.Equal(1, map.cells[12 - map.rect.x, map.rect.h - 1].Ground);
 
             walker.Send(EMsgNetClient.unitMove, new MsgClientUnitMove { pos = new Vector2w(12, 79) });
-            MsgServerMoveUnit blocked = WaitFor<MsgServerMoveUnit>(walker, EMsgNetServer.moveUnit, m => m.unitId == unit.id);
+            MsgServerMoveUnit blocked = walker.WaitFor<MsgServerMoveUnit>(EMsgNetServer.moveUnit, m => m.unitId == unit.id);
             Assert.Equal(new Vector2w(12, 78), blocked.road.Last());
             Assert.DoesNotContain(blocked.road, p => p.y == 79);
         }
@@ -147,7 +133,7 @@ namespace Server.Tests
         {
             using GameClient c = Play("Planner", out _);
             c.Send(EMsgNetClient.setUserZone, new MsgClientSetUserZone { rect = new WRect(70, 10, 5, 4) });
-            MapUserZone zone = WaitFor<MsgServerUserZones>(c, EMsgNetServer.userZones, m => m.info != null).info.zones.Single();
+            MapUserZone zone = c.WaitFor<MsgServerUserZones>(EMsgNetServer.userZones, m => m.info != null).info.zones.Single();
             Assert.Equal(new WRect(70, 10, 5, 4), zone.rect);
             c.Send(EMsgNetClient.removeUserZone, new MsgClientRemoveUserZone { zoneId = zone.id });
             Assert.Empty(c.Wait<MsgServerUserZones>(EMsgNetServer.userZones).info.zones);
@@ -162,10 +148,10 @@ namespace Server.Tests
             c.Send(EMsgNetClient.moveItems, new MsgClientMoveItems
                 { items = new List<int> { 0, 1 }, inventoryTypeTarget = InventoryType.ground, isDrop = true, pos = pos });
             Assert.Equal(2, Cell(c, pos.x, pos.y).groundInventory.items.Count);
-            Assert.Empty(WaitFor<MsgServerInventory>(c, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.items);
+            Assert.Empty(c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.items);
 
             c.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestGroundInvent });
-            Inventory ground = WaitFor<MsgServerInventory>(c, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.ground).inventory;
+            Inventory ground = c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.ground).inventory;
             Assert.Equal(new[] { 2, 1 }, ground.items.Select(i => i.type));
 
             c.Send(EMsgNetClient.itemUp, new MsgClientItemUp { pos = pos, inventoryType = InventoryType.ground, itemIndex = 1 });
@@ -174,7 +160,7 @@ namespace Server.Tests
             c.Send(EMsgNetClient.moveItems, new MsgClientMoveItems
                 { items = new List<int> { 0 }, inventoryTypeSource = InventoryType.ground, pos = pos });
             Assert.Equal(2, Cell(c, pos.x, pos.y).groundInventory.items.Single().type);
-            Item wood = WaitFor<MsgServerInventory>(c, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.items.Single();
+            Item wood = c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.items.Single();
             Assert.Equal((1, 3), (wood.type, wood.count));
         }
 
@@ -194,7 +180,7 @@ namespace Server.Tests
             Click(c, 13, UnitActionType.mining);
             Item stone = c.Wait<MsgServerInventoryAddItem>(EMsgNetServer.inventoryAddItem).item;
             Assert.Equal(2, stone.type);
-            MsgServerMapBlockUpdate update = WaitFor<MsgServerMapBlockUpdate>(c, EMsgNetServer.blockUpdate, m => m.pos.x == 13);
+            MsgServerMapBlockUpdate update = c.WaitFor<MsgServerMapBlockUpdate>(EMsgNetServer.blockUpdate, m => m.pos.x == 13);
             Assert.Equal(10 - stone.count, update.resCount);
         }
 
@@ -215,7 +201,7 @@ namespace Server.Tests
             c.Send(EMsgNetClient.equipItem, new MsgClientEquipItem { itemIndex = 1, isEquip = true });
             Click(c, 37, UnitActionType.breakBlock);
             Assert.Equal(1, Cell(c, 37, Y).groundInventory.items.Single().type);
-            Assert.Equal(1, WaitFor<MsgServerDeleteBlock>(c, EMsgNetServer.deleteBlock, m => m.pos.x == 37).mapLevel);
+            Assert.Equal(1, c.WaitFor<MsgServerDeleteBlock>(EMsgNetServer.deleteBlock, m => m.pos.x == 37).mapLevel);
         }
 
         // A hoe makes the land arable, a seed planted there becomes a wheat plant, and the young plant gives its seed back.
@@ -261,8 +247,8 @@ namespace Server.Tests
         {
             using GameClient c = Play("Mechanic", out _);
             c.Send(EMsgNetClient.repair, new MsgClientRepair { pos = new Vector2w(61, Y) });
-            Assert.Equal(100, WaitFor<MsgServerMapBlockUpdate>(c, EMsgNetServer.blockUpdate, m => m.pos.x == 61).health);
-            Inventory inv = WaitFor<MsgServerInventory>(c, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory;
+            Assert.Equal(100, c.WaitFor<MsgServerMapBlockUpdate>(EMsgNetServer.blockUpdate, m => m.pos.x == 61).health);
+            Inventory inv = c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory;
             Assert.Equal(0, inv.GetItemCount(6));
         }
 
@@ -276,14 +262,14 @@ namespace Server.Tests
             Assert.Equal(-1, c.Wait<MsgServerDrawingTableState>(EMsgNetServer.drawingTableState).drawingIndex);
 
             c.Send(EMsgNetClient.drawingTable, new MsgClientDrawingTable { pos = pos, isAction = true });
-            WaitFor<MsgServerUnitAction>(c, EMsgNetServer.unitAction, m => m.actionType == UnitActionType.research);
-            Assert.Equal(0, WaitFor<MsgServerInventory>(c, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.GetItemCount(359));
+            c.WaitFor<MsgServerUnitAction>(EMsgNetServer.unitAction, m => m.actionType == UnitActionType.research);
+            Assert.Equal(0, c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.GetItemCount(359));
             int state = c.Wait<MsgServerDrawingTableState>(EMsgNetServer.drawingTableState).drawingIndex;
             Assert.InRange(state, -1, 0);
             if (state == 0)
             {
                 c.Send(EMsgNetClient.drawingTable, new MsgClientDrawingTable { pos = pos, isGet = true });
-                Assert.Equal(1, WaitFor<MsgServerInventory>(c, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.GetItemCount(361));
+                Assert.Equal(1, c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.GetItemCount(361));
             }
         }
     }

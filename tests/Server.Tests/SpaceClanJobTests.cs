@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Lidgren.Network;
@@ -8,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZData;
-using ZServer.Game.DataBase;
 using ZServer.Game.Global;
 
 namespace Server.Tests
@@ -32,24 +30,13 @@ namespace Server.Tests
             return new Block { type = 37, health = 200, transport = t };
         }
 
-        // the next message of this type that matches
-        static T WaitFor<T>(GameClient c, EMsgNetServer type, Func<T, bool> match, int timeoutMs = 15000) where T : MsgNetServer, new()
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (true)
-            {
-                T m = c.Wait<T>(type, Math.Max(1, timeoutMs - (int)sw.ElapsedMilliseconds));
-                if (match(m)) return m;
-            }
-        }
-
         // sends until the answer comes (space actions wait for the reload)
         static T Retry<T>(GameClient c, EMsgNetClient type, object body, EMsgNetServer answer, Func<T, bool> match = null) where T : MsgNetServer, new()
         {
             for (int i = 0; ; i++)
             {
                 c.Send(type, body);
-                try { return WaitFor(c, answer, match ?? (m => true), 1000); }
+                try { return c.WaitFor(answer, match ?? (m => true), 1000); }
                 catch (TimeoutException) { if (i == 10) throw; }
             }
         }
@@ -74,10 +61,10 @@ namespace Server.Tests
             Assert.True(ship.box.transport.energy < 100000);
 
             client.Send(EMsgNetClient.rocketRotate, new MsgClientRocketRotate { unitId = unit.id, rotate = 90 });
-            WaitFor<MsgServerSpaceModel>(client, EMsgNetServer.spaceModel, m => m.spaceModel.id == ship.id && m.spaceModel.rotate == 90);
+            client.WaitFor<MsgServerSpaceModel>(EMsgNetServer.spaceModel, m => m.spaceModel.id == ship.id && m.spaceModel.rotate == 90);
             client.Send(EMsgNetClient.rocketSpeed, new MsgClientRocketSpeed { unitId = unit.id, speed = 50 });
             client.Send(EMsgNetClient.rocketSpeed, new MsgClientRocketSpeed { unitId = unit.id, speed = 4 });
-            SpaceModel moving = WaitFor<MsgServerSpaceModel>(client, EMsgNetServer.spaceModel,
+            SpaceModel moving = client.WaitFor<MsgServerSpaceModel>(EMsgNetServer.spaceModel,
                 m => m.spaceModel.id == ship.id && m.spaceModel.velocity.Lenght() > 0).spaceModel;
             Assert.Equal(4, moving.velocity.Lenght(), 3);
 
@@ -85,7 +72,7 @@ namespace Server.Tests
             for (int i = 0; i < 2; i++)
             {
                 client.Send(EMsgNetClient.itemDrop, new MsgClientItemDrop { itemIndex = new List<int> { 0 } });
-                dropped[i] = WaitFor<MsgServerSpaceModel>(client, EMsgNetServer.spaceModel, m => m.spaceModel.type == 107 && m.spaceModel.id != dropped[0]).spaceModel.id;
+                dropped[i] = client.WaitFor<MsgServerSpaceModel>(EMsgNetServer.spaceModel, m => m.spaceModel.type == 107 && m.spaceModel.id != dropped[0]).spaceModel.id;
                 Assert.Equal(1 - i, client.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.transport.Inventory.items.Count);
             }
 
@@ -163,7 +150,7 @@ namespace Server.Tests
             Unit unit = client.Login("Pilot", "11111", out UserData user);
             client.Wait<MsgServerSpaceUnit>(EMsgNetServer.spaceUnit);
             client.Send(EMsgNetClient.useItem, new MsgClientUseItem { itemIndex = 0 });
-            SpaceObjectModel model = WaitFor<MsgServerSpaceObjectModel>(client, EMsgNetServer.spaceObjectModel,
+            SpaceObjectModel model = client.WaitFor<MsgServerSpaceObjectModel>(EMsgNetServer.spaceObjectModel,
                 m => m.spaceModel.type == SpaceObjectType.station).spaceModel;
             Assert.Equal(user.id, model.userId);
 
@@ -198,7 +185,7 @@ namespace Server.Tests
         }
 
         // the next unit inventory the client gets
-        static Inventory UnitInventory(GameClient c) => WaitFor<MsgServerInventory>(c, EMsgNetServer.inventory,
+        static Inventory UnitInventory(GameClient c) => c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory,
             m => m.inventoryType == InventoryType.unit).inventory;
 
         static int Money(GameClient c) => UnitInventory(c).GetItemCount(191);
@@ -245,10 +232,10 @@ namespace Server.Tests
 
             a.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.clanUpgrade });
             Assert.Equal(500000, Money(a));
-            Assert.Equal(3, WaitFor<MsgServerClan>(a, EMsgNetServer.clan, m => m.clan.maxUserCount != 2).clan.maxUserCount);
+            Assert.Equal(3, a.WaitFor<MsgServerClan>(EMsgNetServer.clan, m => m.clan.maxUserCount != 2).clan.maxUserCount);
             a.Send(EMsgNetClient.renameClan, new MsgClientRenameClan { name = "Gamma" });
             Assert.Equal(0, Money(a));
-            Assert.Equal("Gamma", WaitFor<MsgServerClan>(a, EMsgNetServer.clan, m => m.clan.name != "Alpha").clan.name);
+            Assert.Equal("Gamma", a.WaitFor<MsgServerClan>(EMsgNetServer.clan, m => m.clan.name != "Alpha").clan.name);
 
             a.Send(EMsgNetClient.clanDeleteUser, new MsgClientClanDeleteUser { deleteUserId = bob.id }); // an officer stays
             a.Send(EMsgNetClient.clanSetRole, new MsgClientClanSetRole { userRoleId = bob.id, role = ClanRole.user });
@@ -313,13 +300,13 @@ namespace Server.Tests
             b.Send(EMsgNetClient.requestTerminal, new MsgClientRequestTerminal { userId = aliceId });
             Assert.Equal(lot.id, Assert.Single(b.Wait<MsgServerTerminal>(EMsgNetServer.terminal).items).id);
             b.Send(EMsgNetClient.terminalBuyItem, new MsgClientTerminalBuyItem { userTerminalId = aliceId, itemId = lot.id });
-            Inventory bought = WaitFor<MsgServerInventory>(b, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory;
+            Inventory bought = b.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory;
             Assert.Equal(50, bought.GetItemCount(191));
             Assert.Equal(5, bought.GetItemCount(17));
             Assert.Empty(b.Wait<MsgServerTerminal>(EMsgNetServer.terminal).items);
 
             a.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestTerminalStorage });
-            Assert.Equal(50, WaitFor<MsgServerInventory>(a, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.terminal).inventory.GetItemCount(191));
+            Assert.Equal(50, a.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.terminal).inventory.GetItemCount(191));
 
             // A takes the price out; after a clean stop and a restart the clan keeps its tech and trading, the storage stays empty
             a.Send(EMsgNetClient.moveItems, new MsgClientMoveItems { items = new List<int> { 0 },
@@ -334,7 +321,7 @@ namespace Server.Tests
             Assert.Contains("clan_trading", clan.tech);
             Assert.True(clan.isTrading);
             a2.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestTerminalStorage });
-            Assert.Equal(0, WaitFor<MsgServerInventory>(a2, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.terminal).inventory.GetItemCount(191));
+            Assert.Equal(0, a2.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.terminal).inventory.GetItemCount(191));
         }
 
         // a map file as the server saves it (the working directory is the server's, as in Seed)
@@ -389,7 +376,7 @@ namespace Server.Tests
             Assert.Equal(17, Assert.Single(seen.inventory).type);
             Assert.Equal(20, seen.price[0].count);
             b.Send(EMsgNetClient.shopBuyItem, new MsgClientShopBuyItem { pos = shop, itemIndex = 0 });
-            inventory = WaitFor<MsgServerInventory>(b, EMsgNetServer.inventory, m => m.inventory.GetItemCount(17) > 0).inventory; // (the scanner wears too)
+            inventory = b.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventory.GetItemCount(17) > 0).inventory; // (the scanner wears too)
             Assert.Equal(5, inventory.GetItemCount(17));
             Assert.Equal(80, inventory.GetItemCount(191));
             b.Send(EMsgNetClient.requestShop, new MsgClientRequestShop { pos = shop });
@@ -468,7 +455,7 @@ namespace Server.Tests
             using GameClient a = new GameClient(server.port);
             a.Login("Alice", "11111", out _);
             // the station's game gives the rating reward (0.7 s in) after its oxygen update (0.4 s), which finds no oxygen map to read
-            WaitFor<MsgServerInventory>(a, EMsgNetServer.inventory, m => m.inventoryType == InventoryType.storage && m.inventory.GetItemCount(224) == 100);
+            a.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.storage && m.inventory.GetItemCount(224) == 100);
             Assert.DoesNotContain("Error in game", server.Output);
 
             a.Send(EMsgNetClient.stationMove, new MsgClientStationMove { pos = new Vector2d(0, 30100) });

@@ -63,6 +63,17 @@ namespace Server.Tests
             return dir;
         }
 
+        // Waits until the condition holds.
+        public static void Until(Func<bool> condition, string what, int timeoutMs = 10000)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timeout: " + what);
+                Thread.Sleep(10);
+            }
+        }
+
         public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -250,6 +261,17 @@ namespace Server.Tests
                 return result;
             }
             throw new TimeoutException("no server message " + type);
+        }
+
+        // Waits for the next server message of this type that matches, skipping the others.
+        public T WaitFor<T>(EMsgNetServer type, Func<T, bool> match, int timeoutMs = 30000) where T : MsgNetServer, new()
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (true)
+            {
+                T msg = Wait<T>(type, Math.Max(1, timeoutMs - (int)sw.ElapsedMilliseconds));
+                if (match(msg)) return msg;
+            }
         }
 
         public void Dispose()

@@ -55,7 +55,7 @@ namespace Server.Tests
             string saved = "data/maps/map" + start + ".dt";
             Thread thread = new Thread(game.Run);
             thread.Start();
-            FrameTests.Until(() => game.GetGameState().Contains("map=" + start + " land="), "game state", 60000);
+            TestWorld.Until(() => game.GetGameState().Contains("map=" + start + " land="), "game state", 60000);
             File.Delete(saved);
             game.Terminate();
             Assert.True(thread.Join(60000));
