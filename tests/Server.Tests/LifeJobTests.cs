@@ -69,12 +69,6 @@ namespace Server.Tests
             catch (InvalidOperationException) { return unit.pos; }
         }
 
-        static void OpenLand(Map map, int x0, int y0, int w, int h)
-        {
-            for (int x = x0; x < x0 + w; x++)
-                for (int y = y0; y < y0 + h; y++) map.ChangeGround(new Vector2w(x, y), true);
-        }
-
         static int Money(Inventory inventory) => inventory.GetItemCount(191);
 
         // Land: the first land is free (a player three cells away sees it), a second costs coins; days are bought
@@ -83,7 +77,7 @@ namespace Server.Tests
         public void LandIsBoughtExtendedAndDeleted()
         {
             using ServerProcess server = new ServerProcess();
-            server.SeedMap(map => OpenLand(map, 40, 40, 16, 8)); // two 8x8 land cells
+            server.SeedMap(map => MapJobWorld.Land(map, 40, 40, 16, 8)); // two 8x8 land cells
             server.SeedPlayer("Lander", "1", u => { u.pos = new Vector2w(44, 44); u.AddItem(191, 500, 0); });
             server.SeedPlayer("Neighbour", "1", u => u.pos = new Vector2w(47, 44));
             server.Start();
@@ -135,7 +129,7 @@ namespace Server.Tests
         public void FriendBuildsOnLandOnlyWithAccess()
         {
             using ServerProcess server = new ServerProcess();
-            server.SeedMap(map => OpenLand(map, 40, 40, 8, 8)); // one land cell
+            server.SeedMap(map => MapJobWorld.Land(map, 40, 40, 8, 8)); // one land cell
             server.SeedPlayer("Owner", "1", u => { u.pos = new Vector2w(44, 44); u.AddItem(191, 100, 0); });
             server.Start();
             Vector2w stand, target;
@@ -210,7 +204,7 @@ namespace Server.Tests
         // pen's centre, next to it wherever it walks.
         static Unit SeedNearBot(ServerProcess server, uint species, string name, Action<Unit> prepare)
         {
-            server.SeedMap(map => OpenLand(map, 44, 44, 3, 3));
+            server.SeedMap(map => MapJobWorld.Land(map, 44, 44, 3, 3));
             Unit bot = null;
             server.SeedPlayer(name, "1", u =>
             {
@@ -298,7 +292,7 @@ namespace Server.Tests
         public void HungryBotEatsFoodOnTheGround()
         {
             using ServerProcess server = new ServerProcess();
-            server.SeedMap(map => OpenLand(map, 44, 44, 3, 3)); // a pen: the goat stays near the food
+            server.SeedMap(map => MapJobWorld.Land(map, 44, 44, 3, 3)); // a pen: the goat stays near the food
             server.SeedPlayer("Herder", "1", u =>
             {
                 u.pos = new Vector2w(45, 45);
@@ -329,7 +323,7 @@ namespace Server.Tests
         public void RocketUnloadsAndLoadsCarAndUnit()
         {
             using ServerProcess server = new ServerProcess();
-            server.SeedMap(map => OpenLand(map, 40, 40, 10, 10));
+            server.SeedMap(map => MapJobWorld.Land(map, 40, 40, 10, 10));
             server.SeedPlayer("Carrier", "1", u =>
             {
                 u.pos = new Vector2w(45, 45);
@@ -367,7 +361,7 @@ namespace Server.Tests
         public void CarDrivesOnItsEngineEnergy()
         {
             using ServerProcess server = new ServerProcess();
-            server.SeedMap(map => OpenLand(map, 40, 40, 10, 10));
+            server.SeedMap(map => MapJobWorld.Land(map, 40, 40, 10, 10));
             foreach ((string name, float energy) in new[] { ("Driver", 5f), ("Stalled", 0f) })
                 server.SeedPlayer(name, "1", u =>
                 {
@@ -399,7 +393,7 @@ namespace Server.Tests
         public void PlayerPlacesAndSetsUpARobot()
         {
             using ServerProcess server = new ServerProcess();
-            server.SeedMap(map => OpenLand(map, 40, 40, 10, 10));
+            server.SeedMap(map => MapJobWorld.Land(map, 40, 40, 10, 10));
             server.SeedPlayer("Engineer", "1", u => { u.pos = new Vector2w(44, 44); u.AddItem(52, 1, 0); u.Inventory.equipItem = 0; u.AddItem(53, 1, 0); });
             server.SeedPlayer("Stranger", "1", u => { });
             server.Start();
@@ -443,7 +437,7 @@ namespace Server.Tests
             Vector2w rock = new Vector2w(46, 46), chest = new Vector2w(41, 44), place = new Vector2w(44, 45);
             server.SeedMap(map =>
             {
-                OpenLand(map, 40, 40, 8, 8);
+                MapJobWorld.Land(map, 40, 40, 8, 8);
                 map.AddBlock(rock, 12, null, true).AddRes(2, 3);
                 map.AddBlock(chest, 22, null);
             });

@@ -42,7 +42,8 @@ namespace Server.Tests
             server.Start();
         }
 
-        static void Land(Map map, int x0, int y0, int w, int h)
+        // land over the rectangle (x0, y0, w, h)
+        public static void Land(Map map, int x0, int y0, int w, int h)
         {
             for (int x = x0; x < x0 + w; x++)
                 for (int y = y0; y < y0 + h; y++) map.ChangeGround(new Vector2w(x, y), true);

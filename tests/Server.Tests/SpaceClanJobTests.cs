@@ -324,14 +324,6 @@ namespace Server.Tests
             Assert.Equal(0, a2.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.terminal).inventory.GetItemCount(191));
         }
 
-        // a map file as the server saves it (the working directory is the server's, as in Seed)
-        static void SaveMap(Map map, uint id)
-        {
-            Directory.CreateDirectory("data/maps");
-            Directory.CreateDirectory("data/map_info");
-            map.Save(id, "data/maps/map" + id + ".dt", 0);
-        }
-
         // A shop block between A and B: A puts oil and stone up for cytoplasm and takes the stone back;
         // B with a trade scanner sees the shop and buys the oil, its price goes to the shop's storage.
         [Fact]
@@ -349,13 +341,11 @@ namespace Server.Tests
                 unit.pos = new Vector2w(38, 20);
                 unit.AddItem(191, 100, 1e12);
                 unit.AddItem(57, 1, 1e12);
-                // the start map as the server makes it (star 1's first planet), with a shop
-                SpaceObject so = new StarSystem(1, new Random(), 1).data.spaceObjects[0];
-                OreResources ore = new OreResources();
-                ore.Init(so.resources, so.landType);
-                Map map = new Map(so.size, 0, 0f, so.landType, ore, 0);
+            });
+            server.SeedMap(map => // the shop between them on a strip of land
+            {
+                MapJobWorld.Land(map, 36, 20, 3, 1);
                 map.AddBlock(new Vector2w(37, 20), 32, null);
-                SaveMap(map, so.id);
             });
             server.Start();
             Vector2w shop = new Vector2w(37, 20);
@@ -447,7 +437,9 @@ namespace Server.Tests
                 map.Cells[6, 6].energy = 100;
                 map.AddBlock(new Vector2w(6, 1), 141, null);
                 map.Cells[6, 1].containerInventory.AddItem(new Item(346, 1, 0));
-                SaveMap(map, station.id);
+                Directory.CreateDirectory("data/maps");
+                Directory.CreateDirectory("data/map_info");
+                map.Save(station.id, "data/maps/map" + station.id + ".dt", 0);
             });
             File.WriteAllText(Path.Combine(server.dir, "data/world/world.json"), JsonConvert.SerializeObject(new { stations = new[] { station } }));
             File.WriteAllText(Path.Combine(server.dir, "data/game/rating.json"), "{\"" + station.userId + "\":{\"reward\":100}}");
