@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using ZData;
 using ZServer.Game;
@@ -18,9 +17,6 @@ namespace ZServer
 
         public static void Main(string[] args)
         {
-            // Ctrl+C and SIGTERM stop the server like exit.txt does (saving everything)
-            using PosixSignalRegistration sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
-            using PosixSignalRegistration sigTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
             Load();
 
             ServerNet net = new ServerNet(1, "Net");
@@ -63,12 +59,6 @@ namespace ZServer
             ZRating.Init();
             ZGlobalUser.Init();
             TerminalManager.Init();
-        }
-
-        static void Stop(PosixSignalContext context)
-        {
-            context.Cancel = true;
-            Data.stopServer = true;
         }
 
         static Thread Start(GameThread gameThread, string name)
