@@ -18,7 +18,7 @@ namespace ZData
         }
 
         // Serialises on the sender's thread: [int GameConst.mapVersion][data]
-        protected static byte[] ToBytes(Action<BinaryWriter> write)
+        public static byte[] ToBytes(Action<BinaryWriter> write)
         {
             using (MemoryStream ms = new MemoryStream())
             using (BinaryWriter writer = new BinaryWriter(ms))

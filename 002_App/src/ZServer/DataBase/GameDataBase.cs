@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using ZData;
@@ -13,7 +12,6 @@ namespace ZServer.Game.DataBase
     {
         const string dir = "data/db/";
         const int botVersion = 4; // Unit.Write writes every part that Unit.Read reads from botVersion 4
-        const ulong unitIdBlock = 1000;
 
         class UserEntry
         {
@@ -25,7 +23,6 @@ namespace ZServer.Game.DataBase
         readonly object lockIds = new object();
         uint nextUserId = 1;
         ulong nextUnitId = 1;
-        ulong reservedUnitId = 1; // unit ids below it may be in use: a restart goes on from it
         readonly Dictionary<uint, UserEntry> users = new Dictionary<uint, UserEntry>();
 
         public void Load()
@@ -38,8 +35,7 @@ namespace ZServer.Game.DataBase
                 using (BinaryReader reader = new BinaryReader(File.OpenRead(dir + "ids.dat")))
                 {
                     nextUserId = reader.ReadUInt32();
-                    reservedUnitId = reader.ReadUInt64();
-                    nextUnitId = reservedUnitId;
+                    nextUnitId = reader.ReadUInt64();
                 }
             }
             if (File.Exists(dir + "names.dat"))
@@ -57,12 +53,9 @@ namespace ZServer.Game.DataBase
         {
             lock (lockIds)
             {
-                if (nextUnitId >= reservedUnitId)
-                {
-                    reservedUnitId = nextUnitId + unitIdBlock;
-                    SaveIds();
-                }
-                return nextUnitId++;
+                ulong id = nextUnitId++;
+                SaveIds();
+                return id;
             }
         }
 
@@ -78,26 +71,24 @@ namespace ZServer.Game.DataBase
 
         void SaveIds()
         {
-            WriteFile(dir + "ids.dat", Bytes(w =>
-            {
-                w.Write(nextUserId);
-                w.Write(reservedUnitId);
-            }));
+            BinaryWriter writer = new BinaryWriter(File.Open(dir + "ids.dat", FileMode.Create));
+            writer.Write(nextUserId);
+            writer.Write(nextUnitId);
+            writer.Close();
         }
 
         void SaveNames()
         {
-            WriteFile(dir + "names.dat", Bytes(w =>
+            BinaryWriter writer = new BinaryWriter(File.Open(dir + "names.dat", FileMode.Create));
+            writer.Write(users.Count);
+            foreach (KeyValuePair<uint, UserEntry> u in users)
             {
-                w.Write(users.Count);
-                foreach (KeyValuePair<uint, UserEntry> u in users)
-                {
-                    w.Write(u.Key);
-                    w.Write(u.Value.name);
-                    w.Write(u.Value.code);
-                    w.Write(u.Value.pass);
-                }
-            }));
+                writer.Write(u.Key);
+                writer.Write(u.Value.name);
+                writer.Write(u.Value.code);
+                writer.Write(u.Value.pass);
+            }
+            writer.Close();
         }
 
         // A new user with its unit on the start map, both saved; the client then names it (setUserName).
@@ -108,9 +99,8 @@ namespace ZServer.Game.DataBase
             unit.species = ZSpeciesManager.GetSpecies(unit.speciesId);
             unit.PostInit();
             user.unitId = unit.id;
-            Unit u = unit;
-            SaveUnit(unit.id, Bytes(w => { w.Write(GameConst.mapVersion); u.Write(w); }));
-            SaveUser(user.id, user.name, user.code, Bytes(w => { w.Write(GameConst.mapVersion); user.Write(w); }));
+            SaveUnit(unit.id, MsgGame.ToBytes(unit.Write));
+            SaveUser(user.id, user.name, user.code, MsgGame.ToBytes(user.Write));
             return user;
         }
 
@@ -147,7 +137,7 @@ namespace ZServer.Game.DataBase
 
         public void SaveUser(uint userId, string name, string code, byte[] data)
         {
-            WriteFile(dir + "users/" + userId + ".dat", data);
+            File.WriteAllBytes(dir + "users/" + userId + ".dat", data);
             SetNames(userId, name, code);
         }
 
@@ -155,8 +145,8 @@ namespace ZServer.Game.DataBase
         {
             if (!users.TryGetValue(userId, out UserEntry u)) users[userId] = u = new UserEntry { pass = string.Empty };
             else if (u.name == name && u.code == code) return;
-            u.name = name ?? string.Empty;
-            u.code = code ?? string.Empty;
+            u.name = name == null ? string.Empty : name;
+            u.code = code == null ? string.Empty : code;
             SaveNames();
         }
 
@@ -168,7 +158,7 @@ namespace ZServer.Game.DataBase
             {
                 if (u.Key != userId && u.Value.pass == pass && pass != string.Empty) return false;
             }
-            users[userId].pass = pass ?? string.Empty;
+            users[userId].pass = pass == null ? string.Empty : pass;
             SaveNames();
             return true;
         }
@@ -191,22 +181,21 @@ namespace ZServer.Game.DataBase
 
         public void SaveUnit(ulong unitId, byte[] data)
         {
-            WriteFile(dir + "units/" + unitId + ".dat", data);
+            File.WriteAllBytes(dir + "units/" + unitId + ".dat", data);
         }
 
         // bots/<mapId>.dat: int count, then per bot: ulong id, int length, the unit's bytes
         public void SaveBots(uint mapId, List<ulong> unitIds, List<byte[]> data)
         {
-            WriteFile(dir + "bots/" + mapId + ".dat", Bytes(w =>
+            BinaryWriter writer = new BinaryWriter(File.Open(dir + "bots/" + mapId + ".dat", FileMode.Create));
+            writer.Write(unitIds.Count);
+            for (int i = 0; i < unitIds.Count; i++)
             {
-                w.Write(unitIds.Count);
-                for (int i = 0; i < unitIds.Count; i++)
-                {
-                    w.Write(unitIds[i]);
-                    w.Write(data[i].Length);
-                    w.Write(data[i]);
-                }
-            }));
+                writer.Write(unitIds[i]);
+                writer.Write(data[i].Length);
+                writer.Write(data[i]);
+            }
+            writer.Close();
         }
 
         void ReadBots(uint mapId, List<ulong> unitIds, List<byte[]> data)
@@ -258,28 +247,6 @@ namespace ZServer.Game.DataBase
                 if (unit.robot == null) unit.PostInit(); // a robot's inventory size is its own
                 return unit;
             }
-        }
-
-        static byte[] Bytes(Action<BinaryWriter> write)
-        {
-            using (MemoryStream ms = new MemoryStream())
-            using (BinaryWriter writer = new BinaryWriter(ms))
-            {
-                write(writer);
-                writer.Flush();
-                return ms.ToArray();
-            }
-        }
-
-        // Written to a temp file then moved over the old one: a crash leaves the old or the new file.
-        static void WriteFile(string path, byte[] data)
-        {
-            using (FileStream fs = new FileStream(path + ".tmp", FileMode.Create))
-            {
-                fs.Write(data, 0, data.Length);
-                fs.Flush(true);
-            }
-            File.Move(path + ".tmp", path, true);
         }
     }
 }
