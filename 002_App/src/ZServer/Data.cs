@@ -27,8 +27,8 @@ namespace ZServer
             {
                 Settings s = JsonConvert.DeserializeObject<Settings>(File.ReadAllText(settingsPath));
                 serverTime = s.serverTime;
-                config = s.config ?? new Config();
-                gameConfig = s.gameConfig ?? new GameConfig();
+                config = s.config == null ? new Config() : s.config;
+                gameConfig = s.gameConfig == null ? new GameConfig() : s.gameConfig;
             }
             SaveSettings();
         }
@@ -36,8 +36,7 @@ namespace ZServer
         public static void SaveSettings()
         {
             Settings s = new Settings { serverTime = serverTime, config = config, gameConfig = gameConfig };
-            File.WriteAllText(settingsPath + ".tmp", JsonConvert.SerializeObject(s, Formatting.Indented));
-            File.Move(settingsPath + ".tmp", settingsPath, true);
+            File.WriteAllText(settingsPath, JsonConvert.SerializeObject(s, Formatting.Indented));
         }
     }
 }

@@ -253,8 +253,7 @@ namespace ZServer.Game.Global
                             if (so.blockTime > Data.serverTime) data.blockTimes[so.id] = so.blockTime;
                     }
                 }
-                File.WriteAllText(dataPath + ".tmp", JsonConvert.SerializeObject(data, Formatting.Indented));
-                File.Move(dataPath + ".tmp", dataPath, true);
+                File.WriteAllText(dataPath, JsonConvert.SerializeObject(data, Formatting.Indented));
             }
         }
     }
