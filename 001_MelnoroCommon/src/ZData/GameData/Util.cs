@@ -26,12 +26,10 @@ namespace ZData
             Write(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text);
         }
 
-        static void Write(string path, string line)
+        public static void Write(string path, string line)
         {
             lock (lockLog)
             {
-                string dir = Path.GetDirectoryName(path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 File.AppendAllText(path, line + Environment.NewLine);
             }
         }

@@ -7,8 +7,6 @@ namespace ZServer.Game
     // Logging and guarded calls: an exception in a call is logged (with the map id) instead of ending the thread.
     public static class Tools
     {
-        static readonly object lockLog = new object();
-
         public static void CallFunc(Action f, long id)
         {
             try { f(); }
@@ -53,12 +51,12 @@ namespace ZServer.Game
 
         public static void Log(string fileName, string text)
         {
-            Write(fileName, DateTime.Now + " [" + (long)Data.serverTime + "] " + text + Environment.NewLine, true);
+            Util.Write(fileName, DateTime.Now + " [" + (long)Data.serverTime + "] " + text);
         }
 
         public static void LogData(string fileName, string text)
         {
-            Write(fileName, DateTime.Now + " " + text + Environment.NewLine, true);
+            Util.Write(fileName, DateTime.Now + " " + text);
         }
 
         public static void LogSafe(string fileName, string text)
@@ -68,7 +66,7 @@ namespace ZServer.Game
 
         public static void LogRewrite(string fileName, string text)
         {
-            Write(fileName, text, false);
+            File.WriteAllText(fileName, text);
         }
 
         public static void SaveAnalytics(string text)
@@ -81,24 +79,6 @@ namespace ZServer.Game
         {
             TimeSpan t = TimeSpan.FromSeconds(seconds);
             return (int)t.TotalDays + "d " + t.Hours.ToString("00") + ":" + t.Minutes.ToString("00") + ":" + t.Seconds.ToString("00");
-        }
-
-        static void Write(string fileName, string text, bool append)
-        {
-            lock (lockLog)
-            {
-                try
-                {
-                    string dir = Path.GetDirectoryName(fileName);
-                    if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                    if (append) File.AppendAllText(fileName, text);
-                    else File.WriteAllText(fileName, text);
-                }
-                catch (IOException e)
-                {
-                    Console.WriteLine("Log " + fileName + ": " + e.Message);
-                }
-            }
         }
     }
 }
