@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Lidgren.Network;
 using ZData;
 using ZServer.Game;
@@ -39,20 +38,11 @@ namespace ZServer
 
         private void Receive(NetIncomingMessage inMsg)
         {
-            MsgNetClient msg;
-            try
-            {
-                EMsgNetClient type = (EMsgNetClient)inMsg.ReadInt32();
-                string json = inMsg.ReadString();
-                msg = type == EMsgNetClient.clanFlag ? new MsgClientClanFlag { flag = inMsg.ReadBytes(inMsg.ReadInt32()) } : new MsgNetClient();
-                msg.type = type;
-                msg.json = json;
-            }
-            catch (EndOfStreamException)
-            {
-                inMsg.SenderConnection.Disconnect("bad message");
-                return;
-            }
+            EMsgNetClient type = (EMsgNetClient)inMsg.ReadInt32();
+            string json = inMsg.ReadString();
+            MsgNetClient msg = type == EMsgNetClient.clanFlag ? new MsgClientClanFlag { flag = inMsg.ReadBytes(inMsg.ReadInt32()) } : new MsgNetClient();
+            msg.type = type;
+            msg.json = json;
             lock (bindLock)
             {
                 connUsers.TryGetValue(inMsg.SenderConnection, out msg.id);
