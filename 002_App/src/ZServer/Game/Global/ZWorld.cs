@@ -20,7 +20,6 @@ namespace ZServer.Game.Global
 
         public List<StarCluster> clusters = new List<StarCluster>();
         readonly object lockWorld = new object();
-        readonly Random rnd = new Random();
         WorldData data = new WorldData();
 
         public ZWorld()
@@ -60,9 +59,6 @@ namespace ZServer.Game.Global
                     SpaceObject so = FindSpaceObject(blockTime.Key);
                     if (so != null) so.blockTime = blockTime.Value;
                 }
-                int stars = 0;
-                foreach (StarCluster cluster in clusters) stars += cluster.GetStars().Count;
-                Console.WriteLine("World: clusters=" + clusters.Count + " stars=" + stars + " stations=" + data.stations.Count);
                 if (FindSpaceObject(SpaceGameInfo.data.startMapId) == null)
                     Tools.Log("logs/world_error.txt", "start map " + SpaceGameInfo.data.startMapId + " not found");
             }
@@ -154,7 +150,8 @@ namespace ZServer.Game.Global
                 if (station != null) return station;
                 if (id == 0) return null;
                 StarSystem star = GetStar((id - 1) / StarSystem.maxObjects + 1);
-                return star?.data.spaceObjects.Find(f => f.id == id);
+                if (star == null) return null;
+                return star.data.spaceObjects.Find(f => f.id == id);
             }
         }
 
