@@ -25,14 +25,9 @@ namespace ZData
             {
                 for (int y = 0; y < rect.h; y++)
                 {
-                    if (!InOld(rect.x + x, rect.y + y)) cells[x, y] = map.Cells[rect.x + x, rect.y + y];
+                    if (!oldRect.Contains(new Vector2w(rect.x + x, rect.y + y))) cells[x, y] = map.Cells[rect.x + x, rect.y + y];
                 }
             }
-        }
-
-        private bool InOld(int x, int y)
-        {
-            return x >= oldRect.x && x < oldRect.x + oldRect.w && y >= oldRect.y && y < oldRect.y + oldRect.h;
         }
 
         public override void Write(NetOutgoingMessage outMsg)
@@ -72,7 +67,7 @@ namespace ZData
             {
                 for (int y = 0; y < rect.h; y++)
                 {
-                    if (InOld(rect.x + x, rect.y + y)) continue;
+                    if (oldRect.Contains(new Vector2w(rect.x + x, rect.y + y))) continue;
                     cells[x, y] = MsgServerMapCell.ReadCell(inMsg);
                 }
             }
