@@ -16,7 +16,6 @@ namespace ZServer.Game
         }
 
         public int gameIndex;
-        protected string threadName;
         readonly int sleepWait;
         volatile bool isTerminate;
         readonly List<SheduleCall> calls = new List<SheduleCall>();
@@ -25,7 +24,6 @@ namespace ZServer.Game
         public GameThread(int sleepWait, string threadName, int gameIndex)
         {
             this.sleepWait = sleepWait;
-            this.threadName = threadName;
             this.gameIndex = gameIndex;
         }
 

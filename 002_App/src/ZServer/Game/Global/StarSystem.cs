@@ -26,7 +26,7 @@ namespace ZServer.Game.Global
         {
             this.rnd = rnd;
             Random r = new Random((int)(id * 7919 + 13));
-            data = new StarSystemData { id = id, clusterId = clusterId, name = CreateName(r) };
+            data = new StarSystemData { id = id, name = CreateName(r) };
 
             int index = (int)((id - 1) % starsPerCluster);
             data.pos = new Vector2d((clusterId - 1) * clusterStep + (index % 4 + r.NextDouble() * 0.4) * starStep,

@@ -7,7 +7,6 @@ namespace ZServer.Game.Global
     public class StarSystemData
     {
         public uint id;
-        public uint clusterId;
         public string name;
         public Vector2d pos;
         public List<SpaceObject> spaceObjects = new List<SpaceObject>();
