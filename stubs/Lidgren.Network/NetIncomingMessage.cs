@@ -10,13 +10,11 @@ namespace Lidgren.Network
 
         public NetIncomingMessageType MessageType { get; }
         public NetConnection SenderConnection { get; }
-        public int LengthBytes { get; }
 
         internal NetIncomingMessage(NetIncomingMessageType type, NetConnection sender, byte[] data)
         {
             MessageType = type;
             SenderConnection = sender;
-            LengthBytes = data.Length;
             r = new BinaryReader(new MemoryStream(data));
         }
 
@@ -33,7 +31,6 @@ namespace Lidgren.Network
         public byte ReadByte() => r.ReadByte();
         public byte[] ReadBytes(int count) => r.ReadBytes(count);
         public short ReadInt16() => r.ReadInt16();
-        public ushort ReadUInt16() => r.ReadUInt16();
         public int ReadInt32() => r.ReadInt32();
         public uint ReadUInt32() => r.ReadUInt32();
         public long ReadInt64() => r.ReadInt64();

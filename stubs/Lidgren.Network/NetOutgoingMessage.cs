@@ -14,15 +14,12 @@ namespace Lidgren.Network
             w = new BinaryWriter(stream);
         }
 
-        public int LengthBytes => (int)stream.Length;
-
         internal byte[] ToArray() => stream.ToArray();
 
         public void Write(bool v) => w.Write(v);
         public void Write(byte v) => w.Write(v);
         public void Write(byte[] v) => w.Write(v);
         public void Write(short v) => w.Write(v);
-        public void Write(ushort v) => w.Write(v);
         public void Write(int v) => w.Write(v);
         public void Write(uint v) => w.Write(v);
         public void Write(long v) => w.Write(v);
