@@ -13,8 +13,20 @@ namespace ZData
         [JsonIgnore]
         public Dictionary<string, AbilityInfoItem> dicItemsStr = new Dictionary<string, AbilityInfoItem>();
 
-        public AbilityInfoItem this[int id] => dicItems[id];
-        public AbilityInfoItem this[string id] => dicItemsStr[id];
+        public AbilityInfoItem this[int id]
+        {
+            get
+            {
+                return dicItems[id];
+            }
+        }
+        public AbilityInfoItem this[string id]
+        {
+            get
+            {
+                return dicItemsStr[id];
+            }
+        }
 
         public void Init()
         {

@@ -14,8 +14,20 @@ namespace ZData
         [JsonIgnore]
         public Dictionary<string, BlockInfoItem> dicItemsStr = new Dictionary<string, BlockInfoItem>();
 
-        public BlockInfoItem this[int id] => dicItems[id];
-        public BlockInfoItem this[string id] => dicItemsStr[id];
+        public BlockInfoItem this[int id]
+        {
+            get
+            {
+                return dicItems[id];
+            }
+        }
+        public BlockInfoItem this[string id]
+        {
+            get
+            {
+                return dicItemsStr[id];
+            }
+        }
 
         public void Init(ItemInfo itemInfo)
         {

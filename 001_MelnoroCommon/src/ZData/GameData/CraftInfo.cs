@@ -13,8 +13,20 @@ namespace ZData
         [JsonIgnore]
         public Dictionary<string, CraftInfoItem> dicItemsStr = new Dictionary<string, CraftInfoItem>();
 
-        public CraftInfoItem this[int id] => dicItems[id];
-        public CraftInfoItem this[string id] => dicItemsStr[id];
+        public CraftInfoItem this[int id]
+        {
+            get
+            {
+                return dicItems[id];
+            }
+        }
+        public CraftInfoItem this[string id]
+        {
+            get
+            {
+                return dicItemsStr[id];
+            }
+        }
 
         public void Init(ItemInfo itemInfo)
         {

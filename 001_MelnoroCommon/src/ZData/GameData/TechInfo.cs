@@ -10,7 +10,13 @@ namespace ZData
         [JsonIgnore]
         public Dictionary<string, TechInfoItem> dicItemsStr = new Dictionary<string, TechInfoItem>();
 
-        public TechInfoItem this[string id] => dicItemsStr[id];
+        public TechInfoItem this[string id]
+        {
+            get
+            {
+                return dicItemsStr[id];
+            }
+        }
 
         public void Init()
         {
