@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Newtonsoft.Json;
 using ZData;
 
@@ -33,7 +32,9 @@ namespace ZServer.Game.Global
         public static void Save()
         {
             lock (lockData)
+            {
                 File.WriteAllText(dataPath, JsonConvert.SerializeObject(users));
+            }
         }
 
         static UserRating Get(uint userId)
@@ -46,26 +47,60 @@ namespace ZServer.Game.Global
         public static void AddRating(uint userId, long rating)
         {
             lock (lockData)
+            {
                 Get(userId).rating += rating;
+            }
         }
 
         public static void SetLevel(uint userId, long level)
         {
             lock (lockData)
+            {
                 Get(userId).level = level;
+            }
         }
 
-        public static List<RatingInfo> GetRating() => GetTop(RatingType.general, r => r.rating);
-        public static List<RatingInfo> GetRatingLevel() => GetTop(RatingType.level, r => r.level);
-        public static List<RatingInfo> GetRatingOrder() => GetTop(RatingType.order, r => r.order);
+        public static List<RatingInfo> GetRating()
+        {
+            return GetTop(RatingType.general, r => r.rating);
+        }
+
+        public static List<RatingInfo> GetRatingLevel()
+        {
+            return GetTop(RatingType.level, r => r.level);
+        }
+
+        public static List<RatingInfo> GetRatingOrder()
+        {
+            return GetTop(RatingType.order, r => r.order);
+        }
 
         static List<RatingInfo> GetTop(RatingType type, System.Func<UserRating, long> value)
         {
             lock (lockData)
             {
-                return users.Where(u => value(u.Value) > 0).OrderByDescending(u => value(u.Value)).Take(maxCount)
-                    .Select(u => new RatingInfo { userId = u.Key, type = type, val = value(u.Value) }).ToList();
+                List<RatingInfo> list = new List<RatingInfo>();
+                foreach (KeyValuePair<uint, UserRating> u in Top(value, maxCount))
+                    list.Add(new RatingInfo { userId = u.Key, type = type, val = value(u.Value) });
+                return list;
             }
+        }
+
+        // The count users of the highest values above 0, highest first; equal values in the users' order.
+        static List<KeyValuePair<uint, UserRating>> Top(System.Func<UserRating, long> value, int count)
+        {
+            List<KeyValuePair<uint, UserRating>> top = new List<KeyValuePair<uint, UserRating>>();
+            foreach (KeyValuePair<uint, UserRating> u in users)
+            {
+                long v = value(u.Value);
+                if (v <= 0) continue;
+                int i = top.Count;
+                while (i > 0 && value(top[i - 1].Value) < v) i--;
+                if (i >= count) continue;
+                top.Insert(i, u);
+                if (top.Count > count) top.RemoveAt(count);
+            }
+            return top;
         }
 
         // The reward (count of item 224) won in the monthly rating, given once.
@@ -85,11 +120,11 @@ namespace ZServer.Game.Global
         {
             lock (lockData)
             {
-                List<UserRating> top = users.Values.Where(r => r.rating > 0).OrderByDescending(r => r.rating).Take(rewardPlaces).ToList();
+                List<KeyValuePair<uint, UserRating>> top = Top(r => r.rating, rewardPlaces);
                 for (int i = 0; i < top.Count; i++)
                 {
-                    top[i].order += rewardPlaces - i;
-                    top[i].reward += 10 * (rewardPlaces - i);
+                    top[i].Value.order += rewardPlaces - i;
+                    top[i].Value.reward += 10 * (rewardPlaces - i);
                 }
                 foreach (UserRating r in users.Values)
                     r.rating = 0;
