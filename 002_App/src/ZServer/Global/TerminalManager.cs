@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Newtonsoft.Json;
 using ZData;
 using ZServer.Game.Global;
@@ -96,9 +95,19 @@ namespace ZServer.Game
         // The terminals with lots, the sellers seen last first.
         public static void RequestTerminalList(User user)
         {
-            List<uint> list;
+            List<uint> list = new List<uint>();
             lock (lockData)
-                list = terminals.Values.Where(t => t.items.Count > 0).OrderByDescending(t => t.lastTimeGame).Select(t => t.userId).ToList();
+            {
+                List<TradingTerminal> sorted = new List<TradingTerminal>();
+                foreach (TradingTerminal t in terminals.Values)
+                {
+                    if (t.items.Count == 0) continue;
+                    int i = sorted.Count;
+                    while (i > 0 && sorted[i - 1].lastTimeGame < t.lastTimeGame) i--;
+                    sorted.Insert(i, t);
+                }
+                foreach (TradingTerminal t in sorted) list.Add(t.userId);
+            }
             user.SendMsg(new MsgServerTerminalList(user.id, list));
         }
 
@@ -107,14 +116,18 @@ namespace ZServer.Game
             lock (lockData)
             {
                 terminals.TryGetValue(userTerminalId, out TradingTerminal t);
-                user.SendMsg(new MsgServerTerminal(user.id, userTerminalId, t?.items ?? new List<TradingTerminalItem>()));
+                List<TradingTerminalItem> items = new List<TradingTerminalItem>();
+                if (t != null && t.items != null) items = t.items;
+                user.SendMsg(new MsgServerTerminal(user.id, userTerminalId, items));
             }
         }
 
         public static void RequestTerminalStorage(User user)
         {
             lock (lockData)
+            {
                 user.SendMsg(new MsgServerInventory(user.id, GetTerminal(user.id).storage, InventoryType.terminal, new Vector2w()));
+            }
         }
     }
 }
