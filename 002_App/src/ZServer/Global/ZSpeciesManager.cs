@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Newtonsoft.Json;
 using ZData;
 
@@ -29,37 +28,54 @@ namespace ZServer.Game.Global
         public static void Init()
         {
             data = JsonConvert.DeserializeObject<SpeciesData>(File.ReadAllText(File.Exists(savePath) ? savePath : contentPath));
-            dic = data.species.ToDictionary(s => s.id);
+            dic = new Dictionary<uint, Species>();
+            foreach (Species s in data.species)
+                dic.Add(s.id, s);
         }
 
         public static Species GetSpecies(uint id)
         {
             lock (lockData)
+            {
                 return dic.TryGetValue(id, out Species s) ? s : null;
+            }
         }
 
         public static int GetSpeciesCount()
         {
             lock (lockData)
+            {
                 return dic.Count;
+            }
         }
 
         public static Species GetRobotSpecies(int robotType)
         {
             lock (lockData)
+            {
                 return dic[data.robots[Math.Clamp(robotType, 0, data.robots.Count - 1)]];
+            }
         }
 
         public static List<Species> GetWildSpecies()
         {
             lock (lockData)
+            {
                 return data.wild.ConvertAll(id => dic[id]);
+            }
         }
 
         public static List<uint> GetChildSpecies(uint id)
         {
             lock (lockData)
-                return data.species.Where(s => s.parent == id).Select(s => s.id).ToList();
+            {
+                List<uint> list = new List<uint>();
+                foreach (Species s in data.species)
+                {
+                    if (s.parent == id) list.Add(s.id);
+                }
+                return list;
+            }
         }
 
         // A child species of parent: its traits changed by up to 20%.
@@ -68,7 +84,12 @@ namespace ZServer.Game.Global
             lock (lockData)
             {
                 Species s = JsonConvert.DeserializeObject<Species>(JsonConvert.SerializeObject(parent));
-                s.id = dic.Keys.Max() + 1;
+                uint maxId = 0;
+                foreach (uint key in dic.Keys)
+                {
+                    if (key > maxId) maxId = key;
+                }
+                s.id = maxId + 1;
                 s.parent = parent.id;
                 s.generation = parent.generation + 1;
                 s.health *= Mutation();
