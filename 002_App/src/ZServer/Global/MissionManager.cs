@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Newtonsoft.Json;
 using ZData;
 
@@ -22,7 +21,9 @@ namespace ZServer.Game
 
         public static void Init()
         {
-            missions = Array.ConvertAll(chain, t => new Mission { type = t, count = 1, reward = 1 }).ToList();
+            missions = new List<Mission>();
+            foreach (MissionType t in chain)
+                missions.Add(new Mission { type = t, count = 1, reward = 1 });
             monthly = JsonConvert.DeserializeObject<List<Mission>>(File.ReadAllText("data/game/missions.json"));
         }
 
