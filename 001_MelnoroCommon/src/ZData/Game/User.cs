@@ -99,8 +99,8 @@ namespace ZData
         public void Write(BinaryWriter writer)
         {
             writer.Write(id);
-            writer.Write(name ?? string.Empty);
-            writer.Write(code ?? string.Empty);
+            writer.Write(name == null ? string.Empty : name);
+            writer.Write(code == null ? string.Empty : code);
             writer.Write(mapId);
             writer.Write(unitId);
             writer.Write(spaceUnitId);
@@ -115,7 +115,7 @@ namespace ZData
             writer.Write(timeAddRating);
             writer.Write(techList.Count);
             foreach (string tech in techList) writer.Write(tech);
-            writer.Write(researchTech ?? string.Empty);
+            writer.Write(researchTech == null ? string.Empty : researchTech);
             writer.Write(timeResearchTech);
             writer.Write(techBooster);
             writer.Write(currentMission);
@@ -156,7 +156,8 @@ namespace ZData
             techBooster = reader.ReadInt32();
             currentMission = reader.ReadInt32();
             missionMonth = reader.ReadInt32();
-            missions = JsonConvert.DeserializeObject<List<Mission>>(reader.ReadString()) ?? new List<Mission>();
+            missions = JsonConvert.DeserializeObject<List<Mission>>(reader.ReadString());
+            if (missions == null) missions = new List<Mission>();
             count = reader.ReadInt32();
             for (int i = 0; i < count; i++)
             {

@@ -85,7 +85,7 @@ namespace ZData
                 res.Add(r);
             }
             r.count += count;
-            statistics?.AddInfo("res_" + GameData.itemInfo[itemType].name, count);
+            if (statistics != null) statistics.AddInfo("res_" + GameData.itemInfo[itemType].name, count);
         }
 
         Tool GetResTool(int itemType)
