@@ -29,7 +29,9 @@ namespace ZServer.Game.Global
         public static void Save()
         {
             lock (lockData)
+            {
                 File.WriteAllText(dataPath, JsonConvert.SerializeObject(users));
+            }
         }
 
         public static void UpdateInfo(uint userId, double time, long level, List<UserTerritory> territories)
