@@ -34,36 +34,43 @@ namespace ZServer.Game
 
         void Apply(MsgGame msg)
         {
-            switch (msg)
+            switch (msg.T)
             {
-                case MsgGameLoginUserCode m:
-                    LoginUserCode(m);
+                case EMsgGame.loginUserCode:
+                    LoginUserCode((MsgGameLoginUserCode)msg);
                     break;
-                case MsgGamePass m:
-                    Pass(m);
+                case EMsgGame.pass:
+                    Pass((MsgGamePass)msg);
                     break;
-                case MsgGameSaveUser m:
-                    data.SaveUser(m.userId, m.name, m.code, m.data);
+                case EMsgGame.saveUser:
+                    MsgGameSaveUser saveUser = (MsgGameSaveUser)msg;
+                    data.SaveUser(saveUser.userId, saveUser.name, saveUser.code, saveUser.data);
                     break;
-                case MsgGameSaveUnit m:
-                    data.SaveUnit(m.unitId, m.data);
+                case EMsgGame.saveUnit:
+                    MsgGameSaveUnit saveUnit = (MsgGameSaveUnit)msg;
+                    data.SaveUnit(saveUnit.unitId, saveUnit.data);
                     break;
-                case MsgGameSaveUnitList m:
-                    data.SaveBots(m.MapId, m.unitIds, m.data);
+                case EMsgGame.saveUnitList:
+                    MsgGameSaveUnitList saveUnitList = (MsgGameSaveUnitList)msg;
+                    data.SaveBots(saveUnitList.MapId, saveUnitList.unitIds, saveUnitList.data);
                     break;
-                case MsgGameDeleteBot m:
-                    data.DeleteBot(m.MapId, m.unitId);
+                case EMsgGame.deleteBot:
+                    MsgGameDeleteBot deleteBot = (MsgGameDeleteBot)msg;
+                    data.DeleteBot(deleteBot.MapId, deleteBot.unitId);
                     break;
-                case MsgGameLoadAllBots m:
-                    Data.t.dataBaseToGame.Add(new MsgGameLoadUnits(0, m.botsMapId, data.LoadBots(m.botsMapId)));
+                case EMsgGame.loadAllBots:
+                    MsgGameLoadAllBots loadAllBots = (MsgGameLoadAllBots)msg;
+                    Data.t.dataBaseToGame.Add(new MsgGameLoadUnits(0, loadAllBots.botsMapId, data.LoadBots(loadAllBots.botsMapId)));
                     break;
-                case MsgGameGetUnit m:
-                    Unit unit = data.LoadUnit(m.unitId);
-                    if (unit != null) Data.t.dataBaseToGame.Add(new MsgGameLoadUnit(m.Id, m.MapId, unit));
+                case EMsgGame.getUnit:
+                    MsgGameGetUnit getUnit = (MsgGameGetUnit)msg;
+                    Unit unit = data.LoadUnit(getUnit.unitId);
+                    if (unit != null) Data.t.dataBaseToGame.Add(new MsgGameLoadUnit(getUnit.Id, getUnit.MapId, unit));
                     break;
-                case MsgGameRequestUserName m:
-                    m.name = data.GetUserName(m.user);
-                    if (m.name != null) Data.t.dataBaseToGame.Add(m);
+                case EMsgGame.requestUserName:
+                    MsgGameRequestUserName requestUserName = (MsgGameRequestUserName)msg;
+                    requestUserName.name = data.GetUserName(requestUserName.user);
+                    if (requestUserName.name != null) Data.t.dataBaseToGame.Add(requestUserName);
                     break;
             }
         }
@@ -99,7 +106,8 @@ namespace ZServer.Game
             string answer = string.Empty;
             if (m.Id != 0)
             {
-                if (data.SetPass(m.Id, m.pass ?? string.Empty)) answer = m.pass ?? string.Empty;
+                string pass = m.pass == null ? string.Empty : m.pass;
+                if (data.SetPass(m.Id, pass)) answer = pass;
             }
             else
             {
