@@ -101,17 +101,7 @@ namespace Server.Tests
             return client;
         }
 
-        static T WaitFor<T>(GameClient c, EMsgNetServer type, Func<T, bool> match, int timeoutMs = 30000) where T : MsgNetServer, new()
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (true)
-            {
-                T msg = c.Wait<T>(type, Math.Max(1, timeoutMs - (int)sw.ElapsedMilliseconds));
-                if (match(msg)) return msg;
-            }
-        }
-
-        static MapCell Cell(GameClient c, Vector2w pos) => WaitFor<MsgServerMapCell>(c, EMsgNetServer.mapCell, m => m.pos == pos).cell;
+        static MapCell Cell(GameClient c, Vector2w pos) => c.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, m => m.pos == pos).cell;
 
         // builds the equipped item at pos on the player's land cell, taken first
         static MapCell Build(GameClient c, Vector2w pos)
@@ -125,13 +115,13 @@ namespace Server.Tests
         static Vector2w MovedTo(GameClient c, ulong unitId, Vector2w pos)
         {
             c.Send(EMsgNetClient.unitMove, new MsgClientUnitMove { pos = pos });
-            return WaitFor<MsgServerMoveUnit>(c, EMsgNetServer.moveUnit, m => m.unitId == unitId).road.Last();
+            return c.WaitFor<MsgServerMoveUnit>(EMsgNetServer.moveUnit, m => m.unitId == unitId).road.Last();
         }
 
         static Inventory Container(GameClient c, Vector2w pos)
         {
             c.Send(EMsgNetClient.requestContainerInventory, new MsgClientRequestContainerInventory { pos = pos });
-            return WaitFor<MsgServerInventory>(c, EMsgNetServer.inventory, m => m.pos == pos).inventory;
+            return c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.pos == pos).inventory;
         }
 
         // A floor (buildPlace 0) is built on water, and the player walks onto it.
@@ -162,7 +152,7 @@ namespace Server.Tests
         {
             using GameClient c = Play("Porter", out Unit unit);
             c.Send(EMsgNetClient.unitMove, new MsgClientUnitMove { pos = new Vector2w(17, Y) });
-            Assert.Equal(17, WaitFor<MsgServerUnitAction>(c, EMsgNetServer.unitAction, a => a.actionType == UnitActionType.teleport).pos.x);
+            Assert.Equal(17, c.WaitFor<MsgServerUnitAction>(EMsgNetServer.unitAction, a => a.actionType == UnitActionType.teleport).pos.x);
             Assert.InRange(c.Wait<MsgServerUnit>(EMsgNetServer.unit).unit.pos.GetR(new Vector2w(23, Y)), 0, 1); // on it or beside it
         }
 
@@ -188,7 +178,7 @@ namespace Server.Tests
         public void ColliderRunsOnEnergyAndHydrogen()
         {
             using GameClient c = Play("Physicist", out _);
-            float spent = 800000 - WaitFor<MsgServerMapCell>(c, EMsgNetServer.mapCell, m => m.pos == ContentJobWorld.collider).cell.energy;
+            float spent = 800000 - c.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, m => m.pos == ContentJobWorld.collider).cell.energy;
             Assert.True(spent > 0 && spent % 10000 == 0, "spent " + spent);
         }
 
@@ -215,9 +205,9 @@ namespace Server.Tests
             c.Send(EMsgNetClient.useItem, new MsgClientUseItem { itemIndex = 0 });
             Assert.True(c.Wait<MsgServerMapInfoData>(EMsgNetServer.mapInfoData).mapInfo.unitCount > 0);
             c.Send(EMsgNetClient.useItem, new MsgClientUseItem { itemIndex = 2 });
-            WaitFor<MsgServerUnitParam>(c, EMsgNetServer.unitParam, m => m.unitParam.type == UnitParamType.energy && m.unitParam.val >= 51);
+            c.WaitFor<MsgServerUnitParam>(EMsgNetServer.unitParam, m => m.unitParam.type == UnitParamType.energy && m.unitParam.val >= 51);
             c.Send(EMsgNetClient.useItem, new MsgClientUseItem { itemIndex = 1 });
-            WaitFor<MsgServerUnitParam>(c, EMsgNetServer.unitParam, m => m.unitParam.type == UnitParamType.health && m.unitParam.val >= 60);
+            c.WaitFor<MsgServerUnitParam>(EMsgNetServer.unitParam, m => m.unitParam.type == UnitParamType.health && m.unitParam.val >= 60);
         }
 
         // On an airless planet the oxygenator fills the room closed by oxygen walls: the player breathes there.
@@ -225,7 +215,7 @@ namespace Server.Tests
         public void OxygenatorFillsAClosedRoom()
         {
             using GameClient c = Play("Breather", out _);
-            Assert.InRange(WaitFor<MsgServerUnitParam>(c, EMsgNetServer.unitParam, m => m.unitParam.type == UnitParamType.oxygen && m.unitParam.val > 0).unitParam.val, 0.2f, 1f);
+            Assert.InRange(c.WaitFor<MsgServerUnitParam>(EMsgNetServer.unitParam, m => m.unitParam.type == UnitParamType.oxygen && m.unitParam.val > 0).unitParam.val, 0.2f, 1f);
         }
     }
 }
