@@ -71,15 +71,8 @@ namespace Server.Tests
             server.Start();
         }
 
-        // the player at (x, Y) with pairs (item type, count); the first item is equipped
-        User Seed(string name, int x, Action<Unit> more, params int[] items) => server.SeedUser(name, "1", (user, unit) =>
-        {
-            unit.pos = new Vector2w(x, Y);
-            unit.GetParam(UnitParamTypeLong.level).val = 5; // a level that may take land
-            more?.Invoke(unit);
-            for (int i = 0; i < items.Length; i += 2) unit.AddItem(items[i], items[i + 1], 1e12);
-            if (items.Length > 0) unit.Inventory.Equip(unit.Inventory.GetItem(0));
-        });
+        User Seed(string name, int x, Action<Unit> more, params int[] items) =>
+            server.SeedPlayerAt(name, new Vector2w(x, Y), more, items);
 
         public void Dispose() => server.Dispose();
     }

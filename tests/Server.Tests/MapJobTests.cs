@@ -57,17 +57,8 @@ namespace Server.Tests
         // the player at (x, y) with pairs (item type, count); the first item is equipped
         void Seed(string name, int x, int y, params int[] items) => Seed(name, x, y, null, items);
 
-        void Seed(string name, int x, int y, Action<Unit> more, params int[] items)
-        {
-            server.SeedPlayer(name, "1", unit =>
-            {
-                unit.pos = new Vector2w(x, y);
-                unit.GetParam(UnitParamTypeLong.level).val = 5;
-                more?.Invoke(unit);
-                for (int i = 0; i < items.Length; i += 2) unit.AddItem(items[i], items[i + 1], 1e12);
-                if (items.Length > 0) unit.Inventory.Equip(unit.Inventory.GetItem(0));
-            });
-        }
+        void Seed(string name, int x, int y, Action<Unit> more, params int[] items) =>
+            server.SeedPlayerAt(name, new Vector2w(x, y), more, items);
 
         public void Dispose() => server.Dispose();
     }

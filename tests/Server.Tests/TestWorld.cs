@@ -101,6 +101,16 @@ namespace Server.Tests
         // Before the start: a player (name, code) whose unit the test prepares, saved as the database does.
         public void SeedPlayer(string name, string code, Action<Unit> prepare) => SeedUser(name, code, (user, unit) => prepare(unit));
 
+        // A player (code "1") at pos, of a level that may take land, holding pairs (item type, count); the first is equipped.
+        public User SeedPlayerAt(string name, Vector2w pos, Action<Unit> more, params int[] items) => SeedUser(name, "1", (user, unit) =>
+        {
+            unit.pos = pos;
+            unit.GetParam(UnitParamTypeLong.level).val = 5;
+            more?.Invoke(unit);
+            for (int i = 0; i < items.Length; i += 2) unit.AddItem(items[i], items[i + 1], 1e12);
+            if (items.Length > 0) unit.Inventory.Equip(unit.Inventory.GetItem(0));
+        });
+
         // The same, with the user too (its role, map, clan...).
         public User SeedUser(string name, string code, Action<User, Unit> prepare)
         {
