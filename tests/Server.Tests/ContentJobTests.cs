@@ -87,13 +87,6 @@ namespace Server.Tests
             this.world = world;
         }
 
-        GameClient Play(string name, out Unit unit)
-        {
-            GameClient client = new GameClient(world.server.port);
-            unit = client.Login(name, "1", out _);
-            return client;
-        }
-
         static MapCell Cell(GameClient c, Vector2w pos) => c.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, m => m.pos == pos).cell;
 
         // builds the equipped item at pos on the player's land cell, taken first
@@ -121,7 +114,7 @@ namespace Server.Tests
         [Fact]
         public void FloorIsBuiltOnWaterAndWalkedOn()
         {
-            using GameClient c = Play("Floorer", out Unit unit);
+            using GameClient c = world.server.Play("Floorer", out Unit unit);
             Vector2w water = new Vector2w(4, Y + 1);
             Assert.Equal(GameData.blockInfo["floor"].id, Build(c, water).Grass.type);
             Assert.Equal(water, MovedTo(c, unit.id, water));
@@ -131,7 +124,7 @@ namespace Server.Tests
         [Fact]
         public void BoatIsBoardedAndSails()
         {
-            using GameClient c = Play("Boater", out Unit unit);
+            using GameClient c = world.server.Play("Boater", out Unit unit);
             Vector2w water = new Vector2w(12, Y + 1);
             Assert.Equal(14, Build(c, water).Box.type);
             c.Send(EMsgNetClient.unitMove, new MsgClientUnitMove { pos = water });
@@ -143,7 +136,7 @@ namespace Server.Tests
         [Fact]
         public void PortalTakesThePlayerToItsPair()
         {
-            using GameClient c = Play("Porter", out Unit unit);
+            using GameClient c = world.server.Play("Porter", out Unit unit);
             c.Send(EMsgNetClient.unitMove, new MsgClientUnitMove { pos = new Vector2w(17, Y) });
             Assert.Equal(17, c.WaitFor<MsgServerUnitAction>(EMsgNetServer.unitAction, a => a.actionType == UnitActionType.teleport).pos.x);
             Assert.InRange(c.Wait<MsgServerUnit>(EMsgNetServer.unit).unit.pos.GetR(new Vector2w(23, Y)), 0, 1); // on it or beside it
@@ -153,7 +146,7 @@ namespace Server.Tests
         [Fact]
         public void CollectorGathersAndAnnihilatorDestroys()
         {
-            using GameClient c = Play("Keeper", out _);
+            using GameClient c = world.server.Play("Keeper", out _);
             Inventory collected, left;
             Stopwatch sw = Stopwatch.StartNew();
             do
@@ -170,7 +163,7 @@ namespace Server.Tests
         [Fact]
         public void ColliderRunsOnEnergyAndHydrogen()
         {
-            using GameClient c = Play("Physicist", out _);
+            using GameClient c = world.server.Play("Physicist", out _);
             float spent = 800000 - c.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, m => m.pos == ContentJobWorld.collider).cell.energy;
             Assert.True(spent > 0 && spent % 10000 == 0, "spent " + spent);
         }
@@ -179,7 +172,7 @@ namespace Server.Tests
         [Fact]
         public void CapsuleLaunchesAndLands()
         {
-            using GameClient c = Play("Cosmo", out Unit unit);
+            using GameClient c = world.server.Play("Cosmo", out Unit unit);
             c.Send(EMsgNetClient.unitMove, new MsgClientUnitMove { pos = new Vector2w(53, Y) });
             Assert.Equal(178, c.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.type);
             c.Send(EMsgNetClient.launch, new MsgClientLaunch { unitId = unit.id });
@@ -194,7 +187,7 @@ namespace Server.Tests
         [Fact]
         public void ScannerMedkitAndEnergyDrinkAreUsed()
         {
-            using GameClient c = Play("Medic", out _);
+            using GameClient c = world.server.Play("Medic", out _);
             c.Send(EMsgNetClient.useItem, new MsgClientUseItem { itemIndex = 0 });
             Assert.True(c.Wait<MsgServerMapInfoData>(EMsgNetServer.mapInfoData).mapInfo.unitCount > 0);
             c.Send(EMsgNetClient.useItem, new MsgClientUseItem { itemIndex = 2 });
@@ -207,7 +200,7 @@ namespace Server.Tests
         [Fact]
         public void OxygenatorFillsAClosedRoom()
         {
-            using GameClient c = Play("Breather", out _);
+            using GameClient c = world.server.Play("Breather", out _);
             Assert.InRange(c.WaitFor<MsgServerUnitParam>(EMsgNetServer.unitParam, m => m.unitParam.type == UnitParamType.oxygen && m.unitParam.val > 0).unitParam.val, 0.2f, 1f);
         }
     }

@@ -73,13 +73,6 @@ namespace Server.Tests
             this.world = world;
         }
 
-        GameClient Play(string name, out Unit unit)
-        {
-            GameClient client = new GameClient(world.server.port);
-            unit = client.Login(name, "1", out _);
-            return client;
-        }
-
         static MapCell Cell(GameClient c, int x, int y)
         {
             return c.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, m => m.pos.x == x && m.pos.y == y).cell;
@@ -98,8 +91,8 @@ namespace Server.Tests
         [Fact]
         public void WalkMovesTheViewAndStopsBeforeAWall()
         {
-            using GameClient watcher = Play("Watcher", out _);
-            using GameClient walker = Play("Walker", out Unit unit);
+            using GameClient watcher = world.server.Play("Watcher", out _);
+            using GameClient walker = world.server.Play("Walker", out Unit unit);
             walker.Send(EMsgNetClient.unitMove, new MsgClientUnitMove { pos = new Vector2w(12, 76) });
             foreach (GameClient c in new[] { walker, watcher })
             {
@@ -123,7 +116,7 @@ namespace Server.Tests
         [Fact]
         public void UserZonesAreSetAndRemoved()
         {
-            using GameClient c = Play("Planner", out _);
+            using GameClient c = world.server.Play("Planner", out _);
             c.Send(EMsgNetClient.setUserZone, new MsgClientSetUserZone { rect = new WRect(70, 10, 5, 4) });
             MapUserZone zone = c.WaitFor<MsgServerUserZones>(EMsgNetServer.userZones, m => m.info != null).info.zones.Single();
             Assert.Equal(new WRect(70, 10, 5, 4), zone.rect);
@@ -135,7 +128,7 @@ namespace Server.Tests
         [Fact]
         public void GroundInventoryDropReorderTake()
         {
-            using GameClient c = Play("Dropper", out Unit unit);
+            using GameClient c = world.server.Play("Dropper", out Unit unit);
             Vector2w pos = unit.pos;
             c.Send(EMsgNetClient.moveItems, new MsgClientMoveItems
                 { items = new List<int> { 0, 1 }, inventoryTypeTarget = InventoryType.ground, isDrop = true, pos = pos });
@@ -161,14 +154,14 @@ namespace Server.Tests
         [Fact]
         public void MiningARockNeedsAPickAndEnergy()
         {
-            using GameClient handy = Play("Handy", out _);
+            using GameClient handy = world.server.Play("Handy", out _);
             handy.Send(EMsgNetClient.rButtonClick, new MsgClientRButtonClick { pos = new Vector2w(21, Y) });
             Assert.Equal("not_tool", Notice(handy));
-            using GameClient tired = Play("Tired", out _);
+            using GameClient tired = world.server.Play("Tired", out _);
             tired.Send(EMsgNetClient.rButtonClick, new MsgClientRButtonClick { pos = new Vector2w(85, Y) });
             Assert.Equal("not_enough_energy", Notice(tired));
 
-            using GameClient c = Play("Miner", out _);
+            using GameClient c = world.server.Play("Miner", out _);
             Click(c, 13, UnitActionType.mining);
             Item stone = c.Wait<MsgServerInventoryAddItem>(EMsgNetServer.inventoryAddItem).item;
             Assert.Equal(2, stone.type);
@@ -181,7 +174,7 @@ namespace Server.Tests
         [Fact]
         public void BuildOnOwnLandThenBreak()
         {
-            using GameClient c = Play("Builder", out _);
+            using GameClient c = world.server.Play("Builder", out _);
             c.Send(EMsgNetClient.rButtonClick, new MsgClientRButtonClick { pos = new Vector2w(37, Y) });
             Assert.Equal("can_build_private", Notice(c));
 
@@ -200,7 +193,7 @@ namespace Server.Tests
         [Fact]
         public void FarmArablePlantHarvest()
         {
-            using GameClient c = Play("Farmer", out _);
+            using GameClient c = world.server.Play("Farmer", out _);
             Click(c, 29, UnitActionType.arable);
             Assert.Equal(33, Cell(c, 29, Y).Grass.type);
 
@@ -217,7 +210,7 @@ namespace Server.Tests
         [Fact]
         public void TerraformingWithDirtMakesWater()
         {
-            using GameClient c = Play("Digger", out _);
+            using GameClient c = world.server.Play("Digger", out _);
             Click(c, 45, UnitActionType.terraforming);
             Assert.Equal(0, Cell(c, 45, Y).Ground);
         }
@@ -226,7 +219,7 @@ namespace Server.Tests
         [Fact]
         public void SwitchingADoor()
         {
-            using GameClient c = Play("Doorman", out _);
+            using GameClient c = world.server.Play("Doorman", out _);
             c.Send(EMsgNetClient.switchBlock, new MsgClientSwitchBlock { pos = new Vector2w(53, Y) });
             Assert.Equal(1, Cell(c, 53, Y).Block.level);
             c.Send(EMsgNetClient.switchBlock, new MsgClientSwitchBlock { pos = new Vector2w(53, Y) });
@@ -237,7 +230,7 @@ namespace Server.Tests
         [Fact]
         public void RepairingACar()
         {
-            using GameClient c = Play("Mechanic", out _);
+            using GameClient c = world.server.Play("Mechanic", out _);
             c.Send(EMsgNetClient.repair, new MsgClientRepair { pos = new Vector2w(61, Y) });
             Assert.Equal(100, c.WaitFor<MsgServerMapBlockUpdate>(EMsgNetServer.blockUpdate, m => m.pos.x == 61).health);
             Inventory inv = c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory;
@@ -248,7 +241,7 @@ namespace Server.Tests
         [Fact]
         public void DrawingTableResearchUsesPaper()
         {
-            using GameClient c = Play("Drawer", out _);
+            using GameClient c = world.server.Play("Drawer", out _);
             Vector2w pos = new Vector2w(69, Y);
             c.Send(EMsgNetClient.drawingTable, new MsgClientDrawingTable { pos = pos });
             Assert.Equal(-1, c.Wait<MsgServerDrawingTableState>(EMsgNetServer.drawingTableState).drawingIndex);

@@ -173,6 +173,14 @@ namespace Server.Tests
             }
         }
 
+        // A client logged in as a seeded player (code "1").
+        public GameClient Play(string name, out Unit unit)
+        {
+            GameClient client = new GameClient(port);
+            unit = client.Login(name, "1", out _);
+            return client;
+        }
+
         internal static byte[] Bytes(Action<BinaryWriter> write)
         {
             using MemoryStream ms = new MemoryStream();
