@@ -89,7 +89,8 @@ namespace Server.Tests
             Assert.Equal("next", b.Wait<MsgServerChat>(EMsgNetServer.chat).text);
         }
 
-        // chatBan/chatUnBan/setRole/blockUser from a plain user change nothing; from an admin they work.
+        // chatBan/chatUnBan/setRole/blockUser and the server test phrase from a plain user change nothing; from an admin
+        // they work (the phrase, which loads the world's planets, is not tried).
         [Fact]
         public void ModerationNeedsTheRole()
         {
@@ -109,6 +110,7 @@ namespace Server.Tests
             bob.Send(EMsgNetClient.chatBan, new MsgClientChatBan { indexBan = 0, userId = carolUser.id });
             bob.Send(EMsgNetClient.setRole, new MsgClientSetRole { userId = carolUser.id, role = UserRole.moderator });
             bob.Send(EMsgNetClient.blockUser, new MsgClientBlockUser { userId = carolUser.id });
+            Say(bob, "asdlhbfbsdlanjiirmjdudmhljeel", false, 0);
             Barrier(bob);
             Say(carol, "c1");
             Assert.Equal("c1", admin.Wait<MsgServerChat>(EMsgNetServer.chat).text);
@@ -133,6 +135,9 @@ namespace Server.Tests
             carol.Send(EMsgNetClient.requestUserName, new MsgClientRequestUserName { user = daveUser.id });
             carol.Wait<MsgServerUserName>(EMsgNetServer.userName); // the game took Dave's request before this one
             Assert.Throws<TimeoutException>(() => dave.Wait<MsgServerUserName>(EMsgNetServer.userName, 1000));
+
+            server.Stop(); // only the start planet's game ran
+            Assert.Single(Directory.GetFiles(Path.Combine(server.dir, "data/maps"), "*.dt"));
         }
 
         // Names by id (a user online or only in the database, a planet, a star, a clan); userInfo; getUnitInfo

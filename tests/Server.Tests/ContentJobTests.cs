@@ -168,7 +168,7 @@ namespace Server.Tests
             Assert.True(spent > 0 && spent % 10000 == 0, "spent " + spent);
         }
 
-        // A capsule boarded on the planet launches the player into space and lands him, spent, back on a planet.
+        // A capsule boarded on the planet launches the player into space (no speed below 0) and lands him, spent, back on a planet.
         [Fact]
         public void CapsuleLaunchesAndLands()
         {
@@ -177,7 +177,10 @@ namespace Server.Tests
             Assert.Equal(178, c.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.type);
             c.Send(EMsgNetClient.launch, new MsgClientLaunch { unitId = unit.id });
             Assert.Equal(0u, c.Wait<MsgServerMapInfo>(EMsgNetServer.mapInfo).mapId);
-            c.Wait<MsgServerSpaceUnit>(EMsgNetServer.spaceUnit);
+            uint capsule = c.Wait<MsgServerSpaceUnit>(EMsgNetServer.spaceUnit).spaceUnit.id;
+            c.Send(EMsgNetClient.rocketSpeed, new MsgClientRocketSpeed { unitId = unit.id, speed = -3 }); // refused
+            c.Send(EMsgNetClient.rocketRotate, new MsgClientRocketRotate { unitId = unit.id, rotate = 45 });
+            Assert.Equal(0, c.WaitFor<MsgServerSpaceModel>(EMsgNetServer.spaceModel, m => m.spaceModel.id == capsule && m.spaceModel.rotate == 45).spaceModel.velocity.Lenght());
             c.Send(EMsgNetClient.landing, new MsgClientLanding { unitId = unit.id });
             Assert.Equal(1u, c.Wait<MsgServerMapInfo>(EMsgNetServer.mapInfo).mapId);
             Assert.Null(c.Wait<MsgServerUnit>(EMsgNetServer.unit).unit.box);

@@ -269,7 +269,8 @@ namespace Server.Tests
             Assert.All(materials, m => Assert.Equal(0, inv.GetItemCount(m)));
         }
 
-        // The recycler gives back the resources of an item; the quantum server turns qubits into an item.
+        // The recycler gives back the resources of an item; the quantum server turns qubits into an item (too few for
+        // one item: refused).
         [Fact]
         public void RecycleAnItemAndCraftQuantum()
         {
@@ -280,6 +281,8 @@ namespace Server.Tests
             Inventory inv = Inv(client);
             Assert.Equal(new[] { 0, 2, 2 }, new[] { Count(inv, "axe"), Count(inv, "wood"), Count(inv, "stone") });
 
+            client.Send(EMsgNetClient.craftQuantum, new MsgClientCraftQuantum { itemType = Id("iron_ore"), itemCount = 5,
+                pos = CraftWorld.At(spot, "quantum_server") });
             client.Send(EMsgNetClient.craftQuantum, new MsgClientCraftQuantum { itemType = Id("iron_ore"), itemCount = 10,
                 pos = CraftWorld.At(spot, "quantum_server") });
             inv = Inv(client);

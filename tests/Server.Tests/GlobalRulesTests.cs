@@ -147,5 +147,17 @@ namespace Server.Tests
             ZProductBalance.Reset();
             Assert.NotEqual(before, Enumerable.Range(0, 20).Select(i => ZProductBalance.GetBalance(i, 100 + i)));
         }
+
+        // A price paid into a full storage stays with the payer.
+        [Fact]
+        public void PaymentIntoAFullStorageStaysWithThePayer()
+        {
+            Inventory payer = new Inventory();
+            payer.items.Add(new Item(191, 20, 0));
+            Inventory storage = new Inventory { isLimit = true, isLimitStack = true, size = 1 };
+            storage.items.Add(new Item(2, 1, 0));
+            payer.MoveItemsQualitative(storage, 191, 20);
+            Assert.Equal(20, payer.GetItemCount(191));
+        }
     }
 }

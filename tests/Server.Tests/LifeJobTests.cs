@@ -71,7 +71,7 @@ namespace Server.Tests
 
         static int Money(Inventory inventory) => inventory.GetItemCount(191);
 
-        // Land: the first land is free (a player three cells away sees it), a second costs coins; days are bought
+        // Land: the first land is free for a month (a player three cells away sees it), a second costs coins; days are bought
         // for the second land alone (one land or all: buy10land); deleting the main land costs coins, another is free.
         [Fact]
         public void LandIsBoughtExtendedAndDeleted()
@@ -109,11 +109,11 @@ namespace Server.Tests
             client.Send(EMsgNetClient.landAddDay, new MsgClientLandAddDay { mapId = mapId, pos = second.pos, days = 2 });
             Assert.Equal(380, Money(client.Wait<MsgServerInventory>(EMsgNetServer.inventory).inventory));
             user = client.Wait<MsgServerUser>(EMsgNetServer.user).user;
-            Assert.Equal(second.time + 2 * GameConst.month, user.userTerritories[1].time, 3);
+            Assert.Equal(second.time + 2 * 24 * 3600, user.userTerritories[1].time, 3);
             Signal(client, ClientSignal.buy10land);
             Assert.Equal(280, Money(client.Wait<MsgServerInventory>(EMsgNetServer.inventory).inventory));
             user = client.Wait<MsgServerUser>(EMsgNetServer.user).user;
-            Assert.Equal(second.time + 12 * GameConst.month, user.userTerritories[1].time, 3);
+            Assert.Equal(second.time + 12 * 24 * 3600, user.userTerritories[1].time, 3);
             Assert.Equal(main.time, user.userTerritories[0].time, 3);
 
             // deleting: another land is free, the main land costs coins
@@ -122,6 +122,8 @@ namespace Server.Tests
             client.Send(EMsgNetClient.delLand, new MsgClientDelLand { mapId = mapId, pos = main.pos });
             Assert.Equal(230, Money(client.Wait<MsgServerInventory>(EMsgNetServer.inventory).inventory));
             Assert.Empty(client.Wait<MsgServerUser>(EMsgNetServer.user).user.userTerritories);
+            double now = client.Wait<MsgServerTime>(EMsgNetServer.time).time; // a bought land lasted a month of 30 days
+            Assert.InRange(main.time - now, 30 * 24 * 3600 - 60, 30 * 24 * 3600);
         }
 
         // A friend builds on the owner's land only once the owner gives him the build access.
@@ -318,7 +320,7 @@ namespace Server.Tests
                 c => c.pos == unit.pos && c.cell.groundInventory != null && c.cell.groundInventory.GetItemCount(8) == 4, 120000);
         }
 
-        // A rocket carries a car and a unit (a robot): both are unloaded beside it and loaded again.
+        // A rocket carries a car and a unit (a robot): both are unloaded beside it, once each, and loaded again.
         [Fact]
         public void RocketUnloadsAndLoadsCarAndUnit()
         {
@@ -341,14 +343,16 @@ namespace Server.Tests
             Assert.Single(unit.box.transport.transport);
             unit.pos = MoveToOpenCell(client, unit, map);
 
-            client.Send(EMsgNetClient.unloadTransport, new MsgClientUnloadTransport { indexes = new List<int> { 0 } });
+            client.Send(EMsgNetClient.unloadTransport, new MsgClientUnloadTransport { indexes = new List<int> { 0, 0 } }); // an index twice: once
             Vector2w car = client.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, c => c.cell.Box != null).pos;
+            Assert.Throws<TimeoutException>(() => client.WaitFor<MsgServerMapCell>(EMsgNetServer.mapCell, c => c.cell.Box != null, 1000));
+            client.Send(EMsgNetClient.requestUnitBox, new MsgClientRequestUnitBox { unitId = unit.id });
             Assert.Empty(client.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.transport.transport);
             Assert.Equal(1, unit.pos.GetR(car));
             client.Send(EMsgNetClient.loadTransport, new MsgClientLoadTransport { pos = car });
             Assert.Equal(36, Assert.Single(client.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.transport.transport).type);
 
-            client.Send(EMsgNetClient.unloadUnit, new MsgClientUnloadUnit { indexes = new List<int> { 0 } });
+            client.Send(EMsgNetClient.unloadUnit, new MsgClientUnloadUnit { indexes = new List<int> { 0, 0 } });
             MsgServerVisibleUnit robotOut = client.WaitFor<MsgServerVisibleUnit>(EMsgNetServer.visibleUnit, v => v.unitId == 900000002 && v.isVisible);
             Assert.Empty(client.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.transport.unitSpecies);
 

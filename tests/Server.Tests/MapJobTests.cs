@@ -131,7 +131,7 @@ namespace Server.Tests
             using GameClient c = world.server.Play("Dropper", out Unit unit);
             Vector2w pos = unit.pos;
             c.Send(EMsgNetClient.moveItems, new MsgClientMoveItems
-                { items = new List<int> { 0, 1 }, inventoryTypeTarget = InventoryType.ground, isDrop = true, pos = pos });
+                { items = new List<int> { 0, 1, 1 }, inventoryTypeTarget = InventoryType.ground, isDrop = true, pos = pos }); // an index twice: once
             Assert.Equal(2, Cell(c, pos.x, pos.y).groundInventory.items.Count);
             Assert.Empty(c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.items);
 
@@ -143,7 +143,7 @@ namespace Server.Tests
             Assert.Equal(new[] { 1, 2 }, Cell(c, pos.x, pos.y).groundInventory.items.Select(i => i.type));
 
             c.Send(EMsgNetClient.moveItems, new MsgClientMoveItems
-                { items = new List<int> { 0 }, inventoryTypeSource = InventoryType.ground, pos = pos });
+                { items = new List<int> { 0, 0 }, inventoryTypeSource = InventoryType.ground, pos = pos });
             Assert.Equal(2, Cell(c, pos.x, pos.y).groundInventory.items.Single().type);
             Item wood = c.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.unit).inventory.items.Single();
             Assert.Equal((1, 3), (wood.type, wood.count));

@@ -124,5 +124,16 @@ namespace Server.Tests
             Assert.Equal(8u, back.flockId);
             Assert.Equal(ms.Length, reader.BaseStream.Position);
         }
+
+        // A unit written with its species' look gets a look of its own: its clothes leave the species as it was.
+        [Fact]
+        public void SavedUnitDressesWithoutChangingItsSpecies()
+        {
+            Species species = new Species { viewInfo = new UnitViewInfo { color = 1, view = new Pair(2, 3) } };
+            Unit unit = new Unit { species = species };
+            unit.Write(new BinaryWriter(new MemoryStream()));
+            Assert.True(unit.SetUnitViewInfo(9));
+            Assert.Equal(3, species.viewInfo.view.value2);
+        }
     }
 }

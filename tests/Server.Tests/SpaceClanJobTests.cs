@@ -42,7 +42,8 @@ namespace Server.Tests
         }
 
         // Launch without enough fuel is refused. Launch from the start planet with an engine and fuel: the user is in space (map 0) in its rocket;
-        // it turns and speeds up (not beyond the engine's max), drops cargo, shoots it, loots it back and boosts.
+        // it turns and speeds up (not beyond the engine's max), turns a little over 0 (the speed falls by the turn), drops cargo,
+        // shoots it, loots it back and boosts.
         [Fact]
         public void LaunchFlyShootLootAndBoost()
         {
@@ -67,11 +68,17 @@ namespace Server.Tests
             SpaceModel moving = client.WaitFor<MsgServerSpaceModel>(EMsgNetServer.spaceModel,
                 m => m.spaceModel.id == ship.id && m.spaceModel.velocity.Lenght() > 0).spaceModel;
             Assert.Equal(4, moving.velocity.Lenght(), 3);
+            client.Send(EMsgNetClient.rocketRotate, new MsgClientRocketRotate { unitId = unit.id, rotate = 10 });
+            client.Send(EMsgNetClient.rocketRotate, new MsgClientRocketRotate { unitId = unit.id, rotate = 350 }); // 20 degrees over 0
+            moving = client.WaitFor<MsgServerSpaceModel>(EMsgNetServer.spaceModel, m => m.spaceModel.id == ship.id && m.spaceModel.rotate == 350).spaceModel;
+            Assert.Equal(4 * (40 / 120f) * (100 / 120f), moving.velocity.Lenght(), 3);
+            client.Send(EMsgNetClient.rocketSpeed, new MsgClientRocketSpeed { unitId = unit.id, speed = 4 });
+            client.WaitFor<MsgServerSpaceModel>(EMsgNetServer.spaceModel, m => m.spaceModel.id == ship.id && Math.Abs(m.spaceModel.velocity.Lenght() - 4) < 1e-3);
 
             uint[] dropped = new uint[2];
             for (int i = 0; i < 2; i++)
             {
-                client.Send(EMsgNetClient.itemDrop, new MsgClientItemDrop { itemIndex = new List<int> { 0 } });
+                client.Send(EMsgNetClient.itemDrop, new MsgClientItemDrop { itemIndex = new List<int> { 0, 0 } }); // an index twice: once
                 dropped[i] = client.WaitFor<MsgServerSpaceModel>(EMsgNetServer.spaceModel, m => m.spaceModel.type == 107 && m.spaceModel.id != dropped[0]).spaceModel.id;
                 Assert.Equal(1 - i, client.Wait<MsgServerUnitBox>(EMsgNetServer.unitBox).box.transport.Inventory.items.Count);
             }
@@ -172,6 +179,13 @@ namespace Server.Tests
             Assert.Equal(clan.id, client.Wait<MsgServerSpaceObject>(EMsgNetServer.spaceObject).spaceObject.clanId);
         }
 
+        // the station's game has taken Eve's earlier messages
+        static void EveDone(GameClient e)
+        {
+            e.Send(EMsgNetClient.requestClanName, new MsgClientRequestClanName { clanId = 2 });
+            e.Wait<MsgServerClanName>(EMsgNetServer.clanName);
+        }
+
         // the binary clanFlag message: type, json, length, bytes
         static void SendFlag(GameClient client, byte[] flag)
         {
@@ -212,6 +226,9 @@ namespace Server.Tests
             Assert.Equal("Alpha", clan.name);
             Assert.Equal(ClanRole.leader, Assert.Single(clan.users).role);
 
+            b.Send(EMsgNetClient.clanInviteConfirm, new MsgClientClanInviteConfirm { clanId = clan.id }); // not invited: stays out
+            b.Send(EMsgNetClient.requestClanName, new MsgClientRequestClanName { clanId = clan.id }); // the game took the confirm
+            b.Wait<MsgServerClanName>(EMsgNetServer.clanName);
             a.Send(EMsgNetClient.clanInvite, new MsgClientClanInvite { inviteId = bob.id });
             Assert.Equal(clan.id, b.Wait<MsgServerClanInvite>(EMsgNetServer.clanInvite).clanId);
             b.Send(EMsgNetClient.clanInviteConfirm, new MsgClientClanInviteConfirm { clanId = clan.id });
@@ -242,6 +259,8 @@ namespace Server.Tests
             Assert.Equal(ClanRole.user, a.Wait<MsgServerClan>(EMsgNetServer.clan).clan.users[1].role);
             a.Send(EMsgNetClient.clanDeleteUser, new MsgClientClanDeleteUser { deleteUserId = bob.id });
             Assert.Single(a.Wait<MsgServerClan>(EMsgNetServer.clan).clan.users);
+            a.Send(EMsgNetClient.clanInvite, new MsgClientClanInvite { inviteId = bob.id }); // B is out: may be invited again
+            Assert.Equal(clan.id, b.Wait<MsgServerClanInvite>(EMsgNetServer.clanInvite).clanId);
             a.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.clanExit });
             Assert.Null(a.Wait<MsgServerClan>(EMsgNetServer.clan).clan);
         }
@@ -258,6 +277,7 @@ namespace Server.Tests
             {
                 aliceId = user.id;
                 user.clanId = 1;
+                user.Inventory.items.Add(new Item(4, 1, 0)); // in her storage
                 unit.Inventory.items.InsertRange(0, new[] { new Item(17, 5, 0), new Item(346, 10, 0), new Item(191, 7, 0) });
             });
             server.SeedUser("Bob", "22222", (user, unit) => unit.Inventory.items.Insert(0, new Item(191, 100, 0)));
@@ -283,7 +303,10 @@ namespace Server.Tests
             Inventory inventory = UnitInventory(a);
             Assert.Equal(0, inventory.GetItemCount(346));
             Assert.Empty(a.Wait<MsgServerTerminal>(EMsgNetServer.terminal).items);
-            a.Send(EMsgNetClient.terminalSetItem, new MsgClientTerminalSetItem { itemIndex = new List<int> { inventory.items.FindIndex(i => i.type == 17) },
+            int oil = inventory.items.FindIndex(i => i.type == 17);
+            a.Send(EMsgNetClient.terminalSetItem, new MsgClientTerminalSetItem { itemIndex = new List<int> { oil, oil }, // an index twice: refused
+                costs = new List<ShopCost> { new ShopCost { itemId = 191, count = 30 } } });
+            a.Send(EMsgNetClient.terminalSetItem, new MsgClientTerminalSetItem { itemIndex = new List<int> { oil },
                 costs = new List<ShopCost> { new ShopCost { itemId = 191, count = 30 }, new ShopCost { itemId = 191, count = 20 } } });
             inventory = UnitInventory(a);
             TradingTerminalItem lot = Assert.Single(a.Wait<MsgServerTerminal>(EMsgNetServer.terminal).items);
@@ -312,6 +335,7 @@ namespace Server.Tests
             a.Send(EMsgNetClient.moveItems, new MsgClientMoveItems { items = new List<int> { 0 },
                 inventoryTypeSource = InventoryType.terminal, inventoryTypeTarget = InventoryType.unit, pos = new Vector2w() });
             Assert.Equal(57, Money(a));
+            Assert.Empty(a.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.terminal).inventory.items);
             server.Stop();
             server.Start();
             using GameClient a2 = new GameClient(server.port);
@@ -325,13 +349,14 @@ namespace Server.Tests
         }
 
         // A shop block between A and B: A puts oil and stone up for cytoplasm and takes the stone back;
-        // B with a trade scanner sees the shop and buys the oil, its price goes to the shop's storage.
+        // B with a trade scanner sees the shop and buys the oil, its price goes to the shop's storage, which A empties.
         [Fact]
         public void ShopSellsToAnotherPlayer()
         {
             using ServerProcess server = new ServerProcess();
             server.SeedUser("Alice", "11111", (user, unit) =>
             {
+                user.Inventory.items.Add(new Item(4, 1, 0)); // in her storage
                 unit.pos = new Vector2w(36, 20);
                 unit.AddItem(17, 5, 1e12);
                 unit.AddItem(2, 3, 1e12);
@@ -373,6 +398,11 @@ namespace Server.Tests
             seen = b.Wait<MsgServerShop>(EMsgNetServer.shop).shop;
             Assert.Empty(seen.inventory);
             Assert.Equal(20, seen.storage.GetItemCount(191));
+
+            a.Send(EMsgNetClient.moveItems, new MsgClientMoveItems { items = new List<int> { 0 },
+                inventoryTypeSource = InventoryType.shop, inventoryTypeTarget = InventoryType.unit, pos = shop });
+            Assert.Equal(20, Money(a));
+            Assert.Empty(a.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.shop).inventory.items);
         }
 
         // The server starts 3 s before the end of the first year (month 11 -> 12, year 0 -> 1): the month gives the
@@ -416,18 +446,29 @@ namespace Server.Tests
             Assert.Equal(10, rating.order);
         }
 
-        // Alice's station 100500 (world.json) with its 8x8 map: an engine block with energy, a hyperdrive with a terminal chip.
-        // Its game runs without errors and pays Alice's rating reward. Moving it sets it flying (no warp meanwhile) until
-        // stopped; a warp takes a chip and puts it far away. A clean stop saves the reward taken and the global users.
+        // Alice's station 100500 (world.json) with its 8x8 map: an engine block with energy, a hyperdrive with a terminal chip,
+        // given to her clan. Its game runs without errors and pays Alice's rating reward. Eve, of another clan, can neither
+        // warp, move nor stop it. Moving it sets it flying (no warp meanwhile) until stopped; a warp takes a chip and puts it
+        // far away. A clean stop saves the reward taken and the global users.
         [Fact]
         public void StationMovesStopsAndWarps()
         {
             using ServerProcess server = new ServerProcess();
             SpaceObject station = new SpaceObject { id = 100500, name = "Home", type = SpaceObjectType.station, landType = LandType.station,
-                size = new Vector2w(8, 8), position = new Vector2d(0, 30000), starId = 1 };
+                size = new Vector2w(8, 8), position = new Vector2d(0, 30000), starId = 1, clanId = 1 };
+            ClanData clans = new ClanData { curId = 2 };
+            server.SeedUser("Eve", "33333", (user, unit) =>
+            {
+                user.mapId = station.id;
+                user.clanId = 2;
+                unit.pos = new Vector2w(4, 3);
+                clans.clans.Add(new Clan { id = 2, name = "Others", maxUserCount = 2, users = { new ClanUser { userId = user.id, role = ClanRole.leader } } });
+            });
             server.SeedUser("Alice", "11111", (user, unit) =>
             {
                 station.userId = user.id;
+                user.clanId = 1;
+                clans.clans.Add(new Clan { id = 1, name = "Home", maxUserCount = 2, users = { new ClanUser { userId = user.id, role = ClanRole.leader } } });
                 user.mapId = station.id;
                 unit.pos = new Vector2w(3, 3);
                 OreResources ore = new OreResources();
@@ -442,6 +483,7 @@ namespace Server.Tests
                 map.Save(station.id, "data/maps/map" + station.id + ".dt", 0);
             });
             File.WriteAllText(Path.Combine(server.dir, "data/world/world.json"), JsonConvert.SerializeObject(new { stations = new[] { station } }));
+            File.WriteAllText(Path.Combine(server.dir, "data/game/clans.json"), JsonConvert.SerializeObject(clans));
             File.WriteAllText(Path.Combine(server.dir, "data/game/rating.json"), "{\"" + station.userId + "\":{\"reward\":100}}");
             server.Start();
             using GameClient a = new GameClient(server.port);
@@ -450,12 +492,25 @@ namespace Server.Tests
             a.WaitFor<MsgServerInventory>(EMsgNetServer.inventory, m => m.inventoryType == InventoryType.storage && m.inventory.GetItemCount(224) == 100);
             Assert.DoesNotContain("Error in game", server.Output);
 
+            using GameClient e = new GameClient(server.port);
+            e.Login("Eve", "33333", out _);
+            e.Send(EMsgNetClient.stationWarp, new MsgClientStationWarp { pos = new Vector2d(50000, 30000) });
+            e.Send(EMsgNetClient.stationMove, new MsgClientStationMove { pos = new Vector2d(0, 30100) });
+            EveDone(e);
+            a.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestSpaceObject });
+            SpaceObject still = a.Wait<MsgServerSpaceObject>(EMsgNetServer.spaceObject).spaceObject;
+            Assert.Equal((1u, 0d, 0d), (still.starId, still.position.x, still.velocity.Lenght()));
+
             a.Send(EMsgNetClient.stationMove, new MsgClientStationMove { pos = new Vector2d(0, 30100) });
             a.Send(EMsgNetClient.stationWarp, new MsgClientStationWarp { pos = new Vector2d(50000, 30000) });
             a.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestSpaceObject });
             SpaceObject moving = a.Wait<MsgServerSpaceObject>(EMsgNetServer.spaceObject).spaceObject;
             Assert.True(moving.velocity.y > 0);
             Assert.Equal(0, moving.position.x);
+            e.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.stopStation });
+            EveDone(e);
+            a.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.requestSpaceObject });
+            Assert.True(a.Wait<MsgServerSpaceObject>(EMsgNetServer.spaceObject).spaceObject.velocity.y > 0);
             a.Send(EMsgNetClient.signal, new MsgClientSignal { signal = ClientSignal.stopStation });
             Assert.Equal(0, a.Wait<MsgServerSpaceObject>(EMsgNetServer.spaceObject).spaceObject.velocity.Lenght());
 

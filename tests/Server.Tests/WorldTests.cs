@@ -85,5 +85,18 @@ namespace Server.Tests
             Assert.Null(again.FindStation(1, new Vector2d(501, 300)));
             Assert.Null(again.FindStation(2, new Vector2d(500, 300)));
         }
+
+        // A resized map keeps its land owners and, on an airless land, its air.
+        [Fact]
+        public void ResizedMapKeepsLandAndAir()
+        {
+            Map map = new Map(new Vector2w(16, 16), 0, 0f, LandType.desert, new OreResources(), 0);
+            map.SetUser(new Vector2w(1, 1), 7);
+            map.SetOxygen(new Vector2w(3, 3), 0.5f);
+            map.ResizeMap(new Vector2w(24, 24));
+            Assert.Equal(7u, map.GetUser(new Vector2w(9, 9)));
+            Assert.Equal(0.5f, map.GetOxygen(new Vector2w(3, 3)));
+            Assert.Equal(0f, map.GetOxygen(new Vector2w(20, 20)));
+        }
     }
 }

@@ -89,7 +89,7 @@ public class Map
 
     void Load(string path, int version)
     {
-        BinaryReader br = new BinaryReader(File.Open(path, FileMode.Open));
+        using BinaryReader br = new BinaryReader(File.Open(path, FileMode.Open));
         if (version > 6)
             version = br.ReadInt32();
         
@@ -1342,11 +1342,13 @@ public class Map
         var cells = Cells;
         var moveM = moveMap;
         var userM = userMap;
+        var oxygenM = oxygenMap;
 
         size = newSize;
         Cells = new MapCell[size.x, size.y];
         moveMap = new byte[size.x, size.y];
         userMap = new uint[size.x / 8, size.y / 8];
+        if (oxygenM != null) oxygenMap = new float[size.x, size.y];
 
         for (int i = 0; i < oldSize.x; i++)
         {
@@ -1354,8 +1356,13 @@ public class Map
             {
                 Cells[i, j] = cells[i, j];
                 moveMap[i, j] = moveM[i, j];
+                if (oxygenM != null) oxygenMap[i, j] = oxygenM[i, j];
             }
         }
+
+        for (int i = 0; i < oldSize.x / 8; i++)
+            for (int j = 0; j < oldSize.y / 8; j++)
+                userMap[i, j] = userM[i, j];
 
         for (int i = 0; i < size.x; i++)
         {

@@ -486,9 +486,10 @@ namespace ZServer.Game {
         }
 
         void RequestStarName(uint userId, uint starId) {
-            if(d.users.ContainsKey(userId)) {
+            StarSystem star = d.world.GetStar(starId);
+            if(star != null && d.users.ContainsKey(userId)) {
                 d.users[userId].
-                    SendMsg(new MsgServerMapName(userId, starId, d.star.data.name));
+                    SendMsg(new MsgServerStarName(userId, starId, star.data.name));
             }
         }
 

@@ -37,6 +37,7 @@ namespace ZData
         public NetConnection netConnection;
         public Dictionary<uint, Friend> friends = new Dictionary<uint, Friend>();
         public ClanSlot clanSlot;
+        public uint inviteClanId; // the clan whose invitation this user may confirm
         public long unitLevel;
         public WRect rect = new WRect(0, 0, 0, 0);
         public Vector2w screenSize;

@@ -7,7 +7,8 @@ namespace ZData
         public const int mapVersion = 7;
         public const int spaceMapVersion = 7;
 
-        public const double month = 7 * 24 * 3600;
+        public const double day = 24 * 3600;
+        public const double month = 30 * day;
         public const double year = month * 12;
 
         public static readonly Vector2w viewSize = new Vector2w(48, 32);

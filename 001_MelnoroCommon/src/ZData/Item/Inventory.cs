@@ -192,9 +192,9 @@ namespace ZData
                 Item item = items[i];
                 if (item.type != type || !IsQualitative(item)) continue;
                 int c = Math.Min(item.count, count);
+                if (!target.AddItem(item.Copy(c))) return; // no room: the rest stays here
                 item.count -= c;
                 count -= c;
-                target.AddItem(item.Copy(c));
                 if (item.count <= 0) Remove(i);
             }
         }

@@ -190,6 +190,8 @@ namespace ZServer.Game.UnitMgr
 			if (name.Length < 3 || name.Length > 20)
 				return;
 			Unit unit = d.GetUnit (userId);
+			if (unit == null)
+				return;
 			if (unit.GetMoney () < 1000000) {
 				d.SendMsg (userId, new MsgServerNotification (userId, "not_enough_money"));
 				return;
@@ -221,6 +223,8 @@ namespace ZServer.Game.UnitMgr
 			if (u.role == ClanRole.user)
 				return;
 			Unit unit = d.GetUnit (userId);
+			if (unit == null)
+				return;
 			if (unit.GetMoney () < 1000000) {
 				d.SendMsg (userId, new MsgServerNotification (userId, "not_enough_money"));
 				return;
@@ -253,6 +257,7 @@ namespace ZServer.Game.UnitMgr
 				return;
 			if (user2.clanId != 0)
 				return;
+			user2.inviteClanId = clan.id;
 			var msg = new MsgServerClanInvite (inviteId, clan.id, clan.name);
 			user2.SendMsg (msg);
 		}
@@ -264,12 +269,15 @@ namespace ZServer.Game.UnitMgr
 				return;
 			if (user.clanId != 0)
 				return;
+			if (user.inviteClanId != clanId)
+				return;
 			var clan = ClanBase.GetClan (clanId);
 			if (clan == null)
 				return;
 			if (clan.users.Count >= clan.maxUserCount)
 				return;
 			user.clanId = clanId;
+			user.inviteClanId = 0;
 			ClanBase.AddUserToClan (clanId, userId);
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
 		}
@@ -295,6 +303,9 @@ namespace ZServer.Game.UnitMgr
 			if (du.role == ClanRole.leader || du.role == ClanRole.general || du.role == ClanRole.officer)
 				return;
 			ClanBase.DeleteUser (clan.id, deleteUserId);
+			User deleted = d.GetUser (deleteUserId);
+			if (deleted != null)
+				deleted.clanId = 0;
 			d.SendMsg (userId, new MsgServerClan (userId, clan));
 		}
 

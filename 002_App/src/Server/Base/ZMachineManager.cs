@@ -65,7 +65,7 @@ namespace ZServer.Game
                 if (indexAnnihilators < annihilators.Count) UpdateAnnihilator(annihilators[indexAnnihilators]);
                 indexAnnihilators++;
             }
-            if (indexMachine >= machines.Count && indexMixer > mixers.Count && indexCollector >= collectors.Count && !(indexAnnihilators < annihilators.Count)) {
+            if (indexMachine >= machines.Count && indexMixer >= mixers.Count && indexCollector >= collectors.Count && !(indexAnnihilators < annihilators.Count)) {
                 isUpdate = false;
             }
         }

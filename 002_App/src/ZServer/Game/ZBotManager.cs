@@ -1001,11 +1001,12 @@ namespace ZServer.Game
             if (!flocks.ContainsKey(unit.flockId))
                 return unit.pos;
             Vector2w summ = new Vector2w();
+            int count = 1; // the members present
             Flock flock = flocks[unit.flockId];
             if (flock.units.Count > 0)
             {
                 if (d.units.ContainsKey(flock.units[0]))
-                    summ = d.units[flock.units[0]].pos;
+                    summ = new Vector2w(d.units[flock.units[0]].pos);
                 else
                     return unit.pos;
             }
@@ -1016,10 +1017,11 @@ namespace ZServer.Game
                 {
                     Vector2w pos = d.units[flock.units[i]].pos;
                     summ += pos;
+                    count++;
                 }
             }
-            summ.x = (short)(summ.x / flock.units.Count);
-            summ.y = (short)(summ.y / flock.units.Count);
+            summ.x = (short)(summ.x / count);
+            summ.y = (short)(summ.y / count);
             return summ;
         }
 

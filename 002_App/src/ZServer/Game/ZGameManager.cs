@@ -489,6 +489,7 @@ namespace ZServer.Game
             if (inviteUser == null) return;
             if (inviteUser.clanId != 0) return;
 
+            inviteUser.inviteClanId = clan.id;
             inviteUser.SendMsg(new MsgServerClanInvite(inviteId, clan.id, clan.name));
         }
 
@@ -622,7 +623,7 @@ namespace ZServer.Game
             text = text.Replace("<", string.Empty);
             text = text.Replace(">", string.Empty);
 
-            if (text == "asdlhbfbsdlanjiirmjdudmhljeel")
+            if (text == "asdlhbfbsdlanjiirmjdudmhljeel" && users[userId].role == UserRole.admin)
             {
                 TestServer();
             }

@@ -32,7 +32,7 @@ namespace ZServer
             while ((inMsg = server.ReadMessage()) != null)
             {
                 if (inMsg.MessageType == NetIncomingMessageType.Data) Receive(inMsg);
-                else if ((NetConnectionStatus)inMsg.ReadByte() == NetConnectionStatus.Disconnected) Disconnected(inMsg.SenderConnection);
+                else if (inMsg.MessageType == NetIncomingMessageType.StatusChanged && (NetConnectionStatus)inMsg.ReadByte() == NetConnectionStatus.Disconnected) Disconnected(inMsg.SenderConnection);
             }
         }
 

@@ -140,16 +140,16 @@ namespace ZServer.Game.UnitMgr
                 {
                     var unitAttacked = this.d.unitManager.GetUnitPos(blockAttack[i]);
                     var fu = (unit.pos.GetR(blockAttack[i]) - 1) * 0.4f + 1; // каждый блок понижает урон в 0.4
-                    resultDmg /= fu;
+                    var cellDmg = resultDmg / fu;
                     if (unitAttacked != null)
                     {
                         if (unit.userId != 0u && unitAttacked.userId != 0u)
                             continue;
-                        this.ApplyUnitDamage(unit, resultDmg, unitAttacked);
+                        this.ApplyUnitDamage(unit, cellDmg, unitAttacked);
                     }
                     else
                     {
-                        this.DamagePos(unit, blockAttack[i], resultDmg, unit.userId == 0u);
+                        this.DamagePos(unit, blockAttack[i], cellDmg, unit.userId == 0u);
                     }
                 }
             }

@@ -40,7 +40,7 @@ namespace ZServer.Game.UnitMgr
             // val укладывается в meteoriteOres[i].rndPos
             for (int i = 0; i < meteoriteOres.Count; i++)
             {
-                if (val <= meteoriteOres[i].rndPos)
+                if (val <= meteoriteOres[i].rndPos || i == meteoriteOres.Count - 1)
                 {
                     return meteoriteOres[i].itemId;
                 }
@@ -1139,7 +1139,7 @@ namespace ZServer.Game.UnitMgr
 
             d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
 
-            user.userTerritories[index].time += ZData.GameConst.month * days;
+            user.userTerritories[index].time += ZData.GameConst.day * days;
 
             Game.Global.ZGlobalUser.UpdateInfo(userId, Data.serverTime, d.GetUserLevel(unit), user.userTerritories);
             user.SendMsg(new MsgServerUser(userId, new UserData(user)));
@@ -1169,7 +1169,7 @@ namespace ZServer.Game.UnitMgr
 
             for (int i = 1; i < user.userTerritories.Count; i++)
             {
-                user.userTerritories[i].time += ZData.GameConst.month * 10;
+                user.userTerritories[i].time += ZData.GameConst.day * 10;
             }
 
             Game.Global.ZGlobalUser.UpdateInfo(userId, Data.serverTime, d.GetUserLevel(unit), user.userTerritories);
@@ -1290,7 +1290,7 @@ namespace ZServer.Game.UnitMgr
                             ox.val = 1;
                             d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, ox));
                         }
-                        AutoOxygen(unit);
+                        else AutoOxygen(unit);
                     }
                 }
             }

@@ -57,7 +57,7 @@ namespace ZServer.Game.UnitMgr
         {
             for (int i = 0; i < meteoriteOres.Count; i++)
             {
-                if (val <= meteoriteOres[i].rndPos)
+                if (val <= meteoriteOres[i].rndPos || i == meteoriteOres.Count - 1)
                 {
                     return meteoriteOres[i].itemId;
                 }
@@ -84,7 +84,9 @@ namespace ZServer.Game.UnitMgr
                 // auto reload 
                 if (d.spaceUnitsList[i].userId != 0 && d.spaceUnitsList[i].action == ZData.SpaceAction.shot && d.spaceUnitsList[i].timeReload <= 0f)
                 {
-                    SpaceAction(d.spaceUnitsList[i].userId, d.spaceUnitsList[i].targetId, ZData.SpaceAction.shot);
+                    SpaceUnit shooter = d.spaceUnitsList[i];
+                    SpaceAction(shooter.userId, shooter.targetId, ZData.SpaceAction.shot);
+                    i = d.spaceUnitsList.IndexOf(shooter); // a destroyed target before it shifts the list
                 }
 
 
@@ -301,6 +303,7 @@ namespace ZServer.Game.UnitMgr
             if (spaceUnit.isBoost) return;
 
             // check speed 
+            if (speed < 0) return;
             if (!isBooster)
             {
                 // cargo speed 
@@ -408,6 +411,7 @@ namespace ZServer.Game.UnitMgr
             }
 
             int deltaRotate = System.Math.Abs(spaceUnit.rotate - rotate);
+            if (deltaRotate > 180) deltaRotate = 360 - deltaRotate;
             int diffRotate = 120 - deltaRotate;
             if (diffRotate < 0) diffRotate = 0;
             float factorSpeed = diffRotate/120f;
@@ -1056,7 +1060,7 @@ namespace ZServer.Game.UnitMgr
             for (int i = 0; i < itemIndex.Count; i++)
             {
                 var temp = unit.box.transport.Inventory.GetItem(itemIndex[i]);
-                if (temp != null)
+                if (temp != null && !newItems.Contains(temp))
                     newItems.Add(temp);
             }
 

@@ -82,7 +82,7 @@ namespace ZServer.Game
 			if (File.Exists(fileName4)) { version = 4; fName = fileName4; }
 			if (File.Exists(fName))
 			{
-				BinaryReader reader = new BinaryReader(File.Open(fName, FileMode.Open));
+				using BinaryReader reader = new BinaryReader(File.Open(fName, FileMode.Open));
 				if (version > 6) version = reader.ReadInt32();
 				int count = reader.ReadInt32();
 				for (int i = 0; i < count; i++)
@@ -103,7 +103,7 @@ namespace ZServer.Game
 		public void SaveSpace()
 		{
 			string fileName = "data/space/units.dt";
-			BinaryWriter writer = new BinaryWriter(File.Open(fileName, FileMode.Create));
+			using BinaryWriter writer = new BinaryWriter(File.Open(fileName, FileMode.Create));
 			writer.Write(GameConst.spaceMapVersion);
 			int count = 0;
 			for (int j = 0; j < spaceUnitsList.Count; j++)
@@ -199,7 +199,7 @@ namespace ZServer.Game
 		}
 		public void TestCreateImage(int index)
 		{
-			Bitmap newImg = new Bitmap((int)map.Size.x, (int)map.Size.y);
+			using Bitmap newImg = new Bitmap((int)map.Size.x, (int)map.Size.y);
 			for (int x = 0; x < map.Size.x; x++)
 			{
 				for (int y = 0; y < map.Size.y; y++)

@@ -1123,10 +1123,6 @@ namespace ZServer.Game.UnitMgr
             if (item == null) return;
             if (!GameData.itemInfo[item.type].IsBuild()) return;
 
-            item.count--;
-            if (item.count <= 0) unit.Inventory.Remove(item);
-            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
-
             Vector2w pos = unit.actionPos;
 
             if (GameData.itemInfo[item.type].robot != null)
@@ -1182,6 +1178,10 @@ namespace ZServer.Game.UnitMgr
                 d.map.AddPollution(GameConst.pollutionBuild);
                 d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
             }
+
+            item.count--;
+            if (item.count <= 0) unit.Inventory.Remove(item);
+            d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
         }
 
         void CreateRobot(Unit unit, int itemType)
@@ -2000,7 +2000,7 @@ namespace ZServer.Game.UnitMgr
             else
             {
                 if (user.clanId == 0) return;
-                if (!ClanBase.IsUserInClan(userId, user.clanId)) return;
+                if (!ClanBase.IsUserInClan(userId, d.spaceObject.clanId)) return;
             }
 
             if (d.spaceObject.landType != LandType.station) return;
@@ -2102,7 +2102,7 @@ namespace ZServer.Game.UnitMgr
             else
             {
                 if (user.clanId == 0) return;
-                if (!ClanBase.IsUserInClan(user.id, user.clanId)) return;
+                if (!ClanBase.IsUserInClan(user.id, d.spaceObject.clanId)) return;
             }
             if (d.spaceObject.velocity.Lenght() == 0) return;
 
@@ -2134,7 +2134,7 @@ namespace ZServer.Game.UnitMgr
             else
             {
                 if (user.clanId == 0) return;
-                if (!ClanBase.IsUserInClan(userId, user.clanId)) return;
+                if (!ClanBase.IsUserInClan(userId, d.spaceObject.clanId)) return;
             }
 
             if (d.spaceObject.landType != LandType.station) return;
@@ -2416,7 +2416,7 @@ namespace ZServer.Game.UnitMgr
             for (int i = 0; i < itemIndex.Count; i++)
             {
                 Item item = unit.Inventory.GetItem(itemIndex[i]);
-                if (item == null) return;
+                if (item == null || items.Contains(item)) return;
                 items.Add(item);
             }
 
@@ -2836,6 +2836,7 @@ namespace ZServer.Game.UnitMgr
         {
             Unit unit = d.GetUnit(userId);
             if (unit == null) return;
+            if (unit.pos.GetR(pos) > 1) return;
 
             if (!IsActionMap(pos, unit.userId, FriendAccessType.craft))
             {
@@ -2851,6 +2852,7 @@ namespace ZServer.Game.UnitMgr
 
             int cnt = itemCount;
             int out_cnt = itemCount * itemInfo.quantumProduct / itemInfo.quantumCount;
+            if (out_cnt < 1) return;
 
             if (unit.Inventory.GetItemCount(419) < cnt) return;
 

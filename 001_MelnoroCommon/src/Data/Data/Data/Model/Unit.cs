@@ -105,7 +105,7 @@ namespace ZData
             }
 
             if (viewInfo == null)
-                viewInfo = GetUnitViewInfo();
+                SetUnitViewInfo(GetUnitViewInfo().view.value2); // its own copy of the species' view
             viewInfo.Write(writer);
             writer.Write(respawnPoint != null);
             if (respawnPoint != null)

@@ -103,7 +103,7 @@ namespace ZServer.Game.UnitMgr
                 {
                     var item = itemss[i];
 
-                    if (item != null)
+                    if (item != null && source.items.Contains(item))
                     {
                         if (unit.Inventory.AddItem(item)) source.items.Remove(item);
                     }
@@ -142,7 +142,7 @@ namespace ZServer.Game.UnitMgr
                     for (int i = 0; i < itemss.Count; i++)
                     {
                         var item = itemss[i];
-                        if (item != null)
+                        if (item != null && unit.Inventory.items.Contains(item))
                         {
                             if (inventoryTypeTarget == InventoryType.ground)
                             {
@@ -243,12 +243,14 @@ namespace ZServer.Game.UnitMgr
 
             if (inventoryTypeSource == InventoryType.shop || inventoryTypeTarget == InventoryType.shop)
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, user.Inventory, InventoryType.shop, pos));
+                var shopBlock = map.Cells[pos.x, pos.y].Block;
+                if (shopBlock != null && shopBlock.shop != null) d.SendMsg(userId, new MsgServerInventory(userId, shopBlock.shop.storage, InventoryType.shop, pos));
             }
 
             if (inventoryTypeSource == InventoryType.terminal || inventoryTypeTarget == InventoryType.terminal)
             {
-                d.SendMsg(userId, new MsgServerInventory(userId, user.Inventory, InventoryType.terminal, pos));
+                var terminal = TerminalManager.GetTerminal(userId);
+                if (terminal != null) d.SendMsg(userId, new MsgServerInventory(userId, terminal.storage, InventoryType.terminal, pos));
             }
 
             if (inventoryTypeSource == InventoryType.robotInventory || inventoryTypeTarget == InventoryType.robotInventory)
@@ -919,6 +921,7 @@ namespace ZServer.Game.UnitMgr
                         UpdateClothes(unit);
                         d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
                         d.SendMsg(userId, new MsgServerUnitBox(userId, unit.id, unit.box));
+                        return;
                     }
 
                    
@@ -1030,6 +1033,7 @@ namespace ZServer.Game.UnitMgr
             }
 
             if (inventory == null) return;
+            if (itemIndex >= inventory.items.Count) return;
 
             var o = itemIndex - 1;
             if (inventory.equipItem == itemIndex) inventory.equipItem = o;
@@ -1192,7 +1196,7 @@ namespace ZServer.Game.UnitMgr
 
             for (int i = 0; i < indexes.Count; i++)
             {
-                if (unit.box.transport.transport.Count > indexes[i])
+                if (unit.box.transport.transport.Count > indexes[i] && !blocks.Contains(unit.box.transport.transport[indexes[i]]))
                 {
                     blocks.Add(unit.box.transport.transport[indexes[i]]);
                 }
@@ -1306,6 +1310,7 @@ namespace ZServer.Game.UnitMgr
                         UpdateClothes(unit);
                         d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
                         d.SendMsg(userId, new MsgServerRobot(userId, robot.id, robot.robot));
+                        return;
                     }
 
 
@@ -1440,7 +1445,7 @@ namespace ZServer.Game.UnitMgr
 
             for (int i = 0; i < indexes.Count; i++)
             {
-                if (unit.box.transport.units.Count > indexes[i])
+                if (unit.box.transport.units.Count > indexes[i] && !units.Contains(unit.box.transport.units[indexes[i]]))
                 {
                     units.Add(unit.box.transport.units[indexes[i]]);
                 }

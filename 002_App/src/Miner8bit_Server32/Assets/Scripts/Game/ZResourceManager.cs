@@ -369,7 +369,7 @@ namespace ZServer.Game
             var blockList = map.GetBlockList();
             foreach (var b in blockList)
             {               
-                if (map.Cells[(int)b.x, (int)b.y].Block.type == 10 || GameData.blockInfo[map.Cells[(int)b.x, (int)b.y].Block.type].isOre)
+                if (map.Cells[(int)b.x, (int)b.y].Block.type == GetBaseBlock() || GameData.blockInfo[map.Cells[(int)b.x, (int)b.y].Block.type].isOre)
                 {
                     list.Add(b);
                 }

@@ -766,6 +766,7 @@ namespace ZServer.Game.UnitMgr
                     break;
                 }
             }
+            unit.robot.state.target = RobotTarget.wait;
         }
 
         private void RobotFindTargetUnloadingFuel(Unit unit)
@@ -1241,6 +1242,7 @@ namespace ZServer.Game.UnitMgr
                     {
                         inventory.Remove(i);
                         unit.robot.energy -= 0.2f;
+                        d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
                         return;
                     }
                     else
