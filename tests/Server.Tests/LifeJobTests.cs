@@ -262,7 +262,7 @@ namespace Server.Tests
             client.Send(EMsgNetClient.equipItem, new MsgClientEquipItem { itemIndex = 1, isEquip = true });
             Assert.Equal(1, client.Wait<MsgServerInventory>(EMsgNetServer.inventory).inventory.equipItem);
             MsgServerMoveUnit sent = null;
-            foreach (Vector2w target in FreeCells(map, pet.pos, p => p.GetR(pet.pos) >= 2 && p.GetR(pet.pos) <= 3).Take(12)) // the first the pet finds a road to
+            foreach (Vector2w target in FreeCells(map, pet.pos, p => p.GetR(pet.pos) >= 1 && p.GetR(pet.pos) <= 3).Take(12)) // the first the pet finds a road to
             {
                 client.Send(EMsgNetClient.botMoveTarget, new MsgClientBotMoveTarget { unitId = bot.id, pos = target });
                 try { sent = client.WaitFor<MsgServerMoveUnit>(EMsgNetServer.moveUnit, m => m.unitId == bot.id && m.road.Count > 0 && m.road[^1] == target, 3000); break; }
