@@ -20,8 +20,15 @@ namespace Server.Tests
 
         public ContentJobWorld()
         {
+            Vector2w cosmoLand = new Vector2w(52 / 8, Y / 8); // back from space Cosmo lands on its own land, where no other test walks
+            uint cosmo = server.SeedUser("Cosmo", "1", (user, unit) =>
+            {
+                unit.pos = new Vector2w(52, Y);
+                user.userTerritories.Add(new UserTerritory { mapId = 1, pos = cosmoLand, time = 1e12 });
+            }).id;
             server.SeedMap(map =>
             {
+                map.SetUser(cosmoLand, cosmo);
                 for (int x = 0; x < 64; x++) map.ChangeGround(new Vector2w(x, Y), true);
                 map.AddBlock(new Vector2w(17, Y), 179, null, true); // a pair of portals
                 map.AddBlock(new Vector2w(23, Y), 179, null, true);
@@ -48,7 +55,6 @@ namespace Server.Tests
                 ",\"enter\":{\"mapId\":1,\"pos\":{\"x\":17,\"y\":20}},\"exit\":{\"mapId\":1,\"pos\":{\"x\":23,\"y\":20}}}]}");
             Seed("Keeper", 28, null);
             Seed("Physicist", 36, null);
-            Seed("Cosmo", 52, null);
             Seed("Medic", 60, u => { u.GetParam(UnitParamType.health).val = 10; u.GetParam(UnitParamType.energy).val = 1; }, 89, 1, 82, 1, 91, 1);
             server.SeedUser("Breather", "1", (user, unit) =>
             {
