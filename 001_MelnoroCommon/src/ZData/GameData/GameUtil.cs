@@ -33,8 +33,8 @@ namespace ZData
 
         public static void WriteVector2w(BinaryWriter writer, Vector2w v)
         {
-            writer.Write((short)v.x);
-            writer.Write((short)v.y);
+            writer.Write(v.x);
+            writer.Write(v.y);
         }
 
         public static Vector2w ReadVector2w(BinaryReader reader)

@@ -37,7 +37,7 @@ namespace ZData
                 && GameData.itemInfo[f.res[0].id].id == itemMaterial.type && itemMaterial.count >= f.res[0].count);
             if (craft == null || !IsProductRoom(craft)) return false;
 
-            itemMaterial.count -= (int)craft.res[0].count;
+            itemMaterial.count -= craft.res[0].count;
             if (itemMaterial.count <= 0) itemMaterial = null;
             itemFuel.count--;
             if (itemFuel.count <= 0) itemFuel = null;
