@@ -148,8 +148,7 @@ public class Map
         var counts = br.ReadInt32();
         for (int i = 0; i < counts; i++)
         {
-           var count1 = br.ReadInt32();
-           biomCount[i] = count1;
+           biomCount[i] = br.ReadInt32();
         }
 
         for (int i = 0; i < size.x / 8; i++)
@@ -892,8 +891,7 @@ public class Map
             {
                 for (int i = 0; i < Cells[pos.x, pos.y].containerInventory.items.Count; i++)
                 {
-                    var item = Cells[pos.x, pos.y].containerInventory.items[i];
-                    AddUndergroundItem(pos, item);
+                    AddUndergroundItem(pos, Cells[pos.x, pos.y].containerInventory.items[i]);
                 }
                 Cells[pos.x, pos.y].containerInventory = null;
             }
@@ -1414,9 +1412,7 @@ public class Map
 
     public float GetLandscapingPercent()
     {
-        var landscapingPercent = infoLocal.landscaping / (size.x * size.y) * 5f;
-
-        return landscapingPercent;
+        return infoLocal.landscaping / (size.x * size.y) * 5f;
     }
 
     public float GetPollution()
@@ -1431,9 +1427,7 @@ public class Map
 
     public float GetInfectionPercent()
     {
-        var infectionPercent = (float)infoLocal.infection / (float)(size.x * size.y);
-
-        return infectionPercent;
+        return (float)infoLocal.infection / (float)(size.x * size.y);
     }
 
     public int GetDamageBlock(Vector2w pos)
@@ -1491,9 +1485,7 @@ public class Map
             mapUserZone = new MapUserZoneInfo() {userId = userId};
             info.zone.Add(mapUserZone);
         }
-        int id = mapUserZone.AddZone(rect);
-
-        return id;
+        return mapUserZone.AddZone(rect);
     }
 
     public MapUserZoneInfo GetUserZone(uint userId)

@@ -46,8 +46,7 @@ namespace ZData
 
         public void AddUserStats(uint userId, string info)
         {
-            string filePath = "logs/userStats/" + userId + ".txt";
-            Util.Log(filePath, info);
+            Util.Log("logs/userStats/" + userId + ".txt", info);
         }
     }
 }

@@ -39,8 +39,7 @@ namespace ZData
 
         public static Vector2w ReadVector2w(BinaryReader reader)
         {
-            short x = reader.ReadInt16();
-            return new Vector2w(x, reader.ReadInt16());
+            return new Vector2w(reader.ReadInt16(), reader.ReadInt16());
         }
     }
 }

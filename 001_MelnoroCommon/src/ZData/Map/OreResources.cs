@@ -28,8 +28,7 @@ namespace ZData
             for (int i = 0; i < oreList.Count; i++)
             {
                 float val = resources.Find(f => f.type == oreList[i]).val;
-                double plus = GameData.blockInfo[oreList[i]].oreRnd * val / sum;
-                curr += plus;
+                curr += GameData.blockInfo[oreList[i]].oreRnd * val / sum;
                 oreRnd.Add(curr);
             }
         }
