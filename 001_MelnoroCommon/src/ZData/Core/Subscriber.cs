@@ -1,5 +1,3 @@
-using System;
-
 namespace ZData
 {
     public class Subscriber : ISubscriber
