@@ -1337,30 +1337,30 @@ public class Map
     public void ResizeMap(Vector2w newSize)
     {
         Vector2w oldSize = new Vector2w(size);
-        var cells = Cells;
-        var moveM = moveMap;
-        var userM = userMap;
-        var oxygenM = oxygenMap;
+        var oldCells = Cells;
+        var oldMoveMap = moveMap;
+        var oldUserMap = userMap;
+        var oldOxygenMap = oxygenMap;
 
         size = newSize;
         Cells = new MapCell[size.x, size.y];
         moveMap = new byte[size.x, size.y];
         userMap = new uint[size.x / 8, size.y / 8];
-        if (oxygenM != null) oxygenMap = new float[size.x, size.y];
+        if (oldOxygenMap != null) oxygenMap = new float[size.x, size.y];
 
         for (int i = 0; i < oldSize.x; i++)
         {
             for (int j = 0; j < oldSize.y; j++)
             {
-                Cells[i, j] = cells[i, j];
-                moveMap[i, j] = moveM[i, j];
-                if (oxygenM != null) oxygenMap[i, j] = oxygenM[i, j];
+                Cells[i, j] = oldCells[i, j];
+                moveMap[i, j] = oldMoveMap[i, j];
+                if (oldOxygenMap != null) oxygenMap[i, j] = oldOxygenMap[i, j];
             }
         }
 
         for (int i = 0; i < oldSize.x / 8; i++)
             for (int j = 0; j < oldSize.y / 8; j++)
-                userMap[i, j] = userM[i, j];
+                userMap[i, j] = oldUserMap[i, j];
 
         for (int i = 0; i < size.x; i++)
         {
