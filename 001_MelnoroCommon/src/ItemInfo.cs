@@ -115,7 +115,7 @@ public class ItemInfoItem
 
     public float Life()
     {
-        return (float)this.life*(float)GameConst.month;
+        return this.life*(float)GameConst.month;
     }
 
     #region BotOnly
