@@ -180,7 +180,7 @@ namespace ZData
             foreach (CraftInfoItemRes res in craft.res)
                 if (GetItemCount(GameData.itemInfo[res.id].id) < res.count) return false;
             foreach (CraftInfoItemRes res in craft.res)
-                DeleteItem(GameData.itemInfo[res.id].id, (int)res.count);
+                DeleteItem(GameData.itemInfo[res.id].id, res.count);
             return true;
         }
 
