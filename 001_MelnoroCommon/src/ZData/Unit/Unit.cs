@@ -635,10 +635,10 @@ namespace ZData
 
         public float GetDamage()
         {
-            float isEquipWeapon = IsEquipWeapon();
-            if (isEquipWeapon > 0)
+            float weaponDamage = IsEquipWeapon();
+            if (weaponDamage > 0)
             {
-                return isEquipWeapon + GetChargeDamage();
+                return weaponDamage + GetChargeDamage();
             }
 
             return species.damage;
