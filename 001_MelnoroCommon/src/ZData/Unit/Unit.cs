@@ -857,18 +857,18 @@ namespace ZData
 
         public UnitSkillLevel GetSkill(UnitParamType type)
         {
-            UnitSkillLevel val = skillLevels.Find(f => f.type == type);
-            if (val == null)
+            UnitSkillLevel skill = skillLevels.Find(f => f.type == type);
+            if (skill == null)
             {
-                val = new UnitSkillLevel()
+                skill = new UnitSkillLevel()
                 {
                     type = type,
                     val = 0
                 };
-                skillLevels.Add(val);
+                skillLevels.Add(skill);
             }
 
-            return val;
+            return skill;
         }
 
         public float GetAccuracy()
@@ -888,14 +888,14 @@ namespace ZData
 
         public List<UnitParamType> DecreaseLevel()
         {
-            List<UnitParamType> val = new List<UnitParamType>();
+            List<UnitParamType> decreasedSkills = new List<UnitParamType>();
             UnitParamLong ul = GetParam(UnitParamTypeLong.level);
             for (int i = 0; i < orderAddSkills.Count; i++)
             {
                 if (orderAddSkills[i].level == ul.val)
                 {
                     DecSkill(orderAddSkills[i].type);
-                    val.Add(orderAddSkills[i].type);
+                    decreasedSkills.Add(orderAddSkills[i].type);
                     orderAddSkills.RemoveAt(i);
                     i--;
                 }
@@ -904,7 +904,7 @@ namespace ZData
             UnitParamLong dp = GetParam(UnitParamTypeLong.distributionPoints);
             dp.val -= GameConst.distributionPoints;
             ul.val--;
-            return val;
+            return decreasedSkills;
         }
 
         public bool DelExp(long exp)
