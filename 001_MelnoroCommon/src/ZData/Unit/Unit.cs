@@ -815,44 +815,44 @@ namespace ZData
             dp.val += costSkill;
         }
 
-        public int GetMaxValSkills(UnitParamType type, out float v)
+        public int GetMaxValSkills(UnitParamType type, out float addMax)
         {
-            int val = 0;
+            int maxSkill = 0;
             switch (type)
             {
                 case UnitParamType.energy:
-                    val = 20;
-                    v = 20f;
+                    maxSkill = 20;
+                    addMax = 20f;
                     break;
                 case UnitParamType.satiety:
-                    val = 40;
-                    v = 10f;
+                    maxSkill = 40;
+                    addMax = 10f;
                     break;
                 case UnitParamType.health:
-                    val = 20;
-                    v = 10f;
+                    maxSkill = 20;
+                    addMax = 10f;
                     break;
                 case UnitParamType.accuracy:
-                    val = 50;
-                    v = 1f;
+                    maxSkill = 50;
+                    addMax = 1f;
                     break;
                 case UnitParamType.speedMove:
-                    val = 50;
-                    v = 0.02f;
+                    maxSkill = 50;
+                    addMax = 0.02f;
                     break;
                 case UnitParamType.speedAction:
-                    val = 50;
-                    v = 0.02f;
+                    maxSkill = 50;
+                    addMax = 0.02f;
                     break;
                 case UnitParamType.speedAttack:
-                    val = 50;
-                    v = 0.02f;
+                    maxSkill = 50;
+                    addMax = 0.02f;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(type), type, null);
             }
 
-            return val;
+            return maxSkill;
         }
 
         public UnitSkillLevel GetSkill(UnitParamType type)
