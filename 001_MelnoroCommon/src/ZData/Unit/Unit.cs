@@ -399,17 +399,17 @@ namespace ZData
         private float GetValueParam(UnitParamType type)
         {
             float val = 0;
-            float half = isGrown ? 1f : 0.5f;
+            float growthFactor = isGrown ? 1f : 0.5f;
             switch (type)
             {
                 case UnitParamType.energy:
-                    val = species.energy * half;
+                    val = species.energy * growthFactor;
                     break;
                 case UnitParamType.satiety:
-                    val = species.satiety * half;
+                    val = species.satiety * growthFactor;
                     break;
                 case UnitParamType.health:
-                    val = species.health * half;
+                    val = species.health * growthFactor;
                     break;
                 case UnitParamType.accuracy:
                     val = species.accuracy;
