@@ -204,8 +204,7 @@ namespace ZData
             count = reader.ReadInt32();
             for (int i = 0; i < count; i++)
             {
-                int t = reader.ReadInt32();
-                ability.Add(t);
+                ability.Add(reader.ReadInt32());
             }
 
             if (botVersion > 0)
@@ -994,9 +993,8 @@ namespace ZData
                 {
                     while (GameData.blockInfo[box.type].transport.equipment.Count > box.transport.Equipment.Count)
                     {
-                        Inventory inv = new Inventory()
-                            {isLimit = true, isLimitStack = true, size = 1};
-                        box.transport.Equipment.Add(inv);
+                        box.transport.Equipment.Add(new Inventory()
+                            {isLimit = true, isLimitStack = true, size = 1});
                     }
                 }
             }
