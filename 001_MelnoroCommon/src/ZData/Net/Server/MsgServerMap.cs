@@ -35,10 +35,10 @@ namespace ZData
             base.Write(outMsg);
             foreach (WRect r in new[] { rect, oldRect })
             {
-                outMsg.Write((int)r.x);
-                outMsg.Write((int)r.y);
-                outMsg.Write((int)r.w);
-                outMsg.Write((int)r.h);
+                outMsg.Write(r.x);
+                outMsg.Write(r.y);
+                outMsg.Write(r.w);
+                outMsg.Write(r.h);
             }
             for (int x = 0; x < rect.w; x++)
             {
