@@ -1,4 +1,3 @@
-using Lidgren.Network;
 using Newtonsoft.Json;
 
 namespace ZData
