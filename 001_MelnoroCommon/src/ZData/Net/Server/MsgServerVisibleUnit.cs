@@ -19,11 +19,11 @@ namespace ZData
 
         public MsgServerVisibleUnit() { }
 
-        public MsgServerVisibleUnit(uint userId, ulong moveUnitId, Vector2w pos, bool isVisible,
+        public MsgServerVisibleUnit(uint userId, ulong unitId, Vector2w pos, bool isVisible,
             UnitViewInfo unitViewInfo, bool isGrown, int box, uint user, bool isUp, bool isPet) : base(EMsgNetServer.visibleUnit)
         {
             id = userId;
-            unitId = moveUnitId;
+            this.unitId = unitId;
             this.pos = pos;
             this.isVisible = isVisible;
             this.unitViewInfo = unitViewInfo;
