@@ -17,7 +17,7 @@ namespace ZServer.Game.UnitMgr
         {
             if (unit.userId == 0)
                 return;
-            Block box = d.map.Cells[(int)unit.pos.x, (int)unit.pos.y].Box;
+            Block box = d.map.Cells[unit.pos.x, unit.pos.y].Box;
             d.netUtil.SendAllDeleteBlock(unit.pos, 2);
             d.map.DeleteBlock(unit.pos, 2);
             unit.box = box;
@@ -34,7 +34,7 @@ namespace ZServer.Game.UnitMgr
         {
             if (unit.userId == 0)
                 return;
-            Block box = d.map.Cells[(int)unit.pos.x, (int)unit.pos.y].Box;
+            Block box = d.map.Cells[unit.pos.x, unit.pos.y].Box;
             if (box != null)
                 return;
             box = unit.box;
@@ -46,7 +46,7 @@ namespace ZServer.Game.UnitMgr
                 box.transport.timeFree = Data.serverTime + GameConst.timeTransportFree;
             }
             d.map.SetBlock(unit.pos, box.type, box);
-            d.netUtil.SendAllUpdateCell(unit.pos, d.map.Cells[(int)unit.pos.x, (int)unit.pos.y]);
+            d.netUtil.SendAllUpdateCell(unit.pos, d.map.Cells[unit.pos.x, unit.pos.y]);
             unit.box = null;
             d.netUtil.SendAllVisibleUnit(unit, true, false);
             d.SendMsg(unit.userId, new MsgServerUnitBox(unit.userId, unit.id, unit.box));
@@ -217,10 +217,10 @@ namespace ZServer.Game.UnitMgr
             float k = 1;
             if (!isFly)
             {
-                if (d.map.Cells[(int)p2.x, (int)p2.y].Grass != null)
-                    k *= GameData.blockInfo[d.map.Cells[(int)p2.x, (int)p2.y].Grass.type].moveSpeed;
-                if (d.map.Cells[(int)p2.x, (int)p2.y].Block != null)
-                    k *= GameData.blockInfo[d.map.Cells[(int)p2.x, (int)p2.y].Block.type].moveSpeed;
+                if (d.map.Cells[p2.x, p2.y].Grass != null)
+                    k *= GameData.blockInfo[d.map.Cells[p2.x, p2.y].Grass.type].moveSpeed;
+                if (d.map.Cells[p2.x, p2.y].Block != null)
+                    k *= GameData.blockInfo[d.map.Cells[p2.x, p2.y].Block.type].moveSpeed;
             }
             return time / k;
         }
@@ -236,11 +236,11 @@ namespace ZServer.Game.UnitMgr
         void UpdateUserRect(Unit unit)
         {
             User user = d.GetUser(unit.userId);
-            int ex = user.rect.GetDistanceToEdgeX((int)unit.pos.x);
-            int ey = user.rect.GetDistanceToEdgeY((int)unit.pos.y);
-            WRect wrect = new WRect(0, 0, (int)d.map.Size.x, (int)d.map.Size.y);
-            int ewx = wrect.GetDistanceToEdgeX((int)unit.pos.x);
-            int ewy = wrect.GetDistanceToEdgeY((int)unit.pos.y);
+            int ex = user.rect.GetDistanceToEdgeX(unit.pos.x);
+            int ey = user.rect.GetDistanceToEdgeY(unit.pos.y);
+            WRect wrect = new WRect(0, 0, d.map.Size.x, d.map.Size.y);
+            int ewx = wrect.GetDistanceToEdgeX(unit.pos.x);
+            int ewy = wrect.GetDistanceToEdgeY(unit.pos.y);
             if ((ex <= GameConst.maxDistanceToEdgeRectUpdateX && ewx >= GameConst.maxDistanceToEdgeRectUpdateX) ||
                 (ey <= GameConst.maxDistanceToEdgeRectUpdateY && ewy >= GameConst.maxDistanceToEdgeRectUpdateY))
             {
@@ -418,7 +418,7 @@ namespace ZServer.Game.UnitMgr
 
         public bool IsAttachBox(Unit unit, Vector2w pos)
         {
-            Block box = d.map.Cells[(int)pos.x, (int)pos.y].Box;
+            Block box = d.map.Cells[pos.x, pos.y].Box;
             if (box != null)
             {
                 if (box.transport != null)
@@ -483,7 +483,7 @@ namespace ZServer.Game.UnitMgr
             }
             do
             {
-                p = new Vector2w(d.Range(0, (int)d.map.Size.x), d.Range(0, (int)d.map.Size.y));
+                p = new Vector2w(d.Range(0, d.map.Size.x), d.Range(0, d.map.Size.y));
                 countIter++;
                 if (countIter > 100)
                 {
