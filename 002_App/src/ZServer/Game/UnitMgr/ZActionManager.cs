@@ -421,9 +421,9 @@ namespace ZServer.Game.UnitMgr
         {
             uint uId = d.map.GetUser(pos);
 
-            if (uId == (uint)0) return true;
+            if (uId == 0) return true;
 
-            if (d.spaceObject.clanId!=(uint)0)
+            if (d.spaceObject.clanId!=0)
             {
                 if (ClanBase.IsUserInClan(userId, d.spaceObject.clanId)) return true;
             }
