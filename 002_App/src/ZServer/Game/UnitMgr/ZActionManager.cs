@@ -454,16 +454,16 @@ namespace ZServer.Game.UnitMgr
         }
         void Break(Unit unit, Vector2w pos)
         {
-            float exp = 5;
+            float time = 5;
 
             float speed = unit.GetSpeedAction();
-            exp /= speed;
+            time /= speed;
 
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) time /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) time *= 2;
 
             float solarPanel = GetMapEnergy(unit);
-            float energy = exp*Data.config.energyBreak * solarPanel;
+            float energy = time*Data.config.energyBreak * solarPanel;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
             {
                 unit.StopAction();
@@ -477,9 +477,9 @@ namespace ZServer.Game.UnitMgr
             }
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
-            unit.Break(pos, Data.serverTime, exp);
+            unit.Break(pos, Data.serverTime, time);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.breakBlock, exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.breakBlock, time, pos));
         }
 
         bool IsBreak(Unit unit, Vector2w pos)
@@ -536,14 +536,14 @@ namespace ZServer.Game.UnitMgr
 
             BlockInfoItem blockInfo = GameData.blockInfo[block.type];
 
-            float exp = blockInfo.miningTime;
+            float time = blockInfo.miningTime;
 
 
             Tool tool = unit.GetTool();
             if (tool != Tool.hand && unit.Inventory.equipItem != -1)
             {
                 ItemInfoItem item = GameData.itemInfo[unit.Inventory.GetEquipItem().type];
-                exp /= item.accelerationMining;
+                time /= item.accelerationMining;
 
                 if (item.itemFuel != null && item.itemFuel.itemsId.Count > 0)
                 {
@@ -574,12 +574,12 @@ namespace ZServer.Game.UnitMgr
             }
 
             float speed = unit.GetSpeedAction();
-            exp /= speed;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
+            time /= speed;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) time /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) time *= 2;
 
             float solarPanel = GetMapEnergy(unit);
-            float energy = exp * Data.config.energyMining * solarPanel;
+            float energy = time * Data.config.energyMining * solarPanel;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
             {
                 unit.StopAction();
@@ -594,15 +594,15 @@ namespace ZServer.Game.UnitMgr
                 int r = d.Range(0, 100);
                 if (r < i_speed)
                 {
-                    exp /= 2;
+                    time /= 2;
                 }
             }
 
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
-            unit.Mining(pos, Data.serverTime, exp, isShift);
+            unit.Mining(pos, Data.serverTime, time, isShift);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.mining, exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.mining, time, pos));
         }
 
         private float GetMapEnergy(Unit unit)
@@ -715,8 +715,8 @@ namespace ZServer.Game.UnitMgr
 
         void Build(Unit unit, Vector2w pos)
         {
-            float exp = unit.Build(pos, Data.serverTime);
-            float energy = exp * Data.config.energyBuild;
+            float time = unit.Build(pos, Data.serverTime);
+            float energy = time * Data.config.energyBuild;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
             {
                 unit.StopAction();
@@ -728,7 +728,7 @@ namespace ZServer.Game.UnitMgr
 
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.build, exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.build, time, pos));
         }
         public void UpdateUnitManager(float dt)
         {
@@ -1280,12 +1280,12 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            double exp = GameData.craftInfo[itemId].time;
+            double time = GameData.craftInfo[itemId].time;
 
             float speed = unit.GetSpeedAction();
-            exp /= speed;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
+            time /= speed;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) time /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) time *= 2;
 
             float energy = GameData.craftInfo[itemId].time * Data.config.energyCraft;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
@@ -1302,16 +1302,16 @@ namespace ZServer.Game.UnitMgr
                 int r = d.Range(0, 100);
                 if (r < i_speed)
                 {
-                    exp /= 2;
+                    time /= 2;
                 }
             }
 
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
 
-            unit.Craft(pos, Data.serverTime, exp, itemId, count);
+            unit.Craft(pos, Data.serverTime, time, itemId, count);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)time, pos));
         }
 
         public void SwitchBlock(uint userId, Vector2w pos)
@@ -1445,7 +1445,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            double exp = GameConst.timeCulinary;
+            double time = GameConst.timeCulinary;
 
             float energy = GameConst.timeCulinary * Data.config.energyCraft;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
@@ -1456,14 +1456,14 @@ namespace ZServer.Game.UnitMgr
             }
 
             float speed = unit.GetSpeedAction();
-            exp /= speed;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
+            time /= speed;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) time /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) time *= 2;
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
-            unit.Culinary(pos, Data.serverTime, exp, itemId, count);
+            unit.Culinary(pos, Data.serverTime, time, itemId, count);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)time, pos));
         }
 
         void CompleteCulinary(Unit unit)
@@ -1741,7 +1741,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            double exp = GameConst.timeMixture;
+            double time = GameConst.timeMixture;
             float energy = GameConst.timeMixture * Data.config.energyCraft;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
             {
@@ -1751,14 +1751,14 @@ namespace ZServer.Game.UnitMgr
             }
 
             float speed = unit.GetSpeedAction();
-            exp /= speed;
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
+            time /= speed;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) time /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) time *= 2;
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
-            unit.Mixture(pos, Data.serverTime, exp, itemId, count);
+            unit.Mixture(pos, Data.serverTime, time, itemId, count);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.craft, (float)time, pos));
         }
 
         void CompleteMixture(Unit unit)
@@ -2285,7 +2285,7 @@ namespace ZServer.Game.UnitMgr
 
             if (isAction)
             {
-                double exp = 2;
+                double time = 2;
                 float energy = 2 * Data.config.energyCraft;
                 if (!d.paramManager.IsUnitEnergy(unit, energy))
                 {
@@ -2295,9 +2295,9 @@ namespace ZServer.Game.UnitMgr
                 }
                 d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
-                unit.Research(pos, Data.serverTime, exp);
+                unit.Research(pos, Data.serverTime, time);
 
-                d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.research, (float)exp, pos));
+                d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.research, (float)time, pos));
 
                 int r = d.Range(0, 100);
                 if (r < 50)
@@ -2547,16 +2547,16 @@ namespace ZServer.Game.UnitMgr
             Unit unit = d.GetUnit(userId);
             if (unit == null) return;
 
-            float exp = 5;
+            float time = 5;
 
             float speed = unit.GetSpeedAction();
-            exp /= speed;
+            time /= speed;
 
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) time /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) time *= 2;
 
             float solarPanel = GetMapEnergy(unit);
-            float energy = exp * Data.config.energyBreak * solarPanel;
+            float energy = time * Data.config.energyBreak * solarPanel;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
             {
                 unit.StopAction();
@@ -2575,9 +2575,9 @@ namespace ZServer.Game.UnitMgr
 
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
-            unit.RecyclingItem(pos, Data.serverTime, exp, itemIndex);
+            unit.RecyclingItem(pos, Data.serverTime, time, itemIndex);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.recyclingItem, exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.recyclingItem, time, pos));
         }
 
         public void CompleteRecyclingItem(Unit unit)
@@ -2737,16 +2737,16 @@ namespace ZServer.Game.UnitMgr
 
         void BreakRobot(Unit unit, Vector2w pos)
         {
-            float exp = 5;
+            float time = 5;
 
             float speed = unit.GetSpeedAction();
-            exp /= speed;
+            time /= speed;
 
-            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) exp /= 2;
-            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) exp *= 2;
+            if (d.GetClanFactorPositive(unit.userId, ClanSlotType.production)) time /= 2;
+            if (d.GetClanFactorNegative(unit.userId, ClanSlotType.production)) time *= 2;
 
             float solarPanel = GetMapEnergy(unit);
-            float energy = exp * Data.config.energyBreak * solarPanel;
+            float energy = time * Data.config.energyBreak * solarPanel;
             if (!d.paramManager.IsUnitEnergy(unit, energy))
             {
                 unit.StopAction();
@@ -2760,9 +2760,9 @@ namespace ZServer.Game.UnitMgr
             }
             d.paramManager.ChangeUnitEnergy(unit, -energy, true);
 
-            unit.BreakRobot(pos, Data.serverTime, exp);
+            unit.BreakRobot(pos, Data.serverTime, time);
 
-            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.breakBlock, exp, pos));
+            d.SendMsg(unit.userId, new MsgServerUnitAction(unit.userId, UnitActionType.breakBlock, time, pos));
         }
 
         void CompleteBreakRobot(Unit unit)
