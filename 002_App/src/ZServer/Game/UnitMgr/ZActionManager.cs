@@ -694,14 +694,14 @@ namespace ZServer.Game.UnitMgr
                     User user = d.GetUser(unit.userId);
                     uint uId = d.map.GetUser(pos);
 
-                    bool flag = false;
+                    bool hasAccess = false;
 
                     if (user.friends.ContainsKey(uId))
                     {
                         FriendAccess fa = user.friends[uId].accesses.Find(f => f.type == FriendAccessType.build);
-                        if (fa != null && fa.isAccess) flag = true;
+                        if (fa != null && fa.isAccess) hasAccess = true;
                     }
-                    if (!flag)
+                    if (!hasAccess)
                     {
                         d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "can_build_private"));
                         return false;
@@ -850,7 +850,7 @@ namespace ZServer.Game.UnitMgr
                     CraftInfoItem craftInfo = GameData.craftInfo.items.Find(f => f.id == itemInfo.name);
                     if (craftInfo != null)
                     {
-                        bool flag = false;
+                        bool isDropped = false;
                         for (int i = 0; i < craftInfo.res.Count; i++)
                         {
                             int c = (int)(craftInfo.res[i].count * health);
@@ -860,10 +860,10 @@ namespace ZServer.Game.UnitMgr
                                     new Item(GameData.itemInfo[craftInfo.res[i].id].id,
                                         c,
                                         GameData.itemInfo[craftInfo.res[i].id].Life() + Data.serverTime));
-                                flag = true;
+                                isDropped = true;
                             }
                         }
-                        if (flag)
+                        if (isDropped)
                         {
                             d.netUtil.SendAllUpdateCell(unit.actionPos, d.map.Cells[unit.actionPos.x, unit.actionPos.y]);
                         }
@@ -2645,13 +2645,13 @@ namespace ZServer.Game.UnitMgr
                 return;
             }
 
-            bool flag = false;
+            bool isUsedUp = false;
 
             item.count--;
             if (item.count <= 0)
             {
                 unit.Inventory.Remove(item);
-                flag = true;
+                isUsedUp = true;
             }
 
             for (int i = 0; i < craft.res.Count; i++)
@@ -2666,7 +2666,7 @@ namespace ZServer.Game.UnitMgr
             }
 
             d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
-            if (!flag)
+            if (!isUsedUp)
                 d.actionManager.RecyclingItem(unit.userId, pos, itemIndex);
         }
 
@@ -2796,7 +2796,7 @@ namespace ZServer.Game.UnitMgr
                 CraftInfoItem craftInfo = GameData.craftInfo.items.Find(f => f.id == itemInfo.name);
                 if (craftInfo != null)
                 {
-                    bool flag = false;
+                    bool isDropped = false;
                     for (int i = 0; i < craftInfo.res.Count; i++)
                     {
                         int c = (int)(craftInfo.res[i].count * speed);
@@ -2806,10 +2806,10 @@ namespace ZServer.Game.UnitMgr
                                 new Item(GameData.itemInfo[craftInfo.res[i].id].id,
                                     c,
                                     GameData.itemInfo[craftInfo.res[i].id].Life() + Data.serverTime));
-                            flag = true;
+                            isDropped = true;
                         }
                     }
-                    if (flag)
+                    if (isDropped)
                     {
                         d.netUtil.SendAllUpdateCell(unit.actionPos, d.map.Cells[unit.actionPos.x, unit.actionPos.y]);
                     }
