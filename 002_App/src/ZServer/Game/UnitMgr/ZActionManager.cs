@@ -676,8 +676,8 @@ namespace ZServer.Game.UnitMgr
             if (block.mapLevel == 1 && d.map.IsBlock(pos)) return false;
             if (block.mapLevel == 0 && d.map.IsGrass(pos)) return false;
             if (block.mapLevel == 0 && d.map.IsBlock(pos)) {
-                Block block1 = d.map.GetBlock(pos);
-                if (GameData.blockInfo[block1.type].isMountain || GameData.blockInfo[block1.type].isPlant) return false;
+                Block existingBlock = d.map.GetBlock(pos);
+                if (GameData.blockInfo[existingBlock.type].isMountain || GameData.blockInfo[existingBlock.type].isPlant) return false;
             }
             if (block.mapLevel == 2 && d.map.IsBox(pos)) return false;
             if (d.map.Cells[pos.x, pos.y].Ground != GameData.itemInfo[item.type].buildPlace) return false;
@@ -1188,20 +1188,20 @@ namespace ZServer.Game.UnitMgr
         {
             Species sp = ZSpeciesManager.GetRobotSpecies(GameData.itemInfo[itemType].robotType);
 
-            Unit aI = d.botManager.CreateBot(sp, false);
-            aI.gender = 0;
-            aI.pos = new Vector2w(unit.actionPos);
-            aI.isGrown = true;
-            aI.robot = new Robot();
-            aI.robot.robotType = itemType;
-            aI.robot.userId = unit.userId;
+            Unit robotUnit = d.botManager.CreateBot(sp, false);
+            robotUnit.gender = 0;
+            robotUnit.pos = new Vector2w(unit.actionPos);
+            robotUnit.isGrown = true;
+            robotUnit.robot = new Robot();
+            robotUnit.robot.robotType = itemType;
+            robotUnit.robot.userId = unit.userId;
 
-            aI.Inventory = new Inventory();
-            aI.Inventory.isLimit = true;
-            aI.Inventory.isLimitStack = true;
-            aI.Inventory.size = GameData.itemInfo[itemType].robot.cargoSize;
+            robotUnit.Inventory = new Inventory();
+            robotUnit.Inventory.isLimit = true;
+            robotUnit.Inventory.isLimitStack = true;
+            robotUnit.Inventory.size = GameData.itemInfo[itemType].robot.cargoSize;
 
-            UnitParam parHealth = aI.GetParam(UnitParamType.health);
+            UnitParam parHealth = robotUnit.GetParam(UnitParamType.health);
             parHealth.val = GameData.itemInfo[itemType].robot.health;
             parHealth.valMax = GameData.itemInfo[itemType].robot.health;
 
@@ -1211,12 +1211,12 @@ namespace ZServer.Game.UnitMgr
                 equipRobot.isLimit = true;
                 equipRobot.isLimitStack = true;
                 equipRobot.size = 1;
-                aI.robot.Equipment.Add(equipRobot);
+                robotUnit.robot.Equipment.Add(equipRobot);
             }
 
-            d.map.SetUnitPos(aI.pos);
-            d.AddUnit(aI);
-            d.netUtil.SendAllVisibleUnit(aI, true, false);
+            d.map.SetUnitPos(robotUnit.pos);
+            d.AddUnit(robotUnit);
+            d.netUtil.SendAllVisibleUnit(robotUnit, true, false);
 
             d.netUtil.SendAllUnitInfo(unit);
 
@@ -2698,8 +2698,8 @@ namespace ZServer.Game.UnitMgr
             {
                 unit.Inventory.Remove(taItem);
             }
-            UnitParam param1 = targetUnit.GetParam(UnitParamType.satiety);
-            param1.val += GameData.itemInfo[taItem.type].BotEat();
+            UnitParam satiety = targetUnit.GetParam(UnitParamType.satiety);
+            satiety.val += GameData.itemInfo[taItem.type].BotEat();
 
             d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
@@ -2724,8 +2724,8 @@ namespace ZServer.Game.UnitMgr
                 return false;
             }
 
-            Unit unit1 = d.unitManager.GetUnitPos(pos);
-            if (unit1 == null || unit1.robot == null || unit1.robot.userId != unit.userId) return false;
+            Unit robotUnit = d.unitManager.GetUnitPos(pos);
+            if (robotUnit == null || robotUnit.robot == null || robotUnit.robot.userId != unit.userId) return false;
 
             Item item = unit.Inventory.GetEquipItem();
             if (item == null) return false;
@@ -2785,12 +2785,12 @@ namespace ZServer.Game.UnitMgr
             long exp = (long)(unit.lastTimeAction * 2 * d.GetActionExp(unit));
             d.paramManager.UnitAddExp(unit, exp);
 
-            Unit unit1 = d.unitManager.GetUnitPos(unit.actionPos);
-            if (unit1 == null || unit1.robot == null || unit1.robot.userId != unit.userId) return;
+            Unit robotUnit = d.unitManager.GetUnitPos(unit.actionPos);
+            if (robotUnit == null || robotUnit.robot == null || robotUnit.robot.userId != unit.userId) return;
 
             float speed = 0.8f;
 
-            ItemInfoItem itemInfo = GameData.itemInfo[unit1.robot.robotType];
+            ItemInfoItem itemInfo = GameData.itemInfo[robotUnit.robot.robotType];
             if (itemInfo != null)
             {
                 CraftInfoItem craftInfo = GameData.craftInfo.items.Find(f => f.id == itemInfo.name);
@@ -2816,18 +2816,18 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            for (int i = 0; i < unit1.Inventory.items.Count; i++)
+            for (int i = 0; i < robotUnit.Inventory.items.Count; i++)
             {
-                d.map.AddGroundItem(unit.actionPos, unit1.Inventory.items[i]);
+                d.map.AddGroundItem(unit.actionPos, robotUnit.Inventory.items[i]);
             }
 
-            for (int i = 0; i < unit1.robot.Equipment.Count; i++)
+            for (int i = 0; i < robotUnit.robot.Equipment.Count; i++)
             {
-                Item item1 = unit1.robot.Equipment[i].GetItem(0);
-                if (item1 != null) d.map.AddGroundItem(unit.actionPos, item1);
+                Item equipmentItem = robotUnit.robot.Equipment[i].GetItem(0);
+                if (equipmentItem != null) d.map.AddGroundItem(unit.actionPos, equipmentItem);
             }
 
-            d.paramManager.HideUnit(unit1.id);
+            d.paramManager.HideUnit(robotUnit.id);
 
             d.map.AddPollution(GameConst.pollutionBuild);
         }
