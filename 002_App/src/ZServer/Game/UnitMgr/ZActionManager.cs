@@ -1335,8 +1335,7 @@ namespace ZServer.Game.UnitMgr
                 return;
             }
 
-            int lvl = block.level == 0 ? 1 : 0;
-            block.level = lvl;
+            block.level = block.level == 0 ? 1 : 0;
 
             d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
         }
@@ -2086,9 +2085,7 @@ namespace ZServer.Game.UnitMgr
 
             float kBlocks = sizeSpeed / cntEngine;
 
-            float result = totMaxSpeed / cntEngine - kBlocks;
-
-            return result;
+            return totMaxSpeed / cntEngine - kBlocks;
         }
 
         public void StopStation(User user)
