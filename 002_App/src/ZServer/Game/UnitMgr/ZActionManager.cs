@@ -882,10 +882,10 @@ namespace ZServer.Game.UnitMgr
             if (d.Range(0, 15000) < 10)
             {
                 Item item;
-                int craftId = unit.AddItem(224, 1, Data.serverTime + GameData.itemInfo[224].Life(), out item);
-                if (craftId != -1)
+                int index = unit.AddItem(224, 1, Data.serverTime + GameData.itemInfo[224].Life(), out item);
+                if (index != -1)
                 {
-                    d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.unit, unit.pos));
+                    d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, index, item, InventoryType.unit, unit.pos));
                 }
                 if (unit.craftItemCount > 0)
                 {
@@ -925,7 +925,7 @@ namespace ZServer.Game.UnitMgr
                         for (int i = 0; i < count; i++)
                         {
                             Item item;
-                            int craftId = unit.AddItem(GameData.itemInfo[unit.craftItemId].id, GameData.craftInfo[unit.craftItemId].count,
+                            int index = unit.AddItem(GameData.itemInfo[unit.craftItemId].id, GameData.craftInfo[unit.craftItemId].count,
                                 Data.serverTime + GameData.itemInfo[unit.craftItemId].Life()* timeKLife, out item);
                             // DURABILITY DOUBLE
                             if (GameData.itemInfo[unit.craftItemId].stack == 1 && !GameData.itemInfo[unit.craftItemId].isNotStrong)
@@ -937,7 +937,7 @@ namespace ZServer.Game.UnitMgr
                                 }
                             }
 
-                            d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.unit, unit.pos));
+                            d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, index, item, InventoryType.unit, unit.pos));
                         }
                         d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                     }
@@ -985,10 +985,10 @@ namespace ZServer.Game.UnitMgr
             if (d.Range(0, 15000) < 10)
             {
                 Item item;
-                int craftId = unit.AddItem(224, 1, Data.serverTime + GameData.itemInfo[224].Life(), out item);
-                if(craftId != -1)
+                int index = unit.AddItem(224, 1, Data.serverTime + GameData.itemInfo[224].Life(), out item);
+                if(index != -1)
                 {
-                    d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.unit, unit.pos));
+                    d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, index, item, InventoryType.unit, unit.pos));
                 }
                 if (!block.IsEmpty())
                 {
@@ -1026,10 +1026,10 @@ namespace ZServer.Game.UnitMgr
                 if (resItemId != -1)
                 {
                     Item item;
-                    int craftId = unit.AddItem(resItemId, outRes, Data.serverTime + GameData.itemInfo[resItemId].Life(), out item);
-                    if (craftId != -1)
+                    int index = unit.AddItem(resItemId, outRes, Data.serverTime + GameData.itemInfo[resItemId].Life(), out item);
+                    if (index != -1)
                     {
-                        d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, item, InventoryType.unit, unit.pos));
+                        d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, index, item, InventoryType.unit, unit.pos));
                         int prDecDurab = d.GetClanFactorNegative(unit.userId, ClanSlotType.farm) ? 100 : 50;
                         if (d.Range(0, 100) < prDecDurab && unit.DecDurabilityTool())
                         {
@@ -1518,8 +1518,8 @@ namespace ZServer.Game.UnitMgr
                 }
 
                 Item itemAdd=new Item();
-                int craftId = unit.Inventory.AddItem(item, out itemAdd);
-                d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, itemAdd, InventoryType.unit, unit.pos));
+                int index = unit.Inventory.AddItem(item, out itemAdd);
+                d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, index, itemAdd, InventoryType.unit, unit.pos));
                 d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
                 long exp = (long)(unit.lastTimeAction * 2 * d.GetActionExp(unit));
@@ -1811,8 +1811,8 @@ namespace ZServer.Game.UnitMgr
                 }
 
                 Item iAdd = new Item();
-                int craftId = unit.Inventory.AddItem(item, out iAdd);
-                d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, craftId, iAdd, InventoryType.unit, unit.pos));
+                int index = unit.Inventory.AddItem(item, out iAdd);
+                d.SendMsg(unit.userId, new MsgServerInventoryAddItem(unit.userId, index, iAdd, InventoryType.unit, unit.pos));
                 d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
 
                 long exp = (long)(unit.lastTimeAction * 2 * d.GetActionExp(unit));
@@ -2320,7 +2320,7 @@ namespace ZServer.Game.UnitMgr
                 if (unit.Inventory.IsAddItem(itemId, 1, 0))
                 {
                     Item iAdd;
-                    int craftId = unit.AddItem(itemId, 1, Data.serverTime + GameData.itemInfo[itemId].Life(), out iAdd);
+                    int index = unit.AddItem(itemId, 1, Data.serverTime + GameData.itemInfo[itemId].Life(), out iAdd);
                     d.SendMsg(unit.userId, new MsgServerInventory(unit.userId, unit.Inventory, InventoryType.unit, unit.pos));
                     drawingTables[pos] = -1;
                     d.SendMsg(userId, new MsgServerDrawingTableState(userId, drawingTables[pos], pos));
