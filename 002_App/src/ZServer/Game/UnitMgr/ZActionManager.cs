@@ -668,17 +668,17 @@ namespace ZServer.Game.UnitMgr
             }
 
             //строим  
-            BlockInfoItem block = GameData.blockInfo[GameData.itemInfo[item.type].build];
-            if (block.id == 179 && d.spaceObject.landType == LandType.station)
+            BlockInfoItem bi = GameData.blockInfo[GameData.itemInfo[item.type].build];
+            if (bi.id == 179 && d.spaceObject.landType == LandType.station)
                 return false;
 
-            if (block.mapLevel == 1 && d.map.IsBlock(pos)) return false;
-            if (block.mapLevel == 0 && d.map.IsGrass(pos)) return false;
-            if (block.mapLevel == 0 && d.map.IsBlock(pos)) {
+            if (bi.mapLevel == 1 && d.map.IsBlock(pos)) return false;
+            if (bi.mapLevel == 0 && d.map.IsGrass(pos)) return false;
+            if (bi.mapLevel == 0 && d.map.IsBlock(pos)) {
                 Block existingBlock = d.map.GetBlock(pos);
                 if (GameData.blockInfo[existingBlock.type].isMountain || GameData.blockInfo[existingBlock.type].isPlant) return false;
             }
-            if (block.mapLevel == 2 && d.map.IsBox(pos)) return false;
+            if (bi.mapLevel == 2 && d.map.IsBox(pos)) return false;
             if (d.map.Cells[pos.x, pos.y].Ground != GameData.itemInfo[item.type].buildPlace) return false;
             if (!IsActionMap(pos, unit.userId, FriendAccessType.build))
             {
