@@ -1,6 +1,3 @@
-using ZServer.Game.UnitMgr;
-
-
 namespace ZServer.Game.UnitMgr
 {
     public class MeteoriteOre
