@@ -1055,7 +1055,7 @@ namespace ZServer.Game.UnitMgr
                     userCount++;
             }
 
-            float perc = (float)userCount / (float)maxCount;
+            float perc = (float)userCount / maxCount;
             return (perc >= 0.8f);
         }
 
