@@ -277,20 +277,20 @@ namespace ZServer.Game.UnitMgr
 
             unit.timeUpdateEnergy = Data.serverTime;
 
-            float subEnergy = 0.03f;
+            float energyRate = 0.03f;
 
             if (isBed)
             {
-                subEnergy = ZData.GameData.blockInfo[d.map.Cells[unit.pos.x, unit.pos.y].Block.type].addEnergy;
+                energyRate = ZData.GameData.blockInfo[d.map.Cells[unit.pos.x, unit.pos.y].Block.type].addEnergy;
             }
             else if (unit.box != null && ZData.GameData.blockInfo[unit.box.type].addEnergy > 0)
             {
-                subEnergy = ZData.GameData.blockInfo[unit.box.type].addEnergy;
+                energyRate = ZData.GameData.blockInfo[unit.box.type].addEnergy;
             }
 
-            float subEnergyTime = diffTime * subEnergy;
+            float energyGain = diffTime * energyRate;
 
-            d.paramManager.ChangeUnitEnergy(unit, subEnergyTime, false);
+            d.paramManager.ChangeUnitEnergy(unit, energyGain, false);
 
             if (isBed)
             {
