@@ -454,9 +454,9 @@ namespace ZServer.Game.UnitMgr
                     {
                         ZData.UnitParam hp = kvUnit.Value.GetParam(ZData.UnitParamType.health);
 
-                        float countOxygen = 50;
+                        float oxygenDamage = 50;
 
-                        hp.val -= countOxygen;
+                        hp.val -= oxygenDamage;
                         if (hp.val <= 0)
                         {
                             deadUnits.Add(kvUnit.Key);
@@ -470,7 +470,7 @@ namespace ZServer.Game.UnitMgr
                             d.SendMsg(kvUnit.Value.userId, new MsgServerUnitParam(kvUnit.Value.userId, kvUnit.Key, hp));
                         }
 
-                        d.netUtil.SendAllUnitDamage(kvUnit.Key, kvUnit.Value.pos, countOxygen);
+                        d.netUtil.SendAllUnitDamage(kvUnit.Key, kvUnit.Value.pos, oxygenDamage);
                     }
                 }
 
