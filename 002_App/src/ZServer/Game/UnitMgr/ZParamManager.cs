@@ -1213,15 +1213,15 @@ namespace ZServer.Game.UnitMgr
                 {
                     System.IO.StreamReader sr = new System.IO.StreamReader(fn);
 
-                    string ss = "";
-                    while ((ss = sr.ReadLine()) != null)
+                    string line = "";
+                    while ((line = sr.ReadLine()) != null)
                     {
-                        string[] rr = ss.Split(' ');
+                        string[] parts = line.Split(' ');
 
-                        if (rr.Length == 2)
+                        if (parts.Length == 2)
                         {
-                            int itemId = int.Parse(rr[0]);
-                            int itemCount = int.Parse(rr[1]);
+                            int itemId = int.Parse(parts[0]);
+                            int itemCount = int.Parse(parts[1]);
 
                             ItemInfoItem iii = ZData.GameData.itemInfo[itemId];
                             ZData.Item rewardItem = new ZData.Item(itemId, itemCount, iii.Life() + Data.serverTime);
