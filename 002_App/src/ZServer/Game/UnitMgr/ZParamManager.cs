@@ -761,9 +761,8 @@ namespace ZServer.Game.UnitMgr
             }
 
             // spawn 224
-            int type2 = unit.species.type;
             int[] traveler = new int[5] { 0, 1, 2, 4, 8 };
-            int tr = traveler[type2];
+            int tr = traveler[unit.species.type];
             if (tr > 0 && d.Range(0, 10000) < 10)
             {
                 d.map.AddGroundItem(unit.pos, new Item(224, tr, Data.serverTime + ZData.GameData.itemInfo[224].Life()));
