@@ -607,16 +607,14 @@ namespace ZServer.Game.UnitMgr
 
             if (GameData.itemInfo[item.type].health > 0f)
             {
-                var val = GameData.itemInfo[item.type].health;
-                AddParam(unit, UnitParamType.health, val);
+                AddParam(unit, UnitParamType.health, GameData.itemInfo[item.type].health);
 
             }
 
             if (GameData.itemInfo[item.type].energyUnit > 0f)
             {
-                var val = GameData.itemInfo[item.type].energyUnit;
                 var param1 = unit.GetParam(UnitParamType.energy);
-                param1.val += val;
+                param1.val += GameData.itemInfo[item.type].energyUnit;
                 if (param1.val > param1.valMax) param1.val = param1.valMax;
                 d.SendMsg(unit.userId, new MsgServerUnitParam(unit.userId, unit.id, param1));
             }
@@ -673,11 +671,9 @@ namespace ZServer.Game.UnitMgr
         {
             if (d.IsSpace) return;
 
-            var unitCountNew = d.unitList.Count;
-
             var msg = new MapInfoMessage
             {
-                unitCount = unitCountNew,
+                unitCount = d.unitList.Count,
                 landscaping = d.map.GetLandscaping(),
                 pollution = d.map.GetPollution(),
                 infection = d.map.GetInfection(),
@@ -740,7 +736,7 @@ namespace ZServer.Game.UnitMgr
 
             Item newItem;
 
-            var result = unit.AddItem(224, getCount, Data.serverTime + GameData.itemInfo[224].Life(), out newItem);
+            unit.AddItem(224, getCount, Data.serverTime + GameData.itemInfo[224].Life(), out newItem);
 
             item.count -= needCount;
             if (item.count <= 0) unit.Inventory.Remove(item);
