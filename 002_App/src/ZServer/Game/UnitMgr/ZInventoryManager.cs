@@ -1269,8 +1269,8 @@ namespace ZServer.Game.UnitMgr
             var item = unit.Inventory.GetItem(itemIndex);
             if (item != null)
             {
-                var bi = GameData.itemInfo[robot.robot.robotType];
-                if (bi.robot == null) return;
+                var robotInfo = GameData.itemInfo[robot.robot.robotType];
+                if (robotInfo.robot == null) return;
 
 
 
@@ -1279,7 +1279,7 @@ namespace ZServer.Game.UnitMgr
                     for (int i = 0; i < GameData.itemInfo[item.type].transportSlot.Count; i++)
                     {
                         var info = GameData.itemInfo[item.type].transportSlot[i];
-                        var index = bi.robot.equipment.FindIndex(f => f.type == info.type);
+                        var index = robotInfo.robot.equipment.FindIndex(f => f.type == info.type);
                         if (index == -1) continue;
 
                         var item1 = robot.robot.Equipment[index].GetItem(0);
@@ -1289,7 +1289,7 @@ namespace ZServer.Game.UnitMgr
                             return;
                         }
 
-                        if (bi.robot.equipment[index].size < info.size)
+                        if (robotInfo.robot.equipment[index].size < info.size)
                         {
                             d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "not_size"));
                             return;
