@@ -1031,14 +1031,14 @@ namespace ZServer.Game.UnitMgr
             if (inventory == null) return;
             if (itemIndex >= inventory.items.Count) return;
 
-            var o = itemIndex - 1;
-            if (inventory.equipItem == itemIndex) inventory.equipItem = o;
-            else if (inventory.equipItem == o) inventory.equipItem = itemIndex;
+            var prevIndex = itemIndex - 1;
+            if (inventory.equipItem == itemIndex) inventory.equipItem = prevIndex;
+            else if (inventory.equipItem == prevIndex) inventory.equipItem = itemIndex;
 
-            if (inventory.equipItemClothes == itemIndex) inventory.equipItemClothes = o;
-            else if (inventory.equipItemClothes == o) inventory.equipItemClothes = itemIndex;
+            if (inventory.equipItemClothes == itemIndex) inventory.equipItemClothes = prevIndex;
+            else if (inventory.equipItemClothes == prevIndex) inventory.equipItemClothes = itemIndex;
 
-            Swap(inventory.items, o, itemIndex);
+            Swap(inventory.items, prevIndex, itemIndex);
 
             if (inventoryType == InventoryType.unit) d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
             if (inventoryType == InventoryType.container) d.SendMsg(userId, new MsgServerInventory(userId, inventory, InventoryType.container, pos));
