@@ -893,8 +893,8 @@ namespace ZServer.Game.UnitMgr
                         var index = bi.transport.equipment.FindIndex(f => f.type == info.type);
                         if (index == -1) continue;
 
-                        var item1 = unit.box.transport.Equipment[index].GetItem(0);
-                        if (item1 != null)
+                        var slotItem = unit.box.transport.Equipment[index].GetItem(0);
+                        if (slotItem != null)
                         {
                             d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "place_no_empty"));
                             return;
@@ -1282,8 +1282,8 @@ namespace ZServer.Game.UnitMgr
                         var index = robotInfo.robot.equipment.FindIndex(f => f.type == info.type);
                         if (index == -1) continue;
 
-                        var item1 = robot.robot.Equipment[index].GetItem(0);
-                        if (item1 != null)
+                        var slotItem = robot.robot.Equipment[index].GetItem(0);
+                        if (slotItem != null)
                         {
                             d.SendMsg(unit.userId, new MsgServerNotification(unit.userId, "place_no_empty"));
                             return;
