@@ -92,16 +92,16 @@ namespace ZServer.Game.UnitMgr
 
                 if (source == null) return;
 
-                var itemss = new List<Item>();
+                var selectedItems = new List<Item>();
 
                 for (int i = 0; i < items.Count; i++)
                 {
-                    itemss.Add(source.GetItem(items[i]));
+                    selectedItems.Add(source.GetItem(items[i]));
                 }
 
-                for (int i = 0; i < itemss.Count; i++)
+                for (int i = 0; i < selectedItems.Count; i++)
                 {
-                    var item = itemss[i];
+                    var item = selectedItems[i];
 
                     if (item != null && source.items.Contains(item))
                     {
@@ -133,15 +133,15 @@ namespace ZServer.Game.UnitMgr
                         if (r != 1) return;
                     }
 
-                    var itemss = new List<Item>();
+                    var selectedItems = new List<Item>();
                     for (int i = 0; i < items.Count; i++)
                     {
-                        itemss.Add(unit.Inventory.GetItem(items[i]));
+                        selectedItems.Add(unit.Inventory.GetItem(items[i]));
                     }
 
-                    for (int i = 0; i < itemss.Count; i++)
+                    for (int i = 0; i < selectedItems.Count; i++)
                     {
-                        var item = itemss[i];
+                        var item = selectedItems[i];
                         if (item != null && unit.Inventory.items.Contains(item))
                         {
                             if (inventoryTypeTarget == InventoryType.ground)
