@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Xml.Linq;
 using ZData;
-using ZServer.Game.UnitMgr;
 
 namespace ZServer.Game.UnitMgr
 {

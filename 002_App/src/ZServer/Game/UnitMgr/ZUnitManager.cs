@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using ZData;
 using System.IO;
-using System.IO.Compression;
 using ZServer.Game.Global;
 
 namespace ZServer.Game.UnitMgr
