@@ -371,16 +371,16 @@ namespace ZServer.Game.UnitMgr
             this.d.netUtil.SendAllUnitAttackPos(unit.id, unit.pos, attackPos, dmg);
             if (this.d.map.IsMap(attackPos) && (isBot || this.d.map.GetUser(attackPos) == 0u))
             {
-                if (this.d.map.Cells[(int) attackPos.x, (int) attackPos.y].Block != null)
+                if (this.d.map.Cells[attackPos.x, attackPos.y].Block != null)
                 {
-                    this.d.map.Cells[(int) attackPos.x, (int) attackPos.y].Block.health -= dmg;
-                    if (this.d.map.Cells[(int) attackPos.x, (int) attackPos.y].Block.health <= 0f)
+                    this.d.map.Cells[attackPos.x, attackPos.y].Block.health -= dmg;
+                    if (this.d.map.Cells[attackPos.x, attackPos.y].Block.health <= 0f)
                     {
                         this.d.netUtil.SendAllDeleteBlock(attackPos,
-                            GameData.blockInfo[this.d.map.Cells[(int) attackPos.x, (int) attackPos.y].Block.type]
+                            GameData.blockInfo[this.d.map.Cells[attackPos.x, attackPos.y].Block.type]
                                 .mapLevel);
                         this.d.map.DeleteBlock(attackPos,
-                            GameData.blockInfo[this.d.map.Cells[(int) attackPos.x, (int) attackPos.y].Block.type]
+                            GameData.blockInfo[this.d.map.Cells[attackPos.x, attackPos.y].Block.type]
                                 .mapLevel);
                     }
                 }

@@ -308,7 +308,7 @@ namespace ZServer.Game.UnitMgr
                 // cargo speed 
                 RocketEngineInfo rocketEngineInfo = Util.GetRocketEngineInfo(unit.box);
                 float cargoSpeed = GameData.blockInfo[unit.box.type].transport.cargoSpeed;
-                float factorY = ((float) unit.box.transport.Inventory.items.Count/(float) unit.box.transport.Inventory.size);
+                float factorY = ((float) unit.box.transport.Inventory.items.Count/unit.box.transport.Inventory.size);
                 float cargoSpeedY = cargoSpeed*factorY;
 
                 float bodySpeed = GameData.blockInfo[unit.box.type].transport.bodySpeed;
