@@ -138,8 +138,8 @@ namespace ZServer.Game.UnitMgr
                 for (int i = 0; i < blockAttack.Count; i++)
                 {
                     var unitAttacked = this.d.unitManager.GetUnitPos(blockAttack[i]);
-                    var fu = (unit.pos.GetR(blockAttack[i]) - 1) * 0.4f + 1; // каждый блок понижает урон в 0.4
-                    var cellDmg = resultDmg / fu;
+                    var falloff = (unit.pos.GetR(blockAttack[i]) - 1) * 0.4f + 1; // каждый блок понижает урон в 0.4
+                    var cellDmg = resultDmg / falloff;
                     if (unitAttacked != null)
                     {
                         if (unit.userId != 0u && unitAttacked.userId != 0u)
@@ -154,8 +154,8 @@ namespace ZServer.Game.UnitMgr
             }
             else
             {
-                var fu = (dist - 1) * 0.4f + 1; // каждый блок понижает урон в 0.4
-                resultDmg /= fu;
+                var falloff = (dist - 1) * 0.4f + 1; // каждый блок понижает урон в 0.4
+                resultDmg /= falloff;
                 if (attackPos != unitTarget.pos)
                 {
                     this.DamagePos(unit, attackPos, resultDmg, unit.userId == 0u);
@@ -209,15 +209,15 @@ namespace ZServer.Game.UnitMgr
 
                 float dmg = GameData.itemInfo[itemGun.type].damage + GameData.itemInfo[itemAmmo.type].damage;
                 if (dist < 1) dist = 1;
-                var fu = (dist - 1) * 0.4f + 1; // каждый блок понижает урон в 0.4
-                dmg /= fu;
+                var falloff = (dist - 1) * 0.4f + 1; // каждый блок понижает урон в 0.4
+                dmg /= falloff;
                 var cntBullet = GameData.itemInfo[itemGun.type].countAttack;
                 if (itemAmmo.count < cntBullet) cntBullet = itemAmmo.count;
                 itemAmmo.count -= cntBullet;
                 if (itemAmmo.count <= 0)
                 {
-                    var iEmpty = GameData.blockInfo[unit.box.type];
-                    int i = iEmpty.transport.equipment.FindIndex(x => x.type == "car_ammo");
+                    var boxInfo = GameData.blockInfo[unit.box.type];
+                    int i = boxInfo.transport.equipment.FindIndex(x => x.type == "car_ammo");
                     unit.box.transport.Equipment[i].Remove(itemAmmo);
                 }
 
@@ -242,8 +242,8 @@ namespace ZServer.Game.UnitMgr
                     itemGun.durability--;
                     if (itemGun.durability <= 0f)
                     {
-                        var iEmpty = GameData.blockInfo[unit.box.type];
-                        int i = iEmpty.transport.equipment.FindIndex(x => x.type == "car_gun");
+                        var boxInfo = GameData.blockInfo[unit.box.type];
+                        int i = boxInfo.transport.equipment.FindIndex(x => x.type == "car_gun");
                         unit.box.transport.Equipment[i].Remove(itemGun);
                     }
                 }
@@ -279,7 +279,7 @@ namespace ZServer.Game.UnitMgr
 
         private void ApplyUnitDamage(Unit unit, float dmg, Unit unitTarget)
         {
-            long expr = 0L;
+            long exp = 0L;
             float sumDmg = 0f;
             float k = 1;
             if (unitTarget.userId == 0u && unitTarget.targetUnitId == 0uL)
@@ -308,7 +308,7 @@ namespace ZServer.Game.UnitMgr
                     else this.d.statistics.AddInfo("Unit kills units", 1);
                     if (this.d.Range(0, 1000) < 10)
                     {
-                        int[] p = new int[]
+                        int[] clanPoints = new int[]
                         {
                             1,
                             5,
@@ -316,7 +316,7 @@ namespace ZServer.Game.UnitMgr
                             125,
                             625
                         };
-                        int point = p[unitTarget.species.type];
+                        int point = clanPoints[unitTarget.species.type];
                         this.d.actionManager.AddClanPoint(unit.userId, point);
                     }
                 }
@@ -324,8 +324,8 @@ namespace ZServer.Game.UnitMgr
                 this.EndBattle(unit);
                 if (!unitTarget.isBlockReward)
                 {
-                    expr += (long) ((unitTarget.GetParam(UnitParamType.health).valMax * 10 * k));
-                    if (unitTarget.isDomestication) expr /= 20L;
+                    exp += (long) ((unitTarget.GetParam(UnitParamType.health).valMax * 10 * k));
+                    if (unitTarget.isDomestication) exp /= 20L;
                 }
             }
 
@@ -344,7 +344,7 @@ namespace ZServer.Game.UnitMgr
                 p.damage += sumDmg;
             }
 
-            if (expr > 0L)
+            if (exp > 0L)
             {
                 float sumAllDmg = 0f;
                 for (int i = 0; i < unitTarget.damageInfo.Count; i++)
@@ -354,11 +354,11 @@ namespace ZServer.Game.UnitMgr
 
                 for (int i = 0; i < unitTarget.damageInfo.Count; i++)
                 {
-                    var val = (long) (expr * (unitTarget.damageInfo[i].damage / sumAllDmg));
-                    if (val > 0 && this.d.units.ContainsKey(unitTarget.damageInfo[i].unitId))
+                    var expShare = (long) (exp * (unitTarget.damageInfo[i].damage / sumAllDmg));
+                    if (expShare > 0 && this.d.units.ContainsKey(unitTarget.damageInfo[i].unitId))
                     {
                         Unit u = this.d.units[unitTarget.damageInfo[i].unitId];
-                        this.d.paramManager.UnitAddExp(u, val);
+                        this.d.paramManager.UnitAddExp(u, expShare);
                     }
                 }
             }
@@ -395,8 +395,8 @@ namespace ZServer.Game.UnitMgr
                 if (itemGun == null) return false;
                 var itemAmmo = Util.GetItemEquipment(unit.box.type, unit.box.transport, "car_ammo");
                 if (itemAmmo == null) return false;
-                int indexGun = GameData.itemInfo[itemGun.type].shellsId.IndexOf(itemAmmo.type);
-                if (indexGun == -1) return false;
+                int ammoIndex = GameData.itemInfo[itemGun.type].shellsId.IndexOf(itemAmmo.type);
+                if (ammoIndex == -1) return false;
                 return true;
             }
 
