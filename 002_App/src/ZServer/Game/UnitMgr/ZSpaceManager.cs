@@ -561,10 +561,10 @@ namespace ZServer.Game.UnitMgr
             for (int i = 0; i < countOre; i++)
             {
 
-                int itemIndex = GetRandomOre(d.rnd.NextDouble());
+                int oreType = GetRandomOre(d.rnd.NextDouble());
 
                 int count = d.Range(20, 101);
-                Item item = new Item(itemIndex, count, Data.serverTime + GameData.itemInfo[itemIndex].Life());
+                Item item = new Item(oreType, count, Data.serverTime + GameData.itemInfo[oreType].Life());
                 spaceUnit.inventory.AddItem(item);
             }
 
@@ -757,13 +757,13 @@ namespace ZServer.Game.UnitMgr
 
             while (freeSlotCount > 0)
             {
-                Item tempItem = targetUnit.inventory.GetItem(0);
-                if (tempItem == null)
+                Item item = targetUnit.inventory.GetItem(0);
+                if (item == null)
                 {
                     break;
                 }
-                unit.box.transport.Inventory.AddItem(tempItem);
-                targetUnit.inventory.Remove(tempItem);
+                unit.box.transport.Inventory.AddItem(item);
+                targetUnit.inventory.Remove(item);
                 freeSlotCount--;
             }
 
@@ -1058,9 +1058,9 @@ namespace ZServer.Game.UnitMgr
             List<Item> newItems = new List<Item>();
             for (int i = 0; i < itemIndex.Count; i++)
             {
-                var temp = unit.box.transport.Inventory.GetItem(itemIndex[i]);
-                if (temp != null && !newItems.Contains(temp))
-                    newItems.Add(temp);
+                var item = unit.box.transport.Inventory.GetItem(itemIndex[i]);
+                if (item != null && !newItems.Contains(item))
+                    newItems.Add(item);
             }
 
             // удалить 
