@@ -346,8 +346,7 @@ namespace ZServer.Game.UnitMgr
             }
 
             // velocity 
-            Vector2d direction = GetDirection(speed, spaceUnit.rotate);
-            spaceUnit.velocity = direction;
+            spaceUnit.velocity = GetDirection(speed, spaceUnit.rotate);
             spaceUnit.speed = speed;
 
             // send update
@@ -420,8 +419,7 @@ namespace ZServer.Game.UnitMgr
             // change speed
             spaceUnit.speed = spaceUnit.speed*factorSpeed;
             // velocity 
-            Vector2d direction = GetDirection(spaceUnit.speed, spaceUnit.rotate);
-            spaceUnit.velocity = direction;
+            spaceUnit.velocity = GetDirection(spaceUnit.speed, spaceUnit.rotate);
 
 
             // send update all 
@@ -703,9 +701,7 @@ namespace ZServer.Game.UnitMgr
                     break;
                 case(ZData.SpaceAction.shot):
                     // рандом
-                    float accuracy =  unit.GetAccuracy();
-
-                    SpaceShot(unit, spaceUnit, accuracy, targetUnit);
+                    SpaceShot(unit, spaceUnit, unit.GetAccuracy(), targetUnit);
                     // personal update 
                     d.SendMsg(unit.userId, new MsgServerTransportEquipment(unit.userId, unit.id, unit.box.transport));
                     break;
@@ -1168,8 +1164,7 @@ namespace ZServer.Game.UnitMgr
 
             spaceUnit.speed += speedBosstAdd;
             // velocity 
-            Vector2d direction = GetDirection(spaceUnit.speed, spaceUnit.rotate);
-            spaceUnit.velocity = direction;
+            spaceUnit.velocity = GetDirection(spaceUnit.speed, spaceUnit.rotate);
 
             d.netUtil.SendAllUpdateSpaceUnit(spaceUnit);
 
@@ -1185,8 +1180,7 @@ namespace ZServer.Game.UnitMgr
             spaceUnit.speed -= spaceUnit.speedBoost;
 
             // velocity 
-            Vector2d direction = GetDirection(spaceUnit.speed, spaceUnit.rotate);
-            spaceUnit.velocity = direction;
+            spaceUnit.velocity = GetDirection(spaceUnit.speed, spaceUnit.rotate);
 
             d.netUtil.SendAllUpdateSpaceUnit(spaceUnit);
         }
