@@ -160,15 +160,13 @@ namespace ZServer.Game.UnitMgr
 				FriendBase.AddFriend (userId, friendId);
 			else
 				FriendBase.RemoveFriend (userId, friendId);
-			var FriendList = FriendBase.GetFriend (userId);
-			d.SendMsg (userId, new MsgServerFriendList (userId, FriendList));
+			d.SendMsg (userId, new MsgServerFriendList (userId, FriendBase.GetFriend (userId)));
 		}
 
 		public void FriendAccess(uint userId, uint friendId, FriendAccessType accessType, bool isOn)
 		{
 			FriendBase.SetAccess (userId, friendId, accessType, isOn);
-			var FriendList = FriendBase.GetFriend (userId);
-			d.SendMsg (userId, new MsgServerFriendList (userId, FriendList));
+			d.SendMsg (userId, new MsgServerFriendList (userId, FriendBase.GetFriend (userId)));
 		}
 
 		public Unit GetUnitPos(Vector2w pos)
@@ -256,8 +254,7 @@ namespace ZServer.Game.UnitMgr
 			if (user2.clanId != 0)
 				return;
 			user2.inviteClanId = clan.id;
-			var msg = new MsgServerClanInvite (inviteId, clan.id, clan.name);
-			user2.SendMsg (msg);
+			user2.SendMsg (new MsgServerClanInvite (inviteId, clan.id, clan.name));
 		}
 
 		public void ClanInviteConfirm(uint userId, uint clanId)
