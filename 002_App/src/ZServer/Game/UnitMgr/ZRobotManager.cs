@@ -512,7 +512,6 @@ namespace ZServer.Game.UnitMgr
 
         private void RobotGetItem(Unit unit, Vector2w pos, int itemType)
         {
-            MapCell cell = d.map.Cells[pos.x, pos.y];
             Inventory inventory = GetInventory(pos, unit.robot.userId);
             if(inventory == null)
             {
@@ -784,7 +783,6 @@ namespace ZServer.Game.UnitMgr
                     Vector2w pos = new Vector2w(zone.rect.x + i, zone.rect.y + j);
                     if (d.map.IsMap(pos) && IsAccessRobotPos(unit.robot.userId, pos))
                     {
-                        Block block = d.map.GetBlock(pos);
                         MapCell cell = d.map.Cells[pos.x, pos.y];
                         if (cell.machine != null && cell.machine.itemFuel == null)
                         {
@@ -811,8 +809,6 @@ namespace ZServer.Game.UnitMgr
 
         private void RobotGetFuel(Unit unit, Vector2w pos)
         {
-            MapCell cell = d.map.Cells[pos.x, pos.y];
-
             Inventory inventory = GetInventory(pos, unit.robot.userId);
             if(inventory == null)
             {
