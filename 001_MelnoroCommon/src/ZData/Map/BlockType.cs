@@ -3,6 +3,6 @@ namespace ZData
     // Block ids the code names.
     public static class BlockType
     {
-        public const int Doom = 179; // the portal
+        public const int Portal = 179; // the portal
     }
 }

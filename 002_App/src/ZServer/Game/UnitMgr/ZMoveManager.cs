@@ -303,7 +303,7 @@ namespace ZServer.Game.UnitMgr
                     {
                         if (unit.userId != 0)
                         {
-                            if (d.map.IsBlockType(unit.pos, BlockType.Doom))
+                            if (d.map.IsBlockType(unit.pos, BlockType.Portal))
                             {
                                 d.actionManager.UsePortal(unit);
                             }
