@@ -503,7 +503,7 @@ namespace ZServer.Game.UnitMgr
             if (!GameData.itemInfo[item.type].isBreak) return false;
 
             if (GameData.blockInfo[block.type].id == 28) return false;
-            if (GameData.blockInfo[block.type].id == 179) return false;
+            if (GameData.blockInfo[block.type].id == BlockType.Portal) return false;
 
             if (GameData.blockInfo[block.type].isPlant) return false;
             if (GameData.blockInfo[block.type].isMountain) return false;
@@ -669,7 +669,7 @@ namespace ZServer.Game.UnitMgr
 
             //строим  
             BlockInfoItem bi = GameData.blockInfo[GameData.itemInfo[item.type].build];
-            if (bi.id == 179 && d.spaceObject.landType == LandType.station)
+            if (bi.id == BlockType.Portal && d.spaceObject.landType == LandType.station)
                 return false;
 
             if (bi.mapLevel == 1 && d.map.IsBlock(pos)) return false;
@@ -1146,7 +1146,7 @@ namespace ZServer.Game.UnitMgr
                     block.transport.timeFree = Data.serverTime + GameConst.timeTransportFree;
                 }
 
-                if (bi.id == 179)
+                if (bi.id == BlockType.Portal)
                 {
                     PortalInfo.AddPortal(unit.userId, d.GetMapId(), pos);
                 }
@@ -2895,7 +2895,7 @@ namespace ZServer.Game.UnitMgr
         void CompleteTeleport(Unit unit)
         {
             unit.StopAction();
-            if (!d.map.IsBlockType(unit.pos, 179)) return;
+            if (!d.map.IsBlockType(unit.pos, BlockType.Portal)) return;
             PortalInfoDataPos portPos = PortalInfo.GetExit(d.GetMapId(), unit.pos);
             if (portPos == null) return;
             User user = d.GetUser(unit.userId);
