@@ -623,7 +623,7 @@ namespace ZData
             return false;
         }
 
-        public float IsEquipWeapon()
+        public float GetEquipWeaponDamage()
         {
             Item item = Inventory.GetEquipItem();
             if (item == null) return 0;
@@ -634,7 +634,7 @@ namespace ZData
 
         public float GetDamage()
         {
-            float weaponDamage = IsEquipWeapon();
+            float weaponDamage = GetEquipWeaponDamage();
             if (weaponDamage > 0)
             {
                 return weaponDamage + GetChargeDamage();

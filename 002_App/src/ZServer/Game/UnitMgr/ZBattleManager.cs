@@ -15,7 +15,7 @@ namespace ZServer.Game.UnitMgr
             if (unit == null) return;
             if (!this.d.units.ContainsKey(targetUnitId)) return;
             if (this.d.units[targetUnitId].userId != 0u) return;
-            if (unit.IsEquipWeapon() <= 0 && unit.AutoEquipWeapon()) this.d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
+            if (unit.GetEquipWeaponDamage() <= 0 && unit.AutoEquipWeapon()) this.d.SendMsg(userId, new MsgServerInventory(userId, unit.Inventory, InventoryType.unit, unit.pos));
             if (unit.targetUnitId == 0uL) this.d.SendMsg(userId, new MsgServerSignal(userId, ServerSignalType.startBattle)); //СИГНАЛ
             this.AttackUnit(unit, this.d.units[targetUnitId]);
         }
@@ -167,7 +167,7 @@ namespace ZServer.Game.UnitMgr
                 }
             }
 
-            if (unit.IsEquipWeapon() > 0f)
+            if (unit.GetEquipWeaponDamage() > 0f)
             {
                 if (this.d.Range(0, 100) < 50)
                 {
