@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using System;
-using Lidgren.Network;
 using ZData;
 using System.IO;
 using Newtonsoft.Json;
-using System.IO.Compression;
 
 namespace ZServer.Game.Global
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ZData;
-using Newtonsoft.Json;
 
 namespace ZServer.Game.Global
 {

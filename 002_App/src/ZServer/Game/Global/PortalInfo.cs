@@ -1,9 +1,6 @@
-using System.Net.NetworkInformation;
-using Lidgren.Network;
 using ZData;
 using System.IO;
 using Newtonsoft.Json;
-using System.IO.Compression;
 
 namespace ZServer.Game.Global
 {

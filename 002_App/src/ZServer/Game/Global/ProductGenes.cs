@@ -1,11 +1,8 @@
 using System.Collections.Generic;
 using System;
-using System.Net.NetworkInformation;
-using Lidgren.Network;
 using ZData;
 using System.IO;
 using Newtonsoft.Json;
-using System.IO.Compression;
 
 namespace ZServer.Game.Global
 {

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using System.Net.NetworkInformation;
-using Lidgren.Network;
 using ZData;
 using System.IO;
 using Newtonsoft.Json;
-using System.IO.Compression;
 
 namespace ZServer.Game.Global
 {
