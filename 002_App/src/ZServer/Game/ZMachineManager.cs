@@ -71,7 +71,7 @@ namespace ZServer.Game
 
         private void UpdateAnnihilator(Vector2w pos)
         {
-            Inventory inventory = d.map.Cells[(int)pos.x, (int)pos.y].containerInventory;
+            Inventory inventory = d.map.Cells[pos.x, pos.y].containerInventory;
             if (inventory == null) return;
             if (inventory.items.Count > 0) {
                 inventory.items.Clear();
@@ -80,14 +80,14 @@ namespace ZServer.Game
 
         private void UpdateCollector(Vector2w pos)
         {
-            Inventory inventory = d.map.Cells[(int)pos.x, (int)pos.y].containerInventory;
+            Inventory inventory = d.map.Cells[pos.x, pos.y].containerInventory;
             if (inventory == null) return;
             if (inventory.items.Count >= inventory.size) return;
             for (int i = 0; i < 5; i++) {
                 for (int k = 0; k < 5; k++) {
                     Vector2w p = pos + new Vector2w(i - 2, k - 2);
                     if (d.map.IsMap(p)) {
-                        MapCell cell = d.map.Cells[(int)p.x, (int)p.y];
+                        MapCell cell = d.map.Cells[p.x, p.y];
                         Inventory invCell = cell.groundInventory;
                         if (invCell == null) continue;
                         for (int o = 0; o < invCell.items.Count; o++) {
@@ -105,7 +105,7 @@ namespace ZServer.Game
 
         private void UpdateMixer(Vector2w pos)
         {
-            Inventory inventory = d.map.Cells[(int)pos.x, (int)pos.y].containerInventory;
+            Inventory inventory = d.map.Cells[pos.x, pos.y].containerInventory;
             if (inventory == null) return;
             if (inventory.items.Count == 0) return;
             for (int i = 0; i < mixerCraft.Count; i++) {
@@ -125,7 +125,7 @@ namespace ZServer.Game
 
         private void UpdateMachine(Vector2w pos)
         {
-            Machine machine = d.map.Cells[(int)pos.x, (int)pos.y].machine;
+            Machine machine = d.map.Cells[pos.x, pos.y].machine;
             if (machine != null) {
                 bool isDmg = false;
                 if (machine.Update(Data.serverTime, ref isDmg)) {
@@ -145,7 +145,7 @@ namespace ZServer.Game
 
         private void WearBlock(Vector2w pos, float damage)
         {
-            Block block = d.map.Cells[(int)pos.x, (int)pos.y].Block;
+            Block block = d.map.Cells[pos.x, pos.y].Block;
             if (block != null) {
                 if (d.Range(0, countUpdate) < 50) {
                     block.health -= damage;
@@ -172,9 +172,9 @@ namespace ZServer.Game
 
         private void UpdateCollider(Vector2w pos)
         {
-            Block block = d.map.Cells[(int)pos.x, (int)pos.y].Block;
+            Block block = d.map.Cells[pos.x, pos.y].Block;
             if (block == null) return;
-            if (d.map.Cells[(int)pos.x, (int)pos.y].energy < 10000f) return;
+            if (d.map.Cells[pos.x, pos.y].energy < 10000f) return;
             //check size
             for (int i = 0; i < 4; i++) {
                 Vector2w p = pos + offsetColliderBlock[i];
@@ -183,12 +183,12 @@ namespace ZServer.Game
             int rnd = d.Range(0, 4);
             Vector2w pc = pos + offsetColliderContainer[rnd];
             if (!d.map.IsMap(pc)) return;
-            if (d.map.Cells[(int)pc.x, (int)pc.y].containerInventory == null || d.map.Cells[(int)pc.x, (int)pc.y].containerInventory.items.Count == 0) return;
-            Inventory inv = d.map.Cells[(int)pc.x, (int)pc.y].containerInventory;
+            if (d.map.Cells[pc.x, pc.y].containerInventory == null || d.map.Cells[pc.x, pc.y].containerInventory.items.Count == 0) return;
+            Inventory inv = d.map.Cells[pc.x, pc.y].containerInventory;
             if (inv.GetItemCount(144) < 100) return;
             Vector2w posAdd = pos + offsetColliderBlock[rnd];
             inv.DeleteItem(144, 100);
-            d.map.Cells[(int)pos.x, (int)pos.y].energy -= 10000f;
+            d.map.Cells[pos.x, pos.y].energy -= 10000f;
             if (d.Range(0, countUpdate) < 20) {
                 d.map.AddContainerItem(posAdd, new Item(418, 1, GameData.itemInfo[418].Life() + Data.serverTime));
             }
@@ -197,7 +197,7 @@ namespace ZServer.Game
             }
             WearBlock(pos, 0.05f);
             WearBlock(posAdd, 0.1f);
-            d.netUtil.SendAllUpdateCell(pos, d.map.Cells[(int)pos.x, (int)pos.y]);
+            d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
         }
     }
 }

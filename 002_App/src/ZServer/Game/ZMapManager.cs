@@ -78,7 +78,7 @@ namespace ZServer.Game
 
         private void UpdateCell(Vector2w pos)
         {
-            MapCell cell = d.map.Cells[(int)pos.x, (int)pos.y];
+            MapCell cell = d.map.Cells[pos.x, pos.y];
             if (cell.underground != null) {
                 cell.underground.DeleteOldItems(Data.serverTime);
                 if (cell.underground.items.Count > 16) {   //limited items from roll (count max = 16 items)
@@ -160,7 +160,7 @@ namespace ZServer.Game
 
         private void UpdateCellFast(Vector2w pos)
         {
-            MapCell cell = d.map.Cells[(int)pos.x, (int)pos.y];
+            MapCell cell = d.map.Cells[pos.x, pos.y];
             if (cell.Block != null && cell.containerInventory != null) {
                 if (GameData.blockInfo[cell.Block.type].isEngine) {        //use fuel
                     Item item = cell.containerInventory.GetFirstItem();
@@ -237,8 +237,8 @@ namespace ZServer.Game
             stepOxygenUpdate = 0;
             oxygenPos = new Vector2w(0, 0);
 
-            if(oxygenMapTemp == null) oxygenMapTemp = new float[(int)d.map.Size.x, (int)d.map.Size.y];
-            if (oxygenMapTemp2 == null) oxygenMapTemp2 = new float[(int)d.map.Size.x, (int)d.map.Size.y];
+            if(oxygenMapTemp == null) oxygenMapTemp = new float[d.map.Size.x, d.map.Size.y];
+            if (oxygenMapTemp2 == null) oxygenMapTemp2 = new float[d.map.Size.x, d.map.Size.y];
         }
 
         public void UpdOxygen()
@@ -247,7 +247,7 @@ namespace ZServer.Game
             if (stepOxygenUpdate == 0) {
                 //copy current oxygen
                 for (int i = 0; i < oxygenCountCellUpdate; i++) {
-                    oxygenMapTemp2[(int)oxygenPos.x, (int)oxygenPos.y] = d.map.GetOxygen(oxygenPos);
+                    oxygenMapTemp2[oxygenPos.x, oxygenPos.y] = d.map.GetOxygen(oxygenPos);
                     oxygenPos.x++;
                     if (oxygenPos.x >= d.map.Size.x) {
                         oxygenPos.x = 0;
@@ -269,7 +269,7 @@ namespace ZServer.Game
                             for(int x = 0; x < 3; x++) {
                                 Vector2w p = new Vector2w(oxygenPos.x + x - 1, oxygenPos.y + y - 1);
                                 if (d.map.IsMap(p)) {
-                                    if(!d.map.IsOxygenBlock(p)) oxygenMapTemp2[(int)p.x, (int)p.y] = 1f;
+                                    if(!d.map.IsOxygenBlock(p)) oxygenMapTemp2[p.x, p.y] = 1f;
                                 }
                             }
                         }
@@ -307,13 +307,13 @@ namespace ZServer.Game
                                 Vector2w p = new Vector2w(oxygenPos.x + x - 1, oxygenPos.y + y - 1);
                                 if (d.map.IsMap(p)) {
                                     if (!d.map.IsOxygenBlock(p)) {
-                                        val += oxygenMapTemp2[(int)p.x, (int)p.y];
+                                        val += oxygenMapTemp2[p.x, p.y];
                                         count++;
                                     }
                                 }
                             }
                         }
-                        oxygenMapTemp[(int)oxygenPos.x, (int)oxygenPos.y] = val / count;
+                        oxygenMapTemp[oxygenPos.x, oxygenPos.y] = val / count;
                     }
                     oxygenPos.x++;
                     if (oxygenPos.x >= d.map.Size.x) {
@@ -330,7 +330,7 @@ namespace ZServer.Game
                 //copy part two
                 for (int i = 0; i < oxygenCountCellUpdate; i++) {
                     if (!d.map.IsOxygenBlock(oxygenPos)) {
-                        d.map.SetOxygen(oxygenPos, oxygenMapTemp[(int)oxygenPos.x, (int)oxygenPos.y]);
+                        d.map.SetOxygen(oxygenPos, oxygenMapTemp[oxygenPos.x, oxygenPos.y]);
                     }
                     oxygenPos.x++;
                     if (oxygenPos.x >= d.map.Size.x) {
@@ -409,10 +409,10 @@ namespace ZServer.Game
             if (testGas > 128) testGas = 128;
             int typeGas = d.spaceObject.landType == LandType.fire ? 1 : 2;
             for (int i = 0; i < testGas; i++) {
-                Vector2w p = new Vector2w(d.Range(0, (int)d.map.Size.x), d.Range(0, (int)d.map.Size.y));
-                if (d.map.IsMap(p) && d.map.Cells[(int)p.x, (int)p.y].gas == null) {
+                Vector2w p = new Vector2w(d.Range(0, d.map.Size.x), d.Range(0, d.map.Size.y));
+                if (d.map.IsMap(p) && d.map.Cells[p.x, p.y].gas == null) {
                     this.CreateGas(p, typeGas);
-                    d.netUtil.SendAllUpdateCell(p, d.map.Cells[(int)p.x, (int)p.y]);
+                    d.netUtil.SendAllUpdateCell(p, d.map.Cells[p.x, p.y]);
                 }
             }
         }
@@ -421,10 +421,10 @@ namespace ZServer.Game
             for (int y = 0; y < 3; y++) {
                 for (int x = 0; x < 3; x++) {
                     Vector2w p = pos + new Vector2w(y - 1, x - 1);
-                    if (d.map.IsMap(p) && d.map.Cells[(int)p.x, (int)p.y].gas == null) {
+                    if (d.map.IsMap(p) && d.map.Cells[p.x, p.y].gas == null) {
                         if (d.Range(0, 100) < 50) {
                             this.CreateGas(p, 0);
-                            d.netUtil.SendAllUpdateCell(p, d.map.Cells[(int)p.x, (int)p.y]);
+                            d.netUtil.SendAllUpdateCell(p, d.map.Cells[p.x, p.y]);
                         }
                     }
                 }
@@ -432,7 +432,7 @@ namespace ZServer.Game
         }
 
         private void CreateGas(Vector2w pos, int gasType) {
-            d.map.Cells[(int)pos.x, (int)pos.y].gas = new Gas() {
+            d.map.Cells[pos.x, pos.y].gas = new Gas() {
                 type = gasType,
                 time = Data.serverTime + 864000d,
             };
@@ -454,7 +454,7 @@ namespace ZServer.Game
             for (int i = 0; i < GameData.blockInfo[moss.type].levels[0].res.Count; i++) {
                 moss.AddRes(GameData.blockInfo[moss.type].levels[0].res[i].id, GameData.blockInfo[moss.type].levels[0].res[i].count, d.statistics);
             }
-            d.netUtil.SendAllUpdateCell(pos, d.map.Cells[(int)pos.x, (int)pos.y]);
+            d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
         }
 
         public void UpdateMap()
@@ -510,14 +510,14 @@ namespace ZServer.Game
             for (int x = 0; x < d.map.Size.x; x++) {
                 for (int y = 0; y < d.map.Size.y; y++) {
                     Vector2w vPos = new Vector2w(otstX, otstY);
-                    MapCell cell = d.map.Cells[(int)vPos.x, (int)vPos.y];
+                    MapCell cell = d.map.Cells[vPos.x, vPos.y];
                     if (cell.gas != null) {
                         Vector2w vTarget = vPos + dirItem;
                         if (d.map.IsMap(vTarget) && !d.map.IsGas(vTarget) && !d.map.IsWall(vTarget)) {
-                            d.map.Cells[(int)vTarget.x, (int)vTarget.y].gas = cell.gas;
+                            d.map.Cells[vTarget.x, vTarget.y].gas = cell.gas;
                             cell.gas = null;
                             d.netUtil.SendAllUpdateCell(vPos, cell);
-                            d.netUtil.SendAllUpdateCell(vTarget, d.map.Cells[(int)vTarget.x, (int)vTarget.y]);
+                            d.netUtil.SendAllUpdateCell(vTarget, d.map.Cells[vTarget.x, vTarget.y]);
                         } else if(!d.map.IsMap(vTarget)) {
                             cell.gas = null;
                             --d.map.gasCount;

@@ -83,7 +83,7 @@ namespace ZServer.Game
 
         public void UpdateUserMap(User user, WRect newRect)
         {
-            newRect.Clip(new WRect(0, 0, (int)d.map.Size.x, (int)d.map.Size.y));
+            newRect.Clip(new WRect(0, 0, d.map.Size.x, d.map.Size.y));
             if (user.rect == newRect)
                 return;
 

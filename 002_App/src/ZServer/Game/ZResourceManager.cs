@@ -116,9 +116,9 @@ namespace ZServer.Game
 
         private void UpdateCellBlock(Map map, List<Vector2w> updateList, int index)
         {
-            if (map.Cells[(int)updateList[index].x, (int)updateList[index].y].Block != null)
+            if (map.Cells[updateList[index].x, updateList[index].y].Block != null)
             {
-                var block = map.Cells[(int)updateList[index].x, (int)updateList[index].y].Block;
+                var block = map.Cells[updateList[index].x, updateList[index].y].Block;
                 var info = GameData.blockInfo[block.type];
 
                 if (block.IsMaxLevel() && block.IsMaxRes())
@@ -161,9 +161,9 @@ namespace ZServer.Game
 
         private void UpdateCellGrass(Map map, List<Vector2w> updateList, int index)
         {
-            if (map.Cells[(int)updateList[index].x, (int)updateList[index].y].Grass != null)
+            if (map.Cells[updateList[index].x, updateList[index].y].Grass != null)
             {
-                var block = map.Cells[(int)updateList[index].x, (int)updateList[index].y].Grass;
+                var block = map.Cells[updateList[index].x, updateList[index].y].Grass;
                 var info = GameData.blockInfo[block.type];
 
                 if (block.IsMaxLevel() && block.IsMaxRes())
@@ -204,7 +204,7 @@ namespace ZServer.Game
                     {
                         if (map.AddResources(block, d.statistics))
                         {
-                            d.netUtil.SendAllUpdateCell(pos, map.Cells[(int)pos.x, (int)pos.y]);
+                            d.netUtil.SendAllUpdateCell(pos, map.Cells[pos.x, pos.y]);
                         }
                     }
                 }
@@ -237,15 +237,15 @@ namespace ZServer.Game
             }
             else
             {
-                if (map.Cells[(int)pos.x, (int)pos.y].underground != null)
+                if (map.Cells[pos.x, pos.y].underground != null)
                 {
-                    var item = map.Cells[(int)pos.x, (int)pos.y].underground.FindFirstItem(253); // компост
+                    var item = map.Cells[pos.x, pos.y].underground.FindFirstItem(253); // компост
                     if (item != null)
                     {
                         item.count--;
                         if (item.count <= 0)
                         {
-                            map.Cells[(int)pos.x, (int)pos.y].underground.Remove(item);
+                            map.Cells[pos.x, pos.y].underground.Remove(item);
                         }
                         return 2;
                     }
@@ -318,7 +318,7 @@ namespace ZServer.Game
                     {
                         var block = map.AddBlock(list[i], t, d.statistics, true);
                         SetMountainBlockRes(block);
-                        d.netUtil.SendAllUpdateCell(list[i], map.Cells[(int)list[i].x, (int)list[i].y]);
+                        d.netUtil.SendAllUpdateCell(list[i], map.Cells[list[i].x, list[i].y]);
                     }
                 }
             }
@@ -343,7 +343,7 @@ namespace ZServer.Game
             {
                 var block = map.AddBlock(p, oreType, d.statistics, true);
                 SetMountainBlockRes(block);
-                d.netUtil.SendAllUpdateCell(p, map.Cells[(int)p.x, (int)p.y]);
+                d.netUtil.SendAllUpdateCell(p, map.Cells[p.x, p.y]);
             }
         }
 
@@ -354,7 +354,7 @@ namespace ZServer.Game
             var blockList = map.GetBlockList();
             foreach (var b in blockList)
             {
-                if (map.Cells[(int)b.x, (int)b.y].Block.type == t)
+                if (map.Cells[b.x, b.y].Block.type == t)
                 {
                     list.Add(b);
                 }
@@ -369,7 +369,7 @@ namespace ZServer.Game
             var blockList = map.GetBlockList();
             foreach (var b in blockList)
             {               
-                if (map.Cells[(int)b.x, (int)b.y].Block.type == GetBaseBlock() || GameData.blockInfo[map.Cells[(int)b.x, (int)b.y].Block.type].isOre)
+                if (map.Cells[b.x, b.y].Block.type == GetBaseBlock() || GameData.blockInfo[map.Cells[b.x, b.y].Block.type].isOre)
                 {
                     list.Add(b);
                 }
@@ -398,7 +398,7 @@ namespace ZServer.Game
                     d.statistics, true );
                 map.ChangeMountains(1);
                 SetMountainBlockRes(block);
-                d.netUtil.SendAllUpdateCell(p, map.Cells[(int)p.x, (int)p.y]);
+                d.netUtil.SendAllUpdateCell(p, map.Cells[p.x, p.y]);
             }
         }
 
@@ -425,13 +425,13 @@ namespace ZServer.Game
         {
             while (true)
             {
-                var pos = new Vector2w(d.Range(0, (int)map.Size.x),
-                    d.Range(0, (int)map.Size.y));
+                var pos = new Vector2w(d.Range(0, map.Size.x),
+                    d.Range(0, map.Size.y));
                 if (!map.IsBlock(pos) && map.Cells[pos.x, pos.y].Ground == 1 && !map.IsFloor(pos))
                 {
                     var block = map.AddBlock(pos, 28, d.statistics, true); // oil
                     SetMountainBlockRes(block);
-                    d.netUtil.SendAllUpdateCell(pos, map.Cells[(int)pos.x, (int)pos.y]);
+                    d.netUtil.SendAllUpdateCell(pos, map.Cells[pos.x, pos.y]);
                     return;
                 }
             }

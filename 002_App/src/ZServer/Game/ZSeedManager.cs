@@ -105,7 +105,7 @@ namespace ZServer.Game
                                 map.AddBlock(pos, info.id, d.statistics, false);
                                 if (map.IsArable(pos) && !map.IsHydroponics(pos))
                                     map.DeleteBlock(pos, 0);
-                                d.netUtil.SendAllUpdateCell(pos, map.Cells[(int)pos.x, (int)pos.y]);
+                                d.netUtil.SendAllUpdateCell(pos, map.Cells[pos.x, pos.y]);
                             }
                         }
                     }
