@@ -206,11 +206,11 @@ namespace ZServer.Game
             {
                 if (!d.spaceUnits.ContainsKey(item.Value.spaceUnitId))
                     continue;
-                var spaceUnitPlayerOxygen = d.spaceUnits[item.Value.spaceUnitId];
+                var spaceUnitPlayer = d.spaceUnits[item.Value.spaceUnitId];
 
-                if (spaceUnitPlayerOxygen.starId == starId)
+                if (spaceUnitPlayer.starId == starId)
                 {
-                    SendVisibleSpaceObjects(item.Value, spaceUnitPlayerOxygen);
+                    SendVisibleSpaceObjects(item.Value, spaceUnitPlayer);
                 }
             }
         }
