@@ -450,9 +450,9 @@ namespace ZServer.Game
         private void CreateSpecialBlock(Vector2w pos, int blockType) {
             d.map.DeleteBlock(pos, 0);
             d.netUtil.SendAllDeleteBlock(pos, 0);
-            Block moss = d.map.AddBlock(pos, blockType, d.statistics, false);
-            for (int i = 0; i < GameData.blockInfo[moss.type].levels[0].res.Count; i++) {
-                moss.AddRes(GameData.blockInfo[moss.type].levels[0].res[i].id, GameData.blockInfo[moss.type].levels[0].res[i].count, d.statistics);
+            Block block = d.map.AddBlock(pos, blockType, d.statistics, false);
+            for (int i = 0; i < GameData.blockInfo[block.type].levels[0].res.Count; i++) {
+                block.AddRes(GameData.blockInfo[block.type].levels[0].res[i].id, GameData.blockInfo[block.type].levels[0].res[i].count, d.statistics);
             }
             d.netUtil.SendAllUpdateCell(pos, d.map.Cells[pos.x, pos.y]);
         }
