@@ -106,8 +106,8 @@ namespace ZServer.Game.Global
                 Clan clan = data.clans.Find(f => f.id == clanId);
                 if (clan != null)
                 {
-                    ClanUser user2 = clan.users.Find(f => f.userId == userId);
-                    if (user2 != null)
+                    ClanUser user = clan.users.Find(f => f.userId == userId);
+                    if (user != null)
                         return true;
                 }
                 return false;
@@ -117,8 +117,8 @@ namespace ZServer.Game.Global
         {
             for (int i = 0; i < data.clans.Count; i++)
             {
-                ClanUser user2 = data.clans[i].users.Find(f => f.userId == userId);
-                if (user2 != null)
+                ClanUser user = data.clans[i].users.Find(f => f.userId == userId);
+                if (user != null)
                     return true;
             }
             return false;
