@@ -26,18 +26,18 @@ namespace ZServer.Game.Global
 			} else {
 				for (int i = 0; i < GameData.itemInfo.items.Count; i++) {
 					if (GameData.itemInfo.items [i].isBuff) {
-						BuffMaterial cell = new BuffMaterial ();
-						cell.id = GameData.itemInfo.items [i].name;
-						cell.uid = GameData.itemInfo.items [i].id;
-						cell.CreateAllState (rnd);
-						data.items.Add (cell);
+						BuffMaterial material = new BuffMaterial ();
+						material.id = GameData.itemInfo.items [i].name;
+						material.uid = GameData.itemInfo.items [i].id;
+						material.CreateAllState (rnd);
+						data.items.Add (material);
 					}
 				}
 				Save ();
 			}
-			foreach (var i in data.items) {
-				i.uid = GameData.itemInfo.dicItemsStr [i.id].id;
-				data.balance.Add (i.uid, i);
+			foreach (var material in data.items) {
+				material.uid = GameData.itemInfo.dicItemsStr [material.id].id;
+				data.balance.Add (material.uid, material);
 			}
 		}
 
@@ -59,14 +59,14 @@ namespace ZServer.Game.Global
 		{
 			lock (lockData) {
 				if (!data.balance.ContainsKey (itemId)) {
-					BuffMaterial cell = new BuffMaterial ();
-					cell.id = GameData.itemInfo[itemId].name;
-					cell.uid = GameData.itemInfo[itemId].id;
-					cell.CreateAllState (rnd);
-					data.items.Add (cell);
-					data.balance.Add (cell.uid, cell);
+					BuffMaterial material = new BuffMaterial ();
+					material.id = GameData.itemInfo[itemId].name;
+					material.uid = GameData.itemInfo[itemId].id;
+					material.CreateAllState (rnd);
+					data.items.Add (material);
+					data.balance.Add (material.uid, material);
 					Save ();
-					return cell;
+					return material;
 				}
 				return data.balance [itemId];
 			}
@@ -79,14 +79,14 @@ namespace ZServer.Game.Global
 				for (int i = 0; i < itemId.Length; i++) {
 					
 					if (!data.balance.ContainsKey (itemId [i])) {
-						BuffMaterial cell = new BuffMaterial ();
-						cell.id = GameData.itemInfo[itemId [i]].name;
-						cell.uid = GameData.itemInfo[itemId [i]].id;
-						cell.CreateAllState (rnd);
-						data.items.Add (cell);
-						data.balance.Add (cell.uid, cell);
+						BuffMaterial material = new BuffMaterial ();
+						material.id = GameData.itemInfo[itemId [i]].name;
+						material.uid = GameData.itemInfo[itemId [i]].id;
+						material.CreateAllState (rnd);
+						data.items.Add (material);
+						data.balance.Add (material.uid, material);
 						Save ();
-						list.Add (cell);
+						list.Add (material);
 					} else {
 						list.Add (data.balance [itemId [i]]);
 					}

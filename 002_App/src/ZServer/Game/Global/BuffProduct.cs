@@ -66,13 +66,13 @@ namespace ZServer.Game.Global
 						return data.items [i];
 					}
 				}
-				BuffRecipe cell = new BuffRecipe (items);
+				BuffRecipe recipe = new BuffRecipe (items);
 				data.curId++;
-				cell.id = data.curId;
-				cell.Calc (rnd, data.slots, items);
-				data.items.Add (cell);
+				recipe.id = data.curId;
+				recipe.Calc (rnd, data.slots, items);
+				data.items.Add (recipe);
 				Save ();
-				return cell;
+				return recipe;
 			}
 		}
 
