@@ -545,7 +545,7 @@ namespace ZServer.Game
         {
             ZData.User user = d.GetUser(userId);
             if (user == null) return;
-            int zoneId = d.map.CreateZone(userId, rect);
+            d.map.CreateZone(userId, rect);
             user.SendMsg(new MsgServerUserZones(userId, d.map.GetUserZone(userId)));
         }
 

@@ -88,8 +88,7 @@ namespace ZServer.Game
                 return;
 
             WRect oldRect = new WRect(user.rect);
-            MsgServerMap msg = new MsgServerMap(user.id, d.map, oldRect, newRect, d.map.GetUserInfo(newRect));
-            user.SendMsg(msg);
+            user.SendMsg(new MsgServerMap(user.id, d.map, oldRect, newRect, d.map.GetUserInfo(newRect)));
             user.rect = new WRect(newRect);
         }
 

@@ -199,8 +199,7 @@ namespace ZServer.Game
 
                 if (d.Range(0, 1f) < chance)
                 {
-                    var countRes = manure;
-                    for (int i = 0; i < countRes; i++)
+                    for (int i = 0; i < manure; i++)
                     {
                         if (map.AddResources(block, d.statistics))
                         {
@@ -446,8 +445,7 @@ namespace ZServer.Game
                 || d.spaceObject.landType == LandType.tundra)
                 return;
 
-            var map = d.map;
-            map.CalcBlocks(28);
+            d.map.CalcBlocks(28);
         }
     }
 }
