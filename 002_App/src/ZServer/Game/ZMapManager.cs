@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ZData;
+using ZServer.Game.Global;
 
 namespace ZServer.Game
 {
@@ -209,7 +210,7 @@ namespace ZServer.Game
                     }
                 }
                 if (updateUser) v.Value.SendMsg(new MsgServerUser(v.Key, new UserData(v.Value)));
-                Game.Global.ZGlobalUser.UpdateInfo(v.Key, Data.serverTime, d.GetUserLevel(u), v.Value.userTerritories);
+                ZGlobalUser.UpdateInfo(v.Key, Data.serverTime, d.GetUserLevel(u), v.Value.userTerritories);
                 
             }
 
@@ -217,7 +218,7 @@ namespace ZServer.Game
             for(int i = 0; i < posList.Count; i++) {
                 Vector2w p = new Vector2w(posList[i].x * 8, posList[i].y * 8);
                 uint userId = d.map.GetUser(p);
-                if (Global.ZGlobalUser.CheckDeadUserLand(userId, d.GetMapId(), posList[i], Data.serverTime)) {
+                if (ZGlobalUser.CheckDeadUserLand(userId, d.GetMapId(), posList[i], Data.serverTime)) {
                     Tools.LogData("logs/delete_land" + d.spaceObject.id.ToString() + ".txt", "user=" + userId.ToString() + " map=" + d.GetMapId().ToString() + " p=" + posList[i]);
                     d.map.DeleteUserMap(posList[i]);
                     d.netUtil.SendAllUpdateUserTerritoryDel(posList[i], p);
@@ -480,7 +481,7 @@ namespace ZServer.Game
             //move gas
             //direction 0 - 8
             int direction = d.Range(0, 8);
-            Vector2w dirItem = ZData.GameUtil.GetTarget(new Vector2w(0, 0), (byte)direction);
+            Vector2w dirItem = GameUtil.GetTarget(new Vector2w(0, 0), (byte)direction);
             int sx = 0, sy = 0;
             int addx = 0, addy = 0;
             int otstY = 0, otstX = 0;
@@ -543,7 +544,7 @@ namespace ZServer.Game
 
         public void SetUserZone(uint userId, WRect rect)
         {
-            ZData.User user = d.GetUser(userId);
+            User user = d.GetUser(userId);
             if (user == null) return;
             d.map.CreateZone(userId, rect);
             user.SendMsg(new MsgServerUserZones(userId, d.map.GetUserZone(userId)));
@@ -551,7 +552,7 @@ namespace ZServer.Game
 
         public void RemoveUserZone(uint userId, int zoneId)
         {
-            ZData.User user = d.GetUser(userId);
+            User user = d.GetUser(userId);
             if (user == null) return;
             d.map.RemoveUserZone(userId, zoneId);
             user.SendMsg(new MsgServerUserZones(userId, d.map.GetUserZone(userId)));
