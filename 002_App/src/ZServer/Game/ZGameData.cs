@@ -199,23 +199,23 @@ namespace ZServer.Game
 		}
 		public void TestCreateImage(int index)
 		{
-			using Bitmap newImg = new Bitmap((int)map.Size.x, (int)map.Size.y);
+			using Bitmap newImg = new Bitmap(map.Size.x, map.Size.y);
 			for (int x = 0; x < map.Size.x; x++)
 			{
 				for (int y = 0; y < map.Size.y; y++)
 				{
 					if (map.Cells[x,y].Ground == 0)
 					{
-						newImg.SetPixel(x, (int)map.Size.y - y - 1, Color.Blue);
+						newImg.SetPixel(x, map.Size.y - y - 1, Color.Blue);
 					}
-					else newImg.SetPixel(x, (int)map.Size.y - y - 1, Color.Gray);
+					else newImg.SetPixel(x, map.Size.y - y - 1, Color.Gray);
 					if (map.Cells[x, y].Grass != null && map.Cells[x, y].Grass.type != 33 && GameData.blockInfo[map.Cells[x, y].Grass.type].isFloor)
 					{
-						newImg.SetPixel(x, (int)map.Size.y - y - 1, Color.Yellow);
+						newImg.SetPixel(x, map.Size.y - y - 1, Color.Yellow);
 					}
 					if (map.Cells[x, y].Block != null && GameData.blockInfo[map.Cells[x, y].Block.type].isMountain)
 					{
-						newImg.SetPixel(x, (int)map.Size.y - y - 1, Color.Coral);
+						newImg.SetPixel(x, map.Size.y - y - 1, Color.Coral);
 					}
 				}
 			}
@@ -226,13 +226,13 @@ namespace ZServer.Game
 				int y = list[i].y * 8;
 				for (int j = 0; j < 8; j++)
 				{
-					newImg.SetPixel(j + x, (int)map.Size.y - y - 1, Color.Red);
-					newImg.SetPixel(j + x, (int)map.Size.y - (y + 7) - 1, Color.Red);
+					newImg.SetPixel(j + x, map.Size.y - y - 1, Color.Red);
+					newImg.SetPixel(j + x, map.Size.y - (y + 7) - 1, Color.Red);
 				}
 				for (int j = 0; j < 8; j++)
 				{
-					newImg.SetPixel(x, (int)map.Size.y - y - 1 - j, Color.Red);
-					newImg.SetPixel(x + 7, (int)map.Size.y - y - 1 - j, Color.Red);
+					newImg.SetPixel(x, map.Size.y - y - 1 - j, Color.Red);
+					newImg.SetPixel(x + 7, map.Size.y - y - 1 - j, Color.Red);
 				}
 			}
 			newImg.Save("data/maps/map" + spaceObject.id.ToString() + "_" + index.ToString() + ".png", ImageFormat.Png);
@@ -364,9 +364,9 @@ namespace ZServer.Game
 		public WRect GetRectCenterPos(Vector2w pos)
 		{
 			if (map.Size.x <= GameConst.viewSize.x && map.Size.y <= GameConst.viewSize.y)
-				return new WRect(0, 0, (int)map.Size.x, (int)map.Size.y);
+				return new WRect(0, 0, map.Size.x, map.Size.y);
 			else
-				return new WRect(pos.x - GameConst.viewSize.x / 2, pos.y - GameConst.viewSize.y / 2, (int)GameConst.viewSize.x, (int)GameConst.viewSize.y);
+				return new WRect(pos.x - GameConst.viewSize.x / 2, pos.y - GameConst.viewSize.y / 2, GameConst.viewSize.x, GameConst.viewSize.y);
 		}
 		public User GetUserNameCode(string name, string code)
 		{
@@ -378,7 +378,7 @@ namespace ZServer.Game
 		}
 		public float Range(float minValue, float maxValue)
 		{
-			return (float)((double)rnd.NextDouble() * (maxValue - minValue) + minValue);
+			return (float)(rnd.NextDouble() * (maxValue - minValue) + minValue);
 		}
 		public int Range(int minValue, int maxValue)
 		{
@@ -448,7 +448,7 @@ namespace ZServer.Game
 			int tryCount = 0;
 			while (true)
 			{
-				pos = new Vector2w(rnd.Next(0, (int)map.Size.x), rnd.Next(0, (int)map.Size.y));
+				pos = new Vector2w(rnd.Next(0, map.Size.x), rnd.Next(0, map.Size.y));
 				tryCount++;
 				if (tryCount > 100) { SetRandomUnitPosSafe(unit); return; }
 
@@ -464,7 +464,7 @@ namespace ZServer.Game
 			int tryCount = 0;
 			while (true)
 			{
-				pos = new Vector2w(rnd.Next(0, (int)map.Size.x), rnd.Next(0, (int)map.Size.y));
+				pos = new Vector2w(rnd.Next(0, map.Size.x), rnd.Next(0, map.Size.y));
 				tryCount++;
 				if (tryCount > 10000) { map.SetUnitPos(pos); unit.pos = pos; return; }
 
@@ -645,10 +645,10 @@ namespace ZServer.Game
 			int countTry = 0;
 			do
 			{
-				pos = new Vector2w(Range(0, (int)map.Size.x), Range(0, (int)map.Size.y));
+				pos = new Vector2w(Range(0, map.Size.x), Range(0, map.Size.y));
 				countTry++;
 				if(countTry > 100)
-				return new Vector2w(Range(0, (int)map.Size.x), Range(0, (int)map.Size.y));
+				return new Vector2w(Range(0, map.Size.x), Range(0, map.Size.y));
 			}
 			while (map.GetUser(pos) != 0);
 			return pos;
