@@ -400,8 +400,7 @@ namespace ZServer.Game
 		{
 			var user = GetUser(userId);
 			if (user == null) return null;
-			var unit = GetUnit(user);
-			return unit;
+			return GetUnit(user);
 		}
 		public Unit FindUnit(uint userId)
 		{
@@ -538,8 +537,7 @@ namespace ZServer.Game
 
 		public long GetUserLevel(Unit unit)
 		{
-			var param1 = unit.GetParam(UnitParamTypeLong.level);
-			return param1.val;
+			return unit.GetParam(UnitParamTypeLong.level).val;
 		}
 
 		public void UpdateUserLand(User user)
