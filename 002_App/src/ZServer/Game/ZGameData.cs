@@ -497,8 +497,8 @@ namespace ZServer.Game
 				if (map.IsMap(newPos))
 				{
 					bool isMove = map.IsMove(newPos, GameData.blockInfo, isMoveLand, isMoveWater, isMoveBox);
-					bool isUserP = map.GetUser(newPos) != 0 && map.GetUser(newPos) != userId;
-					if (isMove && !(isUserP && !noUserPos)) break;
+					bool isOtherUserLand = map.GetUser(newPos) != 0 && map.GetUser(newPos) != userId;
+					if (isMove && !(isOtherUserLand && !noUserPos)) break;
 				}
 			}
 			return newPos;
@@ -546,8 +546,8 @@ namespace ZServer.Game
 			{
 				if (user.userTerritories[i].mapId == spaceObject.id)
 				{
-					Vector2w vv = new Vector2w(user.userTerritories[i].pos.x * 8, user.userTerritories[i].pos.y * 8);
-					if (map.GetUser(vv) != user.id)
+					Vector2w cornerCell = new Vector2w(user.userTerritories[i].pos.x * 8, user.userTerritories[i].pos.y * 8);
+					if (map.GetUser(cornerCell) != user.id)
 					{
 						user.userTerritories.RemoveAt(i);
 						i--;
@@ -601,13 +601,13 @@ namespace ZServer.Game
 			return unit.pos.GetR(pos) == 1;
 		}
 
-		public bool RocketEngineUse(Unit unit, float val)
+		public bool RocketEngineUse(Unit unit, float wear)
 		{
 			Item eng = Util.GetItemEquipment(unit.box.type, unit.box.transport, "engine");
 			if (eng == null) return false;
 			if (Range(0, 100) < 50)
 			{
-				eng.durability -= val;
+				eng.durability -= wear;
 				if (eng.durability <= 0)
 				{
 					var bi = GameData.blockInfo[unit.box.type];
