@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using ZData;
 using ZServer.Game.Global;
 using static ZServer.Data;

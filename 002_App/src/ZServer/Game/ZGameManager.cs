@@ -2,18 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Net;
 using System.Security.Cryptography;
 using ZData;
-using ZServer.Game.DataBase;
 using ZServer.Game.Global;
 using Lidgren.Network;
 using Newtonsoft.Json;
-using GameConst = ZData.GameConst;
-using Util = ZData.Util;
 
 namespace ZServer.Game
 {
