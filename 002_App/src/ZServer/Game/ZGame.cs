@@ -39,10 +39,10 @@ namespace ZServer.Game {
                 break;
             }
             case EMsgNetClient.moveItems: {
-                MsgClientMoveItems msgUnitGetItem = JsonConvert.DeserializeObject<MsgClientMoveItems>(msg.json);
-                d.inventoryManager.MoveItems(msg.id, msgUnitGetItem.items,
-                    msgUnitGetItem.inventoryTypeSource, msgUnitGetItem.inventoryTypeTarget,
-                    msgUnitGetItem.isDrop, msgUnitGetItem.pos);
+                MsgClientMoveItems msgMoveItems = JsonConvert.DeserializeObject<MsgClientMoveItems>(msg.json);
+                d.inventoryManager.MoveItems(msg.id, msgMoveItems.items,
+                    msgMoveItems.inventoryTypeSource, msgMoveItems.inventoryTypeTarget,
+                    msgMoveItems.isDrop, msgMoveItems.pos);
                 break;
             }
             case EMsgNetClient.equipItem: {
@@ -61,54 +61,54 @@ namespace ZServer.Game {
                 break;
             }
             case EMsgNetClient.requestContainerInventory: {
-                MsgClientRequestContainerInventory msgGetCell = JsonConvert.DeserializeObject<MsgClientRequestContainerInventory>(msg.json);
-                RequestContainerInventory(msg.id, msgGetCell.pos);
+                MsgClientRequestContainerInventory msgRequestContainerInventory = JsonConvert.DeserializeObject<MsgClientRequestContainerInventory>(msg.json);
+                RequestContainerInventory(msg.id, msgRequestContainerInventory.pos);
                 break;
             }
             case EMsgNetClient.requestMachine: {
-                MsgClientRequestMachine msgGetCell = JsonConvert.DeserializeObject<MsgClientRequestMachine>(msg.json);
-                RequestMachine(msg.id, msgGetCell.pos);
+                MsgClientRequestMachine msgRequestMachine = JsonConvert.DeserializeObject<MsgClientRequestMachine>(msg.json);
+                RequestMachine(msg.id, msgRequestMachine.pos);
                 break;
             }
             case EMsgNetClient.machineItemDrop: {
-                MsgClientMachineItemDrop msgGetCell = JsonConvert.DeserializeObject<MsgClientMachineItemDrop>(msg.json);
-                d.inventoryManager.MachineItemDrop(msg.id, msgGetCell.itemIndex, msgGetCell.pos, msgGetCell.machineItemType);
+                MsgClientMachineItemDrop msgMachineItemDrop = JsonConvert.DeserializeObject<MsgClientMachineItemDrop>(msg.json);
+                d.inventoryManager.MachineItemDrop(msg.id, msgMachineItemDrop.itemIndex, msgMachineItemDrop.pos, msgMachineItemDrop.machineItemType);
                 break;
             }
             case EMsgNetClient.machineItemTake: {
-                MsgClientMachineItemTake msgGetCell = JsonConvert.DeserializeObject<MsgClientMachineItemTake>(msg.json);
-                d.inventoryManager.MachineItemTake(msg.id, msgGetCell.pos, msgGetCell.machineItemType);
+                MsgClientMachineItemTake msgMachineItemTake = JsonConvert.DeserializeObject<MsgClientMachineItemTake>(msg.json);
+                d.inventoryManager.MachineItemTake(msg.id, msgMachineItemTake.pos, msgMachineItemTake.machineItemType);
                 break;
             }
             case EMsgNetClient.attackUnit: {
-                MsgClientAttackUnit msgGetCell = JsonConvert.DeserializeObject<MsgClientAttackUnit>(msg.json);
-                d.battleManager.AttackUnit(msg.id, msgGetCell.targetUnitId);
+                MsgClientAttackUnit msgAttackUnit = JsonConvert.DeserializeObject<MsgClientAttackUnit>(msg.json);
+                d.battleManager.AttackUnit(msg.id, msgAttackUnit.targetUnitId);
                 break;
             }
             case EMsgNetClient.useItem: {
-                MsgClientUseItem msgGetCell = JsonConvert.DeserializeObject<MsgClientUseItem>(msg.json);
+                MsgClientUseItem msgUseItem = JsonConvert.DeserializeObject<MsgClientUseItem>(msg.json);
                 Unit unit = d.GetUnit(msg.id);
-                if(unit != null) d.inventoryManager.UseItem(unit, msgGetCell.itemIndex);
+                if(unit != null) d.inventoryManager.UseItem(unit, msgUseItem.itemIndex);
                 break;
             }
             case EMsgNetClient.requestUserName: {
-                MsgClientRequestUserName msgGetCell = JsonConvert.DeserializeObject<MsgClientRequestUserName>(msg.json);
-                RequestUserName(msg.id, msgGetCell.user);
+                MsgClientRequestUserName msgRequestUserName = JsonConvert.DeserializeObject<MsgClientRequestUserName>(msg.json);
+                RequestUserName(msg.id, msgRequestUserName.user);
                 break;
             }
             case EMsgNetClient.switchBlock: {
-                MsgClientSwitchBlock msgGetItem = JsonConvert.DeserializeObject<MsgClientSwitchBlock>(msg.json);
-                d.actionManager.SwitchBlock(msg.id, msgGetItem.pos);
+                MsgClientSwitchBlock msgSwitchBlock = JsonConvert.DeserializeObject<MsgClientSwitchBlock>(msg.json);
+                d.actionManager.SwitchBlock(msg.id, msgSwitchBlock.pos);
                 break;
             }
             case EMsgNetClient.splitItem: {
-                MsgClientSplitItem msgGetItem = JsonConvert.DeserializeObject<MsgClientSplitItem>(msg.json);
-                d.inventoryManager.SplitItem(msg.id, msgGetItem.indexItem, msgGetItem.count);
+                MsgClientSplitItem msgSplitItem = JsonConvert.DeserializeObject<MsgClientSplitItem>(msg.json);
+                d.inventoryManager.SplitItem(msg.id, msgSplitItem.indexItem, msgSplitItem.count);
                 break;
             }
             case EMsgNetClient.unionItems: {
-                MsgClientUnionItems msgGetItem = JsonConvert.DeserializeObject<MsgClientUnionItems>(msg.json);
-                d.inventoryManager.UnionItems(msg.id, msgGetItem.items);
+                MsgClientUnionItems msgUnionItems = JsonConvert.DeserializeObject<MsgClientUnionItems>(msg.json);
+                d.inventoryManager.UnionItems(msg.id, msgUnionItems.items);
                 break;
             }
             case EMsgNetClient.buySkill: {
@@ -117,338 +117,338 @@ namespace ZServer.Game {
                 break;
             }
             case EMsgNetClient.requestUnitBox: {
-                MsgClientRequestUnitBox msgGetCell = JsonConvert.DeserializeObject<MsgClientRequestUnitBox>(msg.json);
-                RequestUnitBox(msg.id, msgGetCell.unitId);
+                MsgClientRequestUnitBox msgRequestUnitBox = JsonConvert.DeserializeObject<MsgClientRequestUnitBox>(msg.json);
+                RequestUnitBox(msg.id, msgRequestUnitBox.unitId);
                 break;
             }
             case EMsgNetClient.equipmentItemDrop: {
-                MsgClientEquipmentItemDrop msgGetItem = JsonConvert.DeserializeObject<MsgClientEquipmentItemDrop>(msg.json);
-                d.inventoryManager.EquipmentItemDrop(msg.id, msgGetItem.itemIndex);
+                MsgClientEquipmentItemDrop msgEquipmentItemDrop = JsonConvert.DeserializeObject<MsgClientEquipmentItemDrop>(msg.json);
+                d.inventoryManager.EquipmentItemDrop(msg.id, msgEquipmentItemDrop.itemIndex);
                 break;
             }
             case EMsgNetClient.equipmentItemTake: {
-                MsgClientEquipmentItemTake msgGetItem = JsonConvert.DeserializeObject<MsgClientEquipmentItemTake>(msg.json);
-                d.inventoryManager.EquipmentItemTake(msg.id, msgGetItem.equipIndex);
+                MsgClientEquipmentItemTake msgEquipmentItemTake = JsonConvert.DeserializeObject<MsgClientEquipmentItemTake>(msg.json);
+                d.inventoryManager.EquipmentItemTake(msg.id, msgEquipmentItemTake.equipIndex);
                 break;
             }
             case EMsgNetClient.launch: {
-                MsgClientLaunch msgGetItem = JsonConvert.DeserializeObject<MsgClientLaunch>(msg.json);
-                if(!IsSpace()) d.actionManager.Launch(msg.id, msgGetItem.unitId);
+                MsgClientLaunch msgLaunch = JsonConvert.DeserializeObject<MsgClientLaunch>(msg.json);
+                if(!IsSpace()) d.actionManager.Launch(msg.id, msgLaunch.unitId);
                 break;
             }
             case EMsgNetClient.landing: {
-                MsgClientLanding msgGetItem = JsonConvert.DeserializeObject<MsgClientLanding>(msg.json);
-                if(d.IsSpace) d.spaceManager.Landing(msg.id, msgGetItem.unitId);
+                MsgClientLanding msgLanding = JsonConvert.DeserializeObject<MsgClientLanding>(msg.json);
+                if(d.IsSpace) d.spaceManager.Landing(msg.id, msgLanding.unitId);
                 break;
             }
             case EMsgNetClient.rocketSpeed: {
-                MsgClientRocketSpeed msgGetItem = JsonConvert.DeserializeObject<MsgClientRocketSpeed>(msg.json);
-                if(d.IsSpace) d.spaceManager.RocketSpeed(msg.id, msgGetItem.unitId, msgGetItem.speed);
+                MsgClientRocketSpeed msgRocketSpeed = JsonConvert.DeserializeObject<MsgClientRocketSpeed>(msg.json);
+                if(d.IsSpace) d.spaceManager.RocketSpeed(msg.id, msgRocketSpeed.unitId, msgRocketSpeed.speed);
                 break;
             }
             case EMsgNetClient.rocketRotate: {
-                MsgClientRocketRotate msgGetItem = JsonConvert.DeserializeObject<MsgClientRocketRotate>(msg.json);
-                if(d.IsSpace) d.spaceManager.RocketRotate(msg.id, msgGetItem.unitId, msgGetItem.rotate);
+                MsgClientRocketRotate msgRocketRotate = JsonConvert.DeserializeObject<MsgClientRocketRotate>(msg.json);
+                if(d.IsSpace) d.spaceManager.RocketRotate(msg.id, msgRocketRotate.unitId, msgRocketRotate.rotate);
                 break;
             }
             case EMsgNetClient.culinary: {
-                MsgClientCulinary msgGetItem = JsonConvert.DeserializeObject<MsgClientCulinary>(msg.json);
-                d.actionManager.Culinary(msg.id, msgGetItem.itemId, msgGetItem.count, msgGetItem.pos);
+                MsgClientCulinary msgCulinary = JsonConvert.DeserializeObject<MsgClientCulinary>(msg.json);
+                d.actionManager.Culinary(msg.id, msgCulinary.itemId, msgCulinary.count, msgCulinary.pos);
                 break;
             }
             case EMsgNetClient.getAbility: {
-                MsgClientGetAbility msgGetItem = JsonConvert.DeserializeObject<MsgClientGetAbility>(msg.json);
-                d.paramManager.GetAbility(msg.id, msgGetItem.abilityId);
+                MsgClientGetAbility msgGetAbility = JsonConvert.DeserializeObject<MsgClientGetAbility>(msg.json);
+                d.paramManager.GetAbility(msg.id, msgGetAbility.abilityId);
                 break;
             }
             case EMsgNetClient.researchTech: {
-                MsgClientResearchTech msgGetItem = JsonConvert.DeserializeObject<MsgClientResearchTech>(msg.json);
-                d.paramManager.ResearchTech(msg.id, msgGetItem.tech, msgGetItem.isBrain);
+                MsgClientResearchTech msgResearchTech = JsonConvert.DeserializeObject<MsgClientResearchTech>(msg.json);
+                d.paramManager.ResearchTech(msg.id, msgResearchTech.tech, msgResearchTech.isBrain);
                 break;
             }
             case EMsgNetClient.delLand: {
-                MsgClientDelLand msgGetItem = JsonConvert.DeserializeObject<MsgClientDelLand>(msg.json);
-                d.paramManager.DeleteLand(msg.id, msgGetItem.mapId, msgGetItem.pos);
+                MsgClientDelLand msgDelLand = JsonConvert.DeserializeObject<MsgClientDelLand>(msg.json);
+                d.paramManager.DeleteLand(msg.id, msgDelLand.mapId, msgDelLand.pos);
                 break;
             }
             case EMsgNetClient.landAddDay: {
-                MsgClientLandAddDay msgGetItem = JsonConvert.DeserializeObject<MsgClientLandAddDay>(msg.json);
-                d.paramManager.LandAddDay(msg.id, msgGetItem.mapId, msgGetItem.pos, msgGetItem.days);
+                MsgClientLandAddDay msgLandAddDay = JsonConvert.DeserializeObject<MsgClientLandAddDay>(msg.json);
+                d.paramManager.LandAddDay(msg.id, msgLandAddDay.mapId, msgLandAddDay.pos, msgLandAddDay.days);
                 break;
             }
             case EMsgNetClient.requestMapName: {
-                MsgClientRequestPlanetName msgGetItem = JsonConvert.DeserializeObject<MsgClientRequestPlanetName>(msg.json);
-                RequestMapName(msg.id, msgGetItem.mapId);
+                MsgClientRequestPlanetName msgRequestPlanetName = JsonConvert.DeserializeObject<MsgClientRequestPlanetName>(msg.json);
+                RequestMapName(msg.id, msgRequestPlanetName.mapId);
                 break;
             }
             case EMsgNetClient.coinConvert: {
-                MsgClientCoinConvert msgGetItem = JsonConvert.DeserializeObject<MsgClientCoinConvert>(msg.json);
-                d.inventoryManager.CoinConvert(msg.id, msgGetItem.itemIndex);
+                MsgClientCoinConvert msgCoinConvert = JsonConvert.DeserializeObject<MsgClientCoinConvert>(msg.json);
+                d.inventoryManager.CoinConvert(msg.id, msgCoinConvert.itemIndex);
                 break;
             }
             case EMsgNetClient.shopSetItem: {
-                MsgClientShopSetItem msgGetItem = JsonConvert.DeserializeObject<MsgClientShopSetItem>(msg.json);
-                d.actionManager.ShopSetItem(msg.id, msgGetItem.pos, msgGetItem.itemIndex, msgGetItem.priceType, msgGetItem.priceCount);
+                MsgClientShopSetItem msgShopSetItem = JsonConvert.DeserializeObject<MsgClientShopSetItem>(msg.json);
+                d.actionManager.ShopSetItem(msg.id, msgShopSetItem.pos, msgShopSetItem.itemIndex, msgShopSetItem.priceType, msgShopSetItem.priceCount);
                 break;
             }
             case EMsgNetClient.shopRemoveItem: {
-                MsgClientShopRemoveItem msgGetItem = JsonConvert.DeserializeObject<MsgClientShopRemoveItem>(msg.json);
-                d.actionManager.ShopRemoveItem(msg.id, msgGetItem.pos, msgGetItem.itemIndex);
+                MsgClientShopRemoveItem msgShopRemoveItem = JsonConvert.DeserializeObject<MsgClientShopRemoveItem>(msg.json);
+                d.actionManager.ShopRemoveItem(msg.id, msgShopRemoveItem.pos, msgShopRemoveItem.itemIndex);
                 break;
             }
             case EMsgNetClient.shopBuyItem: {
-                MsgClientShopBuyItem msgGetItem = JsonConvert.DeserializeObject<MsgClientShopBuyItem>(msg.json);
-                d.actionManager.ShopBuyItem(msg.id, msgGetItem.pos, msgGetItem.itemIndex);
+                MsgClientShopBuyItem msgShopBuyItem = JsonConvert.DeserializeObject<MsgClientShopBuyItem>(msg.json);
+                d.actionManager.ShopBuyItem(msg.id, msgShopBuyItem.pos, msgShopBuyItem.itemIndex);
                 break;
             }
             case EMsgNetClient.requestShop: {
-                MsgClientRequestShop msgGetItem = JsonConvert.DeserializeObject<MsgClientRequestShop>(msg.json);
-                d.actionManager.RequestShop(msg.id, msgGetItem.pos);
+                MsgClientRequestShop msgRequestShop = JsonConvert.DeserializeObject<MsgClientRequestShop>(msg.json);
+                d.actionManager.RequestShop(msg.id, msgRequestShop.pos);
                 break;
             }
             case EMsgNetClient.itemUp: {
-                MsgClientItemUp msgGetItem = JsonConvert.DeserializeObject<MsgClientItemUp>(msg.json);
-                d.inventoryManager.ItemUp(msg.id, msgGetItem.pos, msgGetItem.inventoryType, msgGetItem.itemIndex);
+                MsgClientItemUp msgItemUp = JsonConvert.DeserializeObject<MsgClientItemUp>(msg.json);
+                d.inventoryManager.ItemUp(msg.id, msgItemUp.pos, msgItemUp.inventoryType, msgItemUp.itemIndex);
                 break;
             }
             case EMsgNetClient.userInfo: {
-                MsgClientUserInfo msgGetItem = JsonConvert.DeserializeObject<MsgClientUserInfo>(msg.json);
-                SetUserInfo(msg.id, msgGetItem.screenSize, msgGetItem.country, msgGetItem.videoCard);
+                MsgClientUserInfo msgUserInfo = JsonConvert.DeserializeObject<MsgClientUserInfo>(msg.json);
+                SetUserInfo(msg.id, msgUserInfo.screenSize, msgUserInfo.country, msgUserInfo.videoCard);
                 break;
             }
             case EMsgNetClient.itemDelete: {
-                MsgClientItemDelete msgGetItem = JsonConvert.DeserializeObject<MsgClientItemDelete>(msg.json);
-                d.inventoryManager.ItemDelete(msg.id, msgGetItem.pos, msgGetItem.inventoryType, msgGetItem.itemIndex);
+                MsgClientItemDelete msgItemDelete = JsonConvert.DeserializeObject<MsgClientItemDelete>(msg.json);
+                d.inventoryManager.ItemDelete(msg.id, msgItemDelete.pos, msgItemDelete.inventoryType, msgItemDelete.itemIndex);
                 break;
             }
             case EMsgNetClient.spaceAction: {
-                MsgClientSpaceAction msgGetItem = JsonConvert.DeserializeObject<MsgClientSpaceAction>(msg.json);
-                if(IsSpace()) d.spaceManager.SpaceAction(msg.id, msgGetItem.targetId, msgGetItem.action);
+                MsgClientSpaceAction msgSpaceAction = JsonConvert.DeserializeObject<MsgClientSpaceAction>(msg.json);
+                if(IsSpace()) d.spaceManager.SpaceAction(msg.id, msgSpaceAction.targetId, msgSpaceAction.action);
                 break;
             }
             case EMsgNetClient.itemDrop: {
-                MsgClientItemDrop msgGetItem = JsonConvert.DeserializeObject<MsgClientItemDrop>(msg.json);
-                if(IsSpace()) d.spaceManager.ItemsDrop(msg.id, msgGetItem.itemIndex);
+                MsgClientItemDrop msgItemDrop = JsonConvert.DeserializeObject<MsgClientItemDrop>(msg.json);
+                if(IsSpace()) d.spaceManager.ItemsDrop(msg.id, msgItemDrop.itemIndex);
                 break;
             }
             case EMsgNetClient.mixture: {
-                MsgClientMixture msgGetItem = JsonConvert.DeserializeObject<MsgClientMixture>(msg.json);
-                d.actionManager.Mixture(msg.id, msgGetItem.itemId, msgGetItem.count, msgGetItem.pos);
+                MsgClientMixture msgMixture = JsonConvert.DeserializeObject<MsgClientMixture>(msg.json);
+                d.actionManager.Mixture(msg.id, msgMixture.itemId, msgMixture.count, msgMixture.pos);
                 break;
             }
             case EMsgNetClient.getUnitInfo: {
-                MsgClientGetUnitInfo msgGetItem = JsonConvert.DeserializeObject<MsgClientGetUnitInfo>(msg.json);
-                d.unitManager.GetUnitInfo(msg.id, msgGetItem.targetUnitId);
+                MsgClientGetUnitInfo msgGetUnitInfo = JsonConvert.DeserializeObject<MsgClientGetUnitInfo>(msg.json);
+                d.unitManager.GetUnitInfo(msg.id, msgGetUnitInfo.targetUnitId);
                 break;
             }
             case EMsgNetClient.repair: {
-                MsgClientRepair msgGetItem = JsonConvert.DeserializeObject<MsgClientRepair>(msg.json);
-                d.actionManager.Repair(msg.id, msgGetItem.pos);
+                MsgClientRepair msgRepair = JsonConvert.DeserializeObject<MsgClientRepair>(msg.json);
+                d.actionManager.Repair(msg.id, msgRepair.pos);
                 break;
             }
             case EMsgNetClient.friend: {
-                MsgClientFriend msgGetItem = JsonConvert.DeserializeObject<MsgClientFriend>(msg.json);
-                d.unitManager.Friend(msg.id, msgGetItem.friendId, msgGetItem.isAdd);
+                MsgClientFriend msgFriend = JsonConvert.DeserializeObject<MsgClientFriend>(msg.json);
+                d.unitManager.Friend(msg.id, msgFriend.friendId, msgFriend.isAdd);
                 break;
             }
             case EMsgNetClient.friendAccess: {
-                MsgClientFriendAccess msgGetItem = JsonConvert.DeserializeObject<MsgClientFriendAccess>(msg.json);
-                d.unitManager.FriendAccess(msg.id, msgGetItem.friendId, msgGetItem.accessType, msgGetItem.isOn);
+                MsgClientFriendAccess msgFriendAccess = JsonConvert.DeserializeObject<MsgClientFriendAccess>(msg.json);
+                d.unitManager.FriendAccess(msg.id, msgFriendAccess.friendId, msgFriendAccess.accessType, msgFriendAccess.isOn);
                 break;
             }
             case EMsgNetClient.loadTransport: {
-                MsgClientLoadTransport msgGetItem = JsonConvert.DeserializeObject<MsgClientLoadTransport>(msg.json);
-                d.inventoryManager.LoadTransport(msg.id, msgGetItem.pos);
+                MsgClientLoadTransport msgLoadTransport = JsonConvert.DeserializeObject<MsgClientLoadTransport>(msg.json);
+                d.inventoryManager.LoadTransport(msg.id, msgLoadTransport.pos);
                 break;
             }
             case EMsgNetClient.unloadTransport: {
-                MsgClientUnloadTransport msgGetItem = JsonConvert.DeserializeObject<MsgClientUnloadTransport>(msg.json);
-                d.inventoryManager.UnloadTransport(msg.id, msgGetItem.indexes);
+                MsgClientUnloadTransport msgUnloadTransport = JsonConvert.DeserializeObject<MsgClientUnloadTransport>(msg.json);
+                d.inventoryManager.UnloadTransport(msg.id, msgUnloadTransport.indexes);
                 break;
             }
             case EMsgNetClient.stationMove: {
-                MsgClientStationMove msgGetItem = JsonConvert.DeserializeObject<MsgClientStationMove>(msg.json);
-                if(!IsSpace()) d.actionManager.StationMove(msg.id, msgGetItem.pos);
+                MsgClientStationMove msgStationMove = JsonConvert.DeserializeObject<MsgClientStationMove>(msg.json);
+                if(!IsSpace()) d.actionManager.StationMove(msg.id, msgStationMove.pos);
                 break;
             }
             case EMsgNetClient.stationWarp: {
-                MsgClientStationWarp msgGetItem = JsonConvert.DeserializeObject<MsgClientStationWarp>(msg.json);
-                if(!IsSpace()) d.actionManager.StationWarp(msg.id, msgGetItem.pos);
+                MsgClientStationWarp msgStationWarp = JsonConvert.DeserializeObject<MsgClientStationWarp>(msg.json);
+                if(!IsSpace()) d.actionManager.StationWarp(msg.id, msgStationWarp.pos);
                 break;
             }
             case EMsgNetClient.stationRename: {
-                MsgClientStationRename msgGetItem = JsonConvert.DeserializeObject<MsgClientStationRename>(msg.json);
-                d.actionManager.StationRename(msg.id, msgGetItem.name);
+                MsgClientStationRename msgStationRename = JsonConvert.DeserializeObject<MsgClientStationRename>(msg.json);
+                d.actionManager.StationRename(msg.id, msgStationRename.name);
                 break;
             }
             case EMsgNetClient.requestStarName: {
-                MsgClientRequestStarName msgGetItem = JsonConvert.DeserializeObject<MsgClientRequestStarName>(msg.json);
-                RequestStarName(msg.id, msgGetItem.starId);
+                MsgClientRequestStarName msgRequestStarName = JsonConvert.DeserializeObject<MsgClientRequestStarName>(msg.json);
+                RequestStarName(msg.id, msgRequestStarName.starId);
                 break;
             }
             case EMsgNetClient.drawingTable: {
-                MsgClientDrawingTable msgGetItem = JsonConvert.DeserializeObject<MsgClientDrawingTable>(msg.json);
-                d.actionManager.DrawingTable(msg.id, msgGetItem.pos, msgGetItem.isAction, msgGetItem.isGet);
+                MsgClientDrawingTable msgDrawingTable = JsonConvert.DeserializeObject<MsgClientDrawingTable>(msg.json);
+                d.actionManager.DrawingTable(msg.id, msgDrawingTable.pos, msgDrawingTable.isAction, msgDrawingTable.isGet);
                 break;
             }
             case EMsgNetClient.buyClan: {
-                MsgClientBuyClan msgGetItem = JsonConvert.DeserializeObject<MsgClientBuyClan>(msg.json);
-                d.unitManager.BuyClan(msg.id, msgGetItem.name);
+                MsgClientBuyClan msgBuyClan = JsonConvert.DeserializeObject<MsgClientBuyClan>(msg.json);
+                d.unitManager.BuyClan(msg.id, msgBuyClan.name);
                 break;
             }
             case EMsgNetClient.clanInvite: {
-                MsgClientClanInvite msgGetItem = JsonConvert.DeserializeObject<MsgClientClanInvite>(msg.json);
-                d.unitManager.ClanInvite(msg.id, msgGetItem.inviteId);
+                MsgClientClanInvite msgClanInvite = JsonConvert.DeserializeObject<MsgClientClanInvite>(msg.json);
+                d.unitManager.ClanInvite(msg.id, msgClanInvite.inviteId);
                 break;
             }
             case EMsgNetClient.clanInviteConfirm: {
-                MsgClientClanInviteConfirm msgGetItem = JsonConvert.DeserializeObject<MsgClientClanInviteConfirm>(msg.json);
-                d.unitManager.ClanInviteConfirm(msg.id, msgGetItem.clanId);
+                MsgClientClanInviteConfirm msgClanInviteConfirm = JsonConvert.DeserializeObject<MsgClientClanInviteConfirm>(msg.json);
+                d.unitManager.ClanInviteConfirm(msg.id, msgClanInviteConfirm.clanId);
                 break;
             }
             case EMsgNetClient.clanDeleteUser: {
-                MsgClientClanDeleteUser msgGetItem = JsonConvert.DeserializeObject<MsgClientClanDeleteUser>(msg.json);
-                d.unitManager.ClanDeleteUser(msg.id, msgGetItem.deleteUserId);
+                MsgClientClanDeleteUser msgClanDeleteUser = JsonConvert.DeserializeObject<MsgClientClanDeleteUser>(msg.json);
+                d.unitManager.ClanDeleteUser(msg.id, msgClanDeleteUser.deleteUserId);
                 break;
             }
             case EMsgNetClient.clanSetRole: {
-                MsgClientClanSetRole msgGetItem = JsonConvert.DeserializeObject<MsgClientClanSetRole>(msg.json);
-                d.unitManager.ClanSetRole(msg.id, msgGetItem.userRoleId, msgGetItem.role);
+                MsgClientClanSetRole msgClanSetRole = JsonConvert.DeserializeObject<MsgClientClanSetRole>(msg.json);
+                d.unitManager.ClanSetRole(msg.id, msgClanSetRole.userRoleId, msgClanSetRole.role);
                 break;
             }
             case EMsgNetClient.requestClanName: {
-                MsgClientRequestClanName msgGetItem = JsonConvert.DeserializeObject<MsgClientRequestClanName>(msg.json);
-                RequestClanName(msg.id, msgGetItem.clanId);
+                MsgClientRequestClanName msgRequestClanName = JsonConvert.DeserializeObject<MsgClientRequestClanName>(msg.json);
+                RequestClanName(msg.id, msgRequestClanName.clanId);
                 break;
             }
             case EMsgNetClient.clanSetSlot: {
-                MsgClientClanSetSlot msgGetItem = JsonConvert.DeserializeObject<MsgClientClanSetSlot>(msg.json);
-                d.unitManager.ClanSetSlot(msg.id, msgGetItem.userSlotId, msgGetItem.pos);
+                MsgClientClanSetSlot msgClanSetSlot = JsonConvert.DeserializeObject<MsgClientClanSetSlot>(msg.json);
+                d.unitManager.ClanSetSlot(msg.id, msgClanSetSlot.userSlotId, msgClanSetSlot.pos);
                 break;
             }
             case EMsgNetClient.renameClan: {
-                MsgClientRenameClan msgGetItem = JsonConvert.DeserializeObject<MsgClientRenameClan>(msg.json);
-                d.unitManager.RenameClan(msg.id, msgGetItem.name);
+                MsgClientRenameClan msgRenameClan = JsonConvert.DeserializeObject<MsgClientRenameClan>(msg.json);
+                d.unitManager.RenameClan(msg.id, msgRenameClan.name);
                 break;
             }
             case EMsgNetClient.researchTechClan: {
-                MsgClientResearchTechClan msgGetItem = JsonConvert.DeserializeObject<MsgClientResearchTechClan>(msg.json);
-                d.paramManager.ResearchTechClan(msg.id, msgGetItem.tech);
+                MsgClientResearchTechClan msgResearchTechClan = JsonConvert.DeserializeObject<MsgClientResearchTechClan>(msg.json);
+                d.paramManager.ResearchTechClan(msg.id, msgResearchTechClan.tech);
                 break;
             }
             case EMsgNetClient.terminalBuyItem: {
-                MsgClientTerminalBuyItem msgGetItem = JsonConvert.DeserializeObject<MsgClientTerminalBuyItem>(msg.json);
-                if(d.actionManager != null) d.actionManager.TerminalBuyItem(msg.id, msgGetItem.userTerminalId, msgGetItem.itemId);
+                MsgClientTerminalBuyItem msgTerminalBuyItem = JsonConvert.DeserializeObject<MsgClientTerminalBuyItem>(msg.json);
+                if(d.actionManager != null) d.actionManager.TerminalBuyItem(msg.id, msgTerminalBuyItem.userTerminalId, msgTerminalBuyItem.itemId);
                 break;
             }
             case EMsgNetClient.terminalSetItem: {
-                MsgClientTerminalSetItem msgGetItem = JsonConvert.DeserializeObject<MsgClientTerminalSetItem>(msg.json);
-                if(d.actionManager != null) d.actionManager.TerminalSetItem(msg.id, msgGetItem.itemIndex, msgGetItem.costs);
+                MsgClientTerminalSetItem msgTerminalSetItem = JsonConvert.DeserializeObject<MsgClientTerminalSetItem>(msg.json);
+                if(d.actionManager != null) d.actionManager.TerminalSetItem(msg.id, msgTerminalSetItem.itemIndex, msgTerminalSetItem.costs);
                 break;
             }
             case EMsgNetClient.terminalRemoveItem: {
-                MsgClientTerminalRemoveItem msgGetItem = JsonConvert.DeserializeObject<MsgClientTerminalRemoveItem>(msg.json);
-                if(d.actionManager != null) d.actionManager.TerminalRemoveItem(msg.id, msgGetItem.itemIndex);
+                MsgClientTerminalRemoveItem msgTerminalRemoveItem = JsonConvert.DeserializeObject<MsgClientTerminalRemoveItem>(msg.json);
+                if(d.actionManager != null) d.actionManager.TerminalRemoveItem(msg.id, msgTerminalRemoveItem.itemIndex);
                 break;
             }
             case EMsgNetClient.setUserZone: {
-                MsgClientSetUserZone msg1 = JsonConvert.DeserializeObject<MsgClientSetUserZone>(msg.json);
-                d.mapManager.SetUserZone(msg.id, new WRect(msg1.rect));
+                MsgClientSetUserZone msgSetUserZone = JsonConvert.DeserializeObject<MsgClientSetUserZone>(msg.json);
+                d.mapManager.SetUserZone(msg.id, new WRect(msgSetUserZone.rect));
                 break;
             }
             case EMsgNetClient.removeUserZone: {
-                MsgClientRemoveUserZone msg1 = JsonConvert.DeserializeObject<MsgClientRemoveUserZone>(msg.json);
-                d.mapManager.RemoveUserZone(msg.id, msg1.zoneId);
+                MsgClientRemoveUserZone msgRemoveUserZone = JsonConvert.DeserializeObject<MsgClientRemoveUserZone>(msg.json);
+                d.mapManager.RemoveUserZone(msg.id, msgRemoveUserZone.zoneId);
                 break;
             }
             case EMsgNetClient.robotItemTake: {
-                MsgClientRobotItemTake msg1 = JsonConvert.DeserializeObject<MsgClientRobotItemTake>(msg.json);
-                d.inventoryManager.RobotItemTake(msg.id, msg1.robotId, msg1.equipIndex);
+                MsgClientRobotItemTake msgRobotItemTake = JsonConvert.DeserializeObject<MsgClientRobotItemTake>(msg.json);
+                d.inventoryManager.RobotItemTake(msg.id, msgRobotItemTake.robotId, msgRobotItemTake.equipIndex);
                 break;
             }
             case EMsgNetClient.robotItemDrop: {
-                MsgClientRobotItemDrop msg1 = JsonConvert.DeserializeObject<MsgClientRobotItemDrop>(msg.json);
-                d.inventoryManager.RobotItemDrop(msg.id, msg1.robotId, msg1.itemIndex);
+                MsgClientRobotItemDrop msgRobotItemDrop = JsonConvert.DeserializeObject<MsgClientRobotItemDrop>(msg.json);
+                d.inventoryManager.RobotItemDrop(msg.id, msgRobotItemDrop.robotId, msgRobotItemDrop.itemIndex);
                 break;
             }
             case EMsgNetClient.robotProgram: {
-                MsgClientRobotProgram msg1 = JsonConvert.DeserializeObject<MsgClientRobotProgram>(msg.json);
-                d.inventoryManager.RobotProgram(msg.id, msg1.robotId, msg1.program);
+                MsgClientRobotProgram msgRobotProgram = JsonConvert.DeserializeObject<MsgClientRobotProgram>(msg.json);
+                d.inventoryManager.RobotProgram(msg.id, msgRobotProgram.robotId, msgRobotProgram.program);
                 break;
             }
             case EMsgNetClient.robotActivate: {
-                MsgClientRobotActivate msg1 = JsonConvert.DeserializeObject<MsgClientRobotActivate>(msg.json);
-                d.inventoryManager.RobotActivate(msg.id, msg1.robotId, msg1.isActivate);
+                MsgClientRobotActivate msgRobotActivate = JsonConvert.DeserializeObject<MsgClientRobotActivate>(msg.json);
+                d.inventoryManager.RobotActivate(msg.id, msgRobotActivate.robotId, msgRobotActivate.isActivate);
                 break;
             }
             case EMsgNetClient.requestRobotInventory: {
-                MsgClientRequestRobotInventory msg1 = JsonConvert.DeserializeObject<MsgClientRequestRobotInventory>(msg.json);
-                RequestRobotInventory(msg.id, msg1.pos);
+                MsgClientRequestRobotInventory msgRequestRobotInventory = JsonConvert.DeserializeObject<MsgClientRequestRobotInventory>(msg.json);
+                RequestRobotInventory(msg.id, msgRequestRobotInventory.pos);
                 break;
             }
             case EMsgNetClient.requestRobot: {
-                MsgClientRequestRobot msg1 = JsonConvert.DeserializeObject<MsgClientRequestRobot>(msg.json);
-                RequestRobot(msg.id, msg1.robotId);
+                MsgClientRequestRobot msgRequestRobot = JsonConvert.DeserializeObject<MsgClientRequestRobot>(msg.json);
+                RequestRobot(msg.id, msgRequestRobot.robotId);
                 break;
             }
             case EMsgNetClient.robotMoveTarget: {
-                MsgClientRobotMoveTarget msg1 = JsonConvert.DeserializeObject<MsgClientRobotMoveTarget>(msg.json);
-                d.inventoryManager.RobotMoveTarget(msg.id, msg1.robotId, msg1.pos);
+                MsgClientRobotMoveTarget msgRobotMoveTarget = JsonConvert.DeserializeObject<MsgClientRobotMoveTarget>(msg.json);
+                d.inventoryManager.RobotMoveTarget(msg.id, msgRobotMoveTarget.robotId, msgRobotMoveTarget.pos);
                 break;
             }
             case EMsgNetClient.loadUnit: {
-                MsgClientLoadUnit msg1 = JsonConvert.DeserializeObject<MsgClientLoadUnit>(msg.json);
-                d.inventoryManager.LoadUnit(msg.id, msg1.pos);
+                MsgClientLoadUnit msgLoadUnit = JsonConvert.DeserializeObject<MsgClientLoadUnit>(msg.json);
+                d.inventoryManager.LoadUnit(msg.id, msgLoadUnit.pos);
                 break;
             }
             case EMsgNetClient.unloadUnit: {
-                MsgClientUnloadUnit msg1 = JsonConvert.DeserializeObject<MsgClientUnloadUnit>(msg.json);
-                d.inventoryManager.UnloadUnits(msg.id, msg1.indexes);
+                MsgClientUnloadUnit msgUnloadUnit = JsonConvert.DeserializeObject<MsgClientUnloadUnit>(msg.json);
+                d.inventoryManager.UnloadUnits(msg.id, msgUnloadUnit.indexes);
                 break;
             }
             case EMsgNetClient.robotParking: {
-                MsgClientRobotParking msg1 = JsonConvert.DeserializeObject<MsgClientRobotParking>(msg.json);
-                d.inventoryManager.RobotParking(msg.id, msg1.robotId, msg1.pos);
+                MsgClientRobotParking msgRobotParking = JsonConvert.DeserializeObject<MsgClientRobotParking>(msg.json);
+                d.inventoryManager.RobotParking(msg.id, msgRobotParking.robotId, msgRobotParking.pos);
                 break;
             }
             case EMsgNetClient.robotAddTimer: {
-                MsgClientRobotAddTimer msg1 = JsonConvert.DeserializeObject<MsgClientRobotAddTimer>(msg.json);
-                d.inventoryManager.RobotAddTimer(msg.id, msg1.robotId, msg1.timer);
+                MsgClientRobotAddTimer msgRobotAddTimer = JsonConvert.DeserializeObject<MsgClientRobotAddTimer>(msg.json);
+                d.inventoryManager.RobotAddTimer(msg.id, msgRobotAddTimer.robotId, msgRobotAddTimer.timer);
                 break;
             }
             case EMsgNetClient.robotRemoveTimer: {
-                MsgClientRobotRemoveTimer msg1 = JsonConvert.DeserializeObject<MsgClientRobotRemoveTimer>(msg.json);
-                d.inventoryManager.RobotRemoveTimer(msg.id, msg1.robotId, msg1.index);
+                MsgClientRobotRemoveTimer msgRobotRemoveTimer = JsonConvert.DeserializeObject<MsgClientRobotRemoveTimer>(msg.json);
+                d.inventoryManager.RobotRemoveTimer(msg.id, msgRobotRemoveTimer.robotId, msgRobotRemoveTimer.index);
                 break;
             }
             case EMsgNetClient.recyclingItem: {
-                MsgClientRecyclingItem msg1 = JsonConvert.DeserializeObject<MsgClientRecyclingItem>(msg.json);
-                d.actionManager.RecyclingItem(msg.id, msg1.pos, msg1.itemIndex);
+                MsgClientRecyclingItem msgRecyclingItem = JsonConvert.DeserializeObject<MsgClientRecyclingItem>(msg.json);
+                d.actionManager.RecyclingItem(msg.id, msgRecyclingItem.pos, msgRecyclingItem.itemIndex);
                 break;
             }
             case EMsgNetClient.unitDomestication: {
-                MsgClientUnitDomestication msg1 = JsonConvert.DeserializeObject<MsgClientUnitDomestication>(msg.json);
-                d.actionManager.Domestication(msg.id, msg1.targetUnitId);
+                MsgClientUnitDomestication msgUnitDomestication = JsonConvert.DeserializeObject<MsgClientUnitDomestication>(msg.json);
+                d.actionManager.Domestication(msg.id, msgUnitDomestication.targetUnitId);
                 break;
             }
             case EMsgNetClient.botMoveTarget: {
-                MsgClientBotMoveTarget msg1 = JsonConvert.DeserializeObject<MsgClientBotMoveTarget>(msg.json);
-                d.inventoryManager.BotMoveTarget(msg.id, msg1.unitId, msg1.pos);
+                MsgClientBotMoveTarget msgBotMoveTarget = JsonConvert.DeserializeObject<MsgClientBotMoveTarget>(msg.json);
+                d.inventoryManager.BotMoveTarget(msg.id, msgBotMoveTarget.unitId, msgBotMoveTarget.pos);
                 break;
             }
             case EMsgNetClient.clanFlag: {
-                MsgClientClanFlag msg1 = (MsgClientClanFlag)msg;
-                d.unitManager.SetClanFlag(msg.id, msg1.flag);
+                MsgClientClanFlag msgClanFlag = (MsgClientClanFlag)msg;
+                d.unitManager.SetClanFlag(msg.id, msgClanFlag.flag);
                 break;
             }
             case EMsgNetClient.requestClanFlag: {
-                MsgClientRequestClanFlag msg1 = JsonConvert.DeserializeObject<MsgClientRequestClanFlag>(msg.json);
-                RequestClanFlag(msg.id, msg1.clanId);
+                MsgClientRequestClanFlag msgRequestClanFlag = JsonConvert.DeserializeObject<MsgClientRequestClanFlag>(msg.json);
+                RequestClanFlag(msg.id, msgRequestClanFlag.clanId);
                 break;
             }
             case EMsgNetClient.craftQuantum: {
-                MsgClientCraftQuantum msg1 = JsonConvert.DeserializeObject<MsgClientCraftQuantum>(msg.json);
-                d.actionManager.CraftQuantum(msg.id, msg1.pos, msg1.itemType, msg1.itemCount);
+                MsgClientCraftQuantum msgCraftQuantum = JsonConvert.DeserializeObject<MsgClientCraftQuantum>(msg.json);
+                d.actionManager.CraftQuantum(msg.id, msgCraftQuantum.pos, msgCraftQuantum.itemType, msgCraftQuantum.itemCount);
                 break;
             }
             default:
@@ -666,43 +666,43 @@ namespace ZServer.Game {
         public void ApplyMsgGame(MsgGame msg) {
             switch(msg.T) {
             case EMsgGame.userStatusConnect: {
-                MsgGameUserStatusConnect msg1 = (MsgGameUserStatusConnect)msg;
-                UserStatusConnect(msg.Id, msg1.statusConnect, msg1.netUser);
+                MsgGameUserStatusConnect msgUserStatusConnect = (MsgGameUserStatusConnect)msg;
+                UserStatusConnect(msg.Id, msgUserStatusConnect.statusConnect, msgUserStatusConnect.netUser);
                 break;
             }
             case EMsgGame.loadUser: {
-                MsgGameLoadUser msg1 = (MsgGameLoadUser)msg;
-                LoadUser(msg1.user, msg1.unit);
+                MsgGameLoadUser msgLoadUser = (MsgGameLoadUser)msg;
+                LoadUser(msgLoadUser.user, msgLoadUser.unit);
                 break;
             }
             case EMsgGame.transitionUser: {
-                MsgGameTransitionUser msg1 = (MsgGameTransitionUser)msg;
-                TransitionUser(msg1.user, msg1.unit, msg1.mapPos, msg1.pos, msg1.sourceMapId, msg1.isTeleport);
+                MsgGameTransitionUser msgTransitionUser = (MsgGameTransitionUser)msg;
+                TransitionUser(msgTransitionUser.user, msgTransitionUser.unit, msgTransitionUser.mapPos, msgTransitionUser.pos, msgTransitionUser.sourceMapId, msgTransitionUser.isTeleport);
                 break;
             }
             case EMsgGame.loadUnit: {
                 if(d.map == null) return;
-                MsgGameLoadUnit msg1 = (MsgGameLoadUnit)msg;
-                d.map.SetUnitPos(msg1.unit.pos);
-                d.AddUnit(msg1.unit);
-                if(msg1.unit.userId != 0) {
-                    User user = d.GetUser(msg1.unit.userId);
-                    if(user != null) user.unitLevel = msg1.unit.GetParam(UnitParamTypeLong.exp).val;
+                MsgGameLoadUnit msgLoadUnit = (MsgGameLoadUnit)msg;
+                d.map.SetUnitPos(msgLoadUnit.unit.pos);
+                d.AddUnit(msgLoadUnit.unit);
+                if(msgLoadUnit.unit.userId != 0) {
+                    User user = d.GetUser(msgLoadUnit.unit.userId);
+                    if(user != null) user.unitLevel = msgLoadUnit.unit.GetParam(UnitParamTypeLong.exp).val;
                 }
-                if(!IsSpace()) d.netUtil.SendAllVisibleUnit(msg1.unit, true);
+                if(!IsSpace()) d.netUtil.SendAllVisibleUnit(msgLoadUnit.unit, true);
             }
             break;
             case EMsgGame.requestUserName: {
-                MsgGameRequestUserName msg1 = (MsgGameRequestUserName)msg;
-                d.SendMsg(msg1.Id, new MsgServerUserName(msg1.Id, msg1.user, msg1.name));
+                MsgGameRequestUserName msgRequestUserName = (MsgGameRequestUserName)msg;
+                d.SendMsg(msgRequestUserName.Id, new MsgServerUserName(msgRequestUserName.Id, msgRequestUserName.user, msgRequestUserName.name));
                 break;
             }
             case EMsgGame.loadUnits: {
-                MsgGameLoadUnits msg1 = (MsgGameLoadUnits)msg;
-                for(int i = 0; i < msg1.units.Count; i++) {
-                    d.map.SetUnitPos(msg1.units[i].pos);
-                    d.AddUnit(msg1.units[i]);
-                    if(!IsSpace()) d.netUtil.SendAllVisibleUnit(msg1.units[i], true);
+                MsgGameLoadUnits msgLoadUnits = (MsgGameLoadUnits)msg;
+                for(int i = 0; i < msgLoadUnits.units.Count; i++) {
+                    d.map.SetUnitPos(msgLoadUnits.units[i].pos);
+                    d.AddUnit(msgLoadUnits.units[i]);
+                    if(!IsSpace()) d.netUtil.SendAllVisibleUnit(msgLoadUnits.units[i], true);
                 }
                 d.botManager.LoadBotsDone();
                 break;
