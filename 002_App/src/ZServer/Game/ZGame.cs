@@ -859,8 +859,7 @@ namespace ZServer.Game {
             user.SetConnection(statusConnect);
             if(statusConnect) {
                 user.rect = new WRect(0, 0, 0, 0);
-                WRect rect = d.GetUserRect(user);
-                d.netUtil.UpdateUserMap(user, rect);
+                d.netUtil.UpdateUserMap(user, d.GetUserRect(user));
                 user.SendMsg(new MsgServerTime(userId, Data.serverTime));
             }
         }
@@ -879,9 +878,8 @@ namespace ZServer.Game {
                     if(unit.box != null) {
                         waterTest = GameData.blockInfo[unit.box.type].isWaterMove;
                     }
-                    Vector2w posNew = d.GetAroundPos(unit.pos,
+                    unit.pos = d.GetAroundPos(unit.pos,
                         unit.IsMoveLand(), waterTest, unit.userId, unit.box != null);
-                    unit.pos = posNew;
                 }
             }
             d.map.SetUnitPos(unit.pos);
@@ -983,12 +981,9 @@ namespace ZServer.Game {
             Dictionary<string, int> counters = new Dictionary<string, int>();
             counters.Add("All units", d.unitList.Count);
             counters.Add("All species", ZSpeciesManager.GetSpeciesCount());
-            int CountMountain = d.map.CalcMountains();
-            counters.Add("Area mountains", CountMountain);
-            float mountPercent = d.map.GetPercentMountain();
-            counters.Add("mountains ", (int)(mountPercent * 100f));
-            float plantPercent = d.map.GetPercentPlant();
-            counters.Add("plant ", (int)(plantPercent * 100f));
+            counters.Add("Area mountains", d.map.CalcMountains());
+            counters.Add("mountains ", (int)(d.map.GetPercentMountain() * 100f));
+            counters.Add("plant ", (int)(d.map.GetPercentPlant() * 100f));
             d.statistics.SaveAndResetInfo(Data.serverTime, counters);
         }
 
@@ -1157,8 +1152,7 @@ namespace ZServer.Game {
             for(int i = 0; i < 5; i++) {
                 user.missions.Add(MissionManager.GetRandomMission(d.rnd));
             }
-            int month = (int)(Data.serverTime / GameConst.month);
-            user.missionMonth = month;
+            user.missionMonth = (int)(Data.serverTime / GameConst.month);
             d.SendMsg(user.id, new MsgServerMission(user.id, user.missions[0]));
         }
     }
