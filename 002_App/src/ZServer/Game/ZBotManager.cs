@@ -619,8 +619,8 @@ namespace ZServer.Game
             moveRect.Clip(new WRect(0, 0, d.map.Size.x, d.map.Size.y));
 
             Vector2w newTarget = new Vector2w(
-                moveRect.x + d.Range(0, (int)moveRect.w),
-                moveRect.y + d.Range(0, (int)moveRect.h));
+                moveRect.x + d.Range(0, moveRect.w),
+                moveRect.y + d.Range(0, moveRect.h));
 
             return d.moveManager.UnitMove(newTarget, unit, rect, false, false, false);
         }
@@ -644,7 +644,7 @@ namespace ZServer.Game
             if (move.y != 0) move.y = (short)(move.y / Math.Abs(move.y));
 
             Vector2w topLeft = new Vector2w(move.x * 15, move.y * 15) + p1;
-            WRect result = new WRect((int)Math.Min(topLeft.x, p1.x), (int)Math.Min(topLeft.y, p1.y), 15, 15);
+            WRect result = new WRect(Math.Min(topLeft.x, p1.x), Math.Min(topLeft.y, p1.y), 15, 15);
 
             return result;
         }
@@ -683,7 +683,7 @@ namespace ZServer.Game
         public WRect GetRectCenterPosFast(Vector2w pos)
         {
             int rangeMove = 20;
-            return new WRect((int)pos.x - rangeMove / 2, (int)pos.y - rangeMove / 2, rangeMove, rangeMove);
+            return new WRect(pos.x - rangeMove / 2, pos.y - rangeMove / 2, rangeMove, rangeMove);
         }
         private bool BotFindEat(Unit unit)
         {
