@@ -286,8 +286,7 @@ namespace ZServer.Game
                 Species childSpecies = ZSpeciesManager.GetSpecies(unit.childInfo[i].speciesId);
 
                 //BirthChild on position
-                int childGender = unit.childInfo[i].gender;
-                if (BirthChild(unit, childSpecies, childGender))
+                if (BirthChild(unit, childSpecies, unit.childInfo[i].gender))
                 {
                     break;
                 }
@@ -644,9 +643,7 @@ namespace ZServer.Game
             if (move.y != 0) move.y = (short)(move.y / Math.Abs(move.y));
 
             Vector2w topLeft = new Vector2w(move.x * 15, move.y * 15) + p1;
-            WRect result = new WRect(Math.Min(topLeft.x, p1.x), Math.Min(topLeft.y, p1.y), 15, 15);
-
-            return result;
+            return new WRect(Math.Min(topLeft.x, p1.x), Math.Min(topLeft.y, p1.y), 15, 15);
         }
 
         private WRect GetMoveRect2(Vector2w p1, Vector2w p2)
@@ -1014,8 +1011,7 @@ namespace ZServer.Game
             {
                 if (d.units.ContainsKey(flock.units[i]))
                 {
-                    Vector2w pos = d.units[flock.units[i]].pos;
-                    summ += pos;
+                    summ += d.units[flock.units[i]].pos;
                     count++;
                 }
             }
