@@ -397,12 +397,12 @@ namespace ZServer.Game
             }
             Species newSpecies = ZSpeciesManager.GetSpecies(newSpeciesId);
 
-            int genderCount = d.Range(newSpecies.countChilds.value1, newSpecies.countChilds.value2 + 1);
+            int childCount = d.Range(newSpecies.countChilds.value1, newSpecies.countChilds.value2 + 1);
 
             unitFemale.childInfo = new List<ChildInfo>();
             unitFemale.timeCreateChilds = serverTime + newSpecies.timeGestation;
 
-            for (int i = 0; i < genderCount; i++)
+            for (int i = 0; i < childCount; i++)
             {
                 ChildInfo cInfo = new ChildInfo()
                 {
@@ -465,15 +465,15 @@ namespace ZServer.Game
         private void BotCompleteEat(Unit unit)
         {
             if (unit.botSettings.actionPos.GetR(unit.pos) > 1) return;
-            float val = EatCell(unit, unit.botSettings.actionPos, unit.IsHerbivores(), unit.IsCarnivores(), unit.species.nutrition);
+            float satiety = EatCell(unit, unit.botSettings.actionPos, unit.IsHerbivores(), unit.IsCarnivores(), unit.species.nutrition);
 
-            if (val > 0)
+            if (satiety > 0)
             {
                 UnitParam param = unit.GetParam(UnitParamType.satiety);
-                param.val += val;
+                param.val += satiety;
                 if (param.val > param.valMax) param.val = param.valMax;
 
-                d.statistics.AddInfo("Bot eat", val);
+                d.statistics.AddInfo("Bot eat", satiety);
             }
             unit.botSettings.botTarget = BotTarget.not;
         }
@@ -491,11 +491,11 @@ namespace ZServer.Game
                     if (GameData.itemInfo[cell.groundInventory.items[i].type].BotEat() > 0 &&
                         IsSuitableFood(unit, cell.groundInventory.items[i].type, GameData.itemInfo[cell.groundInventory.items[i].type].nutrition, isHerbivores, isCarnivores))
                     {
-                        float val = GameData.itemInfo[cell.groundInventory.items[i].type].BotEat();
-                        val *= GetEatFactor(unit);
+                        float satiety = GameData.itemInfo[cell.groundInventory.items[i].type].BotEat();
+                        satiety *= GetEatFactor(unit);
                         cell.groundInventory.DeleteItem(cell.groundInventory.items[i].type, 1);
                         d.netUtil.SendAllUpdateCell(pos, cell);
-                        return val;
+                        return satiety;
                     }
                 }
             }
@@ -508,8 +508,8 @@ namespace ZServer.Game
                         GameData.itemInfo[cell.Grass.res[i].type].BotEat() > 0 &&
                         IsSuitableFood(unit, cell.Grass.res[i].type, GameData.itemInfo[cell.Grass.res[i].type].nutrition, isHerbivores, isCarnivores))
                     {
-                        float val = GameData.itemInfo[cell.Grass.res[i].type].BotEat();
-                        val *= GetEatFactor(unit);
+                        float satiety = GameData.itemInfo[cell.Grass.res[i].type].BotEat();
+                        satiety *= GetEatFactor(unit);
                         cell.Grass.DeleteRes(i, 1);
 
                         if (cell.Grass.IsEmpty())
@@ -521,7 +521,7 @@ namespace ZServer.Game
                         {
                             d.netUtil.SendAllUpdateBlock(pos, 0, cell.Grass);
                         }
-                        return val;
+                        return satiety;
                     }
                 }
             }
@@ -535,8 +535,8 @@ namespace ZServer.Game
                         GameData.itemInfo[cell.Block.res[i].type].BotEat() > 0 &&
                         IsSuitableFood(unit, cell.Block.res[i].type, GameData.itemInfo[cell.Block.res[i].type].nutrition, isHerbivores, isCarnivores))
                     {
-                        float val = GameData.itemInfo[cell.Block.res[i].type].BotEat();
-                        val *= GetEatFactor(unit);
+                        float satiety = GameData.itemInfo[cell.Block.res[i].type].BotEat();
+                        satiety *= GetEatFactor(unit);
                         cell.Block.DeleteRes(i, 1);
 
                         if (cell.Block.IsEmpty())
@@ -549,7 +549,7 @@ namespace ZServer.Game
                             d.netUtil.SendAllUpdateBlock(pos, 1, cell.Block);
                         }
 
-                        return val;
+                        return satiety;
                     }
                 }
 
@@ -561,11 +561,11 @@ namespace ZServer.Game
                         if (GameData.itemInfo[cell.containerInventory.items[i].type].BotEat() > 0 &&
                             IsSuitableFood(unit, cell.containerInventory.items[i].type, GameData.itemInfo[cell.containerInventory.items[i].type].nutrition, isHerbivores, isCarnivores))
                         {
-                            float val = GameData.itemInfo[cell.containerInventory.items[i].type].BotEat();
-                            val *= GetEatFactor(unit);
+                            float satiety = GameData.itemInfo[cell.containerInventory.items[i].type].BotEat();
+                            satiety *= GetEatFactor(unit);
                             cell.containerInventory.DeleteItem(cell.containerInventory.items[i].type, 1);
                             d.netUtil.SendAllUpdateCell(pos, cell);
-                            return val;
+                            return satiety;
                         }
                     }
                 }
@@ -843,16 +843,16 @@ namespace ZServer.Game
         }
         private bool IsMaxCountBots()
         {
-            float lp = d.map.GetLandscapingPercent();
-            int ip = 64;
+            float landscapingPercent = d.map.GetLandscapingPercent();
+            int squarePerBot = 64;
 
-            if (lp > 4) ip = 48;
-            else if (lp > 2) ip = 64;
-            else if (lp > 1) ip = 96;
-            else if (lp > 0.5) ip = 128;
-            else ip = 256;
+            if (landscapingPercent > 4) squarePerBot = 48;
+            else if (landscapingPercent > 2) squarePerBot = 64;
+            else if (landscapingPercent > 1) squarePerBot = 96;
+            else if (landscapingPercent > 0.5) squarePerBot = 128;
+            else squarePerBot = 256;
 
-            return d.unitList.Count > (d.map.Size.x * d.map.Size.y / ip);
+            return d.unitList.Count > (d.map.Size.x * d.map.Size.y / squarePerBot);
         }
         private bool IsMaxCountBotsCritical()
         {
