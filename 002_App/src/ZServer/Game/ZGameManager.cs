@@ -403,63 +403,63 @@ namespace ZServer.Game
             switch (msg.type)
             {
                 case EMsgNetClient.loginCode:
-                    MsgClientLoginCode msg0 = JsonConvert.DeserializeObject<MsgClientLoginCode>(((MsgNet)msg).json);
-                    LoginCode(((MsgNet)msg).id, msg0.name, msg0.code, ((MsgNet)msg).address, msg.netUser);
+                    MsgClientLoginCode msg0 = JsonConvert.DeserializeObject<MsgClientLoginCode>(msg.json);
+                    LoginCode(msg.id, msg0.name, msg0.code, msg.address, msg.netUser);
                     break;
                 case EMsgNetClient.pass:
-                    MsgClientPass msgp = JsonConvert.DeserializeObject<MsgClientPass>(((MsgNet)msg).json);
-                    LoginPass(((MsgNet)msg).id, msgp.pass, ((MsgNet)msg).address, msg.netUser);
+                    MsgClientPass msgp = JsonConvert.DeserializeObject<MsgClientPass>(msg.json);
+                    LoginPass(msg.id, msgp.pass, msg.address, msg.netUser);
                     break;
                 case EMsgNetClient.chat:
-                    MsgClientChat msg17 = JsonConvert.DeserializeObject<MsgClientChat>(((MsgNet)msg).json);
-                    ChatMsg(((MsgNet)msg).id, msg17.isChannel, msg17.chatId, msg17.text);
+                    MsgClientChat msg17 = JsonConvert.DeserializeObject<MsgClientChat>(msg.json);
+                    ChatMsg(msg.id, msg17.isChannel, msg17.chatId, msg17.text);
                     break;
                 case EMsgNetClient.chatBan:
-                    MsgClientChatBan msg18 = JsonConvert.DeserializeObject<MsgClientChatBan>(((MsgNet)msg).json);
-                    ChatBan(((MsgNet) msg).id, msg18.indexBan, msg18.userId);
+                    MsgClientChatBan msg18 = JsonConvert.DeserializeObject<MsgClientChatBan>(msg.json);
+                    ChatBan(msg.id, msg18.indexBan, msg18.userId);
                     break;
                 case EMsgNetClient.chatUnBan:
-                    MsgClientChatUnBan msg19 = JsonConvert.DeserializeObject<MsgClientChatUnBan>(((MsgNet)msg).json);
-                    ChatUnBan(((MsgNet)msg).id, msg19.userId);
+                    MsgClientChatUnBan msg19 = JsonConvert.DeserializeObject<MsgClientChatUnBan>(msg.json);
+                    ChatUnBan(msg.id, msg19.userId);
                     break;
                 case EMsgNetClient.setRole:
-                    MsgClientSetRole msg20 = JsonConvert.DeserializeObject<MsgClientSetRole>(((MsgNet)msg).json);
-                    SetRole(((MsgNet)msg).id, msg20.userId, msg20.role);
+                    MsgClientSetRole msg20 = JsonConvert.DeserializeObject<MsgClientSetRole>(msg.json);
+                    SetRole(msg.id, msg20.userId, msg20.role);
                     break;
                 case EMsgNetClient.blockUser:
-                    MsgClientBlockUser msg21 = JsonConvert.DeserializeObject<MsgClientBlockUser>(((MsgNet)msg).json);
-                    BlockUser(((MsgNet)msg).id, msg21.userId);
+                    MsgClientBlockUser msg21 = JsonConvert.DeserializeObject<MsgClientBlockUser>(msg.json);
+                    BlockUser(msg.id, msg21.userId);
                     break;
                 case EMsgNetClient.requestMapName:
-                    MsgClientRequestPlanetName msg22 = JsonConvert.DeserializeObject<MsgClientRequestPlanetName>(((MsgNet)msg).json);
-                    RequestMapName(((MsgNet)msg).id, msg22.mapId);
+                    MsgClientRequestPlanetName msg22 = JsonConvert.DeserializeObject<MsgClientRequestPlanetName>(msg.json);
+                    RequestMapName(msg.id, msg22.mapId);
                     break;
                 case EMsgNetClient.requestStarName:
-                    MsgClientRequestStarName msg29 = JsonConvert.DeserializeObject<MsgClientRequestStarName>(((MsgNet)msg).json);
-                    RequestStarName(((MsgNet) msg).id, msg29.starId);
+                    MsgClientRequestStarName msg29 = JsonConvert.DeserializeObject<MsgClientRequestStarName>(msg.json);
+                    RequestStarName(msg.id, msg29.starId);
                     break;
                 case EMsgNetClient.clanInvite:
-                    MsgClientClanInvite msg32 = JsonConvert.DeserializeObject<MsgClientClanInvite>(((MsgNet)msg).json);
-                    ClanInvite(((MsgNet)msg).id, msg32.inviteId);
+                    MsgClientClanInvite msg32 = JsonConvert.DeserializeObject<MsgClientClanInvite>(msg.json);
+                    ClanInvite(msg.id, msg32.inviteId);
                     break;
                 case EMsgNetClient.requestTerminalList:
-                    MsgClientRequestTerminalList msg39 = JsonConvert.DeserializeObject<MsgClientRequestTerminalList>(((MsgNet)msg).json);
-                    if (users.ContainsKey(((MsgNet) msg).id))
+                    MsgClientRequestTerminalList msg39 = JsonConvert.DeserializeObject<MsgClientRequestTerminalList>(msg.json);
+                    if (users.ContainsKey(msg.id))
                     {
-                        User user = users[((MsgNet)msg).id];
+                        User user = users[msg.id];
                         TerminalManager.RequestTerminalList(user);
                     }
                     break;
                 case EMsgNetClient.requestTerminal:
-                    MsgClientRequestTerminal msg40 = JsonConvert.DeserializeObject<MsgClientRequestTerminal>(((MsgNet)msg).json);
-                    if (users.ContainsKey(((MsgNet)msg).id))
+                    MsgClientRequestTerminal msg40 = JsonConvert.DeserializeObject<MsgClientRequestTerminal>(msg.json);
+                    if (users.ContainsKey(msg.id))
                     {
-                        User user = users[((MsgNet)msg).id];
+                        User user = users[msg.id];
                         TerminalManager.RequestTerminal(user, msg40.userId);
                     }
                     break;
                 default:
-                    ServerGame game = GetServerGameUserId(((MsgNet)msg).id, 0);
+                    ServerGame game = GetServerGameUserId(msg.id, 0);
                     game.NetMsg(msg);
                     break;
             }
