@@ -403,47 +403,47 @@ namespace ZServer.Game
             switch (msg.type)
             {
                 case EMsgNetClient.loginCode:
-                    MsgClientLoginCode msg0 = JsonConvert.DeserializeObject<MsgClientLoginCode>(msg.json);
-                    LoginCode(msg.id, msg0.name, msg0.code, msg.address, msg.netUser);
+                    MsgClientLoginCode msgLoginCode = JsonConvert.DeserializeObject<MsgClientLoginCode>(msg.json);
+                    LoginCode(msg.id, msgLoginCode.name, msgLoginCode.code, msg.address, msg.netUser);
                     break;
                 case EMsgNetClient.pass:
-                    MsgClientPass msgp = JsonConvert.DeserializeObject<MsgClientPass>(msg.json);
-                    LoginPass(msg.id, msgp.pass, msg.address, msg.netUser);
+                    MsgClientPass msgPass = JsonConvert.DeserializeObject<MsgClientPass>(msg.json);
+                    LoginPass(msg.id, msgPass.pass, msg.address, msg.netUser);
                     break;
                 case EMsgNetClient.chat:
-                    MsgClientChat msg17 = JsonConvert.DeserializeObject<MsgClientChat>(msg.json);
-                    ChatMsg(msg.id, msg17.isChannel, msg17.chatId, msg17.text);
+                    MsgClientChat msgChat = JsonConvert.DeserializeObject<MsgClientChat>(msg.json);
+                    ChatMsg(msg.id, msgChat.isChannel, msgChat.chatId, msgChat.text);
                     break;
                 case EMsgNetClient.chatBan:
-                    MsgClientChatBan msg18 = JsonConvert.DeserializeObject<MsgClientChatBan>(msg.json);
-                    ChatBan(msg.id, msg18.indexBan, msg18.userId);
+                    MsgClientChatBan msgChatBan = JsonConvert.DeserializeObject<MsgClientChatBan>(msg.json);
+                    ChatBan(msg.id, msgChatBan.indexBan, msgChatBan.userId);
                     break;
                 case EMsgNetClient.chatUnBan:
-                    MsgClientChatUnBan msg19 = JsonConvert.DeserializeObject<MsgClientChatUnBan>(msg.json);
-                    ChatUnBan(msg.id, msg19.userId);
+                    MsgClientChatUnBan msgChatUnBan = JsonConvert.DeserializeObject<MsgClientChatUnBan>(msg.json);
+                    ChatUnBan(msg.id, msgChatUnBan.userId);
                     break;
                 case EMsgNetClient.setRole:
-                    MsgClientSetRole msg20 = JsonConvert.DeserializeObject<MsgClientSetRole>(msg.json);
-                    SetRole(msg.id, msg20.userId, msg20.role);
+                    MsgClientSetRole msgSetRole = JsonConvert.DeserializeObject<MsgClientSetRole>(msg.json);
+                    SetRole(msg.id, msgSetRole.userId, msgSetRole.role);
                     break;
                 case EMsgNetClient.blockUser:
-                    MsgClientBlockUser msg21 = JsonConvert.DeserializeObject<MsgClientBlockUser>(msg.json);
-                    BlockUser(msg.id, msg21.userId);
+                    MsgClientBlockUser msgBlockUser = JsonConvert.DeserializeObject<MsgClientBlockUser>(msg.json);
+                    BlockUser(msg.id, msgBlockUser.userId);
                     break;
                 case EMsgNetClient.requestMapName:
-                    MsgClientRequestPlanetName msg22 = JsonConvert.DeserializeObject<MsgClientRequestPlanetName>(msg.json);
-                    RequestMapName(msg.id, msg22.mapId);
+                    MsgClientRequestPlanetName msgRequestPlanetName = JsonConvert.DeserializeObject<MsgClientRequestPlanetName>(msg.json);
+                    RequestMapName(msg.id, msgRequestPlanetName.mapId);
                     break;
                 case EMsgNetClient.requestStarName:
-                    MsgClientRequestStarName msg29 = JsonConvert.DeserializeObject<MsgClientRequestStarName>(msg.json);
-                    RequestStarName(msg.id, msg29.starId);
+                    MsgClientRequestStarName msgRequestStarName = JsonConvert.DeserializeObject<MsgClientRequestStarName>(msg.json);
+                    RequestStarName(msg.id, msgRequestStarName.starId);
                     break;
                 case EMsgNetClient.clanInvite:
-                    MsgClientClanInvite msg32 = JsonConvert.DeserializeObject<MsgClientClanInvite>(msg.json);
-                    ClanInvite(msg.id, msg32.inviteId);
+                    MsgClientClanInvite msgClanInvite = JsonConvert.DeserializeObject<MsgClientClanInvite>(msg.json);
+                    ClanInvite(msg.id, msgClanInvite.inviteId);
                     break;
                 case EMsgNetClient.requestTerminalList:
-                    MsgClientRequestTerminalList msg39 = JsonConvert.DeserializeObject<MsgClientRequestTerminalList>(msg.json);
+                    MsgClientRequestTerminalList msgRequestTerminalList = JsonConvert.DeserializeObject<MsgClientRequestTerminalList>(msg.json);
                     if (users.ContainsKey(msg.id))
                     {
                         User user = users[msg.id];
@@ -451,11 +451,11 @@ namespace ZServer.Game
                     }
                     break;
                 case EMsgNetClient.requestTerminal:
-                    MsgClientRequestTerminal msg40 = JsonConvert.DeserializeObject<MsgClientRequestTerminal>(msg.json);
+                    MsgClientRequestTerminal msgRequestTerminal = JsonConvert.DeserializeObject<MsgClientRequestTerminal>(msg.json);
                     if (users.ContainsKey(msg.id))
                     {
                         User user = users[msg.id];
-                        TerminalManager.RequestTerminal(user, msg40.userId);
+                        TerminalManager.RequestTerminal(user, msgRequestTerminal.userId);
                     }
                     break;
                 default:
@@ -761,18 +761,18 @@ namespace ZServer.Game
             switch (msg.T)
             {
                 case EMsgGame.loadUser:
-                    MsgGameLoadUser msg4 = (MsgGameLoadUser)msg;
-                    msg4.user.SetNet(msg4.netUser);
-                    LoadUser(msg4.user, msg4.address);
+                    MsgGameLoadUser msgLoadUser = (MsgGameLoadUser)msg;
+                    msgLoadUser.user.SetNet(msgLoadUser.netUser);
+                    LoadUser(msgLoadUser.user, msgLoadUser.address);
                     break;
                 case EMsgGame.unloadUser:
                     MsgGameUnloadUser msgUnload = (MsgGameUnloadUser) msg;
                     UnloadUser(msgUnload.userId);
                     break;
                 case EMsgGame.transitionUser:
-                    MsgGameTransitionUser msg8 = (MsgGameTransitionUser)msg;
-                    msg.MapId = msg8.targetMapId;
-                    TransitionUser(msg8.user, msg8.targetMapId);
+                    MsgGameTransitionUser msgTransitionUser = (MsgGameTransitionUser)msg;
+                    msg.MapId = msgTransitionUser.targetMapId;
+                    TransitionUser(msgTransitionUser.user, msgTransitionUser.targetMapId);
                     break;
             }
 
