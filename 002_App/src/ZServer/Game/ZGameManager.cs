@@ -357,8 +357,7 @@ namespace ZServer.Game
         {
             ServerGame game = new ServerGame(10, "Game" + spaceObject.id, spaceObject, star, world);
             Thread gameThread = new Thread(game.Run) { Name = "Game" + spaceObject.id};
-            ZGameThreadInfo info = new ZGameThreadInfo(game, gameThread);
-            games.Add(spaceObject.id, info);
+            games.Add(spaceObject.id, new ZGameThreadInfo(game, gameThread));
             gameThread.Start();
             return game;
         }
@@ -366,8 +365,7 @@ namespace ZServer.Game
         {
             ServerGame game = new ServerGame(10, "Game" + 0, world);
             Thread gameThread = new Thread(game.Run) { Name = "Game" + 0 };
-            ZGameThreadInfo info = new ZGameThreadInfo(game, gameThread);
-            games.Add(0, info);
+            games.Add(0, new ZGameThreadInfo(game, gameThread));
             gameThread.Start();
             return game;
         }
@@ -446,16 +444,14 @@ namespace ZServer.Game
                     MsgClientRequestTerminalList msgRequestTerminalList = JsonConvert.DeserializeObject<MsgClientRequestTerminalList>(msg.json);
                     if (users.ContainsKey(msg.id))
                     {
-                        User user = users[msg.id];
-                        TerminalManager.RequestTerminalList(user);
+                        TerminalManager.RequestTerminalList(users[msg.id]);
                     }
                     break;
                 case EMsgNetClient.requestTerminal:
                     MsgClientRequestTerminal msgRequestTerminal = JsonConvert.DeserializeObject<MsgClientRequestTerminal>(msg.json);
                     if (users.ContainsKey(msg.id))
                     {
-                        User user = users[msg.id];
-                        TerminalManager.RequestTerminal(user, msgRequestTerminal.userId);
+                        TerminalManager.RequestTerminal(users[msg.id], msgRequestTerminal.userId);
                     }
                     break;
                 default:
