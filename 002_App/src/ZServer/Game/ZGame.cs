@@ -452,7 +452,7 @@ namespace ZServer.Game {
                 break;
             }
             default:
-                throw new System.ArgumentOutOfRangeException();
+                throw new ArgumentOutOfRangeException();
             }
         }
 

@@ -572,7 +572,7 @@ namespace ZServer.Game
             if (admin.role == UserRole.moderator && indexBan > 4) return;
             if (indexBan > 5 && admin.role != UserRole.admin) return;
 
-            if(indexBan < 6)ruser.timeBan = Data.serverTime + ZData.GameConst.timeBan[indexBan] * 60;
+            if(indexBan < 6)ruser.timeBan = Data.serverTime + GameConst.timeBan[indexBan] * 60;
             else ruser.timeGame = Data.serverTime + 315360000d;
 
             Util.Log("logs/ban_log.txt",
