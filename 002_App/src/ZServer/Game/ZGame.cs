@@ -514,7 +514,7 @@ namespace ZServer.Game {
         void RequestMachine(uint userId, Vector2w pos) {
             if(d.IsSpace) return;
             if(!d.map.IsMap(pos)) return;
-            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.container) == false) {
+            if(!d.actionManager.IsActionMap(pos, userId, FriendAccessType.container)) {
                 d.SendMsg(userId,
                     new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
@@ -532,7 +532,7 @@ namespace ZServer.Game {
         void RequestContainerInventory(uint userId, Vector2w pos) {
             if(d.IsSpace) return;
             if(!d.map.IsMap(pos)) return;
-            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.container) == false) {
+            if(!d.actionManager.IsActionMap(pos, userId, FriendAccessType.container)) {
                 d.SendMsg(userId,
                     new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
@@ -545,7 +545,7 @@ namespace ZServer.Game {
         void RequestRobotInventory(uint userId, Vector2w pos) {
             if(d.IsSpace) return;
             if(!d.map.IsMap(pos)) return;
-            if(d.actionManager.IsActionMap(pos, userId, FriendAccessType.container) == false) {
+            if(!d.actionManager.IsActionMap(pos, userId, FriendAccessType.container)) {
                 d.SendMsg(userId,
                     new MsgServerNotification(userId, "no_accept_enemy_land"));
                 return;
