@@ -778,8 +778,7 @@ namespace ZServer.Game {
             ZRating.SetLevel(user.id, unit.GetParam(UnitParamTypeLong.exp).val);
             user.SendMsg(new MsgServerTime(user.id, Data.serverTime));
             d.UserUpdateFriend(user);
-            FriendList f = FriendBase.GetFriend(user.id);
-            user.SendMsg(new MsgServerFriendList(user.id, f));
+            user.SendMsg(new MsgServerFriendList(user.id, FriendBase.GetFriend(user.id)));
             if(user.missions.Count > 0) user.SendMsg(new MsgServerMission(user.id, user.missions[0]));
             if(user.clanId != 0) {
                 Clan clan = ClanBase.GetClan(user.clanId);
