@@ -6,13 +6,13 @@ namespace ZData
     // Message between the server threads (game manager, games, database).
     public class MsgGame
     {
-        public EMsgGame T;
+        public EMsgGame Type;
         public uint Id;
         public uint MapId;
 
-        public MsgGame(EMsgGame t, uint id, uint mapId)
+        public MsgGame(EMsgGame type, uint id, uint mapId)
         {
-            T = t;
+            Type = type;
             Id = id;
             MapId = mapId;
         }

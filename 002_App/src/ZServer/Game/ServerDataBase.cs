@@ -34,7 +34,7 @@ namespace ZServer.Game
 
         void Apply(MsgGame msg)
         {
-            switch (msg.T)
+            switch (msg.Type)
             {
                 case EMsgGame.loginUserCode:
                     LoginUserCode((MsgGameLoginUserCode)msg);

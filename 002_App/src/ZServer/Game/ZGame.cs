@@ -664,7 +664,7 @@ namespace ZServer.Game {
 
 
         public void ApplyMsgGame(MsgGame msg) {
-            switch(msg.T) {
+            switch(msg.Type) {
             case EMsgGame.userStatusConnect: {
                 MsgGameUserStatusConnect msgUserStatusConnect = (MsgGameUserStatusConnect)msg;
                 UserStatusConnect(msg.Id, msgUserStatusConnect.statusConnect, msgUserStatusConnect.netUser);

@@ -754,7 +754,7 @@ namespace ZServer.Game
 
         void GameMsg(MsgGame msg)
         {
-            switch (msg.T)
+            switch (msg.Type)
             {
                 case EMsgGame.loadUser:
                     MsgGameLoadUser msgLoadUser = (MsgGameLoadUser)msg;
