@@ -18,8 +18,8 @@ namespace Server.Tests
         public DataBaseTests()
         {
             TestWorld.Enter();
-            Data.t.gameToDataBase.GetWork();
-            Data.t.dataBaseToGame.GetWork();
+            Data.threads.gameToDataBase.GetWork();
+            Data.threads.dataBaseToGame.GetWork();
             Start();
         }
 
@@ -50,11 +50,11 @@ namespace Server.Tests
         // Sends a request; returns the database's first answer of type T.
         static T Ask<T>(MsgGame request) where T : class
         {
-            Data.t.gameToDataBase.Add(request);
+            Data.threads.gameToDataBase.Add(request);
             List<object> got = new List<object>();
             TestWorld.Until(() =>
             {
-                if (Data.t.dataBaseToGame.ToWorkFast()) got.AddRange(Data.t.dataBaseToGame.GetWork());
+                if (Data.threads.dataBaseToGame.ToWorkFast()) got.AddRange(Data.threads.dataBaseToGame.GetWork());
                 return got.Exists(o => o is T);
             }, typeof(T).Name);
             return got.Find(o => o is T) as T;
@@ -78,7 +78,7 @@ namespace Server.Tests
                 bot.PostInit();
                 bots.Add(bot);
             }
-            Data.t.gameToDataBase.Add(new MsgGameSaveUnitList(0, 7, bots));
+            Data.threads.gameToDataBase.Add(new MsgGameSaveUnitList(0, 7, bots));
             Restart();
 
             MsgGameLoadUnits loaded = Ask<MsgGameLoadUnits>(new MsgGameLoadAllBots(0, 7, 7));

@@ -30,10 +30,10 @@ namespace Server.Tests
 
         internal static void Drain()
         {
-            Data.t.netToGame.GetWork();
-            Data.t.gameToDataBase.GetWork();
-            Data.t.dataBaseToGame.GetWork();
-            Data.t.gameToGameManager.GetWork();
+            Data.threads.netToGame.GetWork();
+            Data.threads.gameToDataBase.GetWork();
+            Data.threads.dataBaseToGame.GetWork();
+            Data.threads.gameToGameManager.GetWork();
         }
 
         // the next item of type T that a channel receives
@@ -64,7 +64,7 @@ namespace Server.Tests
         MsgNetClient Bind(GameClient client)
         {
             client.Send(EMsgNetClient.loginCode, new MsgClientLoginCode { name = "Pilot", code = "1" });
-            MsgNetClient login = Next<MsgNetClient>(Data.t.netToGame);
+            MsgNetClient login = Next<MsgNetClient>(Data.threads.netToGame);
             net.GameMsg(new MsgGameUserData(5, 1, new User { id = 5 }, login.address));
             return login;
         }
@@ -80,7 +80,7 @@ namespace Server.Tests
             Assert.Same(net, login.netUser);
 
             client.Send(EMsgNetClient.setUserName, new MsgClientSetUserName { name = "Ace" });
-            MsgNetClient named = Next<MsgNetClient>(Data.t.netToGame);
+            MsgNetClient named = Next<MsgNetClient>(Data.threads.netToGame);
             Assert.Equal(EMsgNetClient.setUserName, named.type);
             Assert.Equal(5u, named.id);
         }
@@ -98,7 +98,7 @@ namespace Server.Tests
             msg.Write(flag.Length);
             msg.Write(flag);
             client.SendMessage(msg);
-            MsgClientClanFlag got = Next<MsgClientClanFlag>(Data.t.netToGame);
+            MsgClientClanFlag got = Next<MsgClientClanFlag>(Data.threads.netToGame);
             client.Disconnect("");
             Assert.Equal(EMsgNetClient.clanFlag, got.type);
             Assert.Equal(flag, got.flag);
@@ -119,7 +119,7 @@ namespace Server.Tests
             GameClient client = Connect();
             Bind(client);
             client.Dispose();
-            MsgGameUserStatusConnect status = Next<MsgGameUserStatusConnect>(Data.t.gameToGameManager);
+            MsgGameUserStatusConnect status = Next<MsgGameUserStatusConnect>(Data.threads.gameToGameManager);
             Assert.Equal(5u, status.Id);
             Assert.False(status.statusConnect);
             Assert.Same(net, status.netUser);

@@ -12,7 +12,7 @@ namespace ZServer
         public static volatile bool stopServer;
         public static Config config = new Config();
         public static GameConfig gameConfig = new GameConfig();
-        public static DataThreads t = new DataThreads();
+        public static DataThreads threads = new DataThreads();
 
         class Settings
         {

@@ -4,7 +4,7 @@ using ZServer.Game.DataBase;
 
 namespace ZServer.Game
 {
-    // The database thread: answers the games' MsgGame requests (Data.t.gameToDataBase) on Data.t.dataBaseToGame.
+    // The database thread: answers the games' MsgGame requests (Data.threads.gameToDataBase) on Data.threads.dataBaseToGame.
     public class ServerDataBase : GameThread
     {
         public static ServerDataBase dataBasePointer;
@@ -19,8 +19,8 @@ namespace ZServer.Game
 
         protected override void Update(float dt)
         {
-            if (!Data.t.gameToDataBase.ToWorkFast()) return;
-            foreach (object msg in Data.t.gameToDataBase.GetWork())
+            if (!Data.threads.gameToDataBase.ToWorkFast()) return;
+            foreach (object msg in Data.threads.gameToDataBase.GetWork())
             {
                 Tools.CallFunc(() => Apply((MsgGame)msg), gameIndex);
             }
@@ -60,17 +60,17 @@ namespace ZServer.Game
                     break;
                 case EMsgGame.loadAllBots:
                     MsgGameLoadAllBots loadAllBots = (MsgGameLoadAllBots)msg;
-                    Data.t.dataBaseToGame.Add(new MsgGameLoadUnits(0, loadAllBots.botsMapId, data.LoadBots(loadAllBots.botsMapId)));
+                    Data.threads.dataBaseToGame.Add(new MsgGameLoadUnits(0, loadAllBots.botsMapId, data.LoadBots(loadAllBots.botsMapId)));
                     break;
                 case EMsgGame.getUnit:
                     MsgGameGetUnit getUnit = (MsgGameGetUnit)msg;
                     Unit unit = data.LoadUnit(getUnit.unitId);
-                    if (unit != null) Data.t.dataBaseToGame.Add(new MsgGameLoadUnit(getUnit.Id, getUnit.MapId, unit));
+                    if (unit != null) Data.threads.dataBaseToGame.Add(new MsgGameLoadUnit(getUnit.Id, getUnit.MapId, unit));
                     break;
                 case EMsgGame.requestUserName:
                     MsgGameRequestUserName requestUserName = (MsgGameRequestUserName)msg;
                     requestUserName.name = data.GetUserName(requestUserName.user);
-                    if (requestUserName.name != null) Data.t.dataBaseToGame.Add(requestUserName);
+                    if (requestUserName.name != null) Data.threads.dataBaseToGame.Add(requestUserName);
                     break;
             }
         }
@@ -96,7 +96,7 @@ namespace ZServer.Game
                     return;
                 }
             }
-            Data.t.dataBaseToGame.Add(new MsgGameLoadUser(user.id, user.mapId, user, unit, m.address, m.netUser));
+            Data.threads.dataBaseToGame.Add(new MsgGameLoadUser(user.id, user.mapId, user, unit, m.address, m.netUser));
         }
 
         // From a logged-in user: sets its pass (answer: the pass, or "" if another user has it).

@@ -503,7 +503,7 @@ namespace ZServer.Game {
         void RequestUserName(uint userId, uint user) {
             if(d.users.ContainsKey(user)) d.SendMsg(userId,
                 new MsgServerUserName(userId, user, d.users[user].name));
-            else Data.t.gameToDataBase.Add(new MsgGameRequestUserName(userId, d.GetMapId(), user));
+            else Data.threads.gameToDataBase.Add(new MsgGameRequestUserName(userId, d.GetMapId(), user));
         }
 
         void RequestClanName(uint userId, uint clanId) {
@@ -851,7 +851,7 @@ namespace ZServer.Game {
             if(user == null) {
                 Tools.Log("logs/error_game" + GetMapId() + ".txt",
                     "no find user status connect: id=" + userId + " connect=" + statusConnect);
-                Data.t.gameToGameManager.Add(
+                Data.threads.gameToGameManager.Add(
                     new MsgGameUnloadUser(userId, GetMapId(), userId));
                 return;
             }
@@ -901,7 +901,7 @@ namespace ZServer.Game {
             user.code = GenerateUserCode();
             user.SendMsg(
                 new MsgServerUser(user.id, new UserData(user)));
-            Data.t.gameToDataBase.Add(
+            Data.threads.gameToDataBase.Add(
                 new MsgGameSaveUser(user.id, d.spaceObject.id, user));
         }
 

@@ -122,7 +122,7 @@ namespace ZServer.Game
 			{
 				for (int i = 0; i < unit.units.Count; i++)
 				{
-					Data.t.gameToDataBase.Add(new MsgGameGetUnit(0, unit.units[i]));
+					Data.threads.gameToDataBase.Add(new MsgGameGetUnit(0, unit.units[i]));
 				}
 			}
 		}
@@ -153,7 +153,7 @@ namespace ZServer.Game
                     resourceManager.PreInitResources();
                 }
             }
-            Data.t.gameToDataBase.Add(new MsgGameLoadAllBots(0, spaceObject.id, spaceObject.id));
+            Data.threads.gameToDataBase.Add(new MsgGameLoadAllBots(0, spaceObject.id, spaceObject.id));
 		}
 		bool LoadMap()
 		{
@@ -306,9 +306,9 @@ namespace ZServer.Game
 		void UnloadUser(User user)
 		{
 			Console.WriteLine("Unload user=" + user.id);
-			Data.t.gameToGameManager.Add(new MsgGameUnloadUser(user.id, GetMapId(), user.id));
-			Data.t.gameToDataBase.Add(new MsgGameSaveUser(user.id, GetMapId(), user));
-			Data.t.gameToDataBase.Add(new MsgGameSaveUnit(user.id, GetMapId(), units[user.unitId]));
+			Data.threads.gameToGameManager.Add(new MsgGameUnloadUser(user.id, GetMapId(), user.id));
+			Data.threads.gameToDataBase.Add(new MsgGameSaveUser(user.id, GetMapId(), user));
+			Data.threads.gameToDataBase.Add(new MsgGameSaveUnit(user.id, GetMapId(), units[user.unitId]));
 			Unit unit = GetUnit(user);
 			Global.ZGlobalUser.UpdateInfo(user.id, Data.serverTime, GetUserLevel(unit), user.userTerritories);
 			if (!IsSpace)
@@ -340,8 +340,8 @@ namespace ZServer.Game
 		{
 			Unit unit = GetUnit(user);
 			
-			Data.t.gameToDataBase.Add(new MsgGameSaveUser(user.id, GetMapId(), user));
-			Data.t.gameToDataBase.Add(new MsgGameSaveUnit(user.id, GetMapId(), units[user.unitId]));
+			Data.threads.gameToDataBase.Add(new MsgGameSaveUser(user.id, GetMapId(), user));
+			Data.threads.gameToDataBase.Add(new MsgGameSaveUnit(user.id, GetMapId(), units[user.unitId]));
 			if (!IsSpace)
 			{
 				netUtil.SendAllVisibleUnit(unit, false, false);
@@ -351,9 +351,9 @@ namespace ZServer.Game
 			unitList.Remove(unit);
 			users.Remove(user.id);
 			if (!IsSpace)
-				Data.t.gameToGameManager.Add(new MsgGameTransitionUser(user.id, spaceObject.id, user, targetMapId, unit, spaceObject.position, mapPos, isTeleport));
+				Data.threads.gameToGameManager.Add(new MsgGameTransitionUser(user.id, spaceObject.id, user, targetMapId, unit, spaceObject.position, mapPos, isTeleport));
 			else
-				Data.t.gameToGameManager.Add(new MsgGameTransitionUser(user.id, 0, user, targetMapId, unit, new Vector2d(), mapPos, isTeleport));
+				Data.threads.gameToGameManager.Add(new MsgGameTransitionUser(user.id, 0, user, targetMapId, unit, new Vector2d(), mapPos, isTeleport));
 		}
 		
 		public WRect GetUserRect(User user)
@@ -410,9 +410,9 @@ namespace ZServer.Game
 		{
 			foreach (KeyValuePair<uint, User> user in users)
 			{
-				Data.t.gameToDataBase.Add(new MsgGameSaveUser(user.Key, GetMapId(), user.Value));
+				Data.threads.gameToDataBase.Add(new MsgGameSaveUser(user.Key, GetMapId(), user.Value));
 				if (units.ContainsKey(user.Value.unitId))
-					Data.t.gameToDataBase.Add(new MsgGameSaveUnit(user.Key, GetMapId(), units[user.Value.unitId]));
+					Data.threads.gameToDataBase.Add(new MsgGameSaveUnit(user.Key, GetMapId(), units[user.Value.unitId]));
 			}
 		}
 		public void SaveBots()
@@ -425,7 +425,7 @@ namespace ZServer.Game
 					list.Add(unit.Value);
 				}
 			}
-			Data.t.gameToDataBase.Add(new MsgGameSaveUnitList(0, spaceObject.id, list));
+			Data.threads.gameToDataBase.Add(new MsgGameSaveUnitList(0, spaceObject.id, list));
 		}
 
 		public void SendMsg(uint userId, MsgNetServer msg)
@@ -531,7 +531,7 @@ namespace ZServer.Game
 				unitList.Remove(unit);
 				
 				if (unit.userId == 0) 
-					Data.t.gameToDataBase.Add(new MsgGameDeleteBot(0, spaceObject.id, unitId));
+					Data.threads.gameToDataBase.Add(new MsgGameDeleteBot(0, spaceObject.id, unitId));
 			}
 		}
 

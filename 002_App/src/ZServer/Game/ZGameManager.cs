@@ -385,9 +385,9 @@ namespace ZServer.Game
 
         void UpdateInNetMsg()
         {
-            if (Data.t.netToGame.ToWorkFast())
+            if (Data.threads.netToGame.ToWorkFast())
             {
-                List<object> list = Data.t.netToGame.GetWork();
+                List<object> list = Data.threads.netToGame.GetWork();
                 for (int i = 0; i < list.Count; i++)
                 {
                     MsgNetClient msg = (MsgNetClient)list[i];
@@ -704,12 +704,12 @@ namespace ZServer.Game
             }
 
             Console.WriteLine("LoginCode id=" + userId);
-            Data.t.gameToDataBase.Add(new MsgGameLoginUserCode(userId, 0, name, code, address, netUser));
+            Data.threads.gameToDataBase.Add(new MsgGameLoginUserCode(userId, 0, name, code, address, netUser));
         }
 
         void LoginPass(uint userId, string pass, NetConnection address, INetUser netUser)
         {
-            Data.t.gameToDataBase.Add(new MsgGamePass(userId, pass, address, netUser));
+            Data.threads.gameToDataBase.Add(new MsgGamePass(userId, pass, address, netUser));
         }
 
         ServerGame GetServerGameUserId(uint userId, uint mapId)
@@ -741,9 +741,9 @@ namespace ZServer.Game
 
         void UpdateInGameMsgGM()
         {
-            if (Data.t.dataBaseToGame.ToWorkFast())
+            if (Data.threads.dataBaseToGame.ToWorkFast())
             {
-                List<object> list = Data.t.dataBaseToGame.GetWork();
+                List<object> list = Data.threads.dataBaseToGame.GetWork();
                 for (int i = 0; i < list.Count; i++)
                 {
                     MsgGame msg = (MsgGame)list[i];
@@ -849,9 +849,9 @@ namespace ZServer.Game
 
         void UpdateInGameManagerMsg()
         {
-            if (Data.t.gameToGameManager.ToWorkFast())
+            if (Data.threads.gameToGameManager.ToWorkFast())
             {
-                List<object> list = Data.t.gameToGameManager.GetWork();
+                List<object> list = Data.threads.gameToGameManager.GetWork();
                 for (int i = 0; i < list.Count; i++)
                 {
                     MsgGame msg = (MsgGame)list[i];

@@ -6,7 +6,7 @@ using ZServer.Game;
 
 namespace ZServer
 {
-    // Network thread: receives client messages into Data.t.netToGame and sends server messages
+    // Network thread: receives client messages into Data.threads.netToGame and sends server messages
     // to the connection bound to a user (binding made by MsgGameUserData after login).
     public class ServerNet : GameThread, INetUser
     {
@@ -49,7 +49,7 @@ namespace ZServer
             }
             msg.address = inMsg.SenderConnection;
             msg.netUser = this;
-            Data.t.netToGame.Add(msg);
+            Data.threads.netToGame.Add(msg);
         }
 
         private void Disconnected(NetConnection conn)
@@ -60,7 +60,7 @@ namespace ZServer
                 if (!connUsers.Remove(conn, out userId)) return;
                 userConns.Remove(userId);
             }
-            Data.t.gameToGameManager.Add(new MsgGameUserStatusConnect(userId, 0, false, this));
+            Data.threads.gameToGameManager.Add(new MsgGameUserStatusConnect(userId, 0, false, this));
         }
 
         public void SendMsg(MsgNetServer msg)
