@@ -43,7 +43,7 @@ namespace ZData
         public Vector2w screenSize;
         public string country;
         public string videoCard;
-        public List<double> timeMgs = new List<double>();
+        public List<double> timeMsgs = new List<double>();
         public float timeDisconnect;
         public float curTimeGame;
         INetUser netUser;

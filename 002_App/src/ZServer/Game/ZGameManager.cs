@@ -582,15 +582,15 @@ namespace ZServer.Game
         void ControlChatMsg(User user)
         {
             if (user.role != UserRole.user) return;
-            user.timeMgs.Add(Data.serverTime);
-            if (user.timeMgs.Count > 20)
+            user.timeMsgs.Add(Data.serverTime);
+            if (user.timeMsgs.Count > 20)
             {
-                user.timeMgs.RemoveAt(0);
+                user.timeMsgs.RemoveAt(0);
             }
 
-            if (user.timeMgs.Count > 2)
+            if (user.timeMsgs.Count > 2)
             {
-                double dt = user.timeMgs[user.timeMgs.Count - 1] - user.timeMgs[user.timeMgs.Count - 3];
+                double dt = user.timeMsgs[user.timeMsgs.Count - 1] - user.timeMsgs[user.timeMsgs.Count - 3];
                 if (dt <= 1.5)
                 {
                     if (user.timeBan <= Data.serverTime)
