@@ -371,7 +371,7 @@ public class Map
 
         biomCount[0] = count;
         biomCount[1] = size.x * size.y - count;
-        var p = (float)count / (float)(size.x * size.y) * 100;
+        var p = (float)count / (size.x * size.y) * 100;
 
         Console.WriteLine("Map generate complete; water = " + p.ToString("F2"));
     }
@@ -1263,13 +1263,13 @@ public class Map
 
     public bool IsAddMountains()
     {
-        var p = (float)mountainCount / (float)(size.x * size.y);
+        var p = (float)mountainCount / (size.x * size.y);
         return p < percentMountains;
     }
 
     public float GetPercentMountain()
     {
-        return (float)mountainCount / (float)(size.x * size.y);
+        return (float)mountainCount / (size.x * size.y);
     }
 
     public void ChangePlants(int change)
@@ -1279,13 +1279,13 @@ public class Map
 
     public bool IsAddPlant()
     {
-        var p = (float)plantCount / (float)(size.x * size.y);
+        var p = (float)plantCount / (size.x * size.y);
         return p < percentPlants;
     }
 
     public float GetPercentPlant()
     {
-        return (float)plantCount / (float)(size.x * size.y);
+        return (float)plantCount / (size.x * size.y);
     }
 
     public int GetPlant()
@@ -1427,7 +1427,7 @@ public class Map
 
     public float GetInfectionPercent()
     {
-        return (float)infoLocal.infection / (float)(size.x * size.y);
+        return (float)infoLocal.infection / (size.x * size.y);
     }
 
     public int GetDamageBlock(Vector2w pos)
