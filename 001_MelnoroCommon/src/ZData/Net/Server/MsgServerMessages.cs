@@ -1176,10 +1176,10 @@ namespace ZData
             int count = inMsg.ReadInt32();
             for(int i = 0; i < count; i++)
             {
-                uint id = inMsg.ReadUInt32();
+                uint clusterId = inMsg.ReadUInt32();
                 double x = inMsg.ReadDouble();
                 double y = inMsg.ReadDouble();
-                list.Add(new ClusterInfo {  id=id, pos = new Vector2d(x,y)});
+                list.Add(new ClusterInfo {  id = clusterId, pos = new Vector2d(x,y)});
             }
         }
     }
