@@ -145,7 +145,6 @@ namespace ZServer.Game.UnitMgr
 
             ZData.UnitParamLong level = unit.GetParam(ZData.UnitParamTypeLong.level);
             int count = GetCountTerritory(level.val);
-            uint mapId = d.GetMapId();
 
             if (count > 0)
             {
